@@ -416,7 +416,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             itineraryResultBase.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(Amount[0], Amount[1]);
                             // Round trips are cached only when both leg lists are filled. One-way
                             // trips need only the outbound list.
-                            if (query.TripType == AirplaneTripType.Roundtrip)
+                            if (query.TripType == AirplaneTripType.RoundTrip)
                             {
 
                                 if (itineraryResultBase != null && itineraryResultBase.UserSessionId.Length > 0 && itineraryResultBase.FareDestinationBack.Count > 0 && itineraryResultBase.FareDestinationTo.Count > 0)
@@ -591,7 +591,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
             // For anything other than a round trip the return date is sent empty, which asks for
             // outbound rows only.
-            builder.AppendFormat("departureDateR={0}", query.TripType == AirplaneTripType.Roundtrip ? query.Return.Date.GetTwoLetterYear() + query.Return.Date.GetTwoLetterMonth() + query.Return.Date.GetTwoLetterDay() : "");
+            builder.AppendFormat("departureDateR={0}", query.TripType == AirplaneTripType.RoundTrip ? query.Return.Date.GetTwoLetterYear() + query.Return.Date.GetTwoLetterMonth() + query.Return.Date.GetTwoLetterDay() : "");
             builder.Append("&");
             builder.AppendFormat("curr={0}", "EUR");
             builder.Append("&");

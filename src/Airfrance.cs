@@ -171,7 +171,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // One-way results are parsed synchronously from this page. For return trips, this
                 // page lists outbound offers, and each one needs a second request to fetch its
                 // return flights.
-                if (query.TripType == AirplaneTripType.Oneway)
+                if (query.TripType == AirplaneTripType.OneWay)
                 {
                     ParseFlightRouteRowsOneway(content);
                 }
@@ -918,7 +918,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             sb.Append("&");
             sb.AppendFormat("aeroportArrivee={0}", query.To);
             sb.Append("&");
-            sb.AppendFormat("typeTrajet={0}", query.TripType == AirplaneTripType.Return ? "2" : "1");
+            sb.AppendFormat("typeTrajet={0}", query.TripType == AirplaneTripType.RoundTrip ? "2" : "1");
             sb.Append("&");
 
             // The search window sent is tomorrow's day in the current month, up to today's day ten
@@ -963,7 +963,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             sb.AppendFormat("heureOuFlexibiliteAller={0}", query.FlexibilityDeparture ? "F3" : "F0");
             sb.Append("&");
 
-            if (query.TripType == AirplaneTripType.Return)
+            if (query.TripType == AirplaneTripType.RoundTrip)
             {
                 sb.AppendFormat("jourRetour={0}", query.Return.Date.GetTwoLetterDay());
                 sb.Append("&");

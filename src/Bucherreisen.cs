@@ -258,7 +258,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                     // For return trips, the destination code and the return arrival code are read
                     // once from the route header. They serve as defaults for every row.
-                    if (query.TripType == AirplaneTripType.Return)
+                    if (query.TripType == AirplaneTripType.RoundTrip)
                     {
                         iataFromString = "/html/body/div/link/div/table/tr/td/table/tr/td/div/table[1]/tbody/tr[2]/td[1]/table/tr[2]/td[2]/text()";
                         iataFromString = xPath.RunXPathExpressionText(doc, iataFromString, false);
@@ -313,7 +313,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // For return trips, "ltu" and "airberlin" blocks use a different layout:
                         // outbound rows sit in a nested table in cell td[1] and return rows in
                         // cell td[3]. All other airlines keep both legs in one row.
-                        if ((airline == "ltu" || airline == "airberlin") && query.TripType == AirplaneTripType.Return)
+                        if ((airline == "ltu" || airline == "airberlin") && query.TripType == AirplaneTripType.RoundTrip)
                             flightsFromOneWay = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[1]/td[1]/table/tr[@class='flightResultIteratorRow']", i);
                         else
                             flightsFromOneWay = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[@class='flightResultIteratorRow']", i);
@@ -338,7 +338,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             itineraryResult.MerchantID = MerchantId;
                             itineraryResult.TemplateID = TemplateId;
 
-                            if (query.TripType == AirplaneTripType.Return)
+                            if (query.TripType == AirplaneTripType.RoundTrip)
                             {
                                 // In the ltu/airberlin layout, the airport line is in the row
                                 // after the date row, hence position j + 1.
@@ -419,7 +419,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // The same parse appears four times, once for each leg and layout. The
                             // date cell is expected to read "weekday, date, HH:MM - HH:MM", split
                             // on commas and then on "-".
-                            if ((airline == "ltu" || airline == "airberlin") && query.TripType == AirplaneTripType.Return)
+                            if ((airline == "ltu" || airline == "airberlin") && query.TripType == AirplaneTripType.RoundTrip)
                             {
                                 dateData1 = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 dateData1 += "/td[2]/text()";
@@ -559,7 +559,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             outBoundFlight.NumberNum = flightsString;
                             itineraryResult.FareDestinationTo.Add(outBoundFlight);
 
-                            if (query.TripType == AirplaneTripType.Return)
+                            if (query.TripType == AirplaneTripType.RoundTrip)
                             {
                                 // For ltu/airberlin, the row path switches to the return table in
                                 // td[3]. The same j is used, so that table's rows are assumed to
@@ -817,7 +817,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // Return trips need both legs and one-way trips need the outbound leg,
                             // each with a non-empty session id. Any other trip type is never
                             // cached.
-                            if ((query.TripType == AirplaneTripType.Return && itineraryResult != null && itineraryResult.UserSessionId.Length > 0 && itineraryResult.FareDestinationBack.Count > 0 && itineraryResult.FareDestinationTo.Count > 0) ||
+                            if ((query.TripType == AirplaneTripType.RoundTrip && itineraryResult != null && itineraryResult.UserSessionId.Length > 0 && itineraryResult.FareDestinationBack.Count > 0 && itineraryResult.FareDestinationTo.Count > 0) ||
                                 (query.TripType == AirplaneTripType.OneWay && itineraryResult != null && itineraryResult.UserSessionId.Length > 0 &&
                                 itineraryResult.FareDestinationTo.Count > 0))
                             {
@@ -927,7 +927,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
             // Dates are sent as dd.MM.yyyy. For example, 3 July 2009 becomes "03.07.2009".
             sb.AppendFormat("startDate={0}", query.Departure.Date.GetTwoLetterDay() + "." + query.Departure.Date.GetTwoLetterMonth() + "." + query.Departure.Date.Year); sb.Append("&");
-            if (query.TripType == AirplaneTripType.Return)
+            if (query.TripType == AirplaneTripType.RoundTrip)
             {
                 sb.AppendFormat("endDate={0}", query.Return.Date.GetTwoLetterDay() + "." + query.Return.Date.GetTwoLetterMonth() + "." + query.Return.Date.Year); sb.Append("&");
             }

@@ -661,8 +661,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             string cabin = string.Empty;
             // Cabin codes are Coach 3, First 2 and Business 1. Any other class sends an empty
             // class value.
-            if (query.CabinClass == FlightAirplaneCabinClass.Coach) cabin = "3";
-            else if (query.CabinClass == FlightAirplaneCabinClass.FirstClass) cabin = "2";
+            if (query.CabinClass == FlightAirplaneCabinClass.Economy) cabin = "3";
+            else if (query.CabinClass == FlightAirplaneCabinClass.First) cabin = "2";
             else if (query.CabinClass == FlightAirplaneCabinClass.Business) cabin = "1";
             sb.AppendFormat("class={0}", cabin);
             sb.Append(@"&");

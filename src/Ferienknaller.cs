@@ -422,7 +422,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 						#region price calculator
 						// A return trip is cached only when both legs have flights. A one-way trip
 						// needs only outbound flights. Other trip types are never cached.
-						if((query.TripType == AirplaneTripType.Return && itineraryResult != null && 
+						if((query.TripType == AirplaneTripType.RoundTrip && itineraryResult != null && 
 							itineraryResult.UserSessionId.Length > 0 && 
 							itineraryResult.FareDestinationBack.Count > 0 && 
 							itineraryResult.FareDestinationTo.Count > 0) 
@@ -489,7 +489,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 			// The index follows the numeric value of DayOfWeek, where 0 is Sunday. So a Sunday
 			// departure sends "So".
 			string [] arrDayOfWeek = new string[] {"So", "Mo", "Di", "Mi", "Do", "Fr", "Sa"};
-			postcontent.AppendFormat("tripType={0}", (query.TripType == AirplaneTripType.Return)? "RT" : "OW");
+			postcontent.AppendFormat("tripType={0}", (query.TripType == AirplaneTripType.RoundTrip)? "RT" : "OW");
 			postcontent.Append("&");
 			postcontent.AppendFormat("origin={0}", query.From);
 			postcontent.Append("&");

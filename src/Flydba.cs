@@ -576,7 +576,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 cabinclas = "B";
             }
 
-            if (query.CabinClass == FlightAirplaneCabinClass.Premium)
+            if (query.CabinClass == FlightAirplaneCabinClass.PremiumEconomy)
             {
                 cabinclas = "E";
             }

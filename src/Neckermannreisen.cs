@@ -252,7 +252,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         string flightLocationTo = string.Empty;
                         string flightLocations = string.Empty;
 
-                        if (query.TripType == AirplaneTripType.Return)
+                        if (query.TripType == AirplaneTripType.RoundTrip)
                         {
                             // PARSING FOR ROUND TRIP
                             string flightLocationFromXPath = 
@@ -344,7 +344,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // For ltu and airberlin round trips, the outbound rows sit in a table
                             // nested under tr[1]/td[1] instead of directly in the form's tbody.
                             if ((airline == "ltu" || airline == "airberlin")
-                                && query.TripType == AirplaneTripType.Return)
+                                && query.TripType == AirplaneTripType.RoundTrip)
                                 availableFlightsPath = String.Format(
                                     "/html/body/table/tr/td/table/tr/td" +
                                     "/table/tr/td/div/link/div/table" +
@@ -390,7 +390,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 itinerary.TemplateID = 
                                     TemplateId;
 
-                                if (query.TripType == AirplaneTripType.Return)
+                                if (query.TripType == AirplaneTripType.RoundTrip)
                                 {
                                     if (airline == "ltu" || airline == "airberlin")
                                     {
@@ -531,7 +531,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 // extract first departure date time
                                 if ((airline == "ltu" || airline == "airberlin") 
-                                    && query.TripType == AirplaneTripType.Return)
+                                    && query.TripType == AirplaneTripType.RoundTrip)
                                 {
                                     strDepartureArrivalDateTime = String.Format(
                                         availableFlightsPath
@@ -782,7 +782,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                                 // create details xpath for inbound
-                                if (query.TripType == AirplaneTripType.Return)
+                                if (query.TripType == AirplaneTripType.RoundTrip)
                                 {
                                     if (airline == "ltu" || airline == "airberlin")
                                     {
@@ -1292,12 +1292,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // round trip needs both directions, and a one-way trip needs the
                                 // outbound.
                                 if (
-                                    ((query.TripType == AirplaneTripType.Return)
+                                    ((query.TripType == AirplaneTripType.RoundTrip)
                                     && (itinerary != null)
                                     && (itinerary.UserSessionId.Length > 0)
                                     && (itinerary.FareDestinationBack.Count > 0)
                                     && (itinerary.FareDestinationTo.Count > 0)) ||
-                                    ((query.TripType == AirplaneTripType.Oneway)
+                                    ((query.TripType == AirplaneTripType.OneWay)
                                         && (itinerary != null)
                                         && (itinerary.UserSessionId.Length > 0)
                                         && (itinerary.FareDestinationTo.Count > 0)))
@@ -1378,7 +1378,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             queryString.Append("&");
             // TripType Oneway, Undefined or return rt
             queryString.AppendFormat("type={0}", 
-                (this.query.TripType == AirplaneTripType.Return)
+                (this.query.TripType == AirplaneTripType.RoundTrip)
                 ? "rt" : "ow");
             queryString.Append("&");
             // Date in format DD.MM.YYYY 10.01.2009
@@ -1388,7 +1388,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 query.Departure.Date.Year);
             queryString.Append("&");
 
-            if (query.TripType == AirplaneTripType.Return)
+            if (query.TripType == AirplaneTripType.RoundTrip)
             {
                 // Duration in days
                 DateTime depart =

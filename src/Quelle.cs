@@ -343,7 +343,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // A round trip is stored only with both outbound and return flights; a
                         // one-way trip only needs outbound flights. Any other trip type is always
                         // logged as invalid.
-                        if ((query.TripType == AirplaneTripType.Roundtrip && result != null && result.UserSessionId.Length > 0 && result.FareDestinationBack.Count > 0 && result.FareDestinationTo.Count > 0)
+                        if ((query.TripType == AirplaneTripType.RoundTrip && result != null && result.UserSessionId.Length > 0 && result.FareDestinationBack.Count > 0 && result.FareDestinationTo.Count > 0)
                             || (query.TripType == AirplaneTripType.OneWay && result != null && result.UserSessionId.Length > 0 && result.FareDestinationTo.Count > 0))
                         {
                             FareComponent fareComponent = new FareComponent();
@@ -430,7 +430,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             stringbuilder.AppendFormat("STADAF={0}", "STADAF");
             stringbuilder.Append("&");
             // The site uses R for a round trip and O for one way.
-            stringbuilder.AppendFormat("ONEWAY={0}", (query.TripType == AirplaneTripType.Roundtrip) ? "R" : "O");
+            stringbuilder.AppendFormat("ONEWAY={0}", (query.TripType == AirplaneTripType.RoundTrip) ? "R" : "O");
             stringbuilder.Append("&");
             if (query.NonstopFlight)
             {
@@ -442,7 +442,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             stringbuilder.AppendFormat("destination={0}", query.To);
             stringbuilder.Append("&");
             // A cabin class other than these three is sent as an empty service_class.
-            if (query.CabinClass == FlightAirplaneCabinClass.Comfort)
+            if (query.CabinClass == FlightAirplaneCabinClass.Business)
             {
                 cabinClass = "C";
             }
@@ -450,7 +450,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             {
                 cabinClass = "Y";
             }
-            if (query.CabinClass == FlightAirplaneCabinClass.FirstClass)
+            if (query.CabinClass == FlightAirplaneCabinClass.First)
             {
                 cabinClass = "F";
             }
@@ -465,7 +465,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             stringbuilder.Append("&");
             stringbuilder.AppendFormat("deptime={0}", "");
             stringbuilder.Append("&");
-            if (query.TripType == AirplaneTripType.Roundtrip)
+            if (query.TripType == AirplaneTripType.RoundTrip)
             {
                 stringbuilder.AppendFormat("DEPDAY2={0}", query.Return.Date.GetTwoLetterDay());
                 stringbuilder.Append("&");

@@ -359,9 +359,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 							FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime dtTo = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
 							dtTo.Time = new Time(int.Parse(timeTo.Split(':')[0].Trim()), int.Parse(timeTo.Split(':')[1].Trim()));
 							// A col5 value starting with "+" puts arrival on the next calendar
+							// day, into the next month or year where the departure is the last
 							// day; otherwise arrival keeps the departure date.
 							if (dateTo.Trim().IndexOf("+") == 0) {
-								dtTo.Date = new Date(dtFrom.Date.Day + 1, dtFrom.Date.Month, dtFrom.Date.Year);
+								dtTo.Date = new Date(new System.DateTime(dtFrom.Date.Year, dtFrom.Date.Month, dtFrom.Date.Day).AddDays(1));
 							} else {
 								dtTo.Date = dtFrom.Date;
 							}

@@ -112,9 +112,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 Thread.CurrentThread.CurrentUICulture = cInfo;
 
                 // if max result is less thean zero, keep default value of Max result is 30
-                // otherwise assigned passed max results to local property maxItemsToCollect
+                // otherwise assigned passed max results to the property MaxItemsToCollect
                 if (maxItems > 0)
-                    maxItemsToCollect = maxItems;
+                    MaxItemsToCollect = maxItems;
 
                 currenSessionKey = sessionID; // keep local session key 
 
@@ -168,10 +168,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         isWaiting = false;
                     }
                     #endregion
-                    // The condition reduces to "!isWaiting is false", i.e. it runs whenever
-                    // isWaiting is still true; once the Nedstat block has been stripped, isWaiting
-                    // is false and the current content is kept as the result page.
-                    if (!((isWaiting || flag > 0) && !isWaiting))
+                    // Runs whenever isWaiting is still true; once the Nedstat block has been
+                    // stripped, isWaiting is false and the current content is kept as the result
+                    // page.
+                    if (isWaiting)
                     {
                         flag = 1;
                         // baseUrl is assigned with the next page navigation link.
@@ -442,7 +442,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 #endregion
                 // Same polling rule as in GetItems, but the refresh tag here is read from the page
                 // head.
-                if (!((isWaiting || flag > 0) && !isWaiting))
+                if (isWaiting)
                 {
                     flag = 1;
                     // detailUrl is assigned with the next page navigation link.

@@ -118,7 +118,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 }
                 html = sb.ToString();
                 html += " ";
-                ExtractItems("",currenSessionKey);
+                ExtractItems(html,currenSessionKey);
                
             }
             catch (Exception ex)
@@ -147,8 +147,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 XmlDocument document;
 
                 document = new System.Xml.XmlDocument();
-                // LoadXml throws XmlException on text that is not well-formed XML, including an
-                // empty string. The catch below logs it, and SaveData is not reached.
+                // LoadXml throws XmlException on text that is not well-formed XML. The catch below
+                // logs it, and SaveData is not reached.
                 document.LoadXml(content);
                 base.SaveData(document, currentSessionKey);
             }

@@ -470,7 +470,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         string.Empty;
 
                                     flightLocationsXPath =
-                                        "/html/body/div/link/div/table/tr" +
+                                        "/html/body/table/tr/td/table/tr/td/table" +
+                                        "/tr/td/div/link/div/table/tr" +
                                         "/td/table/tr/td/div/table[1]" +
                                         "/tbody/tr[2]/td[1]/table/tr[2]" +
                                         "/td[2]/text()";

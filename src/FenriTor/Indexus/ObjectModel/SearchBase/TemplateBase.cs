@@ -21,6 +21,11 @@ namespace FenriTor.Indexus.ObjectModel.SearchBase {
 		private static int savedDocuments;
 		#endregion
 
+		static TemplateBase() {
+			// Several loaders ask for code page 1252 before their first WebHelper exists.
+			System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+		}
+
 		#region Properties
 		/// <summary>Short name of the merchant.</summary>
 		public abstract string Name { get; }

@@ -689,8 +689,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     fareComponent.FareComponent = new Indexus.ObjectModel.Basic.Flight.FareComponent();
                                     // ltu/airberlin prices are per leg and per person. They are in
                                     // td[5] of row i, in the outbound (td[1]) and inbound (td[3])
-                                    // tables.
-                                    string price = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form/table/tbody/tr/td[1]/table/tr[{0}]/td[5]/text()", i);
+                                    // tables of this offer's form.
+                                    string price = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[1]/table/tr[{1}]/td[5]/text()", indexAirline, i);
                                     price = cXPath.RunXPathExpressionText(doc, price, false);
                                     // The currency is the text after "&nbsp;". The +7 skips that
                                     // six-character entity and one more character.
@@ -701,7 +701,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // double.Parse calls below need.
                                     price = price.Replace(".", "");
                                     price = price.Replace(",", ".");
-                                    string priceCurrencyBackDate = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form/table/tbody/tr/td[3]/table/tr[{0}]/td[5]/text()", i);
+                                    string priceCurrencyBackDate = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", indexAirline, i);
                                     priceCurrencyBackDate = cXPath.RunXPathExpressionText(doc, priceCurrencyBackDate, false);
                                     priceCurrencyBackDate = priceCurrencyBackDate.Substring(0, priceCurrencyBackDate.IndexOf("&nbsp;"));
                                     priceCurrencyBackDate = priceCurrencyBackDate.Replace(".", "");

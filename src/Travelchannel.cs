@@ -10,13 +10,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
     [Serializable()]
     public class Travelchannel : FenriTor.Indexus.ObjectModel.SearchBase.TemplateBase, ITemplateBase
     {
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
         private string uri = "http://www.travelchannel.de/tc.all/servlet/com.freiheit.travelchannel.FlugServlet?lt=hp_head_nav5";
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
         private string baseUrl = "http://www.travelchannel.de/tc.all/servlet/com.freiheit.travelchannel.FlugServlet";
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
         private int maxItemsToCollect = 30;
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
         private CookieCollection cc = new CookieCollection();
         private string locName = "Travelchannel";
         private string qulifiedName = "FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight.Travelchannel";
@@ -24,10 +21,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         /// The constant holds the session string, the Java Server passes out to remember the session for the client
         /// </summary>
         private const string constSessionID = "JSESSIONID";
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
         private WebHelper webHelper;
         private string presentationName = "http://www.opodo.de/";
         private FenriTor.Indexus.ObjectModel.Branches.Query.AirplaneQuery query;
+        private string currenSessionKey;
 
 
         public override string Name
@@ -50,19 +47,37 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         #region ITemplateBase Members
 
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "postParameter")]
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1818:DoNotConcatenateStringsInsideLoops")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "content")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "uri")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public override void GetItems(IQuery query, int maxItems, System.Globalization.CultureInfo cInfo, string sessionID)
         {
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = cInfo;
+                System.Threading.Thread.CurrentThread.CurrentUICulture = cInfo;
+                currenSessionKey = sessionID;
+                this.query = (FenriTor.Indexus.ObjectModel.Branches.Query.AirplaneQuery)query;
+
+                webHelper = new WebHelper();
+                // The landing page hands out the JSESSIONID; the search is posted with it, in the
+                // body and as a cookie.
+                cc = webHelper.GetSession(new Uri(uri));
+                string postParameter = CreatePostParameters(this.query, cc);
+                string content = webHelper.GetPage(new Uri(baseUrl), postParameter, cc);
+                content = webHelper.ConvertToXHtml(content);
+                // No parser for the result page exists: the default ExtractItems saves it.
+                ExtractItems(content, currenSessionKey);
+            }
+            catch (Exception ex)
+            {
+                SaveError(qulifiedName, ex);
+            }
         }
 
         /// <summary>
         /// Builds the search form body as key=value pairs joined by '&amp;'. Values are appended
         /// exactly as given.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
         private string CreatePostParameters(FenriTor.Indexus.ObjectModel.Branches.Query.AirplaneQuery query, CookieCollection cc)
         {
             if (this.query == null)

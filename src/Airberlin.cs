@@ -100,7 +100,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             try
             {
                 // Both thread cultures are set to the caller's culture. Later Convert.ToString
-                // calls format amounts using the UI culture.
+                // calls format amounts using the UI culture, and the per-leg sums are read back
+                // with it.
                 Thread.CurrentThread.CurrentCulture = cInfo;
                 Thread.CurrentThread.CurrentUICulture = cInfo;
                 this.currenSessionKey = sessionID;
@@ -400,9 +401,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // Per-person round-trip prices are the sum of both legs for adults and
                             // for children. Infants get only the two infant fare cells, with no
                             // taxes added.
-                            UTadCh = double.Parse(tadDep, CultureInfo.InvariantCulture) + double.Parse(tadRet, CultureInfo.InvariantCulture);
+                            UTadCh = double.Parse(tadDep, Thread.CurrentThread.CurrentUICulture) + double.Parse(tadRet, Thread.CurrentThread.CurrentUICulture);
                             double UTcdCh = 0;
-                            UTcdCh = double.Parse(tcdDep, CultureInfo.InvariantCulture) + double.Parse(tcdRet, CultureInfo.InvariantCulture);
+                            UTcdCh = double.Parse(tcdDep, Thread.CurrentThread.CurrentUICulture) + double.Parse(tcdRet, Thread.CurrentThread.CurrentUICulture);
                             double UTinf = 0;
                             UTinf = double.Parse(pEBH, CultureInfo.InvariantCulture) + double.Parse(pABH, CultureInfo.InvariantCulture);
                             string Total = string.Empty;
@@ -530,7 +531,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     string Total = string.Empty;
                     // The one-way total uses the outbound per-person prices only. Infants pay the
                     // infant fare cell alone.
-                    Total = Convert.ToString(double.Parse(tadDep, CultureInfo.InvariantCulture) * query.PassengerAmountAdults + double.Parse(tcdDep, CultureInfo.InvariantCulture) * query.PassengerAmountChildern + double.Parse(pEBH, CultureInfo.InvariantCulture) * query.PassengerAmountInfants, Thread.CurrentThread.CurrentUICulture);
+                    Total = Convert.ToString(double.Parse(tadDep, Thread.CurrentThread.CurrentUICulture) * query.PassengerAmountAdults + double.Parse(tcdDep, Thread.CurrentThread.CurrentUICulture) * query.PassengerAmountChildern + double.Parse(pEBH, CultureInfo.InvariantCulture) * query.PassengerAmountInfants, Thread.CurrentThread.CurrentUICulture);
                     string[] Amount = Currency.ParseCurrency(Total + "EUR").Split(' ');
                     itineraryResultBase.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(Amount[0], Amount[1]);
                     if (itineraryResultBase != null && itineraryResultBase.UserSessionId.Length > 0 && itineraryResultBase.FareDestinationTo.Count > 0)

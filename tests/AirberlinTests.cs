@@ -1,0 +1,31 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FenriTor.Indexus.Tests {
+	[Collection("start")]
+	public class AirberlinTests {
+		private readonly StartFixture start;
+
+		public AirberlinTests(StartFixture start) {
+			this.start = start;
+		}
+
+		[Fact]
+		public void RoundTripPairsOutboundAndReturnRowsOfTheRequestedDays() {
+			string output = start.Run("Airberlin", "TXL", "PMI", "12.05.2009", "19.05.2009");
+			// Totals: adult fare plus both tax cells, per leg, summed with their cents under de-DE.
+			Assert.Contains("itinerary: out: TXL 12.05.2009 06:30 -> PMI 12.05.2009 09:15 Airberlin AB7400 stops 1; back: PMI 19.05.2009 10:05 -> TXL 19.05.2009 12:55 Airberlin AB7401 stops 1; total: 147,78 EUR", output);
+			Assert.Contains("itinerary: out: TXL 12.05.2009 17:45 -> PMI 12.05.2009 20:35 Airberlin AB7406 stops 1; back: PMI 19.05.2009 21:40 -> TXL 19.05.2009 00:25 Niki HG8711 stops 1; total: 202,35 EUR", output);
+			// The second outbound row flies on the 13th, so it and its return row are left out.
+			Assert.Equal(2, Regex.Matches(output, "itinerary:").Count);
+		}
+
+		[Fact]
+		public void AnswerWithoutRowsStoresNothing() {
+			string output = start.Run("Airberlin", "TXL", "LPA", "12.05.2009", "19.05.2009");
+			Assert.DoesNotContain("itinerary:", output);
+			Assert.DoesNotContain("Exception", output);
+			Assert.DoesNotContain("no route", output);
+		}
+	}
+}

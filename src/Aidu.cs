@@ -388,7 +388,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             // The time must be "HH:MM". Anything else makes int.Parse throw, and
                             // the outer catch discards the whole detail page.
-                            parsedDate.Time = new Time(int.Parse(departureTimeTo.Split(':')[0].Trim()), int.Parse(departureTimeTo.Split(':')[1].Trim()));
+                            FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime departureDateTo = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
+                            departureDateTo.Date = parsedDate.Date;
+                            departureDateTo.Time = new Time(int.Parse(departureTimeTo.Split(':')[0].Trim()), int.Parse(departureTimeTo.Split(':')[1].Trim()));
 
                             string arrivalTimeTo = xPathTemp + @"/td[3]/br/br/text()";
 
@@ -434,7 +436,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             flight.NumberMerchant = PresentationName;
                             flight.FlightInformation.DepartureFrom = departureFromTo;                            
                             flight.FlightInformation.FlightInfoDepartureTerminal = departureTermTo;
-                            flight.FlightInformation.DepartureDateTime = parsedDate;
+                            flight.FlightInformation.DepartureDateTime = departureDateTo;
                             flight.FlightInformation.ArrivalAt = arrivalAtTo;
                             flight.FlightInformation.ArrivalTerminal = arrivalTermTo;
 
@@ -525,7 +527,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 departureTime = xpathLib.RunXPathExpressionText(doc, departureTime, false);
                                 departureTime = departureTime.Replace("&nbsp;", "").Trim();
 
-                                destiationDateBack.Time = new Time(int.Parse(departureTime.Split(':')[0].Trim()), int.Parse(departureTime.Split(':')[1].Trim()));
+                                FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime departureDateBack = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
+                                departureDateBack.Date = destiationDateBack.Date;
+                                departureDateBack.Time = new Time(int.Parse(departureTime.Split(':')[0].Trim()), int.Parse(departureTime.Split(':')[1].Trim()));
 
                                 string arrivalTime = xPathTemp + @"/td[3]/br/br/text()";
 
@@ -565,7 +569,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 flight.NumberMerchant = PresentationName;
                                 flight.FlightInformation.DepartureFrom = departureFrom;                                
                                 flight.FlightInformation.FlightInfoDepartureTerminal = departureTerm;
-                                flight.FlightInformation.DepartureDateTime = destiationDateBack;
+                                flight.FlightInformation.DepartureDateTime = departureDateBack;
                                 flight.FlightInformation.ArrivalAt = arrivalAt;
                                 flight.FlightInformation.ArrivalTerminal = arrivalTerm;
 

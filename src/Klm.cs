@@ -146,6 +146,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 {
                     try
                     {
+                        // The code holds no parser for KLM's results: the page is saved as it came.
+                        base.ExtractItems(content, currentSessionKey);
                     }
                     catch(Exception ex)
                     {

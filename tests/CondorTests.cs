@@ -27,5 +27,13 @@ namespace FenriTor.Indexus.Tests {
 			Assert.DoesNotContain("Exception", output);
 			Assert.Contains("saved: ", output);
 		}
+
+		[Fact]
+		public void SearchTheSiteHasNoPageForLogsItsHttpError() {
+			string output = start.Run("Condor", "FRA", "XXX", "30.08.2007", "07.09.2007");
+			Assert.Contains("Condor [", output);
+			Assert.Contains("404 (Not Found)", output);
+			Assert.DoesNotContain("Root element is missing", output);
+		}
 	}
 }

@@ -71,7 +71,8 @@ namespace FenriTor.Indexus.Common {
 		}
 
 		/// <summary>
-		/// Fetches a page. An empty body is a GET, any other body is posted as a form. The cookies,
+		/// Fetches a page. An empty body is a GET, any other body is posted as a form; an answer
+		/// whose status is not a success throws HttpRequestException. The cookies,
 		/// if given, are sent and the ones the response sets are merged into the collection; the
 		/// referer, if given, is sent; the encoding, if given, decodes the answer instead of its
 		/// own charset.
@@ -89,6 +90,7 @@ namespace FenriTor.Indexus.Common {
 				if (!string.IsNullOrEmpty(referer))
 					request.Headers.TryAddWithoutValidation("Referer", referer);
 				using (HttpResponseMessage response = client.Send(request)) {
+					response.EnsureSuccessStatusCode();
 					if (cookies != null)
 						MergeCookies(response, cookies);
 					if (encoding == null)

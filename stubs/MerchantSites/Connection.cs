@@ -88,13 +88,10 @@ namespace MerchantSites {
 				body = new byte[0];
 			} else {
 				body = route.ReadBody();
-				head.Append("HTTP/1.1 " + route.Status + " " + Reason(route.Status) + "\r\n");
+				head.Append("HTTP/1.1 200 OK\r\n");
 				head.Append("Content-Type: " + route.ContentType + "\r\n");
 				foreach (string cookie in route.Cookies) {
 					head.Append("Set-Cookie: " + cookie + "\r\n");
-				}
-				if (route.Location != null) {
-					head.Append("Location: " + route.Location + "\r\n");
 				}
 			}
 			head.Append("Content-Length: " + body.Length + "\r\n\r\n");
@@ -173,10 +170,6 @@ namespace MerchantSites {
 			byte[] bytes = Encoding.Latin1.GetBytes(text);
 			output.Write(bytes, 0, bytes.Length);
 			output.Flush();
-		}
-
-		private static string Reason(int status) {
-			return status == 200 ? "OK" : status == 302 ? "Found" : status == 404 ? "Not Found" : "Status";
 		}
 		#endregion
 	}

@@ -10,8 +10,6 @@
 //   body=<fragment>      the request body must contain this fragment
 //   cookie=<value>       a Set-Cookie header (may repeat), e.g. cookie=JSESSIONID=abc123;Path=/
 //   charset=<name>       the page (stored as UTF-8) is sent in this charset, e.g. charset=windows-1252 (default utf-8)
-//   status=<code>        e.g. status=302 (default 200)
-//   location=<url>       a Location header, e.g. location=http://www.example.com/next
 //   type=<content type>  e.g. type=text/plain (default text/html; "; charset=<name>" is added to text/* types)
 // Example: POST http://www.example.com/search result.html body=from=FRA cookie=SID=1;Path=/ charset=windows-1252
 //

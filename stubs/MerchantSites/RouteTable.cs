@@ -22,10 +22,6 @@ namespace MerchantSites {
 		public string Charset = "utf-8";
 		/// <summary>Whether the charset was given in the route.</summary>
 		public bool CharsetGiven;
-		/// <summary>The status code.</summary>
-		public int Status = 200;
-		/// <summary>The Location header, or null.</summary>
-		public string Location;
 		/// <summary>The content type without charset.</summary>
 		public string Type = "text/html";
 		#endregion
@@ -108,8 +104,6 @@ namespace MerchantSites {
 					case "body": route.Body = value; break;
 					case "cookie": route.Cookies.Add(value); break;
 					case "charset": route.Charset = value; route.CharsetGiven = true; Encoding.GetEncoding(value); break;
-					case "status": route.Status = int.Parse(value); break;
-					case "location": route.Location = value; break;
 					case "type": route.Type = value; break;
 					default: throw new FormatException("unknown option " + fields[i]);
 				}

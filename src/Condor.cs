@@ -199,7 +199,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 										// The limit check runs before each add. The break leaves
 										// only the innermost loop, so the outer loops keep running
 										// and keep hitting the same check.
-										if (urls.Count <= maxItemsToCollect) {
+										if (urls.Count < maxItemsToCollect) {
 											// The parameter string is the key. Hashtable.Add
 											// throws on a duplicate key, and the outer catch then
 											// ends collection for the whole page, so nothing is
@@ -230,7 +230,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 								parameters.AppendFormat("operationType={0}", "cart");
 								parameters.AppendFormat("&");
 
-								if (urls.Count <= maxItemsToCollect) {
+								if (urls.Count < maxItemsToCollect) {
 									urls.Add(parameters.ToString(), actionParam);
 								} else {
 									break;

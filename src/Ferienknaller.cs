@@ -172,11 +172,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							// each detail job as the value for its URL.
 							airport = xpathNode + "/table/tr[2]/td/table[2]/tr[1]/td[3]/text()";
 							airport = objXPath.RunXPathExpressionText(doc, airport, false);
-							// The check runs before the add, so up to maxItemsToCollect + 1
-							// entries are kept. For example, with 30 the table stops at 31.
+							// The check runs before the add, so up to maxItemsToCollect entries are kept.
 							// Hashtable.Add throws on a repeated detail URL, and the catch below
 							// then ends the whole extraction.
-							if(detailUrlToAirportHash.Count <= maxItemsToCollect)
+							if(detailUrlToAirportHash.Count < maxItemsToCollect)
 								detailUrlToAirportHash.Add(detailUrl, airport);
 							else
 								break;

@@ -212,9 +212,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         XmlNodeList ndsChildren = ndRoot.SelectNodes(string.Format("/html/body/table/tr/td/table/tbody/tr/td/table/tbody/tr/td/table/tbody/tr/td/table/tbody/tr[{0}]/td[5]/a", i + 1));
                         XmlElement ndChildChild = (XmlElement)ndsChildren.Item(0);
                         detailUrl = detailBaseUrl + ndChildChild.Attributes["href"].Value;
-                        // This check lets the one-way branch collect up to maxItemsToCollect + 1
-                        // entries, whereas the round-trip branch stops at maxItemsToCollect.
-                        if (detailsEntries.Count > maxItemsToCollect)
+                        // Like the round-trip branch, the one-way branch stops at maxItemsToCollect.
+                        if (detailsEntries.Count >= maxItemsToCollect)
                         {
                             break;
                         }

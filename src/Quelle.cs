@@ -364,9 +364,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             }
 
-                            // FareComponent was assigned just above, so this branch always saves,
-                            // even when no fare amount was found.
-                            if (result.FareComponent != null)
+                            // Only an offer with a fare amount is saved.
+                            if (result.FareComponent.FareAmountTotal != null)
                             {
                                 this.SaveIternaryItemsToCache(result, query, currenSessionKey);
                             }

@@ -372,6 +372,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             stringbuilder1.AppendFormat("chgf={0}", "0");
             stringbuilder1.Append("&");
             stringbuilder1.AppendFormat("wsds={0}", gwsdsValue);
+            stringbuilder1.Append("&");
             stringbuilder1.AppendFormat("trpt={0}", (query.TripType == AirplaneTripType.RoundTrip ? "2" : "1"));
             stringbuilder1.Append("&");
             stringbuilder1.AppendFormat("rfrr={0}", "");

@@ -8,6 +8,7 @@
 // Whitespace-separated fields: METHOD URL FILE [option ...]
 //   FILE is relative to the routes file's folder; "-" means an empty body.
 //   body=<fragment>      the request body must contain this fragment
+//   query=<fragment>     the request URL must contain this fragment, e.g. one after a changing parameter
 //   cookie=<value>       a Set-Cookie header (may repeat), e.g. cookie=JSESSIONID=abc123;Path=/
 //   charset=<name>       the page (stored as UTF-8) is sent in this charset, e.g. charset=windows-1252 (default utf-8)
 //   type=<content type>  e.g. type=text/plain (default text/html; "; charset=<name>" is added to text/* types)
@@ -15,7 +16,7 @@
 //
 // A route matches when the method is equal and the request's absolute URL (http://host/path?query, or https://... inside
 // a CONNECT tunnel, default ports left out) starts with the route URL, case-sensitive. Among the matching routes whose body
-// fragment is in the request body, the longest URL wins; then one with a body fragment; then file order.
+// and query fragments are in the request, the longest URL wins; then one with a body fragment; then file order.
 // A request that matches no route gets 404 and a line "no route: METHOD URL BODY" on standard error.
 using System;
 using System.Net;

@@ -16,6 +16,8 @@ namespace MerchantSites {
 		public string File;
 		/// <summary>A fragment the request body must contain, or null.</summary>
 		public string Body;
+		/// <summary>A fragment the request URL must contain after its start, or null.</summary>
+		public string Query;
 		/// <summary>The Set-Cookie values to send.</summary>
 		public List<string> Cookies = new List<string>();
 		/// <summary>The charset the page is sent in.</summary>
@@ -102,6 +104,7 @@ namespace MerchantSites {
 				string value = eq < 0 ? string.Empty : fields[i].Substring(eq + 1);
 				switch (name) {
 					case "body": route.Body = value; break;
+					case "query": route.Query = value; break;
 					case "cookie": route.Cookies.Add(value); break;
 					case "charset": route.Charset = value; route.CharsetGiven = true; Encoding.GetEncoding(value); break;
 					case "type": route.Type = value; break;
@@ -124,7 +127,7 @@ namespace MerchantSites {
 				if (route.Method != method || !url.StartsWith(route.Url, StringComparison.Ordinal)) {
 					continue;
 				}
-				if (route.Body != null && !body.Contains(route.Body, StringComparison.Ordinal)) {
+				if ((route.Body != null && !body.Contains(route.Body, StringComparison.Ordinal)) || (route.Query != null && !url.Contains(route.Query, StringComparison.Ordinal))) {
 					continue;
 				}
 				if (best == null || route.Url.Length > best.Url.Length || (route.Url.Length == best.Url.Length && route.Body != null && best.Body == null)) {

@@ -220,7 +220,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         selFlight = elementA.GetAttribute("value");
                         detailPostParameter = CreateDetailPostParameters();
                         /*the first maxItemsToCollect items*/
-                        if (linkHashTable.Count <= maxItemsToCollect)
+                        if (linkHashTable.Count < maxItemsToCollect)
                             linkHashTable.Add(detailPostParameter, returnAirline);
                         else
                             break;

@@ -665,9 +665,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     // This handles a flight that crosses midnight, where the
                                     // arrival clock time is not after departure. For example,
-                                    // departure 22:00 and arrival 01:30 give (23:59:59 - 22:00) +
-                                    // 01:30 = 3:29:59.
-                                    timeSpanAJ = (new TimeSpan(23, 59, 59) - myDepertureTime) + myArrivalTime;
+                                    // departure 22:00 and arrival 01:30 give (24:00 - 22:00) +
+                                    // 01:30 = 3:30.
+                                    timeSpanAJ = (new TimeSpan(24, 0, 0) - myDepertureTime) + myArrivalTime;
                                 }
                                 ObjectModel.Basic.DateTime.DateTime addFlyTimeASJ = new ObjectModel.Basic.DateTime.DateTime();
                                 addFlyTimeASJ.Time = new Time(timeSpanAJ.Hours, timeSpanAJ.Minutes, timeSpanAJ.Seconds);

@@ -89,8 +89,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             try
             {
                 // The caller's culture is set on this thread so that the parsing and formatting
-                // that follow use it. Pool threads running ParseFlightRouteRows do not inherit
-                // this setting.
+                // that follow use it. It flows with each posted request, so the pool threads
+                // running ParseFlightRouteRows use it too.
                 System.Threading.Thread.CurrentThread.CurrentCulture = cInfo;
                 System.Threading.Thread.CurrentThread.CurrentUICulture = cInfo;
 
@@ -611,8 +611,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 int dayAfter = 0;
 
                                 // A '+' in the arrival time marks arrival on the next day. The
-                                // minutes are read before the '+', and the fallback parser adds
-                                // one to the day number.
+                                // minutes are read before the '+', and both date parsers below
+                                // add that day to the arrival date.
                                 if (arrivalDateTimeText.IndexOf('+') > 0)
                                 {
                                     arrivalDateTime.Time = new Time(int.Parse(arrivalDateTimeText.Split(':')[0].Trim()), int.Parse(arrivalDateTimeText.Split(':')[1].Trim().Split('+')[0].Trim()));
@@ -625,9 +625,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 try
                                 {
-                                    // The parse that succeeds first ignores the '+' marker, so
-                                    // only the fallback path moves the arrival date.
-                                    arrivalDateTime.Date = new Date(System.DateTime.Parse(arrivalFlightDate));
+                                    arrivalDateTime.Date = new Date(System.DateTime.Parse(arrivalFlightDate).AddDays(dayAfter));
                                 }
                                 catch
                                 {
@@ -635,7 +633,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     {
                                         if (dayAfter != 0)
                                         {
-                                            arrivalDateTime.Date = new Date(int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1)) + 1, HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[2].Trim()));
+                                            arrivalDateTime.Date = new Date(new System.DateTime(int.Parse(arrivalFlightDate.Split(' ')[2].Trim()), HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1))).AddDays(1));
                                         }
                                         else
                                         {

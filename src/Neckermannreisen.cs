@@ -610,8 +610,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     DateTime tempDate = new DateTime(fromDateTime.Date.Year,
                                       fromDateTime.Date.Month,
                                       fromDateTime.Date.Day);
-                                    // The arrival date is always the departure date, even when the
-                                    // arrival time is earlier than the departure time.
+                                    // The arrival date is the departure date. An arrival time not
+                                    // later than the departure time moves it to the next day below.
                                     toDateTime.Date = new Date(tempDate.Day, tempDate.Month, tempDate.Year);
 
                                     // calculate flight Time ( this is wrong as its only works for fast flights, less than 24 hours)
@@ -631,11 +631,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // note night flight from 23 Uhr - 05 Uhr.
                                     else
                                     {
-                                        // Overnight flight: 23:00 to 05:00 gives 23:59:59 − 23:00
-                                        // + 05:00 = 5:59:59. The time is taken as under 24 hours,
-                                        // because only the Hours, Minutes and Seconds parts go
-                                        // into timeEnroute.
-                                        timeOfManualFlightTime = new TimeSpan(23, 59, 59) - fromTime + toTime;
+                                        // Overnight flight: 23:00 to 05:00 gives 24:00 − 23:00 +
+                                        // 05:00 = 6:00, and the arrival is on the next day. The
+                                        // time is taken as under 24 hours, because only the Hours,
+                                        // Minutes and Seconds parts go into timeEnroute.
+                                        timeOfManualFlightTime = new TimeSpan(24, 0, 0) - fromTime + toTime;
+                                        toDateTime.Date = new Date(tempDate.AddDays(1));
                                     }
 
                                     // parse data
@@ -738,7 +739,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // note night flight from 23 Uhr - 05 Uhr.
                                     else
                                     {
-                                        timeOfManualFlightTime = new TimeSpan(23, 59, 59) - fromTime + toTime;
+                                        timeOfManualFlightTime = new TimeSpan(24, 0, 0) - fromTime + toTime;
+                                        toDateTime.Date = new Date(tempDate.AddDays(1));
                                     }
 
                                     // parse data
@@ -974,7 +976,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // note night flight from 23 Uhr - 05 Uhr.
                                         else
                                         {
-                                            timeOfManualFlightTime = new TimeSpan(23, 59, 59) - fromTime + toTime;
+                                            timeOfManualFlightTime = new TimeSpan(24, 0, 0) - fromTime + toTime;
+                                            toDateFlight.Date = new Date(tempDate.AddDays(1));
                                         }
 
                                         // parse data
@@ -1075,7 +1078,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // note night flight from 23 Uhr - 05 Uhr.
                                         else
                                         {
-                                            timeOfManualFlightTime = new TimeSpan(23, 59, 59) - fromTime + toTime;
+                                            timeOfManualFlightTime = new TimeSpan(24, 0, 0) - fromTime + toTime;
+                                            toDateFlight.Date = new Date(tempDate.AddDays(1));
                                         }
 
                                         // parse data

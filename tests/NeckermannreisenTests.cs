@@ -18,7 +18,9 @@ namespace FenriTor.Indexus.Tests {
 			// The row's place cell is empty ("ab "): the place comes from the header of the results.
 			Assert.Contains("itinerary: out: Düsseldorf 02.06.2009 14:00 -> Palma 02.06.2009 16:20 condor DE 1240 stops 0; back: Palma 09.06.2009 18:00 -> Düsseldorf 09.06.2009 20:35 condor DE 1245 stops 0; total: 499,00 EUR", output);
 			Assert.Contains("itinerary: out: Düsseldorf 02.06.2009 19:30 -> Palma 02.06.2009 22:40 TUIfly X3 2150, X3 2151 stops 1; back: Palma 09.06.2009 07:15 -> Düsseldorf 09.06.2009 09:40 TUIfly X3 2152 stops 0; total: 389,00 EUR", output);
-			Assert.Equal(3, Regex.Matches(output, "itinerary:").Count);
+			// Arrivals not later than the departure's clock time are on the next day, out and back.
+			Assert.Contains("itinerary: out: Düsseldorf 02.06.2009 22:30 -> Palma 03.06.2009 01:15 TUIfly X3 2160 stops 0; back: Palma 09.06.2009 23:45 -> Düsseldorf 10.06.2009 02:05 TUIfly X3 2161 stops 0; total: 349,00 EUR", output);
+			Assert.Equal(4, Regex.Matches(output, "itinerary:").Count);
 		}
 
 		[Fact]

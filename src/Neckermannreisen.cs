@@ -1132,18 +1132,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         itinerary.FareComponent = 
                                             new FareComponent();
 
-                                        // This XPath has no form index, so it selects across every
-                                        // form on the page. The text-run helper decides which
-                                        // match is used.
+                                        // The fares are read from this block's own form.
                                         String strFlightFareOutbound =
                                             String.Format(
                                             "/html/body/table/tr/td/table/tr" +
                                             "/td/table/tr/td/div/link/div" +
                                             "/table/tr/td/table/tr/td/div" +
-                                            "/form/table/tbody/tr/td[1]" +
-                                            "/table/tr[{0}]" +
+                                            "/form[{0}]/table/tbody/tr/td[1]" +
+                                            "/table/tr[{1}]" +
                                             "/td[5]/text()", 
-                                            inbound);
+                                            outbound, inbound);
 
                                         strFlightFareOutbound = xPath.RunXPathExpressionText(dom,
                                             strFlightFareOutbound, 
@@ -1173,9 +1171,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/html/body/table/tr/td/table/tr" +
                                             "/td/table/tr/td/div/link/div" +
                                             "/table/tr/td/table/tr/td/div" +
-                                            "/form/table/tbody/tr/td[3]" +
-                                            "/table/tr[{0}]/td[5]/text()", 
-                                            inbound);
+                                            "/form[{0}]/table/tbody/tr/td[3]" +
+                                            "/table/tr[{1}]/td[5]/text()", 
+                                            outbound, inbound);
                                         
                                         strFlightFareReturn = 
                                             xPath.RunXPathExpressionText(dom, 
@@ -1207,9 +1205,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         string[] strFareSplit = 
                                             CurrencyHelper.ParseCurrency(
                                             strFare + strCurrency).Split(" ".ToCharArray());
-                                        // A split into more than two parts is required here. The
-                                        // standard layout below accepts exactly two.
-                                        if (strFareSplit.Length > 2)
+                                        // "amount CODE": exactly two parts, as in the standard
+                                        // layout below.
+                                        if (strFareSplit.Length == 2)
                                         {
                                             itinerary.FareComponent.
                                                 FareAmountTotal =

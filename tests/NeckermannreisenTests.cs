@@ -20,7 +20,10 @@ namespace FenriTor.Indexus.Tests {
 			Assert.Contains("itinerary: out: Düsseldorf 02.06.2009 19:30 -> Palma 02.06.2009 22:40 TUIfly X3 2150, X3 2151 stops 1; back: Palma 09.06.2009 07:15 -> Düsseldorf 09.06.2009 09:40 TUIfly X3 2152 stops 0; total: 389,00 EUR", output);
 			// Arrivals not later than the departure's clock time are on the next day, out and back.
 			Assert.Contains("itinerary: out: Düsseldorf 02.06.2009 22:30 -> Palma 03.06.2009 01:15 TUIfly X3 2160 stops 0; back: Palma 09.06.2009 23:45 -> Düsseldorf 10.06.2009 02:05 TUIfly X3 2161 stops 0; total: 349,00 EUR", output);
-			Assert.Equal(4, Regex.Matches(output, "itinerary:").Count);
+			// ltu and airberlin: two rows per flight, prices per leg from the block's own form.
+			Assert.Contains("itinerary: out: Düsseldorf 02.06.2009 23:10 -> Palma 03.06.2009 02:00 ltu LT 1210 stops 0; back: Palma 09.06.2009 10:30 -> Düsseldorf 09.06.2009 12:55 ltu LT 1211 stops 0; total: 219,50 EUR", output);
+			Assert.Contains("itinerary: out: Düsseldorf 02.06.2009 08:00 -> Palma 02.06.2009 10:25 airberlin AB 7410 stops 0; back: Palma 09.06.2009 22:50 -> Düsseldorf 10.06.2009 01:20 airberlin AB 7411 stops 0; total: 194,00 EUR", output);
+			Assert.Equal(6, Regex.Matches(output, "itinerary:").Count);
 		}
 
 		[Fact]

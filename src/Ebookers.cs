@@ -237,10 +237,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             && nodeStlye.HasAttribute("name")
                           )
                         {
-                            // XPath positions are 1-based while ii starts at 0, so tr[0] never
-                            // matches and each row is looked up with the index of the row before
-                            // it.
-                            string elementPosition = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/td/br/br/br/br/div/form", ii);
+                            // XPath positions are 1-based while ii starts at 0, so each row is
+                            // looked up at its own position ii + 1.
+                            string elementPosition = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/td/br/br/br/br/div/form", ii + 1);
 
                             XmlElement node = (XmlElement)nodeGroup.SelectSingleNode(elementPosition);
                             if (node != null && node.HasAttribute("action"))
@@ -305,7 +304,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 string XPath_price;
 
                                                 XPath_price = string.Empty;
-                                                XPath_price = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii);
+                                                XPath_price = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii + 1);
                                                 XPath_price = xpathHelper.RunXPathExpressionText(doc, XPath_price, false, 1);
 
                                                 if (XPath_price != null && XPath_price.Length > 0)

@@ -120,18 +120,19 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                     //gestione possibilita di non avere risultati a disposizione.
                     if (partenzedetail != null && partenzedetail.Count > 0)
                     {
-                        // Result rows start at index 9 and every second row is taken. The rows in
-                        // between and the header rows above them hold no booking link. Moving the
-                        // start or the step shifts every tr[{0}] path below.
+                        // Result rows start at index 9 (the tenth row) and every second row is
+                        // taken. The rows in between and the nine header rows above them hold no
+                        // booking link. Moving the start or the step shifts every tr[{0}] path
+                        // below.
                         for (int i = 9; i < partenzedetail.Count; i += 2)
                         {
                             XmlElement nodeDatiPartenze = (XmlElement)partenzedetail[i];
 
-                            // The tr index in this absolute path uses the zero-based list index i,
-                            // while XPath positions are one-based. The path is evaluated from the
-                            // document root, not from nodeDatiPartenze, so it must stay aligned
-                            // with the list above.
-                            string linkXpath = string.Format("/html/body/table/tr/td/LINK/table/tr[{0}]/td/table/tr/td/table/tr/td[3]/a", i);
+                            // XPath positions are one-based, so the tr position in this absolute
+                            // path is the zero-based list index i plus one. The path is evaluated
+                            // from the document root, not from nodeDatiPartenze, so it must stay
+                            // aligned with the list above.
+                            string linkXpath = string.Format("/html/body/table/tr/td/LINK/table/tr[{0}]/td/table/tr/td/table/tr/td[3]/a", i + 1);
                             XmlElement xpathNode = (XmlElement)nodeDatiPartenze.SelectSingleNode(linkXpath);
 
                             if (xpathNode != null)
@@ -140,7 +141,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                                 lstr.Append("http://www.ebookers.com");
                                 lstr.Append(xpathNode.GetAttribute("href").ToString());
 
-                                string sStopo = string.Format("/html/body/table/tr/td/LINK/table/tr[{0}]/td/table[1]/tr[5]/td[3]/text()", i);
+                                string sStopo = string.Format("/html/body/table/tr/td/LINK/table/tr[{0}]/td/table[1]/tr[5]/td[3]/text()", i + 1);
                                 sStopo = xpathHelper.RunXPathExpressionText(doc, sStopo, false);
                                 // Takes the text between the first '[' and the first ']' of the
                                 // stop cell. If there is no '[', the start is 0 and the length

@@ -425,20 +425,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 outboundArrivalDateTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(int.Parse(timeEnd.Split(":".ToCharArray())[0].Trim()), int.Parse(timeEnd.Split(":".ToCharArray())[1].Trim()));
                                 DateTime dateTime = new DateTime(outboundDepartureDateTime.Date.Year, outboundDepartureDateTime.Date.Month, outboundDepartureDateTime.Date.Day);
 
-                                // The arrival date is always the departure date. Note the Date
-                                // constructor order: day, month, year.
-                                outboundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(dateTime.Day, dateTime.Month, dateTime.Year);
-
                                 TimeSpan ts1 = new TimeSpan(outboundDepartureDateTime.Time.Hour, outboundDepartureDateTime.Time.Minute, outboundDepartureDateTime.Time.Second);
                                 TimeSpan ts2 = new TimeSpan(outboundArrivalDateTime.Time.Hour, outboundArrivalDateTime.Time.Minute, outboundArrivalDateTime.Time.Second);
 
-                                // If arrival is not later than departure, the flight counts as
-                                // passing midnight. For example, 22:00 to 01:30 gives 23:59:59 -
-                                // 22:00 + 01:30 = 03:29:59.
+                                // If arrival is not later than departure, the flight passes
+                                // midnight: it arrives on the next day, and the fly time wraps over
+                                // a whole day. For example, 22:30 to 01:15 on 12.05.08 arrives on
+                                // 13.05.08 after 24:00 - 22:30 + 01:15 = 02:45.
+                                outboundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(ts2 > ts1 ? dateTime : dateTime.AddDays(1));
                                 if (ts2 > ts1)
                                     timeDifference = ts2 - ts1;
                                 else
-                                    timeDifference = new TimeSpan(23, 59, 59) - ts1 + ts2;
+                                    timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
                                 outboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
 
@@ -481,15 +479,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 outboundArrivalDateTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(int.Parse(timeEnd.Split(":".ToCharArray())[0].Trim()), int.Parse(timeEnd.Split(":".ToCharArray())[1].Trim()));
                                 DateTime dateTime = new DateTime(outboundDepartureDateTime.Date.Year, outboundDepartureDateTime.Date.Month, outboundDepartureDateTime.Date.Day);
 
-                                outboundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(dateTime.Day, dateTime.Month, dateTime.Year);
-
                                 TimeSpan ts1 = new TimeSpan(outboundDepartureDateTime.Time.Hour, outboundDepartureDateTime.Time.Minute, outboundDepartureDateTime.Time.Second);
                                 TimeSpan ts2 = new TimeSpan(outboundArrivalDateTime.Time.Hour, outboundArrivalDateTime.Time.Minute, outboundArrivalDateTime.Time.Second);
 
+                                outboundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(ts2 > ts1 ? dateTime : dateTime.AddDays(1));
                                 if (ts2 > ts1)
                                     timeDifference = ts2 - ts1;
                                 else
-                                    timeDifference = new TimeSpan(23, 59, 59) - ts1 + ts2;
+                                    timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
                                 outboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
 
@@ -603,15 +600,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     inBoundArrivalDateTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(int.Parse(timeEnd.Split(":".ToCharArray())[0].Trim()), int.Parse(timeEnd.Split(":".ToCharArray())[1].Trim()));
                                     DateTime dateTime = new DateTime(inboundDepartureDateTime.Date.Year, inboundDepartureDateTime.Date.Month, inboundDepartureDateTime.Date.Day);
 
-                                    inBoundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(dateTime.Day, dateTime.Month, dateTime.Year);
-
                                     TimeSpan ts1 = new TimeSpan(inboundDepartureDateTime.Time.Hour, inboundDepartureDateTime.Time.Minute, inboundDepartureDateTime.Time.Second);
                                     TimeSpan ts2 = new TimeSpan(inBoundArrivalDateTime.Time.Hour, inBoundArrivalDateTime.Time.Minute, inBoundArrivalDateTime.Time.Second);
 
+                                    inBoundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(ts2 > ts1 ? dateTime : dateTime.AddDays(1));
                                     if (ts2 > ts1)
                                         timeDifference = ts2 - ts1;
                                     else
-                                        timeDifference = new TimeSpan(23, 59, 59) - ts1 + ts2;
+                                        timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
                                     inboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
                                     
@@ -650,15 +646,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     inBoundArrivalDateTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(int.Parse(timeEnd.Split(":".ToCharArray())[0].Trim()), int.Parse(timeEnd.Split(":".ToCharArray())[1].Trim()));
                                     DateTime dateTime = new DateTime(inboundDepartureDateTime.Date.Year, inboundDepartureDateTime.Date.Month, inboundDepartureDateTime.Date.Day);
 
-                                    inBoundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(dateTime.Day, dateTime.Month, dateTime.Year);
-
                                     TimeSpan ts1 = new TimeSpan(inboundDepartureDateTime.Time.Hour, inboundDepartureDateTime.Time.Minute, inboundDepartureDateTime.Time.Second);
                                     TimeSpan ts2 = new TimeSpan(inBoundArrivalDateTime.Time.Hour, inBoundArrivalDateTime.Time.Minute, inBoundArrivalDateTime.Time.Second);
 
+                                    inBoundArrivalDateTime.Date = new Indexus.ObjectModel.Basic.DateTime.Date(ts2 > ts1 ? dateTime : dateTime.AddDays(1));
                                     if (ts2 > ts1)
                                         timeDifference = ts2 - ts1;
                                     else
-                                        timeDifference = new TimeSpan(23, 59, 59) - ts1 + ts2;
+                                        timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
                                     inboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
 

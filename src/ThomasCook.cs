@@ -812,10 +812,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             stringbuilder1.Append("&");
             
             // Duration and endDate are sent only for round trips. One-way searches send type=ow
-            // and no return fields.
+            // and no return fields. The duration is the days from departure to return, so
+            // 28.05 to 04.06 gives 7.
             if (query.TripType == Common.Enumeration.AirplaneTripType.RoundTrip)
             {
-                stringbuilder1.AppendFormat("duration={0}", (query.Departure.Date.Day - query.Return.Date.Day));
+                stringbuilder1.AppendFormat("duration={0}", (new DateTime(query.Return.Date.Year, query.Return.Date.Month, query.Return.Date.Day) - new DateTime(query.Departure.Date.Year, query.Departure.Date.Month, query.Departure.Date.Day)).Days);
                 stringbuilder1.Append("&");
                 string dateReturn = query.Return.Date.GetTwoLetterDay() + "." + query.Return.Date.GetTwoLetterMonth() + "." + query.Return.Date.Year;
                 stringbuilder1.AppendFormat("endDate={0}", dateReturn);

@@ -399,10 +399,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                             FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime destiationDateTo = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
-                            // The arrival takes the leg's header date, so an arrival after
-                            // midnight still carries the departure day.
+                            // The arrival takes the leg's header date, or the next day where its
+                            // clock time is not later than the departure's (after midnight).
                             destiationDateTo.Date = parsedDate.Date;
                             destiationDateTo.Time = new Time(int.Parse(arrivalTimeTo.Split(':')[0].Trim()), int.Parse(arrivalTimeTo.Split(':')[1].Trim()));
+                            if (new TimeSpan(destiationDateTo.Time.Hour, destiationDateTo.Time.Minute, 0) <= new TimeSpan(departureDateTo.Time.Hour, departureDateTo.Time.Minute, 0))
+                                destiationDateTo.Date = new Date(new System.DateTime(parsedDate.Date.Year, parsedDate.Date.Month, parsedDate.Date.Day).AddDays(1));
 
                             string flyTimeTo = String.Format(xPathDepature, i + 1) + @"/td";
                             XmlNodeList xmlFlyTimeNodesTo = doc.SelectNodes(flyTimeTo);
@@ -539,6 +541,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime parsedDateArr = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
                                 parsedDateArr.Date = destiationDateBack.Date;
                                 parsedDateArr.Time = new Time(int.Parse(arrivalTime.Split(':')[0].Trim()), int.Parse(arrivalTime.Split(':')[1].Trim()));
+                                // After midnight (clock time not later than the departure's) the arrival is the next day.
+                                if (new TimeSpan(parsedDateArr.Time.Hour, parsedDateArr.Time.Minute, 0) <= new TimeSpan(departureDateBack.Time.Hour, departureDateBack.Time.Minute, 0))
+                                    parsedDateArr.Date = new Date(new System.DateTime(destiationDateBack.Date.Year, destiationDateBack.Date.Month, destiationDateBack.Date.Day).AddDays(1));
 
 
                                 string flyTime = String.Format(xPathArrival, i+1) + @"/td";

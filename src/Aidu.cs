@@ -200,7 +200,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                         // Hashtable keys must be unique. A repeated detail URL makes Add throw,
                         // the catch below logs it, and the remaining results are not posted.
-                        if (urlHt.Count <= maxItemsToCollect)
+                        if (urlHt.Count < maxItemsToCollect)
                         {
                             urlHt.Add(xPathSelect, "");
                         }

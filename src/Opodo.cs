@@ -858,7 +858,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             argument.Append("&");
             if (this.query.NonstopFlight)
             {
-                argument.AppendFormat("MAX_CONNECTIONS", "0");
+                argument.AppendFormat("MAX_CONNECTIONS={0}", "0");
                 argument.Append("&");
             }
             // A cabin class other than the three handled leaves the CABIN value empty.

@@ -700,7 +700,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             Currency_Value = adultPrice.Split(' ')[0].Trim();
                             // The same currency object backs the tax, the service fee and the
                             // discount, so all three carry the full passenger price.
-                            Currency cur = new Currency(Currency_Name, string.Empty, Currency_Value);
+                            Currency cur = new Currency(Currency_Value, string.Empty, Currency_Name);
                             TypeAirportTax[] taxes = new TypeAirportTax[1];
                             taxes[0] = new TypeAirportTax(cur);
 
@@ -723,7 +723,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             Currency_Name = childPrice.Split(' ')[1].Trim();
                             Currency_Value = childPrice.Split(' ')[0].Trim();
-                            Currency cur = new Currency(Currency_Name, string.Empty, Currency_Value);
+                            Currency cur = new Currency(Currency_Value, string.Empty, Currency_Name);
 
                             TypeAirportTax[] taxes = new TypeAirportTax[1];
                             taxes[0] = new TypeAirportTax(cur);
@@ -747,7 +747,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             Currency_Name = infantPrice.Split(' ')[1].Trim();
                             Currency_Value = infantPrice.Split(' ')[0].Trim();
-                            Currency cur = new Currency(Currency_Name, string.Empty, Currency_Value);
+                            Currency cur = new Currency(Currency_Value, string.Empty, Currency_Name);
 
                             TypeAirportTax[] taxes = new TypeAirportTax[1];
                             taxes[0] = new TypeAirportTax(cur);

@@ -481,11 +481,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // When the arrival clock time is not later than the departure time,
                             // the flight is taken to cross midnight, so the span runs from
                             // departure to the end of the day and on to arrival. For example,
-                            // 22:30 out and 01:15 in gives 23:59:59 - 22:30 + 01:15, which is
-                            // about 2 h 45 min. Only clock times are compared, so the result is
-                            // always below one day.
+                            // 22:30 out and 01:15 in gives 24:00 - 22:30 + 01:15 = 2 h 45 min.
+                            // Only clock times are compared, so the result is at most one day.
                             if (arrv > Dept) timeTotal = arrv - Dept;
-                            else timeTotal = new TimeSpan(23, 59, 59) - Dept + arrv;
+                            else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);
@@ -636,7 +635,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                             if (arrv > Dept) timeTotal = arrv - Dept;
-                            else timeTotal = new TimeSpan(23, 59, 59) - Dept + arrv;
+                            else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);

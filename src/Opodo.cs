@@ -437,8 +437,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             try
                             {
-                                // Arrival uses the same header date as departure, so an arrival
-                                // after midnight carries the departure day.
+                                // Arrival uses the same header date as departure; an arrival
+                                // after midnight is moved to the next day below.
                                 Arrival.Date = new Date(System.DateTime.Parse(flightDateString));
                             }
                             catch
@@ -483,8 +483,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // departure to the end of the day and on to arrival. For example,
                             // 22:30 out and 01:15 in gives 24:00 - 22:30 + 01:15 = 2 h 45 min.
                             // Only clock times are compared, so the result is at most one day.
+                            // Such an arrival is the next day.
                             if (arrv > Dept) timeTotal = arrv - Dept;
                             else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
+                            if (arrv <= Dept) Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);
@@ -636,6 +638,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             if (arrv > Dept) timeTotal = arrv - Dept;
                             else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
+                            if (arrv <= Dept) Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);

@@ -437,8 +437,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             try
                             {
-                                // Arrival uses the same header date as departure, so an arrival
-                                // after midnight carries the departure day.
+                                // Arrival uses the same header date as departure; an arrival
+                                // after midnight is moved to the next day below.
                                 Arrival.Date = new Date(System.DateTime.Parse(flightDateString));
                             }
                             catch
@@ -481,11 +481,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // When the arrival clock time is not later than the departure time,
                             // the flight is taken to cross midnight, so the span runs from
                             // departure to the end of the day and on to arrival. For example,
-                            // 22:30 out and 01:15 in gives 23:59:59 - 22:30 + 01:15, which is
-                            // about 2 h 45 min. Only clock times are compared, so the result is
-                            // always below one day.
+                            // 22:30 out and 01:15 in gives 24:00 - 22:30 + 01:15 = 2 h 45 min.
+                            // Only clock times are compared, so the result is at most one day.
+                            // Such an arrival is the next day.
                             if (arrv > Dept) timeTotal = arrv - Dept;
-                            else timeTotal = new TimeSpan(23, 59, 59) - Dept + arrv;
+                            else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
+                            if (arrv <= Dept) Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);
@@ -636,7 +637,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                             if (arrv > Dept) timeTotal = arrv - Dept;
-                            else timeTotal = new TimeSpan(23, 59, 59) - Dept + arrv;
+                            else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
+                            if (arrv <= Dept) Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);
@@ -700,7 +702,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             Currency_Value = adultPrice.Split(' ')[0].Trim();
                             // The same currency object backs the tax, the service fee and the
                             // discount, so all three carry the full passenger price.
-                            Currency cur = new Currency(Currency_Name, string.Empty, Currency_Value);
+                            Currency cur = new Currency(Currency_Value, string.Empty, Currency_Name);
                             TypeAirportTax[] taxes = new TypeAirportTax[1];
                             taxes[0] = new TypeAirportTax(cur);
 
@@ -723,7 +725,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             Currency_Name = childPrice.Split(' ')[1].Trim();
                             Currency_Value = childPrice.Split(' ')[0].Trim();
-                            Currency cur = new Currency(Currency_Name, string.Empty, Currency_Value);
+                            Currency cur = new Currency(Currency_Value, string.Empty, Currency_Name);
 
                             TypeAirportTax[] taxes = new TypeAirportTax[1];
                             taxes[0] = new TypeAirportTax(cur);
@@ -747,7 +749,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             Currency_Name = infantPrice.Split(' ')[1].Trim();
                             Currency_Value = infantPrice.Split(' ')[0].Trim();
-                            Currency cur = new Currency(Currency_Name, string.Empty, Currency_Value);
+                            Currency cur = new Currency(Currency_Value, string.Empty, Currency_Name);
 
                             TypeAirportTax[] taxes = new TypeAirportTax[1];
                             taxes[0] = new TypeAirportTax(cur);
@@ -858,7 +860,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             argument.Append("&");
             if (this.query.NonstopFlight)
             {
-                argument.AppendFormat("MAX_CONNECTIONS", "0");
+                argument.AppendFormat("MAX_CONNECTIONS={0}", "0");
                 argument.Append("&");
             }
             // A cabin class other than the three handled leaves the CABIN value empty.

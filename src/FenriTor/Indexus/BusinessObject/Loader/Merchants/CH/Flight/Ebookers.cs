@@ -120,10 +120,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                     //gestione possibilita di non avere risultati a disposizione.
                     if (partenzedetail != null && partenzedetail.Count > 0)
                     {
-                        // Result rows start at index 9 (the tenth row) and every second row is
-                        // taken. The rows in between and the nine header rows above them hold no
-                        // booking link. Moving the start or the step shifts every tr[{0}] path
-                        // below.
+                        // Result rows start at index 9 and every second row is taken. The rows in
+                        // between and the header rows above them hold no booking link. Moving the
+                        // start or the step shifts every tr[{0}] path below.
                         for (int i = 9; i < partenzedetail.Count; i += 2)
                         {
                             XmlElement nodeDatiPartenze = (XmlElement)partenzedetail[i];

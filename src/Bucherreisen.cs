@@ -462,9 +462,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 }
 
                                 arrivalTime.Time = new Time(int.Parse(dateData4.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData4.Split(":".ToCharArray())[1].Trim()));
-                                // The arrival date is always set to the departure date. Overnight
-                                // arrivals are not moved to the next day; only the duration below
-                                // accounts for the wrap.
+                                // The arrival date is the departure date; below, an overnight
+                                // arrival gets a new date one day later.
                                 System.DateTime dTime1 = new System.DateTime(departureTime.Date.Year, departureTime.Date.Month, departureTime.Date.Day);
                                 arrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.Day, dTime1.Month, dTime1.Year);
 
@@ -472,13 +471,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 TimeSpan time2 = new TimeSpan(arrivalTime.Time.Hour, arrivalTime.Time.Minute, arrivalTime.Time.Second);
 
                                 // When arrival is not later than departure, midnight is assumed to
-                                // be crossed. For example, 22:30 to 01:15 gives 23:59:59 − 22:30 +
-                                // 01:15 = 2:44:59, one second short of the true span. Equal times
-                                // give 23:59:59.
+                                // be crossed and the arrival is on the next day (a month or year
+                                // end included). For example, 22:30 to 01:15 gives 24:00 − 22:30 +
+                                // 01:15 = 2:45. Equal times give a whole day.
                                 if (time2 > time1)
                                     timeSpan = time2 - time1;
                                 else
-                                    timeSpan = new TimeSpan(23, 59, 59) - time1 + time2;
+                                {
+                                    timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
+                                    arrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
+                                }
                                 // Only hours, minutes and seconds are kept, so any duration of a
                                 // day or more would lose its day part.
                                 flyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
@@ -533,7 +535,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 if (time2 > time1)
                                     timeSpan = time2 - time1;
                                 else
-                                    timeSpan = new TimeSpan(23, 59, 59) - time1 + time2;
+                                {
+                                    timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
+                                    arrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
+                                }
                                 flyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
 
                                 flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
@@ -646,7 +651,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     if (time2 > time1)
                                         timeSpan = time2 - time1;
                                     else
-                                        timeSpan = new TimeSpan(23, 59, 59) - time1 + time2;
+                                    {
+                                        timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
+                                        returnArrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
+                                    }
                                     returnFlyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
 
                                     flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
@@ -696,7 +704,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     if (time2 > time1)
                                         timeSpan = time2 - time1;
                                     else
-                                        timeSpan = new TimeSpan(23, 59, 59) - time1 + time2;
+                                    {
+                                        timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
+                                        returnArrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
+                                    }
                                     returnFlyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
 
                                     flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);

@@ -738,10 +738,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     FareComponent fareComponentData = new FareComponent();
                                     itineraryResult.FareComponent = fareComponentData;
                   
-                                    // The price is read from the first form regardless of block i,
-                                    // so every ltu/airberlin block reads its prices from the first
-                                    // block's tables.
-                                    string totalPrice = string.Format(@"/html/body/div/link/div/table/tr/td/table/tr/td/div/form/table/tbody/tr/td[1]/table/tr[{0}]/td[5]/text()", j);
+                                    // The prices are read from block i's own form, row j of its
+                                    // outbound and return tables.
+                                    string totalPrice = string.Format(@"/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[1]/table/tr[{1}]/td[5]/text()", i, j);
                                     totalPrice = xPath.RunXPathExpressionText(doc, totalPrice, false);
                                     // The currency is everything from seven characters past the
                                     // start of the first "&nbsp;" to the end, trimmed.
@@ -754,7 +753,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     totalPrice = totalPrice.Replace(".", "");
                                     totalPrice = totalPrice.Replace(",", ".");
 
-                                    string totalPrice2 = string.Format(@"/html/body/div/link/div/table/tr/td/table/tr/td/div/form/table/tbody/tr/td[3]/table/tr[{0}]/td[5]/text()", j);
+                                    string totalPrice2 = string.Format(@"/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", i, j);
                                     totalPrice2 = xPath.RunXPathExpressionText(doc, totalPrice2, false);
                                     totalPrice2 = totalPrice2.Substring(0, totalPrice2.IndexOf("&nbsp;"));
                                     totalPrice2 = totalPrice2.Replace(".", "");

@@ -114,6 +114,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 content = webHelper.GetPage(new System.Uri("http://www.klm.com/passage/ebt/shopbook/Main/ShowFlights"), navToken, cc, "http://www.klm.com/passage/ebt/shopbook/Main/Selector?EBT_FORM_ID=shopBookForm&lang=ge&POS=DE&commandToExecute=Selector&origin=FRA&destination_free=NYC&destination=NYC&departureDay=04&departureMonthYear=200610&departureRange=shopBook.onDate&returnDay=11&returnMonthYear=200610&nrAdults=1&nrInfants=0&productType=E&EBT_ENTRY_FACADE=true&fromOutside=true&noFrameSet=yes&BV_SessionID=&BV_EngineID=&fromurl=HTTP://www.klm.com/travel/de_de/&nrChildren=0");
 
 				//Extracting the Search Results's from the Souce Contents .
+				content = webHelper.ConvertToXHtml(content);
 				ExtractItems(content,currenSessionKey);
 			}
 			catch(Exception e)
@@ -146,7 +147,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 {
                     try
                     {
-                        // The code holds no parser for KLM's results: the page is saved as it came.
+                        // The code holds no parser for KLM's results: the converted page is saved as it is.
                         base.ExtractItems(content, currentSessionKey);
                     }
                     catch(Exception ex)

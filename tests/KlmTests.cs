@@ -24,11 +24,12 @@ namespace FenriTor.Indexus.Tests {
 
 			XmlDocument page = new XmlDocument();
 			page.Load(saved.Groups[1].Value);
-			XmlNodeList outbound = page.SelectNodes("/html/body/form/table[@id='outbound']/tr[td]");
+			// The page comes as HTML: converted, the unclosed hidden input holds what follows it.
+			XmlNodeList outbound = page.SelectNodes("/html/body/form/input/table[@id='outbound']/tr[td]");
 			Assert.Equal(2, outbound.Count);
 			Assert.Equal("KL 1762, KL 643", outbound[0].SelectSingleNode("td[1]").InnerText);
 			Assert.Equal("EUR 689.34", outbound[1].SelectSingleNode("td[5]").InnerText);
-			Assert.Equal("KL 642, KL 1775", page.SelectSingleNode("/html/body/form/table[@id='return']/tr[td]/td[1]").InnerText);
+			Assert.Equal("KL 642, KL 1775", page.SelectSingleNode("/html/body/form/input/table[@id='return']/tr[td]/td[1]").InnerText);
 		}
 	}
 }

@@ -258,20 +258,23 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         string arravialTimeD = string.Format("/table/tr[{0}]/td[8]/text()", i);
                         arravialTimeD = xpath.RunXPathExpressionText(xmlDocDepature, arravialTimeD, false);
                         arrivalTimeDepature.Time = new Indexus.ObjectModel.Basic.DateTime.Time(Int32.Parse(arravialTimeD.Split(":".ToCharArray())[0].Trim()), Int32.Parse(arravialTimeD.Split(":".ToCharArray())[1].Trim()));
-                        // Arrival gets the departure date even when the time rolls past midnight.
-                        // Only the time of day comes from the row.
+                        // Arrival gets the departure date; a flight that crosses midnight gets the
+                        // next day below. Only the time of day comes from the row.
                         arrivalTimeDepature.Date = departureTimeDepature.Date;
                         TimeSpan addTimeD = new TimeSpan();
                         TimeSpan departureTimeSpanD = new TimeSpan(departureTimeDepature.Time.Hour, departureTimeDepature.Time.Minute, departureTimeDepature.Time.Second);
                         TimeSpan arrivalTimeSpanD = new TimeSpan(arrivalTimeDepature.Time.Hour, arrivalTimeDepature.Time.Minute, arrivalTimeDepature.Time.Second);
                         // If arrival is not later than departure, the flight is taken to cross
-                        // midnight. For example, departing 22:30 and arriving 01:15 gives 23:59:59
-                        // − 22:30 + 01:15 = 2:44:59. That is stored as 2 h 44 min. Equal times
-                        // give 23:59:59.
+                        // midnight and lands on the next day (into the next month or year where
+                        // needed). For example, departing 22:30 and arriving 01:15 gives 24:00
+                        // − 22:30 + 01:15 = 2:45. Equal times give a whole day, kept as 0:00.
                         if (arrivalTimeSpanD > departureTimeSpanD)
                             addTimeD = arrivalTimeSpanD - departureTimeSpanD;
                         else
-                            addTimeD = new TimeSpan(23, 59, 59) - departureTimeSpanD + arrivalTimeSpanD;
+                        {
+                            addTimeD = new TimeSpan(24, 0, 0) - departureTimeSpanD + arrivalTimeSpanD;
+                            arrivalTimeDepature.Date = new Indexus.ObjectModel.Basic.DateTime.Date(new System.DateTime(departureTimeDepature.Date.Year, departureTimeDepature.Date.Month, departureTimeDepature.Date.Day).AddDays(1));
+                        }
                         Indexus.ObjectModel.Basic.DateTime.DateTime FlyTimeD = new Indexus.ObjectModel.Basic.DateTime.DateTime();
                         // Only Hours and Minutes are kept. Seconds and any whole days in the span
                         // are dropped.
@@ -358,7 +361,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             if (arrivalTimeSpanDR > departureTimeSpanDR)
                                 addTimeR = arrivalTimeSpanDR - departureTimeSpanDR;
                             else
-                                addTimeR = new TimeSpan(23, 59, 59) - departureTimeSpanDR + arrivalTimeSpanDR;
+                            {
+                                addTimeR = new TimeSpan(24, 0, 0) - departureTimeSpanDR + arrivalTimeSpanDR;
+                                arrivalTimeRet.Date = new Indexus.ObjectModel.Basic.DateTime.Date(new System.DateTime(departureTimeRet.Date.Year, departureTimeRet.Date.Month, departureTimeRet.Date.Day).AddDays(1));
+                            }
 
                             Indexus.ObjectModel.Basic.DateTime.DateTime FlyTimeR = new Indexus.ObjectModel.Basic.DateTime.DateTime();
                             FlyTimeR.Time = new Indexus.ObjectModel.Basic.DateTime.Time(addTimeR.Hours, addTimeR.Minutes);
@@ -490,7 +496,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     if (arrivalTimeSpanD > departureTimeSpanD)
                         addTimeD = arrivalTimeSpanD - departureTimeSpanD;
                     else
-                        addTimeD = new TimeSpan(23, 59, 59) - departureTimeSpanD + arrivalTimeSpanD;
+                    {
+                        addTimeD = new TimeSpan(24, 0, 0) - departureTimeSpanD + arrivalTimeSpanD;
+                        arrivalTimeDepature.Date = new Indexus.ObjectModel.Basic.DateTime.Date(new System.DateTime(departureTimeDepature.Date.Year, departureTimeDepature.Date.Month, departureTimeDepature.Date.Day).AddDays(1));
+                    }
                     Indexus.ObjectModel.Basic.DateTime.DateTime FlyTimeD = new Indexus.ObjectModel.Basic.DateTime.DateTime();
                     FlyTimeD.Time = new Indexus.ObjectModel.Basic.DateTime.Time(addTimeD.Hours, addTimeD.Minutes);
 

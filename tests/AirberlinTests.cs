@@ -15,9 +15,11 @@ namespace FenriTor.Indexus.Tests {
 			string output = start.Run("Airberlin", "TXL", "PMI", "12.05.2009", "19.05.2009");
 			// Totals: adult fare plus both tax cells, per leg, summed with their cents under de-DE.
 			Assert.Contains("itinerary: out: TXL 12.05.2009 06:30 -> PMI 12.05.2009 09:15 Airberlin AB7400 stops 1; back: PMI 19.05.2009 10:05 -> TXL 19.05.2009 12:55 Airberlin AB7401 stops 1; total: 147,78 EUR", output);
-			Assert.Contains("itinerary: out: TXL 12.05.2009 17:45 -> PMI 12.05.2009 20:35 Airberlin AB7406 stops 1; back: PMI 19.05.2009 21:40 -> TXL 19.05.2009 00:25 Niki HG8711 stops 1; total: 202,35 EUR", output);
+			Assert.Contains("itinerary: out: TXL 12.05.2009 17:45 -> PMI 12.05.2009 20:35 Airberlin AB7406 stops 1; back: PMI 19.05.2009 21:40 -> TXL 20.05.2009 00:25 Niki HG8711 stops 1; total: 202,35 EUR", output);
+			// Flights that land after midnight arrive on the next day.
+			Assert.Contains("itinerary: out: TXL 12.05.2009 22:30 -> PMI 13.05.2009 01:15 Airberlin AB7408 stops 1; back: PMI 19.05.2009 17:20 -> TXL 19.05.2009 20:10 Airberlin AB7405 stops 1; total: 158,19 EUR", output);
 			// The second outbound row flies on the 13th, so it and its return row are left out.
-			Assert.Equal(2, Regex.Matches(output, "itinerary:").Count);
+			Assert.Equal(3, Regex.Matches(output, "itinerary:").Count);
 		}
 
 		[Fact]

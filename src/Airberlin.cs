@@ -453,8 +453,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             else if(xmlNodeListDepature != null)
             {
               
-                // One-way pricing uses outbound rows only. HasResults is not set on these
-                // itineraries, unlike in the paired branch.
+                // One-way pricing uses outbound rows only.
                 for (int i = 1; i <= xmlNodeListDepature.Count; )
                 {
                     ItineraryResultBase itineraryResultBase = new ItineraryResultBase();
@@ -467,6 +466,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     itineraryResultBase.UserSessionId = this.currenSessionKey;
                     itineraryResultBase.MerchantID = this.MerchantId;
                     itineraryResultBase.TemplateID = this.TemplateId;
+                    itineraryResultBase.HasResults = true;
 
 
                     string depatureFrom = string.Format("/table/tr[{0}]/td[4]/text()", i);

@@ -23,6 +23,15 @@ namespace FenriTor.Indexus.Tests {
 		}
 
 		[Fact]
+		public void OneWayPricesEachOutboundRow() {
+			string output = start.Run("Airberlin", "TXL", "PMI", "12.05.2009");
+			Assert.Contains("itinerary: out: TXL 12.05.2009 06:30 -> PMI 12.05.2009 09:15 Airberlin AB7400 stops 1; total: 69,79 EUR", output);
+			Assert.Contains("itinerary: out: TXL 12.05.2009 22:30 -> PMI 13.05.2009 01:15 Airberlin AB7408 stops 1; total: 99,70 EUR", output);
+			// This branch filters no day, so the row of the 13th is listed too.
+			Assert.Equal(4, Regex.Matches(output, "itinerary:").Count);
+		}
+
+		[Fact]
 		public void AnswerWithoutRowsStoresNothing() {
 			string output = start.Run("Airberlin", "TXL", "LPA", "12.05.2009", "19.05.2009");
 			Assert.DoesNotContain("itinerary:", output);

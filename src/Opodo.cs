@@ -485,8 +485,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // Only clock times are compared, so the result is at most one day.
                             // Such an arrival is the next day.
                             if (arrv > Dept) timeTotal = arrv - Dept;
-                            else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
-                            if (arrv <= Dept) Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
+                            else
+                            {
+                                timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
+                                Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
+                            }
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);
@@ -637,8 +640,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                             if (arrv > Dept) timeTotal = arrv - Dept;
-                            else timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
-                            if (arrv <= Dept) Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
+                            else
+                            {
+                                timeTotal = new TimeSpan(24, 0, 0) - Dept + arrv;
+                                Arrival.Date = new Date(new System.DateTime(Arrival.Date.Year, Arrival.Date.Month, Arrival.Date.Day).AddDays(1));
+                            }
 
                             DateTime duration = new DateTime();
                             duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);

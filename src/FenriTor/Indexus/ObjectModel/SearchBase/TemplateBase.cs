@@ -101,17 +101,27 @@ namespace FenriTor.Indexus.ObjectModel.SearchBase {
 		}
 
 		/// <summary>
-		/// The search's entry, or null.
+		/// A copy of the search's entry (a new SearchItemCache holding the same items), taken under
+		/// the cache lock, or null; the caller changes its own copy and stores it back.
 		/// </summary>
 		public SearchItemCache GetAvailableItemToMemCached(string key) {
-			return (SearchItemCache)CacheUtil.Get(key);
+			lock (cacheLock) {
+				SearchItemCache cache = (SearchItemCache)CacheUtil.Get(key);
+				if (cache == null)
+					return null;
+				SearchItemCache copy = new SearchItemCache();
+				copy.Result.AddRange(cache.Result);
+				return copy;
+			}
 		}
 
 		/// <summary>
-		/// Stores the search's entry again; null removes it.
+		/// Stores the search's entry again under the cache lock; null removes it.
 		/// </summary>
 		public void SaveAvailableItemSharedCache(string key, SearchItemCache cache) {
-			CacheUtil.Add(key, cache, ConfigHandler.GetDoubleValueFromConfigByKey("MaxTimeCacheSearchResult"));
+			lock (cacheLock) {
+				CacheUtil.Add(key, cache, ConfigHandler.GetDoubleValueFromConfigByKey("MaxTimeCacheSearchResult"));
+			}
 		}
 
 		/// <summary>

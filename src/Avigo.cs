@@ -75,7 +75,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // first cookie's name and value into its URL. An empty collection makes cc[0]
                 // throw, and the catch logs it.
                 cc = webHelper.GetSession(uri);
-                string html = webHelper.GetPage(new Uri("http://www.avigo.de/avigo/app;"+cc[0].Name+"="+cc[0].Value+"?wicket:interface=wicket-1:0:main:body:form::IFormSubmitListener"), "&criteria:oneWay='false'&criteria:outbound.departure='FRA'&criteria:outbound.arrival='NYC'&criteria:flightClass='0'&criteria:outbound.date='29.09.2006'&criteria:travelInbound:inbound.date='27.10.2006'&criteria:numberOfAdults='0'&criteria:numberOfChildren='0'&criteria:numberOfInfants='0'&search.x='34'&search.y='6'");
+                // Both form posts send the query's trip type, airports, dates (dd.MM.yyyy) and
+                // passenger counts.
+                string criteria = "criteria:oneWay='" + (this.query.TripType == FenriTor.Indexus.Common.Enumeration.AirplaneTripType.OneWay ? "true" : "false") + "'&criteria:outbound.departure='" + this.query.From + "'&criteria:outbound.arrival='" + this.query.To + "'&criteria:flightClass='0'&criteria:outbound.date='" + this.query.Departure.Date.GetTwoLetterDay() + "." + this.query.Departure.Date.GetTwoLetterMonth() + "." + this.query.Departure.Date.Year + "'&criteria:travelInbound:inbound.date='" + this.query.Return.Date.GetTwoLetterDay() + "." + this.query.Return.Date.GetTwoLetterMonth() + "." + this.query.Return.Date.Year + "'&criteria:numberOfAdults='" + this.query.PassengerAmountAdults + "'&criteria:numberOfChildren='" + this.query.PassengerAmountChildern + "'&criteria:numberOfInfants='" + this.query.PassengerAmountInfants + "'&search.x='34'&search.y='6'";
+                string html = webHelper.GetPage(new Uri("http://www.avigo.de/avigo/app;"+cc[0].Name+"="+cc[0].Value+"?wicket:interface=wicket-1:0:main:body:form::IFormSubmitListener"), "&" + criteria);
                 html = webHelper.GetPage(new Uri("https://as1.falkag.de/sel?cmd=ban&opt=16&rdm=1.7535424035907548E7&dat=null"));
                 // The cookie is added to the same collection that is copied into the POST request
                 // below, so it is sent along with the session cookies.
@@ -97,7 +100,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 webRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; .NET CLR 2.0.50215; .NET CLR 2.0.50727; InfoPath.1)";
                 // ASCII gives one byte per character, so the body length is the string length.
                 ASCIIEncoding encoding = new ASCIIEncoding();
-                byte[] sendData = encoding.GetBytes("main:body:form:hf:0=''&criteria:oneWay='false'&criteria:outbound.departure='FRA'&criteria:outbound.arrival='NYC'&criteria:flightClass='0'&criteria:outbound.date='29.09.2006'&criteria:travelInbound:inbound.date='27.10.2006'&criteria:numberOfAdults='0'&criteria:numberOfChildren='0'&criteria:numberOfInfants='0'&search.x='34'&search.y='6'");
+                byte[] sendData = encoding.GetBytes("main:body:form:hf:0=''&" + criteria);
                 webRequest.Method = "POST";
                 webRequest.ContentType = "application/x-www-form-urlencoded";
                 // ContentLength has to be set before GetRequestStream is called, and it must equal

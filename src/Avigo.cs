@@ -119,6 +119,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                     sb.Append(s + "\r\n");
                 }
+                // Closing the reader closes the response stream; the response frees its connection.
+                newStreamReader.Close();
+                webResponse.Close();
                 html = sb.ToString();
                 html += " ";
                 ExtractItems(html,currenSessionKey);

@@ -198,11 +198,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // "self.location.href='p.php?x=1';" becomes "p.php?x=1".
                         xPathSelect = xPathSelect.Substring(xPathSelect.IndexOf("self.location.href='") + 20).Replace(";", "").Replace("'", "");
 
-                        // Hashtable keys must be unique. A repeated detail URL makes Add throw,
-                        // the catch below logs it, and the remaining results are not posted.
+                        // Hashtable keys are unique, so a repeated detail URL is kept, and later
+                        // requested, once.
                         if (urlHt.Count < maxItemsToCollect)
                         {
-                            urlHt.Add(xPathSelect, "");
+                            urlHt[xPathSelect] = "";
                         }
                         else
                         {

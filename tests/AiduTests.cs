@@ -17,6 +17,8 @@ namespace FenriTor.Indexus.Tests {
 			Assert.Contains("itinerary: out: FRA 12.05.2009 06:00 -> PMI 12.05.2009 08:20 Condor 1514 stops 0; back: PMI 19.05.2009 14:30 -> STR 19.05.2009 16:35 Condor 1525 stops 0, STR 19.05.2009 17:40 -> FRA 19.05.2009 18:30 Condor 2108 stops 0; total: 198,00 EUR", output);
 			// An arrival clock time not later than the departure's is the next day, on both legs.
 			Assert.Contains("itinerary: out: FRA 12.05.2009 22:45 -> PMI 13.05.2009 00:55 Condor 1516 stops 0; back: PMI 19.05.2009 23:40 -> FRA 20.05.2009 01:55 Condor 1517 stops 0; total: 159,00 EUR", output);
+			// The fourth result block links to the first one's detail page, which is requested once.
+			Assert.DoesNotContain("Exception", output);
 			Assert.Equal(3, Regex.Matches(output, "itinerary:").Count);
 		}
 

@@ -637,11 +637,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 xpath2.Replace(".", "");
 
                             // Outbound price plus return price plus 15, times adults plus
-                            // children. For example, (120 + 95 + 15) * 2 = 460. Youths and infants
-                            // are not counted. The parse uses the current culture, which GetItems
-                            // set to cInfo.
+                            // children plus youths. For example, (120 + 95 + 15) * 2 = 460.
+                            // Infants are not counted. The parse uses the current culture, which
+                            // GetItems set to cInfo.
                             double total = ((double.Parse(xpath1.Split(' ')[0].Trim()) +
-                                            double.Parse(xpath2.Split(' ')[0].Trim()))+15)* (query.PassengerAmountAdults + query.PassengerAmountChildern);
+                                            double.Parse(xpath2.Split(' ')[0].Trim()))+15)* (query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountYouth);
                             // The currency is taken from the outbound price and assumed to match
                             // the return price.
                             totoalTail = total+ " " + xpath1.Split(' ')[1].Trim(); 
@@ -826,9 +826,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             xpath1 =
                                 xpath1.Replace(".", "");
 
-                            // Price plus 15, times adults plus children. For example, (199 + 15) *
-                            // 1 = 214.
-                            double total = (double.Parse(xpath1.Split(' ')[0].Trim()) + 15)* (query.PassengerAmountAdults + query.PassengerAmountChildern);
+                            // Price plus 15, times adults plus children plus youths. For example,
+                            // (199 + 15) * 1 = 214.
+                            double total = (double.Parse(xpath1.Split(' ')[0].Trim()) + 15)* (query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountYouth);
                             totoalTail = total + " " + xpath1.Split(' ')[1].Trim(); 
                             string[] totalParse = Currency.ParseCurrency(totoalTail).Split(' ');
                             if (totalParse.Length == 2)

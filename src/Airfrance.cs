@@ -1018,10 +1018,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             }
 
             //add none
-            if ((query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountInfants) < 6)
+            if ((query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountYouth) < 6)
             {
                 for (int i = query.PassengerAmountAdults + query.PassengerAmountChildern +
-                             query.PassengerAmountInfants + 1; i <= 6; i++)
+                             query.PassengerAmountYouth + 1; i <= 6; i++)
                 {
                     sb.AppendFormat("listeTypoPassager" + i + "={0}", "NONE");
                     sb.Append("&");

@@ -986,7 +986,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 //多少个乘客购买的按钮 
                 if (query.PassengerAmountInfants > i - 1)
                 {
-                    sb.AppendFormat("bebePassager1={0}", "on");
+                    sb.AppendFormat("bebePassager" + i + "={0}", "on");
                     sb.Append("&");
                 }
             }
@@ -1007,11 +1007,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             {
                 sb.AppendFormat("listeTypoPassager" + i + "={0}", "YTH_MAJ");
                 sb.Append("&");
-                // Youth slots continue the numbering after children, and may also add
-                // bebePassager1.
+                // Youth slots continue the numbering after children; a youth with an infant
+                // adds the bebePassager flag of its own slot.
                 if (query.PassengerAmountInfants > i - 1 - query.PassengerAmountChildern)
                 {
-                    sb.AppendFormat("bebePassager1={0}", "on");
+                    sb.AppendFormat("bebePassager" + i + "={0}", "on");
                     sb.Append("&");
                 }
 

@@ -707,7 +707,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 /*total price*/
                                 /*price adult*/
-                                faresInputTableItinerariesTotal = detailsPathTableItineraries + "/tr[@class='sep_price']/td[@id='total_adt_$1']/text()";
+                                faresInputTableItinerariesTotal = detailsPathTableItineraries + "/tr[@class='sep_price']/td[@id='total_adt_0']/text()";
                                 faresInputTableItinerariesTotal = xpathAssistant.RunXPathExpressionText(xmlDoc, faresInputTableItinerariesTotal, false);
 
                                 /*price childern*/

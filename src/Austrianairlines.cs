@@ -269,9 +269,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         }
                         // This skips past the "<br>" marker (4 characters) plus one more
                         // character, which is why the offset is 5. For example, "A = X<br>\nB =
-                        // Y<br>" leaves "B = Y<br>". The loop stops once no "<br>" remains, so any
-                        // text after the last marker is never read.
-                        locReturnItinerary = locReturnItinerary.Substring(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length - locReturnItinerary.IndexOf("<br>") - 5);
+                        // Y<br>" leaves "B = Y<br>", and a marker at the very end leaves "". The
+                        // loop stops once no "<br>" remains, so any text after the last marker is
+                        // never read.
+                        locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
                     } while (locReturnItinerary.Contains("<br>"));
                     if (query.TripType == AirplaneTripType.RoundTrip)
                     {
@@ -303,7 +304,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     anchorText = toAirportTemp.Split("=".ToCharArray())[0].Trim();
                                 }
                             }
-                            locReturnItinerary = locReturnItinerary.Substring(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length - locReturnItinerary.IndexOf("<br>") - 5);
+                            locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
                         } while (locReturnItinerary.Contains("<br>"));
                     }
                         

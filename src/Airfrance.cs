@@ -869,9 +869,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             SearchItemCache searchItemCache = (SearchItemCache) GetAvailableItemToMemCached(key);
             if (searchItemCache != null && searchItemCache.Result != null && searchItemCache.Result.Count > 0)
             {
-                // Removing an item while counting j upward skips the entry that shifts into slot
-                // j.
-                for (int j = 0; j < searchItemCache.Result.Count; j++)
+                // Counting j downward, so that a removal shifts no entry still to be checked.
+                for (int j = searchItemCache.Result.Count - 1; j >= 0; j--)
                 {
                     ItineraryResultBase item = (ItineraryResultBase) searchItemCache.Result[j];
                     if (item.HasResults == false && item.MerchantID == MerchantId)

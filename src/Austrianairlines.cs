@@ -419,7 +419,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // before the first real result is added, and the list is saved back
                             // even when nothing changed.
                             if (itemCache != null && itemCache.Result != null && itemCache.Result.Count > 0)
-                                for (int s = 0; s < itemCache.Result.Count; s++)
+                                for (int s = itemCache.Result.Count - 1; s >= 0; s--)
                                 {
                                     ItineraryResultBase t = (ItineraryResultBase)itemCache.Result[s];
                                     if (!t.HasResults && t.MerchantID == this.MerchantId)

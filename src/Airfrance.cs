@@ -117,20 +117,19 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // tag is missing, IndexOf returns -1 and Substring throws.
                 content = content.Substring(content.IndexOf("<html"));
                 StringBuilder sb;
-                do
+                while (content.Contains(scriptOpenTag))
                 {
                     sb = new StringBuilder();
                     // Cuts from the first "<script" to the first "</script>" plus its 9
                     // characters, so the markup conversion and XmlDocument.LoadXml do not fail on
                     // unclosed script blocks. This assumes every opening tag has a later closing
                     // tag. If a page has "<script" and no "</script>", IndexOf returns -1 and
-                    // Substring(8) keeps the page from offset 8, so the output is wrong. It also
-                    // runs once even when the page has no script, and IndexOf then returns -1,
-                    // which throws in Substring and ends in the catch below.
+                    // Substring(8) keeps the page from offset 8, so the output is wrong. A page
+                    // without script is left as it is.
                     sb.Append(content.Substring(0, content.IndexOf(scriptOpenTag)));
                     sb.Append(content.Substring(content.IndexOf("</script>") + 9));
                     content = sb.ToString();
-                } while (content.Contains(scriptOpenTag));
+                }
 
                 // The XPath queries below run against this converted markup. Their long
                 // /form/input/input/... prefixes follow the nesting the converter produces, not
@@ -356,16 +355,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 //strip the script?!
                 content = content.Substring(content.IndexOf("<html"));
                 StringBuilder sb;
-                do
+                while (content.Contains(scriptOpenTag))
                 {
                     sb = new StringBuilder();
                     // Same script-stripping loop as in GetItems, run on the return-flight page.
                     // The same rules apply: each "<script" is expected to have a later
-                    // "</script>", and a page with no script at all throws here on the first pass.
+                    // "</script>", and a page with no script at all is left as it is.
                     sb.Append(content.Substring(0, content.IndexOf(scriptOpenTag)));
                     sb.Append(content.Substring(content.IndexOf("</script>") + 9));
                     content = sb.ToString();
-                } while (content.Contains(scriptOpenTag));
+                }
 
                 //convert to xhtml
                 content = webHelper.ConvertToXHtml(content);

@@ -117,20 +117,19 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // tag is missing, IndexOf returns -1 and Substring throws.
                 content = content.Substring(content.IndexOf("<html"));
                 StringBuilder sb;
-                do
+                while (content.Contains(scriptOpenTag))
                 {
                     sb = new StringBuilder();
                     // Cuts from the first "<script" to the first "</script>" plus its 9
                     // characters, so the markup conversion and XmlDocument.LoadXml do not fail on
                     // unclosed script blocks. This assumes every opening tag has a later closing
                     // tag. If a page has "<script" and no "</script>", IndexOf returns -1 and
-                    // Substring(8) keeps the page from offset 8, so the output is wrong. It also
-                    // runs once even when the page has no script, and IndexOf then returns -1,
-                    // which throws in Substring and ends in the catch below.
+                    // Substring(8) keeps the page from offset 8, so the output is wrong. A page
+                    // without script is left as it is.
                     sb.Append(content.Substring(0, content.IndexOf(scriptOpenTag)));
                     sb.Append(content.Substring(content.IndexOf("</script>") + 9));
                     content = sb.ToString();
-                } while (content.Contains(scriptOpenTag));
+                }
 
                 // The XPath queries below run against this converted markup. Their long
                 // /form/input/input/... prefixes follow the nesting the converter produces, not
@@ -356,16 +355,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 //strip the script?!
                 content = content.Substring(content.IndexOf("<html"));
                 StringBuilder sb;
-                do
+                while (content.Contains(scriptOpenTag))
                 {
                     sb = new StringBuilder();
                     // Same script-stripping loop as in GetItems, run on the return-flight page.
                     // The same rules apply: each "<script" is expected to have a later
-                    // "</script>", and a page with no script at all throws here on the first pass.
+                    // "</script>", and a page with no script at all is left as it is.
                     sb.Append(content.Substring(0, content.IndexOf(scriptOpenTag)));
                     sb.Append(content.Substring(content.IndexOf("</script>") + 9));
                     content = sb.ToString();
-                } while (content.Contains(scriptOpenTag));
+                }
 
                 //convert to xhtml
                 content = webHelper.ConvertToXHtml(content);
@@ -637,11 +636,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 xpath2.Replace(".", "");
 
                             // Outbound price plus return price plus 15, times adults plus
-                            // children. For example, (120 + 95 + 15) * 2 = 460. Youths and infants
-                            // are not counted. The parse uses the current culture, which GetItems
-                            // set to cInfo.
+                            // children plus youths. For example, (120 + 95 + 15) * 2 = 460.
+                            // Infants are not counted. The parse uses the current culture, which
+                            // GetItems set to cInfo.
                             double total = ((double.Parse(xpath1.Split(' ')[0].Trim()) +
-                                            double.Parse(xpath2.Split(' ')[0].Trim()))+15)* (query.PassengerAmountAdults + query.PassengerAmountChildern);
+                                            double.Parse(xpath2.Split(' ')[0].Trim()))+15)* (query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountYouth);
                             // The currency is taken from the outbound price and assumed to match
                             // the return price.
                             totoalTail = total+ " " + xpath1.Split(' ')[1].Trim(); 
@@ -826,9 +825,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             xpath1 =
                                 xpath1.Replace(".", "");
 
-                            // Price plus 15, times adults plus children. For example, (199 + 15) *
-                            // 1 = 214.
-                            double total = (double.Parse(xpath1.Split(' ')[0].Trim()) + 15)* (query.PassengerAmountAdults + query.PassengerAmountChildern);
+                            // Price plus 15, times adults plus children plus youths. For example,
+                            // (199 + 15) * 1 = 214.
+                            double total = (double.Parse(xpath1.Split(' ')[0].Trim()) + 15)* (query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountYouth);
                             totoalTail = total + " " + xpath1.Split(' ')[1].Trim(); 
                             string[] totalParse = Currency.ParseCurrency(totoalTail).Split(' ');
                             if (totalParse.Length == 2)
@@ -869,9 +868,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             SearchItemCache searchItemCache = (SearchItemCache) GetAvailableItemToMemCached(key);
             if (searchItemCache != null && searchItemCache.Result != null && searchItemCache.Result.Count > 0)
             {
-                // Removing an item while counting j upward skips the entry that shifts into slot
-                // j.
-                for (int j = 0; j < searchItemCache.Result.Count; j++)
+                // Counting j downward, so that a removal shifts no entry still to be checked.
+                for (int j = searchItemCache.Result.Count - 1; j >= 0; j--)
                 {
                     ItineraryResultBase item = (ItineraryResultBase) searchItemCache.Result[j];
                     if (item.HasResults == false && item.MerchantID == MerchantId)
@@ -986,7 +984,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 //多少个乘客购买的按钮 
                 if (query.PassengerAmountInfants > i - 1)
                 {
-                    sb.AppendFormat("bebePassager1={0}", "on");
+                    sb.AppendFormat("bebePassager" + i + "={0}", "on");
                     sb.Append("&");
                 }
             }
@@ -1007,21 +1005,21 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             {
                 sb.AppendFormat("listeTypoPassager" + i + "={0}", "YTH_MAJ");
                 sb.Append("&");
-                // Youth slots continue the numbering after children, and may also add
-                // bebePassager1.
+                // Youth slots continue the numbering after children; a youth with an infant
+                // adds the bebePassager flag of its own slot.
                 if (query.PassengerAmountInfants > i - 1 - query.PassengerAmountChildern)
                 {
-                    sb.AppendFormat("bebePassager1={0}", "on");
+                    sb.AppendFormat("bebePassager" + i + "={0}", "on");
                     sb.Append("&");
                 }
 
             }
 
             //add none
-            if ((query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountInfants) < 6)
+            if ((query.PassengerAmountAdults + query.PassengerAmountChildern + query.PassengerAmountYouth) < 6)
             {
                 for (int i = query.PassengerAmountAdults + query.PassengerAmountChildern +
-                             query.PassengerAmountInfants + 1; i <= 6; i++)
+                             query.PassengerAmountYouth + 1; i <= 6; i++)
                 {
                     sb.AppendFormat("listeTypoPassager" + i + "={0}", "NONE");
                     sb.Append("&");

@@ -269,9 +269,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         }
                         // This skips past the "<br>" marker (4 characters) plus one more
                         // character, which is why the offset is 5. For example, "A = X<br>\nB =
-                        // Y<br>" leaves "B = Y<br>". The loop stops once no "<br>" remains, so any
-                        // text after the last marker is never read.
-                        locReturnItinerary = locReturnItinerary.Substring(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length - locReturnItinerary.IndexOf("<br>") - 5);
+                        // Y<br>" leaves "B = Y<br>", and a marker at the very end leaves "". The
+                        // loop stops once no "<br>" remains, so any text after the last marker is
+                        // never read.
+                        locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
                     } while (locReturnItinerary.Contains("<br>"));
                     if (query.TripType == AirplaneTripType.RoundTrip)
                     {
@@ -303,7 +304,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     anchorText = toAirportTemp.Split("=".ToCharArray())[0].Trim();
                                 }
                             }
-                            locReturnItinerary = locReturnItinerary.Substring(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length - locReturnItinerary.IndexOf("<br>") - 5);
+                            locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
                         } while (locReturnItinerary.Contains("<br>"));
                     }
                         
@@ -418,7 +419,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // before the first real result is added, and the list is saved back
                             // even when nothing changed.
                             if (itemCache != null && itemCache.Result != null && itemCache.Result.Count > 0)
-                                for (int s = 0; s < itemCache.Result.Count; s++)
+                                for (int s = itemCache.Result.Count - 1; s >= 0; s--)
                                 {
                                     ItineraryResultBase t = (ItineraryResultBase)itemCache.Result[s];
                                     if (!t.HasResults && t.MerchantID == this.MerchantId)
@@ -707,7 +708,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 /*total price*/
                                 /*price adult*/
-                                faresInputTableItinerariesTotal = detailsPathTableItineraries + "/tr[@class='sep_price']/td[@id='total_adt_$1']/text()";
+                                faresInputTableItinerariesTotal = detailsPathTableItineraries + "/tr[@class='sep_price']/td[@id='total_adt_0']/text()";
                                 faresInputTableItinerariesTotal = xpathAssistant.RunXPathExpressionText(xmlDoc, faresInputTableItinerariesTotal, false);
 
                                 /*price childern*/

@@ -320,8 +320,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 {
                                                     // Fallback reads a fixed row of the page and takes
                                                     // the text between brackets after the first '-'; if
-                                                    // that also finds nothing the method returns and any
-                                                    // rows already collected are not processed.
+                                                    // that also finds nothing this row is skipped and the
+                                                    // rows already collected are still processed.
                                                     XPath_price = "/html/body/div/table/tr/td/table/tr/td/table/tr[8]/td/TABLE/TR/TD/B/text()";
                                                     XPath_price = xpathHelper.RunXPathExpressionText(doc, XPath_price, false);
                                                     if (XPath_price != null && XPath_price.Length > 0)
@@ -329,7 +329,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                         string[] st = XPath_price.Split('-');
                                                         XPath_price = st[1].Trim().Substring(st[1].IndexOf("["), st[1].IndexOf("]") - st[1].IndexOf("[") - 1);
                                                     }
-                                                    else return;
+                                                    else continue;
                                                 }
 
                                                 // The collection stops once maxItemsToCollect detail

@@ -301,11 +301,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
 
                         #region Parsing nodes of these cyle.
                         string DepartureAtText = myXPath.RunXPathExpressionText(doc, xpathTr + "/td[2]/text()", false);
-                        // A row with no departure text is skipped with continue, so
-                        // expressionParentXPath is not extended. The next pass then reads the same
-                        // depth again.
+                        // A row with no departure text is skipped with continue. The path is
+                        // extended first, so the next pass reads the row nested below it.
                         if (string.IsNullOrEmpty(DepartureAtText))
+                        {
+                            expressionParentXPath += "/tr/tr/tr/tr";
                             continue;
+                        }
                         DepartureAtText = DepartureAtText.Substring(DepartureAtText.IndexOf('[') + 1, (DepartureAtText.IndexOf(']') - DepartureAtText.IndexOf('[') - 1));
 
                         string DepartureDate = xpathTr + "/td[2]/br/span[2]/text()";

@@ -472,27 +472,33 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             if (xnodes != null && xnodes.Count > 0)
             {
                 string cacheKey = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                SearchItemCache cachedData = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
-
-                if (cachedData != null && cachedData.Result != null && cachedData.Result.Count > 0)
+                // The detail pages of this search run on several pool threads; the lock keeps
+                // another one from adding its itinerary between this read and write-back, where
+                // the write-back of the older copy would drop it.
+                lock (this)
                 {
-                    // Removing by item while indexing forward skips the entry that slides into the
-                    // removed slot, so two adjacent placeholders can leave one behind.
-                    for (int kk = 0; kk < cachedData.Result.Count; kk++)
+                    SearchItemCache cachedData = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
+
+                    if (cachedData != null && cachedData.Result != null && cachedData.Result.Count > 0)
                     {
-                        ItineraryResultBase item = (ItineraryResultBase)cachedData.Result[kk];
-                        // Drops this merchant's placeholder entries without results before a real
-                        // itinerary is added for the same session.
-                        if (!item.HasResults && item.MerchantID == this.MerchantId)
+                        // Removing by item while indexing forward skips the entry that slides into the
+                        // removed slot, so two adjacent placeholders can leave one behind.
+                        for (int kk = 0; kk < cachedData.Result.Count; kk++)
                         {
-                            cachedData.Result.Remove(item);
+                            ItineraryResultBase item = (ItineraryResultBase)cachedData.Result[kk];
+                            // Drops this merchant's placeholder entries without results before a real
+                            // itinerary is added for the same session.
+                            if (!item.HasResults && item.MerchantID == this.MerchantId)
+                            {
+                                cachedData.Result.Remove(item);
+                            }
                         }
                     }
-                }
 
-                // Written back even when cachedData is null, since the write is outside the null
-                // check.
-                SaveAvailableItemSharedCache(cacheKey, cachedData);
+                    // Written back even when cachedData is null, since the write is outside the null
+                    // check.
+                    SaveAvailableItemSharedCache(cacheKey, cachedData);
+                }
                 ItineraryResultBase itinerary = new ItineraryResultBase();
                 itinerary.HasResults = true;
 
@@ -712,7 +718,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             itinerary.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(priceAndCurrency[0], priceAndCurrency[1]);
                         }
 
-                        SaveIternaryItemsToCache(itinerary, query, currenSessionKey);
+                        lock (this)
+                        {
+                            SaveIternaryItemsToCache(itinerary, query, currenSessionKey);
+                        }
                     }
                     else
                     {

@@ -251,25 +251,30 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
             {
                 //riposizionamento dati delle andate alla destinazione
                 string key = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                SearchItemCache objCachedRisult = (SearchItemCache)base.GetAvailableItemToMemCached(key);
-                // Placeholder entries of this merchant that hold no results are removed before the
-                // real itinerary is added. Removing while indexing forward skips the entry that
-                // slides into slot g.
-                if (objCachedRisult != null && objCachedRisult.Result != null && objCachedRisult.Result.Count > 0)
+                // As in the base class, the lock keeps another detail thread from adding its
+                // itinerary between this read and write-back.
+                lock (this)
                 {
-                    //riposizionamento dati delle andate alla destinazione
-                    for (int g = 0; g < objCachedRisult.Result.Count; g++)
+                    SearchItemCache objCachedRisult = (SearchItemCache)base.GetAvailableItemToMemCached(key);
+                    // Placeholder entries of this merchant that hold no results are removed before the
+                    // real itinerary is added. Removing while indexing forward skips the entry that
+                    // slides into slot g.
+                    if (objCachedRisult != null && objCachedRisult.Result != null && objCachedRisult.Result.Count > 0)
                     {
-                        ItineraryResultBase fareb = (ItineraryResultBase)objCachedRisult.Result[g];
-                        if (!fareb.HasResults && fareb.MerchantID == this.MerchantId)
+                        //riposizionamento dati delle andate alla destinazione
+                        for (int g = 0; g < objCachedRisult.Result.Count; g++)
                         {
-                            objCachedRisult.Result.Remove(fareb);
+                            ItineraryResultBase fareb = (ItineraryResultBase)objCachedRisult.Result[g];
+                            if (!fareb.HasResults && fareb.MerchantID == this.MerchantId)
+                            {
+                                objCachedRisult.Result.Remove(fareb);
+                            }
                         }
                     }
-                }
 
-                //itinerario da rendere disponibile anche se non ci sono i risultati da aggiungere
-                base.SaveAvailableItemSharedCache(key, objCachedRisult);
+                    //itinerario da rendere disponibile anche se non ci sono i risultati da aggiungere
+                    base.SaveAvailableItemSharedCache(key, objCachedRisult);
+                }
 
                 //Here we go...
                 ItineraryResultBase fare = new ItineraryResultBase();
@@ -474,7 +479,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                             fare.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(currSplit[0], currSplit[1]);
 
                         }
-                        base.SaveIternaryItemsToCache(fare, query, currenSessionKey);
+                        lock (this)
+                        {
+                            base.SaveIternaryItemsToCache(fare, query, currenSessionKey);
+                        }
                     }
                     else
                         LogError("16:",

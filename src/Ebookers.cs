@@ -444,10 +444,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 if (isWaiting)
                 {
                     flag = 1;
-                    // detailUrl is assigned with the next page navigation link.
-                    detailUrl = WaitingPage(content, "/html/head/meta");
+                    // detailUrl is assigned with the next page navigation link, if there is one;
+                    // otherwise it keeps the address of the page just fetched.
+                    string nextUrl = WaitingPage(content, "/html/head/meta");
                     //check is it ok?
-                    isWaiting = (detailUrl.Length == 0) ? false : true;
+                    isWaiting = (nextUrl.Length == 0) ? false : true;
+                    if (isWaiting) detailUrl = nextUrl;
                 }
 
                 if (isWaiting)

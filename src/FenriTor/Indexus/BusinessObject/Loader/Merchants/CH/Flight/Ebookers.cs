@@ -228,10 +228,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                 //1119
                 if (inWaitingPage)
                 {
-                    detailUrl = WaitingPage(html, "/html/head/meta");
+                    string nextPath = WaitingPage(html, "/html/head/meta");
                     // An empty path means the page had no usable refresh meta tag. The loop then
-                    // ends and the last fetched html is parsed as the result.
-                    inWaitingPage = detailUrl.Length == 0 ? false : true;
+                    // ends and the last fetched html is parsed as the result; detailUrl keeps
+                    // its address.
+                    inWaitingPage = nextPath.Length == 0 ? false : true;
+                    if (inWaitingPage)
+                        detailUrl = nextPath;
                 }
 
                 if (inWaitingPage)

@@ -483,9 +483,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                     if (cachedData != null && cachedData.Result != null && cachedData.Result.Count > 0)
                     {
-                        // Removing by item while indexing forward skips the entry that slides into the
-                        // removed slot, so two adjacent placeholders can leave one behind.
-                        for (int kk = 0; kk < cachedData.Result.Count; kk++)
+                        // Indexing backwards, so a removal shifts only entries already visited.
+                        for (int kk = cachedData.Result.Count - 1; kk >= 0; kk--)
                         {
                             ItineraryResultBase item = (ItineraryResultBase)cachedData.Result[kk];
                             // Drops this merchant's placeholder entries without results before a real

@@ -260,12 +260,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                 {
                     SearchItemCache objCachedRisult = (SearchItemCache)base.GetAvailableItemToMemCached(key);
                     // Placeholder entries of this merchant that hold no results are removed before the
-                    // real itinerary is added. Removing while indexing forward skips the entry that
-                    // slides into slot g.
+                    // real itinerary is added. Indexing backwards, a removal shifts only entries
+                    // already visited.
                     if (objCachedRisult != null && objCachedRisult.Result != null && objCachedRisult.Result.Count > 0)
                     {
                         //riposizionamento dati delle andate alla destinazione
-                        for (int g = 0; g < objCachedRisult.Result.Count; g++)
+                        for (int g = objCachedRisult.Result.Count - 1; g >= 0; g--)
                         {
                             ItineraryResultBase fareb = (ItineraryResultBase)objCachedRisult.Result[g];
                             if (!fareb.HasResults && fareb.MerchantID == this.MerchantId)

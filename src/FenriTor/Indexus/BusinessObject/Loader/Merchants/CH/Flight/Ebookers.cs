@@ -144,10 +144,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                                 sStopo = xpathHelper.RunXPathExpressionText(doc, sStopo, false);
                                 // Takes the text between the first '[' and the first ']' of the
                                 // stop cell. If there is no '[', the start is 0 and the length
-                                // runs to one before ']'. If there is no ']', the length goes
-                                // negative and Substring throws, which abandons the rest of the
-                                // page through the outer catch.
-                                sStopo = sStopo.Substring(sStopo.IndexOf('[') + 1, (sStopo.IndexOf(']') - sStopo.IndexOf('[') - 1));
+                                // runs to one before ']'. If there is no ']', the cell names no
+                                // airport and the link is kept with an empty one.
+                                sStopo = sStopo.IndexOf(']') < 0 ? string.Empty : sStopo.Substring(sStopo.IndexOf('[') + 1, (sStopo.IndexOf(']') - sStopo.IndexOf('[') - 1));
 
                                 // The key is the StringBuilder itself, so two identical links
                                 // still count as distinct keys and never collide. Once

@@ -228,10 +228,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     {
                         XmlElement nodeGroup;
                         nodeGroup = (XmlElement)xnodes[ii];
-                        // FirstChild may be a text node, in which case the cast to XmlElement
-                        // throws and the whole extraction stops in the catch below.
-                        nodeGroup = (XmlElement)nodeGroup.FirstChild;
-                        XmlElement nodeStlye = (XmlElement)nodeGroup.FirstChild;
+                        // FirstChild may be a text node (e.g. a spacer row's "&nbsp;"); the row
+                        // is then not an offer and is skipped by the check below.
+                        nodeGroup = nodeGroup.FirstChild as XmlElement;
+                        XmlElement nodeStlye = (nodeGroup == null) ? null : nodeGroup.FirstChild as XmlElement;
                         if (nodeGroup != null
                             && nodeStlye != null
                             && nodeStlye.HasAttribute("name")

@@ -228,10 +228,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     {
                         XmlElement nodeGroup;
                         nodeGroup = (XmlElement)xnodes[ii];
-                        // FirstChild may be a text node, in which case the cast to XmlElement
-                        // throws and the whole extraction stops in the catch below.
-                        nodeGroup = (XmlElement)nodeGroup.FirstChild;
-                        XmlElement nodeStlye = (XmlElement)nodeGroup.FirstChild;
+                        // FirstChild may be a text node (e.g. a spacer row's "&nbsp;"); the row
+                        // is then not an offer and is skipped by the check below.
+                        nodeGroup = nodeGroup.FirstChild as XmlElement;
+                        XmlElement nodeStlye = (nodeGroup == null) ? null : nodeGroup.FirstChild as XmlElement;
                         if (nodeGroup != null
                             && nodeStlye != null
                             && nodeStlye.HasAttribute("name")
@@ -320,8 +320,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 {
                                                     // Fallback reads a fixed row of the page and takes
                                                     // the text between brackets after the first '-'; if
-                                                    // that also finds nothing the method returns and any
-                                                    // rows already collected are not processed.
+                                                    // that also finds nothing this row is skipped and the
+                                                    // rows already collected are still processed.
                                                     XPath_price = "/html/body/div/table/tr/td/table/tr/td/table/tr[8]/td/TABLE/TR/TD/B/text()";
                                                     XPath_price = xpathHelper.RunXPathExpressionText(doc, XPath_price, false);
                                                     if (XPath_price != null && XPath_price.Length > 0)
@@ -329,7 +329,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                         string[] st = XPath_price.Split('-');
                                                         XPath_price = st[1].Trim().Substring(st[1].IndexOf("["), st[1].IndexOf("]") - st[1].IndexOf("[") - 1);
                                                     }
-                                                    else return;
+                                                    else continue;
                                                 }
 
                                                 // The collection stops once maxItemsToCollect detail
@@ -444,10 +444,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 if (isWaiting)
                 {
                     flag = 1;
-                    // detailUrl is assigned with the next page navigation link.
-                    detailUrl = WaitingPage(content, "/html/head/meta");
+                    // detailUrl is assigned with the next page navigation link, if there is one;
+                    // otherwise it keeps the address of the page just fetched.
+                    string nextUrl = WaitingPage(content, "/html/head/meta");
                     //check is it ok?
-                    isWaiting = (detailUrl.Length == 0) ? false : true;
+                    isWaiting = (nextUrl.Length == 0) ? false : true;
+                    if (isWaiting) detailUrl = nextUrl;
                 }
 
                 if (isWaiting)
@@ -472,27 +474,32 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             if (xnodes != null && xnodes.Count > 0)
             {
                 string cacheKey = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                SearchItemCache cachedData = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
-
-                if (cachedData != null && cachedData.Result != null && cachedData.Result.Count > 0)
+                // The detail pages of this search run on several pool threads; the lock keeps
+                // another one from adding its itinerary between this read and write-back, where
+                // the write-back of the older copy would drop it.
+                lock (this)
                 {
-                    // Removing by item while indexing forward skips the entry that slides into the
-                    // removed slot, so two adjacent placeholders can leave one behind.
-                    for (int kk = 0; kk < cachedData.Result.Count; kk++)
+                    SearchItemCache cachedData = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
+
+                    if (cachedData != null && cachedData.Result != null && cachedData.Result.Count > 0)
                     {
-                        ItineraryResultBase item = (ItineraryResultBase)cachedData.Result[kk];
-                        // Drops this merchant's placeholder entries without results before a real
-                        // itinerary is added for the same session.
-                        if (!item.HasResults && item.MerchantID == this.MerchantId)
+                        // Indexing backwards, so a removal shifts only entries already visited.
+                        for (int kk = cachedData.Result.Count - 1; kk >= 0; kk--)
                         {
-                            cachedData.Result.Remove(item);
+                            ItineraryResultBase item = (ItineraryResultBase)cachedData.Result[kk];
+                            // Drops this merchant's placeholder entries without results before a real
+                            // itinerary is added for the same session.
+                            if (!item.HasResults && item.MerchantID == this.MerchantId)
+                            {
+                                cachedData.Result.Remove(item);
+                            }
                         }
                     }
-                }
 
-                // Written back even when cachedData is null, since the write is outside the null
-                // check.
-                SaveAvailableItemSharedCache(cacheKey, cachedData);
+                    // Written back even when cachedData is null, since the write is outside the null
+                    // check.
+                    SaveAvailableItemSharedCache(cacheKey, cachedData);
+                }
                 ItineraryResultBase itinerary = new ItineraryResultBase();
                 itinerary.HasResults = true;
 
@@ -712,7 +719,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             itinerary.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(priceAndCurrency[0], priceAndCurrency[1]);
                         }
 
-                        SaveIternaryItemsToCache(itinerary, query, currenSessionKey);
+                        lock (this)
+                        {
+                            SaveIternaryItemsToCache(itinerary, query, currenSessionKey);
+                        }
                     }
                     else
                     {

@@ -144,10 +144,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                                 sStopo = xpathHelper.RunXPathExpressionText(doc, sStopo, false);
                                 // Takes the text between the first '[' and the first ']' of the
                                 // stop cell. If there is no '[', the start is 0 and the length
-                                // runs to one before ']'. If there is no ']', the length goes
-                                // negative and Substring throws, which abandons the rest of the
-                                // page through the outer catch.
-                                sStopo = sStopo.Substring(sStopo.IndexOf('[') + 1, (sStopo.IndexOf(']') - sStopo.IndexOf('[') - 1));
+                                // runs to one before ']'. If there is no ']', the cell names no
+                                // airport and the link is kept with an empty one.
+                                sStopo = sStopo.IndexOf(']') < 0 ? string.Empty : sStopo.Substring(sStopo.IndexOf('[') + 1, (sStopo.IndexOf(']') - sStopo.IndexOf('[') - 1));
 
                                 // The key is the StringBuilder itself, so two identical links
                                 // still count as distinct keys and never collide. Once
@@ -228,10 +227,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                 //1119
                 if (inWaitingPage)
                 {
-                    detailUrl = WaitingPage(html, "/html/head/meta");
+                    string nextPath = WaitingPage(html, "/html/head/meta");
                     // An empty path means the page had no usable refresh meta tag. The loop then
-                    // ends and the last fetched html is parsed as the result.
-                    inWaitingPage = detailUrl.Length == 0 ? false : true;
+                    // ends and the last fetched html is parsed as the result; detailUrl keeps
+                    // its address.
+                    inWaitingPage = nextPath.Length == 0 ? false : true;
+                    if (inWaitingPage)
+                        detailUrl = nextPath;
                 }
 
                 if (inWaitingPage)
@@ -251,25 +253,30 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
             {
                 //riposizionamento dati delle andate alla destinazione
                 string key = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                SearchItemCache objCachedRisult = (SearchItemCache)base.GetAvailableItemToMemCached(key);
-                // Placeholder entries of this merchant that hold no results are removed before the
-                // real itinerary is added. Removing while indexing forward skips the entry that
-                // slides into slot g.
-                if (objCachedRisult != null && objCachedRisult.Result != null && objCachedRisult.Result.Count > 0)
+                // As in the base class, the lock keeps another detail thread from adding its
+                // itinerary between this read and write-back.
+                lock (this)
                 {
-                    //riposizionamento dati delle andate alla destinazione
-                    for (int g = 0; g < objCachedRisult.Result.Count; g++)
+                    SearchItemCache objCachedRisult = (SearchItemCache)base.GetAvailableItemToMemCached(key);
+                    // Placeholder entries of this merchant that hold no results are removed before the
+                    // real itinerary is added. Indexing backwards, a removal shifts only entries
+                    // already visited.
+                    if (objCachedRisult != null && objCachedRisult.Result != null && objCachedRisult.Result.Count > 0)
                     {
-                        ItineraryResultBase fareb = (ItineraryResultBase)objCachedRisult.Result[g];
-                        if (!fareb.HasResults && fareb.MerchantID == this.MerchantId)
+                        //riposizionamento dati delle andate alla destinazione
+                        for (int g = objCachedRisult.Result.Count - 1; g >= 0; g--)
                         {
-                            objCachedRisult.Result.Remove(fareb);
+                            ItineraryResultBase fareb = (ItineraryResultBase)objCachedRisult.Result[g];
+                            if (!fareb.HasResults && fareb.MerchantID == this.MerchantId)
+                            {
+                                objCachedRisult.Result.Remove(fareb);
+                            }
                         }
                     }
-                }
 
-                //itinerario da rendere disponibile anche se non ci sono i risultati da aggiungere
-                base.SaveAvailableItemSharedCache(key, objCachedRisult);
+                    //itinerario da rendere disponibile anche se non ci sono i risultati da aggiungere
+                    base.SaveAvailableItemSharedCache(key, objCachedRisult);
+                }
 
                 //Here we go...
                 ItineraryResultBase fare = new ItineraryResultBase();
@@ -301,11 +308,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
 
                         #region Parsing nodes of these cyle.
                         string DepartureAtText = myXPath.RunXPathExpressionText(doc, xpathTr + "/td[2]/text()", false);
-                        // A row with no departure text is skipped with continue, so
-                        // expressionParentXPath is not extended. The next pass then reads the same
-                        // depth again.
+                        // A row with no departure text is skipped with continue. The path is
+                        // extended first, so the next pass reads the row nested below it.
                         if (string.IsNullOrEmpty(DepartureAtText))
+                        {
+                            expressionParentXPath += "/tr/tr/tr/tr";
                             continue;
+                        }
                         DepartureAtText = DepartureAtText.Substring(DepartureAtText.IndexOf('[') + 1, (DepartureAtText.IndexOf(']') - DepartureAtText.IndexOf('[') - 1));
 
                         string DepartureDate = xpathTr + "/td[2]/br/span[2]/text()";
@@ -472,7 +481,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                             fare.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(currSplit[0], currSplit[1]);
 
                         }
-                        base.SaveIternaryItemsToCache(fare, query, currenSessionKey);
+                        lock (this)
+                        {
+                            base.SaveIternaryItemsToCache(fare, query, currenSessionKey);
+                        }
                     }
                     else
                         LogError("16:",

@@ -224,7 +224,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 					if(!string.IsNullOrEmpty(data))
 					{
 						// This is the same redirect-script extraction as on the result page. If no
-						// redirect is found, the first response is parsed as it is.
+						// redirect is found, the first response is the detail page itself.
 						if(data.IndexOf("showTripDetail.do") > 0 && data.IndexOf("self.location") > 0 )
 						{
 							data = data.Substring((data.IndexOf("showTripDetail.do")));
@@ -233,8 +233,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 							detailUrl = "http://www.direct-res.de/engine/" + data;
 							data = webHelper.GetPage(new Uri(detailUrl),"", cc);
-							data = webHelper.ConvertToXHtml(data);
 						}
+						data = webHelper.ConvertToXHtml(data);
 					}
 					XmlDocument doc = new XmlDocument();
 					doc.LoadXml(data);

@@ -104,10 +104,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 string resultPage = string.Empty;
                 resultPage = webHelper.ConvertToXHtml(webHelper.GetPage(new Uri(uri), string.Empty, cc));
            
-                // The session cookie "disess" has to be present in the collection from GetSession;
-                // if it is missing, the indexer yields null and the Value access throws, which the
-                // catch below only logs.
-                ExtractItems(resultPage, cc[constSessionID].Value);
+                ExtractItems(resultPage, currenSessionKey);
             }
             catch (Exception ex)
             {

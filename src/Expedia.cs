@@ -689,7 +689,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             // With nine or more children and infants, no -1 slots are written.
             if (((int)query.PassengerAmountInfants) + ((int)query.PassengerAmountChildern) < 9)
             {
-                for (int i = (int)query.PassengerAmountInfants + (int)query.PassengerAmountChildern; i < 9; i++)
+                for (int i = (int)query.PassengerAmountInfants + (int)query.PassengerAmountChildern + 1; i <= 9; i++)
                 {
                     sb.AppendFormat("Age" + i + "={0}", -1);
                     sb.Append(@"&");

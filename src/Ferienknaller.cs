@@ -34,7 +34,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 	public class Ferienknaller : TemplateBase, ITemplateBase
 	{
 		// ferienknaller
-		private string baseUrl = "http://www.direct-res.de/engine/searchTrip.do;jsessionid=";
+		private string searchUrl = "http://www.direct-res.de/engine/searchTrip.do;jsessionid=";
+		private string baseUrl = string.Empty;
 		private string uri = "http://www.direct-res.de/engine/initSearchTrip.do?xzu=188";
 		private string currenSessionKey = null;
 		private int maxItemsToCollect = 30;
@@ -71,7 +72,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				cc = webHelper.GetSession(url);
 				// The session id goes into the jsessionid path parameter of the search URL, so the
 				// post belongs to the session just opened.
-				baseUrl += cc["JSESSIONID"].Value;
+				baseUrl = searchUrl + cc["JSESSIONID"].Value;
 				#endregion
 
 				string content = CreatePostParameters(this.query);

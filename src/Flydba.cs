@@ -30,7 +30,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
     public class Flydba : TemplateBase, ITemplateBase
     {
         private const string constSessionID = "disess";
-        private string uri = "https://www.flydba.com/app/fb.fly";
+        private string baseUri = "https://www.flydba.com/app/fb.fly";
+        private string uri = string.Empty;
         private string redirectPostParameters = string.Empty;
         private string currenSessionKey;
         private string locName = "Flydba";
@@ -89,17 +90,17 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 currenSessionKey = sessionID;
                 this.query = (AirplaneQuery) query;
 
-                Uri gURI = new Uri(uri);
+                Uri gURI = new Uri(baseUri);
                 webHelper = new WebHelper();
                 cc = webHelper.GetSession(gURI);
                 
                 string queryString = CreateQueryString(this.query);
                 redirectPostParameters = CreatePostParameters(this.query, cc);
 
-                // The query string is appended to the uri field itself, so the field holds the
+                // The uri field is set to the base address plus the query string, so it holds the
                 // full search address after this line. ExtractItems later cuts it back at the
                 // first "?" to build the redirect path, so this order matters.
-                uri += queryString;
+                uri = baseUri + queryString;
 
                 string resultPage = string.Empty;
                 resultPage = webHelper.ConvertToXHtml(webHelper.GetPage(new Uri(uri), string.Empty, cc));

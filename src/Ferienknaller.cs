@@ -437,9 +437,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 							amount = amount.Trim();
 							// The last two whitespace tokens are taken as currency and amount. An
-							// amount with only one token throws, and the itinerary is dropped.
+							// amount with only one token sets no total, and the itinerary is logged below.
 							string[] _arr = amount.Split();
-							if(_arr.Length > 0)
+							if(_arr.Length > 1)
 							{
 								string currency = _arr[_arr.Length - 2].Trim();
 								string fare = _arr[_arr.Length - 1].Trim();

@@ -281,8 +281,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                         // For a round trip, one item uses two consecutive rows: FlightN is the
                         // outbound leg and FlightN+1 is the return leg. The i++ inside the
-                        // round-trip branch makes the loop skip the row it just consumed.
-                        for (int i = 0; i < nodes.Count; i++)
+                        // round-trip branch makes the loop skip the row it just consumed. The loop
+                        // ends once maxItemsToCollect items are stored.
+                        int collected = 0;
+                        for (int i = 0; i < nodes.Count && collected < this.maxItemsToCollect; i++)
                         {
                             ItineraryResultBase item = new ItineraryResultBase();
                             item.HasResults = true;
@@ -602,6 +604,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                                                            splittedCurrency[1]);
 
                                     SaveIternaryItemsToCache(item, query, this.currenSessionKey);
+                                    collected++;
                                 }
                                 else
                                 {

@@ -34,7 +34,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 	public class Ferienknaller : TemplateBase, ITemplateBase
 	{
 		// ferienknaller
-		private string baseUrl = "http://www.direct-res.de/engine/searchTrip.do;jsessionid=";
+		private string searchUrl = "http://www.direct-res.de/engine/searchTrip.do;jsessionid=";
+		private string baseUrl = string.Empty;
 		private string uri = "http://www.direct-res.de/engine/initSearchTrip.do?xzu=188";
 		private string currenSessionKey = null;
 		private int maxItemsToCollect = 30;
@@ -71,7 +72,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				cc = webHelper.GetSession(url);
 				// The session id goes into the jsessionid path parameter of the search URL, so the
 				// post belongs to the session just opened.
-				baseUrl += cc["JSESSIONID"].Value;
+				baseUrl = searchUrl + cc["JSESSIONID"].Value;
 				#endregion
 
 				string content = CreatePostParameters(this.query);
@@ -224,7 +225,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 					if(!string.IsNullOrEmpty(data))
 					{
 						// This is the same redirect-script extraction as on the result page. If no
-						// redirect is found, the first response is parsed as it is.
+						// redirect is found, the first response is the detail page itself.
 						if(data.IndexOf("showTripDetail.do") > 0 && data.IndexOf("self.location") > 0 )
 						{
 							data = data.Substring((data.IndexOf("showTripDetail.do")));
@@ -233,8 +234,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 							detailUrl = "http://www.direct-res.de/engine/" + data;
 							data = webHelper.GetPage(new Uri(detailUrl),"", cc);
-							data = webHelper.ConvertToXHtml(data);
 						}
+						data = webHelper.ConvertToXHtml(data);
 					}
 					XmlDocument doc = new XmlDocument();
 					doc.LoadXml(data);
@@ -436,9 +437,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 							amount = amount.Trim();
 							// The last two whitespace tokens are taken as currency and amount. An
-							// amount with only one token throws, and the itinerary is dropped.
+							// amount with only one token sets no total, and the itinerary is logged below.
 							string[] _arr = amount.Split();
-							if(_arr.Length > 0)
+							if(_arr.Length > 1)
 							{
 								string currency = _arr[_arr.Length - 2].Trim();
 								string fare = _arr[_arr.Length - 1].Trim();

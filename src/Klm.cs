@@ -24,7 +24,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 	[Serializable()]
     public class Klm : TemplateBase, ITemplateBase
 	{
-		private string uri = "http://klm.com/passage/ebt/shopbook/Main/Selector?POS=DE&LANG=en&st=null&EBT_FORM_ID=shopBookForm&commandToExecute=Selector&origin=FRA&destination_free=Amsterdam&destination=NYC&departureDay=12&departureMonthYear=200610&departureRange=shopBook.onDate&returnDay=19&returnMonthYear=200610&returnRange=shopBook.onDate&nrAdults=1&nrChildren=0&nrInfants=0&productClassType=ER1&EBT_ENTRY_FACADE=true&fromOutside=true&minimumDeparture=20050401";
+		private string uri = "http://klm.com/passage/ebt/shopbook/Main/Selector?POS=DE&LANG=en&st=null&EBT_FORM_ID=shopBookForm&commandToExecute=Selector&origin={0}&destination_free={1}&destination={1}&departureDay={2}&departureMonthYear={3}&departureRange=shopBook.onDate&returnDay={4}&returnMonthYear={5}&returnRange=shopBook.onDate&nrAdults={6}&nrChildren={7}&nrInfants={8}&productClassType=ER1&EBT_ENTRY_FACADE=true&fromOutside=true&minimumDeparture=20050401";
 		
 		private string locName = "Klm";        
 		private string qulifiedName = "FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight.Klm";
@@ -73,7 +73,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				currenSessionKey = sessionID;
 				this.query = (AirplaneQuery)query;
 
-				System.Uri targetUri = new Uri(uri);
+				// The search's own route, dates and passengers fill the entry facade's URL.
+				System.Uri targetUri = new Uri(string.Format(uri, this.query.From, this.query.To, this.query.Departure.Date.GetTwoLetterDay(), this.query.Departure.Date.Year + this.query.Departure.Date.GetTwoLetterMonth(), this.query.Return.Date.GetTwoLetterDay(), this.query.Return.Date.Year + this.query.Return.Date.GetTwoLetterMonth(), this.query.PassengerAmountAdults, this.query.PassengerAmountChildern, this.query.PassengerAmountInfants));
 				webHelper = new WebHelper();
 				string content = string.Empty;
 				cc = new CookieCollection();

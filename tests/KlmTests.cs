@@ -13,8 +13,8 @@ namespace FenriTor.Indexus.Tests {
 
 		[Fact]
 		public void FixedChainEndsWithTheShowFlightsPageSaved() {
-			// The code's search is fixed (FRA to NYC, October 2006); the arguments are ignored.
-			string output = start.Run("Klm", "FRA", "NYC", "12.10.2006", "19.10.2006");
+			// The entry facade's route requires the search's route, dates and passengers.
+			string output = start.Run("Klm", "DUS", "JFK", "09.11.2006", "16.11.2006");
 			Assert.DoesNotContain("itinerary:", output);
 			Assert.DoesNotContain("Exception", output);
 			Assert.DoesNotContain("no route", output);
@@ -27,9 +27,9 @@ namespace FenriTor.Indexus.Tests {
 			// The page comes as HTML: converted, the unclosed hidden input holds what follows it.
 			XmlNodeList outbound = page.SelectNodes("/html/body/form/input/table[@id='outbound']/tr[td]");
 			Assert.Equal(2, outbound.Count);
-			Assert.Equal("KL 1762, KL 643", outbound[0].SelectSingleNode("td[1]").InnerText);
+			Assert.Equal("KL 1852, KL 643", outbound[0].SelectSingleNode("td[1]").InnerText);
 			Assert.Equal("EUR 689.34", outbound[1].SelectSingleNode("td[5]").InnerText);
-			Assert.Equal("KL 642, KL 1775", page.SelectSingleNode("/html/body/form/input/table[@id='return']/tr[td]/td[1]").InnerText);
+			Assert.Equal("KL 642, KL 1859", page.SelectSingleNode("/html/body/form/input/table[@id='return']/tr[td]/td[1]").InnerText);
 		}
 	}
 }

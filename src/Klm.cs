@@ -169,10 +169,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 		/// <summary>
 		/// Produces semicolon-separated Name=Value pairs from the current query, for example
 		/// CabinClass=...;Departure=...;...;TripType=..., with dates formatted by the thread
-		/// culture.
+		/// culture; empty while no query is set.
 		/// </summary>
 		public string FormSearchQueryDetails()
 		{
+			if (query == null)
+			{
+				return string.Empty;
+			}
 			StringBuilder sb = new StringBuilder();
 			sb.AppendFormat("CabinClass={0}", query.CabinClass);
 			sb.Append(";");

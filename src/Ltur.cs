@@ -631,14 +631,17 @@ return query_string.ToString();
 
 		public virtual void LogError(Exception ex)
 		{			
-			// The query details are added to every error, so logging throws if query is still
-			// unset.
+			// The query details are added to every error; while query is unset they are empty.
 			base.SaveError(qulifiedName, ex, FormSearchQueryDetails());
 		}
 		#endregion
 
 		public string FormSearchQueryDetails()
 		{
+			if (query == null)
+			{
+				return string.Empty;
+			}
 			StringBuilder querystring = new StringBuilder();
 
 			querystring.AppendFormat("CabinClass={0}", query.CabinClass);

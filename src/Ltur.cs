@@ -112,10 +112,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 
 				// Create Request to the Merchant
 				string qs = CreateQueryString(this.query);
-				// Appends to a field rather than a local, so each call on the same instance adds
-				// another query string onto the previous URL; the accumulated value is also reused
-				// as the referrer and redirect path for the detail pages.
-				baseUrl += qs;
+				// The field keeps the search URL, reused as the referrer and redirect path for the
+				// detail pages; the query string replaces the one of an earlier call on this instance.
+				baseUrl = baseUrl.Substring(0, baseUrl.IndexOf('?') + 1) + qs;
 				
 				// Get the result
 				string result = String.Empty;

@@ -123,9 +123,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				result = webHelper.ConvertToXHtml(webHelper.GetPage(new Uri(baseUrl), String.Empty, cc, enc));	
                 
                 System.Threading.Thread.Sleep(4000);
-				// Throws a NullReferenceException, caught below, if the session did not return an
-				// LTSESSID cookie.
-				ExtractItems(result, cc["LTSESSID"].Value);
+				ExtractItems(result, currenSessionKey);
 				System.Threading.Thread.Sleep(0);
 			}
 			catch (Exception ex) { LogError(ex); }			

@@ -299,7 +299,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 						// Check for Object validity version
 						SearchItemCache sic = (SearchItemCache) GetAvailableItemToMemCached(key);
 						// Entries from this merchant that have no results are removed before the
-						// updated cache entry is written back.
+						// updated cache entry is written back. The i-- keeps the index on the entry
+						// that moved into the removed slot.
 						if (sic != null)
 							if (sic.Result != null && sic.Result.Count > 0)
 							{
@@ -307,7 +308,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 								{
 									ItineraryResultBase ird1 = (ItineraryResultBase) sic.Result[i];
 									if (!ird1.HasResults && ird1.MerchantID == MerchantId)
+									{
 								         sic.Result.Remove(ird1);
+								         i--;
+									}
 
 								}
 							}

@@ -263,7 +263,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     detailUrlResult = detailUrlResult.Substring(0, detailUrlResult.IndexOf("</html>") + 7);
 
                     // replace script
-                    do
+                    while (detailUrlResult.Contains(scriptOpenTag))
                     {
                         StringBuilder sb = new StringBuilder();
      
@@ -271,7 +271,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         sb.Append(detailUrlResult.Substring(detailUrlResult.IndexOf("</script>") + 9));
                         detailUrlResult = sb.ToString();
 
-                    } while (detailUrlResult.Contains(scriptOpenTag));
+                    }
 
                     
                     detailUrlResult = webHelper.ConvertToXHtml(detailUrlResult);   
@@ -675,7 +675,7 @@ return query_string.ToString();
 
 		private const string constSessionID = "JSESSIONID";
 
-        private const string scriptOpenTag = "<script ";
+        private const string scriptOpenTag = "<script";
 
 		string currenSessionKey;
 		private CookieCollection cc;

@@ -189,9 +189,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             detailUrl = detailBaseUrl + ndChildChild.Attributes["href"].Value;
                             if (detailsEntries.Count < maxItemsToCollect)
                             {
-                                // A Hashtable is used, so a duplicate detail URL throws on Add and
-                                // ends the collection through the catch.
-                                detailsEntries.Add(detailUrl, "");                          
+                                // Keyed by detail URL, so a link listed twice is kept once.
+                                detailsEntries[detailUrl] = "";                          
                             }
                             else
                             {
@@ -216,7 +215,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         }
                         else
                         {
-                            detailsEntries.Add(detailUrl, ""); 
+                            detailsEntries[detailUrl] = ""; 
                         }
                     }
                    

@@ -256,10 +256,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				{
 					Encoding enc = System.Text.Encoding.GetEncoding(1252);
 					detailUrlResult = webHelper.GetPage(new Uri(detailUrl), "", cc, baseUrl, enc);
-                    // The page is cut to the span from "<html>" through "</html>". Seven is the
-                    // length of the closing tag.
-                    detailUrlResult = detailUrlResult.Substring(detailUrlResult.IndexOf("<html>"));
-                    detailUrlResult = detailUrlResult.Substring(0, detailUrlResult.IndexOf("</html>") + 7);
+                    // The page is cut to the span from "<html" through "</html>", in any case. Seven
+                    // is the length of the closing tag.
+                    detailUrlResult = detailUrlResult.Substring(detailUrlResult.IndexOf("<html", StringComparison.OrdinalIgnoreCase));
+                    detailUrlResult = detailUrlResult.Substring(0, detailUrlResult.IndexOf("</html>", StringComparison.OrdinalIgnoreCase) + 7);
 
                     // replace script
                     while (detailUrlResult.Contains(scriptOpenTag))

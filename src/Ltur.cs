@@ -112,10 +112,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 
 				// Create Request to the Merchant
 				string qs = CreateQueryString(this.query);
-				// Appends to a field rather than a local, so each call on the same instance adds
-				// another query string onto the previous URL; the accumulated value is also reused
-				// as the referrer and redirect path for the detail pages.
-				baseUrl += qs;
+				// The field keeps the search URL, reused as the referrer and redirect path for the
+				// detail pages; the query string replaces the one of an earlier call on this instance.
+				baseUrl = baseUrl.Substring(0, baseUrl.IndexOf('?') + 1) + qs;
 				
 				// Get the result
 				string result = String.Empty;
@@ -124,9 +123,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				result = webHelper.ConvertToXHtml(webHelper.GetPage(new Uri(baseUrl), String.Empty, cc, enc));	
                 
                 System.Threading.Thread.Sleep(4000);
-				// Throws a NullReferenceException, caught below, if the session did not return an
-				// LTSESSID cookie.
-				ExtractItems(result, cc["LTSESSID"].Value);
+				ExtractItems(result, currenSessionKey);
 				System.Threading.Thread.Sleep(0);
 			}
 			catch (Exception ex) { LogError(ex); }			
@@ -192,9 +189,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             detailUrl = detailBaseUrl + ndChildChild.Attributes["href"].Value;
                             if (detailsEntries.Count < maxItemsToCollect)
                             {
-                                // A Hashtable is used, so a duplicate detail URL throws on Add and
-                                // ends the collection through the catch.
-                                detailsEntries.Add(detailUrl, "");                          
+                                // Keyed by detail URL, so a link listed twice is kept once.
+                                detailsEntries[detailUrl] = "";                          
                             }
                             else
                             {
@@ -219,7 +215,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         }
                         else
                         {
-                            detailsEntries.Add(detailUrl, ""); 
+                            detailsEntries[detailUrl] = ""; 
                         }
                     }
                    
@@ -260,13 +256,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				{
 					Encoding enc = System.Text.Encoding.GetEncoding(1252);
 					detailUrlResult = webHelper.GetPage(new Uri(detailUrl), "", cc, baseUrl, enc);
-                    // The page is cut to the span from "<html>" through "</html>". Seven is the
-                    // length of the closing tag.
-                    detailUrlResult = detailUrlResult.Substring(detailUrlResult.IndexOf("<html>"));
-                    detailUrlResult = detailUrlResult.Substring(0, detailUrlResult.IndexOf("</html>") + 7);
+                    // The page is cut to the span from "<html" through "</html>", in any case. Seven
+                    // is the length of the closing tag.
+                    detailUrlResult = detailUrlResult.Substring(detailUrlResult.IndexOf("<html", StringComparison.OrdinalIgnoreCase));
+                    detailUrlResult = detailUrlResult.Substring(0, detailUrlResult.IndexOf("</html>", StringComparison.OrdinalIgnoreCase) + 7);
 
                     // replace script
-                    do
+                    while (detailUrlResult.Contains(scriptOpenTag))
                     {
                         StringBuilder sb = new StringBuilder();
      
@@ -274,7 +270,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         sb.Append(detailUrlResult.Substring(detailUrlResult.IndexOf("</script>") + 9));
                         detailUrlResult = sb.ToString();
 
-                    } while (detailUrlResult.Contains(scriptOpenTag));
+                    }
 
                     
                     detailUrlResult = webHelper.ConvertToXHtml(detailUrlResult);   
@@ -302,7 +298,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 						// Check for Object validity version
 						SearchItemCache sic = (SearchItemCache) GetAvailableItemToMemCached(key);
 						// Entries from this merchant that have no results are removed before the
-						// updated cache entry is written back.
+						// updated cache entry is written back. The i-- keeps the index on the entry
+						// that moved into the removed slot.
 						if (sic != null)
 							if (sic.Result != null && sic.Result.Count > 0)
 							{
@@ -310,7 +307,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 								{
 									ItineraryResultBase ird1 = (ItineraryResultBase) sic.Result[i];
 									if (!ird1.HasResults && ird1.MerchantID == MerchantId)
+									{
 								         sic.Result.Remove(ird1);
+								         i--;
+									}
 
 								}
 							}
@@ -631,14 +631,17 @@ return query_string.ToString();
 
 		public virtual void LogError(Exception ex)
 		{			
-			// The query details are added to every error, so logging throws if query is still
-			// unset.
+			// The query details are added to every error; while query is unset they are empty.
 			base.SaveError(qulifiedName, ex, FormSearchQueryDetails());
 		}
 		#endregion
 
 		public string FormSearchQueryDetails()
 		{
+			if (query == null)
+			{
+				return string.Empty;
+			}
 			StringBuilder querystring = new StringBuilder();
 
 			querystring.AppendFormat("CabinClass={0}", query.CabinClass);
@@ -671,7 +674,7 @@ return query_string.ToString();
 
 		private const string constSessionID = "JSESSIONID";
 
-        private const string scriptOpenTag = "<script ";
+        private const string scriptOpenTag = "<script";
 
 		string currenSessionKey;
 		private CookieCollection cc;

@@ -872,11 +872,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             // A cabin class other than the three handled leaves the CABIN value empty.
             if (query.CabinClass == FlightAirplaneCabinClass.Economy)
             {
-                cabinClass = "B";
+                cabinClass = "E";
             }
             if (query.CabinClass == FlightAirplaneCabinClass.Business)
             {
-                cabinClass = "E";
+                cabinClass = "B";
             }
             if (query.CabinClass == FlightAirplaneCabinClass.First)
             {

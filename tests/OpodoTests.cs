@@ -13,6 +13,7 @@ namespace FenriTor.Indexus.Tests {
 		[Fact]
 		public void RoundTripStoresOneItineraryPerReferenceOfTheListPage() {
 			string output = start.Run("Opodo", "FRA", "PMI", "12.05.2008", "16.05.2008");
+			// The start searches economy, and the list page is answered only for CABIN=E.
 			// The airline is the link text before "(", untrimmed: hence two spaces before the number.
 			Assert.Contains("itinerary: out: FRA 12.05.2008 10:30 -> PMI 12.05.2008 12:45 Lufthansa  LH 1234 stops 0; back: PMI 16.05.2008 14:00 -> FRA 16.05.2008 16:15 Lufthansa  LH 1235 stops 0; total: 398,00 EUR", output);
 			// "(1&nbsp;Stopp)" gives two outward segments, read from rows 3-5 and 8-10.

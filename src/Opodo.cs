@@ -318,6 +318,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             if (!removeThis.HasResults && removeThis.MerchantID == this.MerchantId)
                             {
                                 wait.Result.Remove(removeThis);
+                                i--;
                             }
                         }
                     SaveAvailableItemSharedCache(idCache, wait);

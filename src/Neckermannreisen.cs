@@ -294,6 +294,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // Node index outbound maps to XPath position table[outbound + 1], because
                         // XPath positions are 1-based and the first table is skipped. The flight
                         // rows for the same result are in form[outbound].
+                        int itemsCollected = 0;
                         for (int outbound = 1; 
                             outbound < availableFlightsNodes.Count; 
                             outbound++)
@@ -364,9 +365,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 root.SelectNodes(availableFlightsPath);
                             
                             // inbound is a 1-based XPath row position, so it runs up to and
-                            // including Count.
+                            // including Count, until maxItemsToCollect itineraries are cached.
                             for (int inbound = 1; 
-                                inbound <= availableFlights.Count; 
+                                inbound <= availableFlights.Count &&
+                                itemsCollected < maxItemsToCollect; 
                                 inbound++)
                             {
                                 ItineraryResultBase itinerary = 
@@ -1313,6 +1315,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         base.SaveIternaryItemsToCache(
                                             itinerary, this.query,
                                             currenSessionKey);
+                                        itemsCollected++;
                                     }
                                     else
                                         LogError(new Exception("Info: data not added to cache " +

@@ -600,10 +600,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         }
                                         catch (Exception e)
                                         {
-                                            // A failed manual parse is only logged. The row
-                                            // continues with whatever date fromDateTime already
-                                            // holds.
+                                            // A failed manual parse is logged, and the row is
+                                            // skipped together with its paired second row.
                                             LogError(e);
+                                            inbound++;
+                                            continue;
                                         }
                                     }
                                     toDateTime.Time = new Time(
@@ -715,6 +716,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         catch (Exception e)
                                         {
                                             LogError(e);
+                                            continue;
                                         }
                                     }
                                     toDateTime.Time = new Time(
@@ -952,6 +954,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             catch (Exception e)
                                             {
                                                 LogError(e);
+                                                inbound++;
+                                                continue;
                                             }
                                         }
                                         toDateFlight.Time = new Time(
@@ -1054,6 +1058,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             catch (Exception e)
                                             {
                                                 LogError(e);
+                                                continue;
                                             }
                                         }
                                         toDateFlight.Time = new Time(

@@ -318,6 +318,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             if (!removeThis.HasResults && removeThis.MerchantID == this.MerchantId)
                             {
                                 wait.Result.Remove(removeThis);
+                                i--;
                             }
                         }
                     SaveAvailableItemSharedCache(idCache, wait);
@@ -872,11 +873,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             // A cabin class other than the three handled leaves the CABIN value empty.
             if (query.CabinClass == FlightAirplaneCabinClass.Economy)
             {
-                cabinClass = "B";
+                cabinClass = "E";
             }
             if (query.CabinClass == FlightAirplaneCabinClass.Business)
             {
-                cabinClass = "E";
+                cabinClass = "B";
             }
             if (query.CabinClass == FlightAirplaneCabinClass.First)
             {

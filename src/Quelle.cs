@@ -95,6 +95,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 templateSessionID = content.Substring(content.IndexOf("sessionid"));
                 templateSessionID = templateSessionID.Substring(templateSessionID.IndexOf("=") + 2);
                 templateSessionID = templateSessionID.Substring(0, templateSessionID.IndexOf(">") - 1);
+                // baseUrl is a field and keeps an earlier search's list URL when GetItems runs again
+                // on this instance, so the post and the list URL start from the bare path.
+                baseUrl = baseUrl.Split('?')[0];
 
                 // The wizard form must be posted with the session id before the list page is
                 // requested; the list URL below relies on the server having stored this search
@@ -102,9 +105,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 String postContent = this.CreatePostParameters(this.query, templateSessionID);
                 content = webHelper.GetPage(new Uri(baseUrl), postContent);
 
-                // baseUrl is a field, so this append is cumulative: a second call to GetItems on
-                // the same instance would add a second sessionid query onto the already extended
-                // URL.
                 baseUrl = baseUrl + @"?sessionid=" + templateSessionID + @"&cmd=b2cflight.list&";
                 // The list page is read with code page 1252 (Western European) rather than the
                 // helper's default, so umlauts in airline and airport names decode correctly.

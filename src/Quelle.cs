@@ -490,12 +490,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         }
 
         /// <summary>
-        /// Every error is stored with the current search details, so it depends on query being set;
-        /// a call before GetItems assigns query would throw while logging.
+        /// Every error is stored with the current search details once GetItems has assigned query;
+        /// an error before that is stored without them.
         /// </summary>
         public virtual void LogError(Exception ex)
         {
-            base.SaveError(qulifiedName, ex, FormSearchQueryDetails());
+            base.SaveError(qulifiedName, ex, (query == null) ? String.Empty : FormSearchQueryDetails());
         }
 
         public String FormSearchQueryDetails()

@@ -192,7 +192,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     // Each pass handles one offer. topXPathExpression grows by one "/br" per pass,
                     // so offer n is addressed by n extra br steps below the fixed path; offers
                     // must follow this nesting or later passes read the wrong tables.
-                    for (int i = 1; i <= tableList.Count; i++)
+                    for (int i = 1; i <= tableList.Count && i <= maxItemsToCollect; i++)
                     {
                         // Every offer starts with outbound flights; the flag flips to return
                         // flights once a divider row is seen.

@@ -80,7 +80,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         /// </summary>
         private string CreatePostParameters(FenriTor.Indexus.ObjectModel.Branches.Query.AirplaneQuery query, CookieCollection cc)
         {
-            if (this.query == null)
+            if (query == null)
             {
                 throw (new System.ArgumentNullException("An externally visible method dereferences one of its reference arguments without verifying whether that argument is null (Nothing in Visual Basic)."));
             }

@@ -105,6 +105,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 cc.Add(new System.Net.Cookie("jscript", "1", "/", "de.wwte32.com"));
 
                 String content = string.Empty;
+                // baseUrl is a field and keeps an earlier search's query string when GetItems runs
+                // again on this instance, so both pages start from the bare agent.dll URL.
+                baseUrl = baseUrl.Substring(0, baseUrl.IndexOf('?') + 1);
 
                 // This is milliseconds since 1970 taken from the local clock, not UTC. The same
                 // value is sent as zz on the first page and again inside the built query string.

@@ -119,7 +119,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // "gWSDS=" begins, and the end is one character before the first ';' after it.
                 // With "gWSDS='ab12';" this gives "ab12". If the marker or the ';' is missing,
                 // Substring throws and the outer catch only logs it, so no items are extracted.
-                string gwsdsValue = content.Substring(content.IndexOf("gWSDS=") + 7);
+                string gwsdsValue = content.Substring(content.IndexOf("gWSDS=")).Substring(7);
                 gwsdsValue = gwsdsValue.Substring(0, (gwsdsValue.IndexOf(";") - 1));
                 // baseUrl is a field and keeps the appended query string. The same value later
                 // becomes the redirect path of every itinerary, so this must run before

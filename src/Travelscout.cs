@@ -265,8 +265,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         [SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
         String CreateQueryString(AirplaneQuery query, string timeValue, string gwsdsValue)
         {
-            // This checks the field set in GetItems, not the query parameter that is read below.
-            if (this.query == null)
+            if (query == null)
             {
                 throw new ArgumentNullException("An externally visible method dereferences one of its reference arguments without verifying whether that argument is null (Nothing in Visual Basic).");
             }

@@ -291,15 +291,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             stringbuilder1.Append("&");
             // Round trips send only the city fields and leave the airport fields empty. One-way
             // trips send the query values as both airport and city.
-            stringbuilder1.AppendFormat("airp1={0}", (query.TripType == AirplaneTripType.RoundTrip ? "" : query.From));
+            stringbuilder1.AppendFormat("airp1={0}", Uri.EscapeDataString(query.TripType == AirplaneTripType.RoundTrip ? "" : query.From));
             stringbuilder1.Append("&");
-            stringbuilder1.AppendFormat("city1={0}", query.From);
+            stringbuilder1.AppendFormat("city1={0}", Uri.EscapeDataString(query.From));
             stringbuilder1.Append("&");
             stringbuilder1.AppendFormat("pctd1={0}", "");
             stringbuilder1.Append("&");
-            stringbuilder1.AppendFormat("dair1={0}", (query.TripType == AirplaneTripType.RoundTrip ? "" : query.To));
+            stringbuilder1.AppendFormat("dair1={0}", Uri.EscapeDataString(query.TripType == AirplaneTripType.RoundTrip ? "" : query.To));
             stringbuilder1.Append("&");
-            stringbuilder1.AppendFormat("citd1={0}", query.To);
+            stringbuilder1.AppendFormat("citd1={0}", Uri.EscapeDataString(query.To));
             stringbuilder1.Append("&");
             // The month and year are not zero-padded, so March 2007 is sent as "3.2007" after the
             // day part.

@@ -831,11 +831,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             return stringbuilder1.ToString();
         }
         /// <summary>
-        /// Every error is stored with the qualified class name and a summary of the query.
+        /// Every error is stored with the qualified class name and a summary of the query, once
+        /// GetItems has assigned it.
         /// </summary>
         public virtual void LogError(Exception ex)
         {
-            SaveError(qulifiedName, ex, FormSearchQueryDetails());
+            SaveError(qulifiedName, ex, (query == null) ? string.Empty : FormSearchQueryDetails());
         }
         /// <summary>
         /// Returns the query fields as "Name=value" pairs separated by ';'. It reads the query

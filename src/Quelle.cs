@@ -95,6 +95,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 templateSessionID = content.Substring(content.IndexOf("sessionid"));
                 templateSessionID = templateSessionID.Substring(templateSessionID.IndexOf("=") + 2);
                 templateSessionID = templateSessionID.Substring(0, templateSessionID.IndexOf(">") - 1);
+                // baseUrl is a field and keeps an earlier search's list URL when GetItems runs again
+                // on this instance, so the post and the list URL start from the bare path.
+                baseUrl = baseUrl.Split('?')[0];
 
                 // The wizard form must be posted with the session id before the list page is
                 // requested; the list URL below relies on the server having stored this search
@@ -102,9 +105,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 String postContent = this.CreatePostParameters(this.query, templateSessionID);
                 content = webHelper.GetPage(new Uri(baseUrl), postContent);
 
-                // baseUrl is a field, so this append is cumulative: a second call to GetItems on
-                // the same instance would add a second sessionid query onto the already extended
-                // URL.
                 baseUrl = baseUrl + @"?sessionid=" + templateSessionID + @"&cmd=b2cflight.list&";
                 // The list page is read with code page 1252 (Western European) rather than the
                 // helper's default, so umlauts in airline and airport names decode correctly.
@@ -192,7 +192,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     // Each pass handles one offer. topXPathExpression grows by one "/br" per pass,
                     // so offer n is addressed by n extra br steps below the fixed path; offers
                     // must follow this nesting or later passes read the wrong tables.
-                    for (int i = 1; i <= tableList.Count; i++)
+                    for (int i = 1; i <= tableList.Count && i <= maxItemsToCollect; i++)
                     {
                         // Every offer starts with outbound flights; the flag flips to return
                         // flights once a divider row is seen.
@@ -490,12 +490,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         }
 
         /// <summary>
-        /// Every error is stored with the current search details, so it depends on query being set;
-        /// a call before GetItems assigns query would throw while logging.
+        /// Every error is stored with the current search details once GetItems has assigned query;
+        /// an error before that is stored without them.
         /// </summary>
         public virtual void LogError(Exception ex)
         {
-            base.SaveError(qulifiedName, ex, FormSearchQueryDetails());
+            base.SaveError(qulifiedName, ex, (query == null) ? String.Empty : FormSearchQueryDetails());
         }
 
         public String FormSearchQueryDetails()

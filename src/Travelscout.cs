@@ -105,6 +105,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 cc.Add(new System.Net.Cookie("jscript", "1", "/", "de.wwte32.com"));
 
                 String content = string.Empty;
+                // baseUrl is a field and keeps an earlier search's query string when GetItems runs
+                // again on this instance, so both pages start from the bare agent.dll URL.
+                baseUrl = baseUrl.Substring(0, baseUrl.IndexOf('?') + 1);
 
                 // This is milliseconds since 1970 taken from the local clock, not UTC. The same
                 // value is sent as zz on the first page and again inside the built query string.
@@ -116,7 +119,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // "gWSDS=" begins, and the end is one character before the first ';' after it.
                 // With "gWSDS='ab12';" this gives "ab12". If the marker or the ';' is missing,
                 // Substring throws and the outer catch only logs it, so no items are extracted.
-                string gwsdsValue = content.Substring(content.IndexOf("gWSDS=") + 7);
+                string gwsdsValue = content.Substring(content.IndexOf("gWSDS=")).Substring(7);
                 gwsdsValue = gwsdsValue.Substring(0, (gwsdsValue.IndexOf(";") - 1));
                 // baseUrl is a field and keeps the appended query string. The same value later
                 // becomes the redirect path of every itinerary, so this must run before
@@ -262,8 +265,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         [SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
         String CreateQueryString(AirplaneQuery query, string timeValue, string gwsdsValue)
         {
-            // This checks the field set in GetItems, not the query parameter that is read below.
-            if (this.query == null)
+            if (query == null)
             {
                 throw new ArgumentNullException("An externally visible method dereferences one of its reference arguments without verifying whether that argument is null (Nothing in Visual Basic).");
             }
@@ -289,15 +291,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             stringbuilder1.Append("&");
             // Round trips send only the city fields and leave the airport fields empty. One-way
             // trips send the query values as both airport and city.
-            stringbuilder1.AppendFormat("airp1={0}", (query.TripType == AirplaneTripType.RoundTrip ? "" : query.From));
+            stringbuilder1.AppendFormat("airp1={0}", Uri.EscapeDataString(query.TripType == AirplaneTripType.RoundTrip ? "" : query.From));
             stringbuilder1.Append("&");
-            stringbuilder1.AppendFormat("city1={0}", query.From);
+            stringbuilder1.AppendFormat("city1={0}", Uri.EscapeDataString(query.From));
             stringbuilder1.Append("&");
             stringbuilder1.AppendFormat("pctd1={0}", "");
             stringbuilder1.Append("&");
-            stringbuilder1.AppendFormat("dair1={0}", (query.TripType == AirplaneTripType.RoundTrip ? "" : query.To));
+            stringbuilder1.AppendFormat("dair1={0}", Uri.EscapeDataString(query.TripType == AirplaneTripType.RoundTrip ? "" : query.To));
             stringbuilder1.Append("&");
-            stringbuilder1.AppendFormat("citd1={0}", query.To);
+            stringbuilder1.AppendFormat("citd1={0}", Uri.EscapeDataString(query.To));
             stringbuilder1.Append("&");
             // The month and year are not zero-padded, so March 2007 is sent as "3.2007" after the
             // day part.

@@ -130,9 +130,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // Replaces the empty collection created on the line above; CreateQueryString reads
                 // this.cc, so the session must be fetched before the query string is built.
                 cc = webHelper.GetSession(url);
-                // Overwrites the base address with the full search URL, so a second call on the
-                // same instance would append a new query onto the previous one.
-                baseUrl = CreateQueryString(this.query, cc);
+                // The full search URL is kept apart from the base address, so a second call on the
+                // same instance builds its query on the base address again.
+                string searchUrl = CreateQueryString(this.query, cc);
 
                 bool isWaiting = true;
                 string content = String.Empty;
@@ -144,10 +144,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // because this website nedd 2 times page navigatation.
                 do
                 {
-                    // Each pass fetches baseUrl with the same cookie collection, so the session
+                    // Each pass fetches searchUrl with the same cookie collection, so the session
                     // cookie set by GetSession carries through the holding pages to the result
                     // page.
-                    content = webHelper.ConvertToXHtml(webHelper.GetPage(new Uri(baseUrl), string.Empty, cc));
+                    content = webHelper.ConvertToXHtml(webHelper.GetPage(new Uri(searchUrl), string.Empty, cc));
 
                     #region Nedstat monitor
 
@@ -174,10 +174,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     if (isWaiting)
                     {
                         flag = 1;
-                        // baseUrl is assigned with the next page navigation link.
-                        baseUrl = WaitingPage(content, "/html/body/meta/meta");
+                        // searchUrl is assigned with the next page navigation link.
+                        searchUrl = WaitingPage(content, "/html/body/meta/meta");
                         //check is it ok?
-                        isWaiting = (baseUrl.Length == 0) ? false : true;
+                        isWaiting = (searchUrl.Length == 0) ? false : true;
                     }
 
                     if (isWaiting)

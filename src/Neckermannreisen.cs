@@ -118,6 +118,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 webHelper = new WebHelper();
 
                 // GET SESSION ID
+                // uri is a field and keeps an earlier search's URL when GetItems runs again on
+                // this instance, so the session is asked from the bare page.
+                uri = uri.Split(';')[0];
                 string content = string.Empty;
                 content = webHelper.GetPage(new Uri(uri), "");
 

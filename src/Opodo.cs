@@ -121,9 +121,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 Thread.Sleep(2000);
 
                 string query_args = CreateQueryString(this.query);
-                // The query string is appended to the field itself, so a second call on the same
-                // instance adds it again.
-                this.baseUrl += query_args;
+                // The field keeps the search URL for the redirect path; the query string replaces
+                // the one of an earlier call on this instance.
+                this.baseUrl = this.baseUrl.Substring(0, this.baseUrl.IndexOf('?') + 1) + query_args;
 
                 string pageContent = string.Empty;
 

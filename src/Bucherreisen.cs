@@ -481,9 +481,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
                                     arrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
                                 }
-                                // Only hours, minutes and seconds are kept, so any duration of a
-                                // day or more would lose its day part.
-                                flyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
+                                // The hours are counted in whole, so the whole day of equal times
+                                // is kept as 24:00.
+                                flyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
                                 flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 flightsString += "/*";
@@ -539,7 +539,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
                                     arrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
                                 }
-                                flyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
+                                flyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
                                 flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 flightsString += "/td[1]/table/tr/*";
@@ -655,7 +655,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
                                         returnArrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
                                     }
-                                    returnFlyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
+                                    returnFlyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
                                     flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     flightsString += "/*";
@@ -708,7 +708,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         timeSpan = new TimeSpan(24, 0, 0) - time1 + time2;
                                         returnArrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.AddDays(1));
                                     }
-                                    returnFlyTime.Time = new Time(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
+                                    returnFlyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
                                     flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     flightsString += "/td[3]/table/tr/*";

@@ -483,8 +483,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // the flight is taken to cross midnight, so the span runs from
                             // departure to the end of the day and on to arrival. For example,
                             // 22:30 out and 01:15 in gives 24:00 - 22:30 + 01:15 = 2 h 45 min.
-                            // Only clock times are compared, so the result is at most one day.
-                            // Such an arrival is the next day.
+                            // Only clock times are compared, so the result is at most one day,
+                            // kept as 24:00 for equal times. Such an arrival is the next day.
                             if (arrv > Dept) timeTotal = arrv - Dept;
                             else
                             {
@@ -493,7 +493,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             }
 
                             DateTime duration = new DateTime();
-                            duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);
+                            duration.Time = new Time((int)timeTotal.TotalHours, timeTotal.Minutes);
 
                             Flight fl = new Flight();
                             fl.FlightInformation = new FlightInformation();
@@ -648,7 +648,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             }
 
                             DateTime duration = new DateTime();
-                            duration.Time = new Time(timeTotal.Hours, timeTotal.Minutes);
+                            duration.Time = new Time((int)timeTotal.TotalHours, timeTotal.Minutes);
 
                             Flight flightBack = new Flight();
                             flightBack.FlightInformation = new FlightInformation();

@@ -437,14 +437,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 							amount = amount.Trim();
 							// The last two whitespace tokens are taken as currency and amount. An
-							// amount with only one token sets no total, and the itinerary is logged below.
+							// amount of one token (EUR299,00) is read whole; an empty one sets no
+							// total, and the itinerary is logged below.
 							string[] _arr = amount.Split();
-							if(_arr.Length > 1)
+							if(amount.Length > 0)
 							{
-								string currency = _arr[_arr.Length - 2].Trim();
+								string currency = _arr.Length > 1 ? _arr[_arr.Length - 2].Trim() : string.Empty;
 								string fare = _arr[_arr.Length - 1].Trim();
 
-								// ParseCurrency is expected to return a currency and an amount
+								// ParseCurrency is expected to return an amount and a currency
 								// separated by a space. The two parts become the Currency
 								// arguments in that order.
 								string curr_1 = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(currency + fare);

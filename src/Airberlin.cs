@@ -267,7 +267,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // If arrival is not later than departure, the flight is taken to cross
                         // midnight and lands on the next day (into the next month or year where
                         // needed). For example, departing 22:30 and arriving 01:15 gives 24:00
-                        // − 22:30 + 01:15 = 2:45. Equal times give a whole day, kept as 0:00.
+                        // − 22:30 + 01:15 = 2:45. Equal times give a whole day, kept as 24:00.
                         if (arrivalTimeSpanD > departureTimeSpanD)
                             addTimeD = arrivalTimeSpanD - departureTimeSpanD;
                         else
@@ -276,9 +276,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             arrivalTimeDepature.Date = new Indexus.ObjectModel.Basic.DateTime.Date(new System.DateTime(departureTimeDepature.Date.Year, departureTimeDepature.Date.Month, departureTimeDepature.Date.Day).AddDays(1));
                         }
                         Indexus.ObjectModel.Basic.DateTime.DateTime FlyTimeD = new Indexus.ObjectModel.Basic.DateTime.DateTime();
-                        // Only Hours and Minutes are kept. Seconds and any whole days in the span
-                        // are dropped.
-                        FlyTimeD.Time = new Indexus.ObjectModel.Basic.DateTime.Time(addTimeD.Hours, addTimeD.Minutes);
+                        // The whole hours and the minutes are kept; seconds are dropped.
+                        FlyTimeD.Time = new Indexus.ObjectModel.Basic.DateTime.Time((int)addTimeD.TotalHours, addTimeD.Minutes);
 
                         int AddNoOfStopsD = 0;
                         string addNoOfStopsD = string.Format("/table/tr[{0}]/td[12]/text()", i);
@@ -367,7 +366,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             }
 
                             Indexus.ObjectModel.Basic.DateTime.DateTime FlyTimeR = new Indexus.ObjectModel.Basic.DateTime.DateTime();
-                            FlyTimeR.Time = new Indexus.ObjectModel.Basic.DateTime.Time(addTimeR.Hours, addTimeR.Minutes);
+                            FlyTimeR.Time = new Indexus.ObjectModel.Basic.DateTime.Time((int)addTimeR.TotalHours, addTimeR.Minutes);
 
                             int AddNoOfStopsR = 0;
                             string addNoOfStopsR = string.Format("/table/tr[{0}]/td[12]/text()", i);
@@ -501,7 +500,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         arrivalTimeDepature.Date = new Indexus.ObjectModel.Basic.DateTime.Date(new System.DateTime(departureTimeDepature.Date.Year, departureTimeDepature.Date.Month, departureTimeDepature.Date.Day).AddDays(1));
                     }
                     Indexus.ObjectModel.Basic.DateTime.DateTime FlyTimeD = new Indexus.ObjectModel.Basic.DateTime.DateTime();
-                    FlyTimeD.Time = new Indexus.ObjectModel.Basic.DateTime.Time(addTimeD.Hours, addTimeD.Minutes);
+                    FlyTimeD.Time = new Indexus.ObjectModel.Basic.DateTime.Time((int)addTimeD.TotalHours, addTimeD.Minutes);
 
                     int AddNoOfStopsD = 0;
                     string addNoOfStopsD = string.Format("/table/tr[{0}]/td[12]/text()", i);

@@ -638,15 +638,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     else
                                     {
                                         // Overnight flight: 23:00 to 05:00 gives 24:00 − 23:00 +
-                                        // 05:00 = 6:00, and the arrival is on the next day. The
-                                        // time is taken as under 24 hours, because only the Hours,
-                                        // Minutes and Seconds parts go into timeEnroute.
+                                        // 05:00 = 6:00, and the arrival is on the next day. Equal
+                                        // times give a whole day, kept as 24:00.
                                         timeOfManualFlightTime = new TimeSpan(24, 0, 0) - fromTime + toTime;
                                         toDateTime.Date = new Date(tempDate.AddDays(1));
                                     }
 
                                     // parse data
-                                    timeEnroute.Time = new Time(timeOfManualFlightTime.Hours, timeOfManualFlightTime.Minutes,
+                                    timeEnroute.Time = new Time((int)timeOfManualFlightTime.TotalHours, timeOfManualFlightTime.Minutes,
                                         timeOfManualFlightTime.Seconds);
 
 
@@ -751,7 +750,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     }
 
                                     // parse data
-                                    timeEnroute.Time = new Time(timeOfManualFlightTime.Hours, timeOfManualFlightTime.Minutes,
+                                    timeEnroute.Time = new Time((int)timeOfManualFlightTime.TotalHours, timeOfManualFlightTime.Minutes,
                                         timeOfManualFlightTime.Seconds);
 
 
@@ -990,7 +989,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         }
 
                                         // parse data
-                                        timeEnroute.Time = new Time(timeOfManualFlightTime.Hours, timeOfManualFlightTime.Minutes,
+                                        timeEnroute.Time = new Time((int)timeOfManualFlightTime.TotalHours, timeOfManualFlightTime.Minutes,
                                             timeOfManualFlightTime.Seconds);
 
                                         // create details xpath for inbound
@@ -1093,7 +1092,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         }
 
                                         // parse data
-                                        timeEnroute.Time = new Time(timeOfManualFlightTime.Hours, timeOfManualFlightTime.Minutes,
+                                        timeEnroute.Time = new Time((int)timeOfManualFlightTime.TotalHours, timeOfManualFlightTime.Minutes,
                                             timeOfManualFlightTime.Seconds);
 
                                         // create details xpath for inbound

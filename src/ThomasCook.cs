@@ -438,7 +438,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 else
                                     timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
-                                outboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
+                                outboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time((int)timeDifference.TotalHours, timeDifference.Minutes, timeDifference.Seconds);
 
                                 numeru = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
                                 numeru = numeru + "/*";
@@ -488,7 +488,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 else
                                     timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
-                                outboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
+                                outboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time((int)timeDifference.TotalHours, timeDifference.Minutes, timeDifference.Seconds);
 
                                 numeru = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
                                 numeru = numeru + "/td[1]/table/tr/*";
@@ -609,7 +609,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     else
                                         timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
-                                    inboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
+                                    inboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time((int)timeDifference.TotalHours, timeDifference.Minutes, timeDifference.Seconds);
                                     
                                     numeru = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
                                     numeru = numeru + "/*";
@@ -655,7 +655,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     else
                                         timeDifference = new TimeSpan(24, 0, 0) - ts1 + ts2;
 
-                                    inboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time(timeDifference.Hours, timeDifference.Minutes, timeDifference.Seconds);
+                                    inboundFlyingTime.Time = new Indexus.ObjectModel.Basic.DateTime.Time((int)timeDifference.TotalHours, timeDifference.Minutes, timeDifference.Seconds);
 
                                     numeru = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
                                     numeru = numeru + "/td[3]/table/tr/*";

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace FenriTor.Indexus.Tests {
 	/// <summary>
-	/// WebHelper.ConvertToXHtml: the rules of issue 3, then the page sketches of the notes read
-	/// with the loaders' own XPaths.
+	/// WebHelper.ConvertToXHtml: its rules, then page shapes of the merchants read with the
+	/// loaders' own XPaths.
 	/// </summary>
 	public class ConvertToXHtmlTests {
 		private static string Convert(string content) {

@@ -220,7 +220,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             currenSessionKey, query.Id.ToString(), string.Empty
                             );
                         SearchItemCache itemsCache = 
-                            (SearchItemCache)
                             base.GetAvailableItemToMemCached(strCacheKey);
 
                         if (itemsCache != null && itemsCache.Result != null &&
@@ -231,7 +230,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             for (int i = 0; i < itemsCache.Result.Count; i++)
                             {
                                 ItineraryResultBase item = 
-                                    (ItineraryResultBase)itemsCache.Result[i];
+                                    itemsCache.Result[i];
                                 if (!(item.HasResults) &&
                                     item.MerchantID == MerchantId)
                                 {

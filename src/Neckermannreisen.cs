@@ -1286,8 +1286,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         string amount =
                                             strFlightFareOutbound.Split(
                                             " ".ToCharArray())[1].Trim();
-                                        amount = String.Concat("", 
-                                            amount.Substring(0));
                                         string[] strFareSplit = 
                                             CurrencyHelper.ParseCurrency(
                                             currency + amount).Split(" ".ToCharArray());

@@ -523,7 +523,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 string strDepartureTime = string.Empty;
                                 string strArrivalTime = string.Empty;
 
-                                string strflightTime = string.Empty;
+                                string strFlightNumbers = string.Empty;
 
                                 TimeSpan timeOfManualFlightTime;
 
@@ -649,18 +649,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                                     // create details xpath for outbound
-                                    strflightTime = String.Format(
+                                    strFlightNumbers = String.Format(
                                         availableFlightsPath
                                         .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                    strflightTime = strflightTime + "/*";
+                                    strFlightNumbers = strFlightNumbers + "/*";
 
-                                    XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                    XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                     // The third child cell of the row holds the flight numbers. A
                                     // row with fewer children gives null here, and InnerText then
                                     // throws.
                                     XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
 
-                                    strflightTime = flightRouteElementList.InnerText.Trim();
+                                    strFlightNumbers = flightRouteElementList.InnerText.Trim();
 
 
                                 }
@@ -754,15 +754,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                                     // create details xpath for outbound
-                                    strflightTime = String.Format(
+                                    strFlightNumbers = String.Format(
                                         availableFlightsPath
                                         .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                    strflightTime = strflightTime + "/td[1]/table/tr/*";
+                                    strFlightNumbers = strFlightNumbers + "/td[1]/table/tr/*";
 
-                                    XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                    XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                     XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
 
-                                    strflightTime = flightRouteElementList.InnerText.Trim();
+                                    strFlightNumbers = flightRouteElementList.InnerText.Trim();
                                 }
                                 
                                 
@@ -776,7 +776,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // example, "LT 100, LT 200" gives 1 stop, and a single flight
                                 // gives 0.
                                 FlightTo.FlightInformation.AddNoOfStops = 
-                                    strflightTime.Split(
+                                    strFlightNumbers.Split(
                                     ",".ToCharArray()).Length - 1;
                                 FlightTo.FlightInformation.AddFlyTime = 
                                     timeEnroute.Time;
@@ -784,7 +784,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     fromDateTime;
                                 FlightTo.FlightInformation.ArrivalDateTime = 
                                     toDateTime;
-                                FlightTo.NumberNum = strflightTime;
+                                FlightTo.NumberNum = strFlightNumbers;
 
                                 itinerary.FareDestinationTo.Add(FlightTo);
 
@@ -992,15 +992,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             timeOfManualFlightTime.Seconds);
 
                                         // create details xpath for inbound
-                                        strflightTime = String.Format(
+                                        strFlightNumbers = String.Format(
                                             availableFlightsPath
                                             .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                        strflightTime = strflightTime + "/*";
+                                        strFlightNumbers = strFlightNumbers + "/*";
 
-                                        XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                        XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                         XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
 
-                                        strflightTime = flightRouteElementList.InnerText.Trim();
+                                        strFlightNumbers = flightRouteElementList.InnerText.Trim();
                                     }
                                     else
                                     {
@@ -1095,17 +1095,17 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             timeOfManualFlightTime.Seconds);
 
                                         // create details xpath for inbound
-                                        strflightTime = String.Format(
+                                        strFlightNumbers = String.Format(
                                             availableFlightsPath
                                             .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                        strflightTime = strflightTime + "/td[3]/table/tr/*";
+                                        strFlightNumbers = strFlightNumbers + "/td[3]/table/tr/*";
 
-                                        XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                        XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                         // In the standard return layout the flight numbers are the
                                         // second child cell, not the third.
                                         XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(1);
 
-                                        strflightTime = flightRouteElementList.InnerText.Trim();
+                                        strFlightNumbers = flightRouteElementList.InnerText.Trim();
                                         
                                         
                                     }
@@ -1117,7 +1117,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     FlightFrom.FlightInformation.ArrivalAt = 
                                         flightLocationTo;
                                     FlightFrom.FlightInformation.AddNoOfStops = 
-                                        strflightTime.Split(
+                                        strFlightNumbers.Split(
                                         ",".ToCharArray()).Length - 1;
                                     FlightFrom.FlightInformation.AddFlyTime = 
                                         timeEnroute.Time;
@@ -1125,7 +1125,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         fromDateFlight;
                                     FlightFrom.FlightInformation.ArrivalDateTime = 
                                         toDateFlight;
-                                    FlightFrom.NumberNum = strflightTime;
+                                    FlightFrom.NumberNum = strFlightNumbers;
 
                                     // The return flight is added before the fare is parsed. A
                                     // failed fare leaves FareAmountTotal null, and the itinerary

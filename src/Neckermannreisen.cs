@@ -1232,19 +1232,19 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // calculate fareComponents
                                         itinerary.FareComponent =
                                             new FareComponent();
-                                        string strCurrency =
+                                        string strFlightFare =
                                             String.Format(
                                             availableFlightsPath.Replace(
                                             "@class='flightResultIteratorRow'",
                                             "{0}"), inbound);
-                                        strCurrency = strCurrency +
+                                        strFlightFare = strFlightFare +
                                             "/td[3]/table/tr/td[4]/text()";
-                                        strCurrency = 
+                                        strFlightFare = 
                                             xPath.RunXPathExpressionText(dom, 
-                                            strCurrency, false);
+                                            strFlightFare, false);
                                         
                                         string[] strFareSplit = 
-                                            CurrencyHelper.ParseCurrency(strCurrency
+                                            CurrencyHelper.ParseCurrency(strFlightFare
                                             ).Split(" ".ToCharArray());
                                         if (strFareSplit.Length == 2)
                                         {

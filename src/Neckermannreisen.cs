@@ -293,13 +293,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         }
 
 
-                        // Node index outbound maps to XPath position table[outbound + 1], because
+                        // Node index resultIndex maps to XPath position table[resultIndex + 1], because
                         // XPath positions are 1-based and the first table is skipped. The flight
-                        // rows for the same result are in form[outbound].
+                        // rows for the same result are in form[resultIndex].
                         int itemsCollected = 0;
-                        for (int outbound = 1; 
-                            outbound < availableFlightsNodes.Count; 
-                            outbound++)
+                        for (int resultIndex = 1; 
+                            resultIndex < availableFlightsNodes.Count; 
+                            resultIndex++)
                         {
                             string airline = string.Empty;
                             // PARSING FOR AIRLINE
@@ -307,7 +307,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 "/html/body/table/tr/td/table/tr/td/table" +
                                 "/tr/td/div/link/div/table/tr/td/table/tr" +
                                 "/td/div/table[{0}]/tbody/tr/td/img", 
-                                outbound + 1);
+                                resultIndex + 1);
                             XmlNodeList airlineImgs = root.SelectNodes(airlineXPath);
 
                             if (airlineImgs.Count == 1)
@@ -330,7 +330,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     "/tr/td/div/link/div/table/tr/td/table/tr" +
                                     "/td/div/table[{0}]/tbody/tr/td/span" +
                                     "/text()", 
-                                    outbound + 1);
+                                    resultIndex + 1);
                                 // Falls back to the span text when there is not exactly one logo
                                 // image. That text is used as the airline as it stands.
                                 airline = xPath.RunXPathExpressionText(dom, 
@@ -353,7 +353,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     "/table/tr/td/div/link/div/table" +
                                     "/tr/td/table/tr/td/div/form[{0}]" +
                                     "/table/tbody/tr[1]/td[1]/table" +
-                                    "/tr[@class='flightResultIteratorRow']", outbound);
+                                    "/tr[@class='flightResultIteratorRow']", resultIndex);
                             else
                                 availableFlightsPath = String.Format(
                                     "/html/body/table/tr/td/table/tr/td" +
@@ -361,17 +361,17 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     "/tr/td/table/tr/td/div/form[{0}]" +
                                     "/table/tbody/tr" +
                                     "[@class='flightResultIteratorRow']", 
-                                    outbound);
+                                    resultIndex);
 
                             XmlNodeList availableFlights = 
                                 root.SelectNodes(availableFlightsPath);
                             
-                            // inbound is a 1-based XPath row position, so it runs up to and
+                            // rowIndex is a 1-based XPath row position, so it runs up to and
                             // including Count, until maxItemsToCollect itineraries are cached.
-                            for (int inbound = 1; 
-                                inbound <= availableFlights.Count &&
+                            for (int rowIndex = 1; 
+                                rowIndex <= availableFlights.Count &&
                                 itemsCollected < maxItemsToCollect; 
-                                inbound++)
+                                rowIndex++)
                             {
                                 ItineraryResultBase itinerary = 
                                     new ItineraryResultBase();
@@ -405,7 +405,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/div/form[{0}]/table/tbody/tr[1]" +
                                             "/td[1]/table/tr[@class=" +
                                             "'flightResultIteratorRow']", 
-                                            outbound);
+                                            resultIndex);
 
                                         // Replacing the class predicate with "{0}" turns the row
                                         // filter into a positional index, tr[n]. In this layout
@@ -413,7 +413,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         fligtFrom = String.Format(
                                             availableFlightsPath.Replace(
                                                 "@class='flightResultIteratorRow'", 
-                                                "{0}"), inbound + 1);
+                                                "{0}"), rowIndex + 1);
                                         fligtFrom = fligtFrom + "/td[2]/text()";
                                     }
                                     else
@@ -424,12 +424,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/tr/td/table/tr/td/div/form[{0}]" +
                                             "/table/tbody/tr" +
                                             "[@class='flightResultIteratorRow']", 
-                                            outbound);
+                                            resultIndex);
 
                                         fligtFrom = String.Format(
                                             availableFlightsPath.Replace(
                                                 "@class='flightResultIteratorRow'", 
-                                                "{0}"), inbound);
+                                                "{0}"), rowIndex);
                                         fligtFrom = 
                                             fligtFrom + "/td[1]/table/tr/td[2]/br/text()";
                                     }
@@ -446,7 +446,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     flightLocations = String.Format(
                                         availableFlightsPath.Replace(
                                         "@class='flightResultIteratorRow'", "{0}"), 
-                                        inbound);
+                                        rowIndex);
                                     flightLocations = flightLocations + 
                                         "/td[1]/table/tr[2]/td[2]/text()";
                                     flightLocations = xPath.RunXPathExpressionText(dom, 
@@ -542,7 +542,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         availableFlightsPath
                                             .Replace("@class='flightResultIteratorRow'"
                                             , "{0}")
-                                        , inbound);
+                                        , rowIndex);
                                     strDepartureArrivalDateTime =
                                         strDepartureArrivalDateTime + "/td[2]/text()";
                                     strDepartureArrivalDateTime =
@@ -605,7 +605,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             // A failed manual parse is logged, and the row is
                                             // skipped together with its paired second row.
                                             LogError(e);
-                                            inbound++;
+                                            rowIndex++;
                                             continue;
                                         }
                                     }
@@ -651,7 +651,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // create details xpath for outbound
                                     strFlightNumbers = String.Format(
                                         availableFlightsPath
-                                        .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
+                                        .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
                                     strFlightNumbers = strFlightNumbers + "/*";
 
                                     XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
@@ -669,7 +669,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     strDepartureArrivalDateTime = String.Format(
                                         availableFlightsPath
                                             .Replace("@class='flightResultIteratorRow'", "{0}")
-                                        , inbound);
+                                        , rowIndex);
                                     strDepartureArrivalDateTime =
                                         strDepartureArrivalDateTime + "/td[1]/table/tr/td[2]/text()";
                                     strDepartureArrivalDateTime =
@@ -756,7 +756,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // create details xpath for outbound
                                     strFlightNumbers = String.Format(
                                         availableFlightsPath
-                                        .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
+                                        .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
                                     strFlightNumbers = strFlightNumbers + "/td[1]/table/tr/*";
 
                                     XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
@@ -805,21 +805,21 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         "/td/table/tr/td/div/form[{0}]/table" +
                                         "/tbody/tr[1]/td[3]/table/tr" +
                                         "[@class='flightResultIteratorRow']", 
-                                        outbound);
+                                        resultIndex);
                                     }
 
                                     // extract return departure location
                                     if (airline == "ltu" || airline == "airberlin")
                                     {
                                         // As with the outbound part, the return location is read
-                                        // from the next row, inbound + 1.
+                                        // from the next row, rowIndex + 1.
                                         flightLocationFrom = 
                                             String.Format(
                                             availableFlightsPath
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'",
                                                 "{0}")
-                                            , inbound + 1);
+                                            , rowIndex + 1);
 
                                         flightLocationFrom = 
                                             flightLocationFrom + "/td[2]/text()";
@@ -831,7 +831,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             availableFlightsPath
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'", 
-                                                "{0}"), inbound);
+                                                "{0}"), rowIndex);
                                         flightLocationFrom = 
                                             flightLocationFrom + 
                                             "/td[3]/table/tr/td[1]/br/text()";
@@ -902,7 +902,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'",
                                                 "{0}")
-                                            , inbound);
+                                            , rowIndex);
                                         strDepartureArrivalDateTime =
                                             strDepartureArrivalDateTime + "/td[2]/text()";
                                         strDepartureArrivalDateTime =
@@ -914,7 +914,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             // For ltu and airberlin a return entry takes two rows.
                                             // The extra step together with the loop increment
                                             // moves past both rows.
-                                            inbound++;
+                                            rowIndex++;
                                             continue;
                                         }
 
@@ -955,7 +955,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             catch (Exception e)
                                             {
                                                 LogError(e);
-                                                inbound++;
+                                                rowIndex++;
                                                 continue;
                                             }
                                         }
@@ -994,7 +994,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // create details xpath for inbound
                                         strFlightNumbers = String.Format(
                                             availableFlightsPath
-                                            .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
+                                            .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
                                         strFlightNumbers = strFlightNumbers + "/*";
 
                                         XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
@@ -1011,7 +1011,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'",
                                                 "{0}")
-                                            , inbound);
+                                            , rowIndex);
                                         strDepartureArrivalDateTime =
                                             strDepartureArrivalDateTime + "/td[3]/table/tr/td[1]/text()";
                                         strDepartureArrivalDateTime =
@@ -1097,7 +1097,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // create details xpath for inbound
                                         strFlightNumbers = String.Format(
                                             availableFlightsPath
-                                            .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
+                                            .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
                                         strFlightNumbers = strFlightNumbers + "/td[3]/table/tr/*";
 
                                         XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
@@ -1149,7 +1149,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/form[{0}]/table/tbody/tr/td[1]" +
                                             "/table/tr[{1}]" +
                                             "/td[5]/text()", 
-                                            outbound, inbound);
+                                            resultIndex, rowIndex);
 
                                         strFlightFareOutbound = xPath.RunXPathExpressionText(dom,
                                             strFlightFareOutbound, 
@@ -1181,7 +1181,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/table/tr/td/table/tr/td/div" +
                                             "/form[{0}]/table/tbody/tr/td[3]" +
                                             "/table/tr[{1}]/td[5]/text()", 
-                                            outbound, inbound);
+                                            resultIndex, rowIndex);
                                         
                                         strFlightFareReturn = 
                                             xPath.RunXPathExpressionText(dom, 
@@ -1225,7 +1225,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                         // Consumes the paired second row of the ltu/airberlin
                                         // layout, so the next loop pass starts at a new entry.
-                                        inbound++;
+                                        rowIndex++;
                                     }
                                     else
                                     {
@@ -1236,7 +1236,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             String.Format(
                                             availableFlightsPath.Replace(
                                             "@class='flightResultIteratorRow'",
-                                            "{0}"), inbound);
+                                            "{0}"), rowIndex);
                                         strFlightFare = strFlightFare +
                                             "/td[3]/table/tr/td[4]/text()";
                                         strFlightFare = 
@@ -1263,7 +1263,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         String.Format(availableFlightsPath
                                         .Replace(
                                         "@class='flightResultIteratorRow'", "{0}"),
-                                        inbound);
+                                        rowIndex);
                                     strFlightFareOutbound =
                                         strFlightFareOutbound + 
                                         "/td[1]/table/tr/td[5]/text()";

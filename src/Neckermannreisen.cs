@@ -220,7 +220,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             currenSessionKey, query.Id.ToString(), string.Empty
                             );
                         SearchItemCache itemsCache = 
-                            (SearchItemCache)
                             base.GetAvailableItemToMemCached(strCacheKey);
 
                         if (itemsCache != null && itemsCache.Result != null &&
@@ -231,7 +230,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             for (int i = 0; i < itemsCache.Result.Count; i++)
                             {
                                 ItineraryResultBase item = 
-                                    (ItineraryResultBase)itemsCache.Result[i];
+                                    itemsCache.Result[i];
                                 if (!(item.HasResults) &&
                                     item.MerchantID == MerchantId)
                                 {
@@ -294,13 +293,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         }
 
 
-                        // Node index outbound maps to XPath position table[outbound + 1], because
+                        // Node index resultIndex maps to XPath position table[resultIndex + 1], because
                         // XPath positions are 1-based and the first table is skipped. The flight
-                        // rows for the same result are in form[outbound].
+                        // rows for the same result are in form[resultIndex].
                         int itemsCollected = 0;
-                        for (int outbound = 1; 
-                            outbound < availableFlightsNodes.Count; 
-                            outbound++)
+                        for (int resultIndex = 1; 
+                            resultIndex < availableFlightsNodes.Count; 
+                            resultIndex++)
                         {
                             string airline = string.Empty;
                             // PARSING FOR AIRLINE
@@ -308,7 +307,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 "/html/body/table/tr/td/table/tr/td/table" +
                                 "/tr/td/div/link/div/table/tr/td/table/tr" +
                                 "/td/div/table[{0}]/tbody/tr/td/img", 
-                                outbound + 1);
+                                resultIndex + 1);
                             XmlNodeList airlineImgs = root.SelectNodes(airlineXPath);
 
                             if (airlineImgs.Count == 1)
@@ -331,7 +330,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     "/tr/td/div/link/div/table/tr/td/table/tr" +
                                     "/td/div/table[{0}]/tbody/tr/td/span" +
                                     "/text()", 
-                                    outbound + 1);
+                                    resultIndex + 1);
                                 // Falls back to the span text when there is not exactly one logo
                                 // image. That text is used as the airline as it stands.
                                 airline = xPath.RunXPathExpressionText(dom, 
@@ -354,7 +353,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     "/table/tr/td/div/link/div/table" +
                                     "/tr/td/table/tr/td/div/form[{0}]" +
                                     "/table/tbody/tr[1]/td[1]/table" +
-                                    "/tr[@class='flightResultIteratorRow']", outbound);
+                                    "/tr[@class='flightResultIteratorRow']", resultIndex);
                             else
                                 availableFlightsPath = String.Format(
                                     "/html/body/table/tr/td/table/tr/td" +
@@ -362,17 +361,17 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     "/tr/td/table/tr/td/div/form[{0}]" +
                                     "/table/tbody/tr" +
                                     "[@class='flightResultIteratorRow']", 
-                                    outbound);
+                                    resultIndex);
 
                             XmlNodeList availableFlights = 
                                 root.SelectNodes(availableFlightsPath);
                             
-                            // inbound is a 1-based XPath row position, so it runs up to and
+                            // rowIndex is a 1-based XPath row position, so it runs up to and
                             // including Count, until maxItemsToCollect itineraries are cached.
-                            for (int inbound = 1; 
-                                inbound <= availableFlights.Count &&
+                            for (int rowIndex = 1; 
+                                rowIndex <= availableFlights.Count &&
                                 itemsCollected < maxItemsToCollect; 
-                                inbound++)
+                                rowIndex++)
                             {
                                 ItineraryResultBase itinerary = 
                                     new ItineraryResultBase();
@@ -406,7 +405,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/div/form[{0}]/table/tbody/tr[1]" +
                                             "/td[1]/table/tr[@class=" +
                                             "'flightResultIteratorRow']", 
-                                            outbound);
+                                            resultIndex);
 
                                         // Replacing the class predicate with "{0}" turns the row
                                         // filter into a positional index, tr[n]. In this layout
@@ -414,7 +413,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         fligtFrom = String.Format(
                                             availableFlightsPath.Replace(
                                                 "@class='flightResultIteratorRow'", 
-                                                "{0}"), inbound + 1);
+                                                "{0}"), rowIndex + 1);
                                         fligtFrom = fligtFrom + "/td[2]/text()";
                                     }
                                     else
@@ -425,12 +424,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/tr/td/table/tr/td/div/form[{0}]" +
                                             "/table/tbody/tr" +
                                             "[@class='flightResultIteratorRow']", 
-                                            outbound);
+                                            resultIndex);
 
                                         fligtFrom = String.Format(
                                             availableFlightsPath.Replace(
                                                 "@class='flightResultIteratorRow'", 
-                                                "{0}"), inbound);
+                                                "{0}"), rowIndex);
                                         fligtFrom = 
                                             fligtFrom + "/td[1]/table/tr/td[2]/br/text()";
                                     }
@@ -447,7 +446,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     flightLocations = String.Format(
                                         availableFlightsPath.Replace(
                                         "@class='flightResultIteratorRow'", "{0}"), 
-                                        inbound);
+                                        rowIndex);
                                     flightLocations = flightLocations + 
                                         "/td[1]/table/tr[2]/td[2]/text()";
                                     flightLocations = xPath.RunXPathExpressionText(dom, 
@@ -524,7 +523,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 string strDepartureTime = string.Empty;
                                 string strArrivalTime = string.Empty;
 
-                                string strflightTime = string.Empty;
+                                string strFlightNumbers = string.Empty;
 
                                 TimeSpan timeOfManualFlightTime;
 
@@ -543,7 +542,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         availableFlightsPath
                                             .Replace("@class='flightResultIteratorRow'"
                                             , "{0}")
-                                        , inbound);
+                                        , rowIndex);
                                     strDepartureArrivalDateTime =
                                         strDepartureArrivalDateTime + "/td[2]/text()";
                                     strDepartureArrivalDateTime =
@@ -606,7 +605,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             // A failed manual parse is logged, and the row is
                                             // skipped together with its paired second row.
                                             LogError(e);
-                                            inbound++;
+                                            rowIndex++;
                                             continue;
                                         }
                                     }
@@ -650,18 +649,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                                     // create details xpath for outbound
-                                    strflightTime = String.Format(
+                                    strFlightNumbers = String.Format(
                                         availableFlightsPath
-                                        .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                    strflightTime = strflightTime + "/*";
+                                        .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
+                                    strFlightNumbers = strFlightNumbers + "/*";
 
-                                    XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                    XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                     // The third child cell of the row holds the flight numbers. A
                                     // row with fewer children gives null here, and InnerText then
                                     // throws.
                                     XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
 
-                                    strflightTime = flightRouteElementList.InnerText.Trim();
+                                    strFlightNumbers = flightRouteElementList.InnerText.Trim();
 
 
                                 }
@@ -670,7 +669,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     strDepartureArrivalDateTime = String.Format(
                                         availableFlightsPath
                                             .Replace("@class='flightResultIteratorRow'", "{0}")
-                                        , inbound);
+                                        , rowIndex);
                                     strDepartureArrivalDateTime =
                                         strDepartureArrivalDateTime + "/td[1]/table/tr/td[2]/text()";
                                     strDepartureArrivalDateTime =
@@ -755,15 +754,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 
                                     // create details xpath for outbound
-                                    strflightTime = String.Format(
+                                    strFlightNumbers = String.Format(
                                         availableFlightsPath
-                                        .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                    strflightTime = strflightTime + "/td[1]/table/tr/*";
+                                        .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
+                                    strFlightNumbers = strFlightNumbers + "/td[1]/table/tr/*";
 
-                                    XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                    XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                     XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
 
-                                    strflightTime = flightRouteElementList.InnerText.Trim();
+                                    strFlightNumbers = flightRouteElementList.InnerText.Trim();
                                 }
                                 
                                 
@@ -777,7 +776,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // example, "LT 100, LT 200" gives 1 stop, and a single flight
                                 // gives 0.
                                 FlightTo.FlightInformation.AddNoOfStops = 
-                                    strflightTime.Split(
+                                    strFlightNumbers.Split(
                                     ",".ToCharArray()).Length - 1;
                                 FlightTo.FlightInformation.AddFlyTime = 
                                     timeEnroute.Time;
@@ -785,7 +784,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     fromDateTime;
                                 FlightTo.FlightInformation.ArrivalDateTime = 
                                     toDateTime;
-                                FlightTo.NumberNum = strflightTime;
+                                FlightTo.NumberNum = strFlightNumbers;
 
                                 itinerary.FareDestinationTo.Add(FlightTo);
 
@@ -806,21 +805,21 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         "/td/table/tr/td/div/form[{0}]/table" +
                                         "/tbody/tr[1]/td[3]/table/tr" +
                                         "[@class='flightResultIteratorRow']", 
-                                        outbound);
+                                        resultIndex);
                                     }
 
                                     // extract return departure location
                                     if (airline == "ltu" || airline == "airberlin")
                                     {
                                         // As with the outbound part, the return location is read
-                                        // from the next row, inbound + 1.
+                                        // from the next row, rowIndex + 1.
                                         flightLocationFrom = 
                                             String.Format(
                                             availableFlightsPath
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'",
                                                 "{0}")
-                                            , inbound + 1);
+                                            , rowIndex + 1);
 
                                         flightLocationFrom = 
                                             flightLocationFrom + "/td[2]/text()";
@@ -832,7 +831,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             availableFlightsPath
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'", 
-                                                "{0}"), inbound);
+                                                "{0}"), rowIndex);
                                         flightLocationFrom = 
                                             flightLocationFrom + 
                                             "/td[3]/table/tr/td[1]/br/text()";
@@ -903,7 +902,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'",
                                                 "{0}")
-                                            , inbound);
+                                            , rowIndex);
                                         strDepartureArrivalDateTime =
                                             strDepartureArrivalDateTime + "/td[2]/text()";
                                         strDepartureArrivalDateTime =
@@ -915,7 +914,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             // For ltu and airberlin a return entry takes two rows.
                                             // The extra step together with the loop increment
                                             // moves past both rows.
-                                            inbound++;
+                                            rowIndex++;
                                             continue;
                                         }
 
@@ -956,7 +955,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             catch (Exception e)
                                             {
                                                 LogError(e);
-                                                inbound++;
+                                                rowIndex++;
                                                 continue;
                                             }
                                         }
@@ -993,15 +992,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             timeOfManualFlightTime.Seconds);
 
                                         // create details xpath for inbound
-                                        strflightTime = String.Format(
+                                        strFlightNumbers = String.Format(
                                             availableFlightsPath
-                                            .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                        strflightTime = strflightTime + "/*";
+                                            .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
+                                        strFlightNumbers = strFlightNumbers + "/*";
 
-                                        XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                        XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                         XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
 
-                                        strflightTime = flightRouteElementList.InnerText.Trim();
+                                        strFlightNumbers = flightRouteElementList.InnerText.Trim();
                                     }
                                     else
                                     {
@@ -1012,7 +1011,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 .Replace(
                                                 "@class='flightResultIteratorRow'",
                                                 "{0}")
-                                            , inbound);
+                                            , rowIndex);
                                         strDepartureArrivalDateTime =
                                             strDepartureArrivalDateTime + "/td[3]/table/tr/td[1]/text()";
                                         strDepartureArrivalDateTime =
@@ -1096,17 +1095,17 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             timeOfManualFlightTime.Seconds);
 
                                         // create details xpath for inbound
-                                        strflightTime = String.Format(
+                                        strFlightNumbers = String.Format(
                                             availableFlightsPath
-                                            .Replace("@class='flightResultIteratorRow'", "{0}"), inbound);
-                                        strflightTime = strflightTime + "/td[3]/table/tr/*";
+                                            .Replace("@class='flightResultIteratorRow'", "{0}"), rowIndex);
+                                        strFlightNumbers = strFlightNumbers + "/td[3]/table/tr/*";
 
-                                        XmlNodeList flightRouteList = root.SelectNodes(strflightTime);
+                                        XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                         // In the standard return layout the flight numbers are the
                                         // second child cell, not the third.
                                         XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(1);
 
-                                        strflightTime = flightRouteElementList.InnerText.Trim();
+                                        strFlightNumbers = flightRouteElementList.InnerText.Trim();
                                         
                                         
                                     }
@@ -1118,7 +1117,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     FlightFrom.FlightInformation.ArrivalAt = 
                                         flightLocationTo;
                                     FlightFrom.FlightInformation.AddNoOfStops = 
-                                        strflightTime.Split(
+                                        strFlightNumbers.Split(
                                         ",".ToCharArray()).Length - 1;
                                     FlightFrom.FlightInformation.AddFlyTime = 
                                         timeEnroute.Time;
@@ -1126,7 +1125,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         fromDateFlight;
                                     FlightFrom.FlightInformation.ArrivalDateTime = 
                                         toDateFlight;
-                                    FlightFrom.NumberNum = strflightTime;
+                                    FlightFrom.NumberNum = strFlightNumbers;
 
                                     // The return flight is added before the fare is parsed. A
                                     // failed fare leaves FareAmountTotal null, and the itinerary
@@ -1150,7 +1149,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/form[{0}]/table/tbody/tr/td[1]" +
                                             "/table/tr[{1}]" +
                                             "/td[5]/text()", 
-                                            outbound, inbound);
+                                            resultIndex, rowIndex);
 
                                         strFlightFareOutbound = xPath.RunXPathExpressionText(dom,
                                             strFlightFareOutbound, 
@@ -1182,7 +1181,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                             "/table/tr/td/table/tr/td/div" +
                                             "/form[{0}]/table/tbody/tr/td[3]" +
                                             "/table/tr[{1}]/td[5]/text()", 
-                                            outbound, inbound);
+                                            resultIndex, rowIndex);
                                         
                                         strFlightFareReturn = 
                                             xPath.RunXPathExpressionText(dom, 
@@ -1226,26 +1225,26 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                         // Consumes the paired second row of the ltu/airberlin
                                         // layout, so the next loop pass starts at a new entry.
-                                        inbound++;
+                                        rowIndex++;
                                     }
                                     else
                                     {
                                         // calculate fareComponents
                                         itinerary.FareComponent =
                                             new FareComponent();
-                                        string strCurrency =
+                                        string strFlightFare =
                                             String.Format(
                                             availableFlightsPath.Replace(
                                             "@class='flightResultIteratorRow'",
-                                            "{0}"), inbound);
-                                        strCurrency = strCurrency +
+                                            "{0}"), rowIndex);
+                                        strFlightFare = strFlightFare +
                                             "/td[3]/table/tr/td[4]/text()";
-                                        strCurrency = 
+                                        strFlightFare = 
                                             xPath.RunXPathExpressionText(dom, 
-                                            strCurrency, false);
+                                            strFlightFare, false);
                                         
                                         string[] strFareSplit = 
-                                            CurrencyHelper.ParseCurrency(strCurrency
+                                            CurrencyHelper.ParseCurrency(strFlightFare
                                             ).Split(" ".ToCharArray());
                                         if (strFareSplit.Length == 2)
                                         {
@@ -1264,7 +1263,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         String.Format(availableFlightsPath
                                         .Replace(
                                         "@class='flightResultIteratorRow'", "{0}"),
-                                        inbound);
+                                        rowIndex);
                                     strFlightFareOutbound =
                                         strFlightFareOutbound + 
                                         "/td[1]/table/tr/td[5]/text()";
@@ -1287,8 +1286,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         string amount =
                                             strFlightFareOutbound.Split(
                                             " ".ToCharArray())[1].Trim();
-                                        amount = String.Concat("", 
-                                            amount.Substring(0));
                                         string[] strFareSplit = 
                                             CurrencyHelper.ParseCurrency(
                                             currency + amount).Split(" ".ToCharArray());

@@ -754,51 +754,51 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             string flightNumberString = xpathSelfArea + "/td[3]/a/text()";
                             flightNumberString = xpath.RunXPathExpressionText(doc, flightNumberString, false);
 
-                            string fromDateTime = xpathSelfArea + "/td[4]/text()";
-                            fromDateTime = xpath.RunXPathExpressionText(doc, fromDateTime, false);
-                            fromDateTime = fromDateTime.Replace("&nbsp;", "");
-                            BasicDateTime fromDateTime4 = new BasicDateTime();
-                            fromDateTime4.Time =
-                                new Time(int.Parse(fromDateTime.Split(":".ToCharArray())[0].Trim()),
-                                         int.Parse(fromDateTime.Split(":".ToCharArray())[1].Trim()));
+                            string departureTime = xpathSelfArea + "/td[4]/text()";
+                            departureTime = xpath.RunXPathExpressionText(doc, departureTime, false);
+                            departureTime = departureTime.Replace("&nbsp;", "");
+                            BasicDateTime departureDateTime = new BasicDateTime();
+                            departureDateTime.Time =
+                                new Time(int.Parse(departureTime.Split(":".ToCharArray())[0].Trim()),
+                                         int.Parse(departureTime.Split(":".ToCharArray())[1].Trim()));
                             // All legs take the date from the page header. See the same rule for
                             // return trips above.
-                            fromDateTime4.Date =
+                            departureDateTime.Date =
                                 new Date(int.Parse(fromDateString.Split(' ')[1].Trim()),
                                          HelperDateTime.MapGermanMonth(fromDateString.Split(' ')[2].Trim()),
                                          int.Parse(fromDateString.Split(' ')[3].Trim()));
 
-                            string from1 = xpathSelfArea + "/td[5]/text()";
-                            from1 = xpath.RunXPathExpressionText(doc, from1, false);
-                            from1 = from1.Substring(from1.IndexOf("(") + 1);
-                            from1 = from1.Substring(0, from1.IndexOf(")"));
+                            string departure = xpathSelfArea + "/td[5]/text()";
+                            departure = xpath.RunXPathExpressionText(doc, departure, false);
+                            departure = departure.Substring(departure.IndexOf("(") + 1);
+                            departure = departure.Substring(0, departure.IndexOf(")"));
 
-                            string toTime1 = xpathSelfArea + "/td[6]/text()";
-                            toTime1 = xpath.RunXPathExpressionText(doc, toTime1, false);
-                            toTime1 = toTime1.Replace("&nbsp;", "");
+                            string arrivalTime = xpathSelfArea + "/td[6]/text()";
+                            arrivalTime = xpath.RunXPathExpressionText(doc, arrivalTime, false);
+                            arrivalTime = arrivalTime.Replace("&nbsp;", "");
                             int addDays = 0;
-                            if (toTime1.IndexOf("+") > 0)
+                            if (arrivalTime.IndexOf("+") > 0)
                             {
                                 // Only one digit after '+' is read as extra days.
-                                addDays = int.Parse(toTime1.Substring(toTime1.IndexOf("+") + 1, 1));
-                                toTime1 = toTime1.Split('+')[0].Trim();
+                                addDays = int.Parse(arrivalTime.Substring(arrivalTime.IndexOf("+") + 1, 1));
+                                arrivalTime = arrivalTime.Split('+')[0].Trim();
                             }
-                            DateTime span1 = new DateTime(fromDateTime4.Date.Year, fromDateTime4.Date.Month, fromDateTime4.Date.Day);
+                            DateTime span1 = new DateTime(departureDateTime.Date.Year, departureDateTime.Date.Month, departureDateTime.Date.Day);
                             span1 = span1.AddDays(addDays);
-                            BasicDateTime toTime2 = new BasicDateTime();
-                            toTime2.Time = new Time(int.Parse(toTime1.Split(":".ToCharArray())[0].Trim()), int.Parse(toTime1.Split(":".ToCharArray())[1].Trim()));
-                            toTime2.Date = new Date(span1.Day, span1.Month, span1.Year);
+                            BasicDateTime arrivalDateTime = new BasicDateTime();
+                            arrivalDateTime.Time = new Time(int.Parse(arrivalTime.Split(":".ToCharArray())[0].Trim()), int.Parse(arrivalTime.Split(":".ToCharArray())[1].Trim()));
+                            arrivalDateTime.Date = new Date(span1.Day, span1.Month, span1.Year);
 
-                            string to1 = xpathSelfArea + "/td[7]/text()";
-                            to1 = xpath.RunXPathExpressionText(doc, to1, false);
-                            to1 = to1.Substring(to1.IndexOf("(") + 1);
-                            to1 = to1.Substring(0, to1.IndexOf(")"));
+                            string arrival = xpathSelfArea + "/td[7]/text()";
+                            arrival = xpath.RunXPathExpressionText(doc, arrival, false);
+                            arrival = arrival.Substring(arrival.IndexOf("(") + 1);
+                            arrival = arrival.Substring(0, arrival.IndexOf(")"));
 
-                            DateTime span = new DateTime(fromDateTime4.Date.Year, fromDateTime4.Date.Month, fromDateTime4.Date.Day,
-                                                         fromDateTime4.Time.Hour, fromDateTime4.Time.Minute, fromDateTime4.Time.Second);
-                            DateTime span2 = new DateTime(toTime2.Date.Year, toTime2.Date.Month, toTime2.Date.Day,
-                                                          toTime2.Time.Hour, toTime2.Time.Minute, toTime2.Time.Second);
-                            TimeSpan complateTime = span2.Subtract(span);
+                            DateTime depart = new DateTime(departureDateTime.Date.Year, departureDateTime.Date.Month, departureDateTime.Date.Day,
+                                                         departureDateTime.Time.Hour, departureDateTime.Time.Minute, departureDateTime.Time.Second);
+                            DateTime arriv = new DateTime(arrivalDateTime.Date.Year, arrivalDateTime.Date.Month, arrivalDateTime.Date.Day,
+                                                          arrivalDateTime.Time.Hour, arrivalDateTime.Time.Minute, arrivalDateTime.Time.Second);
+                            TimeSpan complateTime = arriv.Subtract(depart);
                             BasicDateTime timeSpan = new BasicDateTime();
                             timeSpan.Time = new Time(complateTime.Hours, complateTime.Minutes);
 
@@ -806,10 +806,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             FlightItem detail = new FlightItem();
                             detail.FlightInformation = new FlightInformation();
                             detail.NumberMerchant = PresentationName;
-                            detail.FlightInformation.DepartureFrom = from1;
-                            detail.FlightInformation.ArrivalAt = to1;
-                            detail.FlightInformation.DepartureDateTime = fromDateTime4;
-                            detail.FlightInformation.ArrivalDateTime = toTime2;
+                            detail.FlightInformation.DepartureFrom = departure;
+                            detail.FlightInformation.ArrivalAt = arrival;
+                            detail.FlightInformation.DepartureDateTime = departureDateTime;
+                            detail.FlightInformation.ArrivalDateTime = arrivalDateTime;
                             detail.FlightInformation.AddFlyTime = timeSpan.Time;
                             detail.Airline = airline;
                             detail.NumberNum = flightNumberString;

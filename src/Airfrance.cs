@@ -428,13 +428,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         string xpath1 = string.Empty;
                         string xpath2 = string.Empty;
 
-                        int num = 1;
-                        while (num <= fromFlightNodeList.Count)
+                        int j = 1;
+                        while (j <= fromFlightNodeList.Count)
                         {
                             // Flight legs sit in the even rows of their table (2, 4, 6, …). Leg n
                             // is row n * 2.
-                            string xpathSelfArea = string.Format("/table/tr[{0}]", num*2);
-                            if (num == 1)
+                            string xpathSelfArea = string.Format("/table/tr[{0}]", j*2);
+                            if (j == 1)
                             {
                                 xpath1 = xpathSelfArea + "/td[2]/text()";
                                 xpath1 = xpath.RunXPathExpressionText(toFlightDoc, xpath1, false);
@@ -518,7 +518,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // flight.
                             detail.FlightInformation.AddNoOfStops = 0;
                             iternary.FareDestinationTo.Add(detail);
-                            num++;
+                            j++;
                         }
 
                         string backXpath = string.Empty;

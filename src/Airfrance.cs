@@ -212,8 +212,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             sb.Append("&");
 
                             string recoValue = string.Empty;
-                            XmlElement recoValueNodes = (XmlElement) toFlightNodes[j - 1];
-                            recoValue = recoValueNodes.GetAttribute("value");
+                            XmlElement recoValueNode = (XmlElement) toFlightNodes[j - 1];
+                            recoValue = recoValueNode.GetAttribute("value");
                             sb.AppendFormat(@"numRecommandation={0}", recoValue);
                             sb.Append("&");
 
@@ -382,9 +382,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                 XPath xpath = new XPath();
 
-                XmlElement toFlightElements = toFlightDoc.DocumentElement;
+                XmlElement toFlightElement = toFlightDoc.DocumentElement;
                 XmlElement backFlightElement = backFlightDoc.DocumentElement;
-                XmlNodeList fromFlightNodeList = toFlightElements.SelectNodes("/table/tr/td[3]");
+                XmlNodeList fromFlightNodeList = toFlightElement.SelectNodes("/table/tr/td[3]");
                 XmlNodeList backFlightNodeList = backFlightElement.SelectNodes(
                     "/html/body/form/input/input/input/input/input/input/LINK/LINK/table/tr/td/br/table/tr/td[@class and @colspan and @id]");
 

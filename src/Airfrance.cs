@@ -871,7 +871,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // Counting j downward, so that a removal shifts no entry still to be checked.
                 for (int j = searchItemCache.Result.Count - 1; j >= 0; j--)
                 {
-                    ItineraryResultBase item = (ItineraryResultBase) searchItemCache.Result[j];
+                    ItineraryResultBase item = searchItemCache.Result[j];
                     if (item.HasResults == false && item.MerchantID == MerchantId)
                     {
                         searchItemCache.Result.Remove(item);

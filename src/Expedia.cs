@@ -141,7 +141,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // airport names survive into the text that is matched later.
                 Encoding inputCharsEncoding = Encoding.GetEncoding(1252);
                 int nStartIndex, nEndIndex;
-                StringBuilder stringbuilder1;
+                StringBuilder sb;
                 string content;
                 // A zero or negative maxItems keeps the default of 30 instead of overwriting it.
                 if (maxItems > 0) this.maxItemsToCollect = maxItems;
@@ -186,24 +186,24 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     content = data.Substring(data.IndexOf(MarkUpScriptStart), data.IndexOf(MarkUpScriptEnd) - data.IndexOf(MarkUpScriptStart) + 9);
                     if (!content.Contains(MarkUpScriptValueWSDS) && !content.Contains(MarkUpScriptValueGrgItins))
                     {
-                        stringbuilder1 = new StringBuilder();
-                        stringbuilder1.Append(data.Substring(0, data.IndexOf(MarkUpScriptStart)));
+                        sb = new StringBuilder();
+                        sb.Append(data.Substring(0, data.IndexOf(MarkUpScriptStart)));
                         // The 9 is the length of "</script>", so the whole closing tag goes with
                         // the block.
-                        stringbuilder1.Append(data.Substring(data.IndexOf(MarkUpScriptEnd) + 9));
-                        data = stringbuilder1.ToString();
+                        sb.Append(data.Substring(data.IndexOf(MarkUpScriptEnd) + 9));
+                        data = sb.ToString();
                     }
                     else
                     {
-                        stringbuilder1 = new StringBuilder();
-                        stringbuilder1.Append(data);
+                        sb = new StringBuilder();
+                        sb.Append(data);
                         // The first insert shifts the text by one character. The second insert
                         // therefore lands at original index + 3 of the end tag, which is still
                         // just after "</". For example, "</script>" at index p becomes
                         // "</iscript>".
-                        stringbuilder1.Insert(data.IndexOf(MarkUpScriptStart) + 1, "i");
-                        stringbuilder1.Insert(data.IndexOf(MarkUpScriptEnd) + 3, "i");
-                        data = stringbuilder1.ToString();
+                        sb.Insert(data.IndexOf(MarkUpScriptStart) + 1, "i");
+                        sb.Insert(data.IndexOf(MarkUpScriptEnd) + 3, "i");
+                        data = sb.ToString();
                     }
                 } while (data.Contains(MarkUpScriptStart));
                 // The cleaned text is passed on as XML, so it has to be well formed by this point

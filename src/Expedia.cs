@@ -142,7 +142,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 Encoding inputCharsEncoding = Encoding.GetEncoding(1252);
                 int nStartIndex, nEndIndex;
                 StringBuilder sb;
-                string content;
+                string scriptBlock;
                 // A zero or negative maxItems keeps the default of 30 instead of overwriting it.
                 if (maxItems > 0) this.maxItemsToCollect = maxItems;
                 this.currenSessionKey = sessionID;
@@ -183,8 +183,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 do
                 {
                     //Erstelle ein neues StringBuilder Objekt das den bisher bearbeiteten HTML Code enthält
-                    content = data.Substring(data.IndexOf(MarkUpScriptStart), data.IndexOf(MarkUpScriptEnd) - data.IndexOf(MarkUpScriptStart) + 9);
-                    if (!content.Contains(MarkUpScriptValueWSDS) && !content.Contains(MarkUpScriptValueGrgItins))
+                    scriptBlock = data.Substring(data.IndexOf(MarkUpScriptStart), data.IndexOf(MarkUpScriptEnd) - data.IndexOf(MarkUpScriptStart) + 9);
+                    if (!scriptBlock.Contains(MarkUpScriptValueWSDS) && !scriptBlock.Contains(MarkUpScriptValueGrgItins))
                     {
                         sb = new StringBuilder();
                         sb.Append(data.Substring(0, data.IndexOf(MarkUpScriptStart)));

@@ -299,10 +299,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             string selectExpr = "/HTML/BODY/TABLE/TR/TD/TABLE/TR[@ID='Flight" + i + "']";
 
-                            string abflugort = selectExpr + "/TD/B/text()";
-                            // Despite its name, this value holds the departure time as "HH:mm" and
-                            // is split on ':' below.
-                            abflugort = helpPath.RunXPathExpressionText(doc, abflugort, false);
+                            string abfzeit = selectExpr + "/TD/B/text()";
+                            // This holds the departure time as "HH:mm" and is split on ':' below.
+                            abfzeit = helpPath.RunXPathExpressionText(doc, abfzeit, false);
                             //Flughafen in ( )
                             string abfairport = selectExpr + "/TD/SPAN/text()";
                             abfairport = helpPath.RunXPathExpressionText(doc, abfairport, false);
@@ -320,7 +319,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             abftime = helpPath.RunXPathExpressionText(doc, abftime, false);
 
                             DateTime abfdatetime = new DateTime();
-                            abfdatetime.Time = new Time(int.Parse(abflugort.Split(':')[0].Trim()), int.Parse(abflugort.Split(':')[1].Trim()));
+                            abfdatetime.Time = new Time(int.Parse(abfzeit.Split(':')[0].Trim()), int.Parse(abfzeit.Split(':')[1].Trim()));
                             // The date text is first parsed with the thread culture. If that
                             // fails, it is read as "day. monthname", for example "12. Mai", with
                             // the year taken from the query's departure date. If both attempts
@@ -429,8 +428,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 i++;
                                 selectExpr = "/HTML/BODY/TABLE/TR/TD/TABLE/TR[@ID='Flight" + i + "']";
 
-                                abflugort = selectExpr + "/TD/B/text()";
-                                abflugort = helpPath.RunXPathExpressionText(doc, abflugort, false);
+                                abfzeit = selectExpr + "/TD/B/text()";
+                                abfzeit = helpPath.RunXPathExpressionText(doc, abfzeit, false);
                                 //Flughafen in ( )
                                 abfairport = selectExpr + "/TD/SPAN/text()";
                                 abfairport = helpPath.RunXPathExpressionText(doc, abfairport, false);
@@ -445,7 +444,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 abftime = helpPath.RunXPathExpressionText(doc, abftime, false);
 
                                 abfdatetime = new DateTime();
-                                abfdatetime.Time = new Time(int.Parse(abflugort.Split(':')[0].Trim()), int.Parse(abflugort.Split(':')[1].Trim()));
+                                abfdatetime.Time = new Time(int.Parse(abfzeit.Split(':')[0].Trim()), int.Parse(abfzeit.Split(':')[1].Trim()));
                                 try
                                 {
                                     abfdatetime.Date = new Date(System.DateTime.Parse(abftime));

@@ -375,14 +375,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                          int.Parse(addtimeStr.Split(' ')[2].Trim().Replace("Min.", "")));
 
                             //Airline-Code
-                            string number = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
-                            number = helpPath.RunXPathExpressionText(doc, number, false);
+                            string airline = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
+                            airline = helpPath.RunXPathExpressionText(doc, airline, false);
 
                             Flight flight = new Flight();
                             flight.FlightInformation = new FlightInformation();
 
                             flight.NumberMerchant = PresentationName;
-                            flight.Airline = number;
+                            flight.Airline = airline;
                             flight.FlightInformation.ArrivalAt = ankairport;
                             flight.FlightInformation.DepartureFrom = abfairport;
                             flight.FlightInformation.AddFlyTime = addtime.Time;
@@ -485,14 +485,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                              int.Parse(addtimeStr.Split(' ')[2].Trim().Replace("Min.", "")));
 
                                 //Airline-Code
-                                number = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
-                                number = helpPath.RunXPathExpressionText(doc, number, false);
+                                airline = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
+                                airline = helpPath.RunXPathExpressionText(doc, airline, false);
 
                                 flight = new Flight();
                                 flight.FlightInformation = new FlightInformation();
 
                                 flight.NumberMerchant = PresentationName;
-                                flight.Airline = number;
+                                flight.Airline = airline;
                                 flight.FlightInformation.ArrivalAt = ankairport;
                                 flight.FlightInformation.DepartureFrom = abfairport;
                                 flight.FlightInformation.AddFlyTime = addtime.Time;

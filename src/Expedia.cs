@@ -670,28 +670,28 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             sb.Append(@"&");
             sb.AppendFormat("Airline={0}", string.Empty);
             sb.Append(@"&");
-            sb.AppendFormat("numadult={0}", (int)query.PassengerAmountAdults);
+            sb.AppendFormat("numadult={0}", query.PassengerAmountAdults);
             sb.Append(@"&");
             // Infants are counted as children in numchild, and the age list below tells them
             // apart.
-            int numChildern = (int)query.PassengerAmountChildern + (int)query.PassengerAmountInfants;
+            int numChildern = query.PassengerAmountChildern + query.PassengerAmountInfants;
             sb.AppendFormat("numchild={0}", numChildern);
             sb.Append(@"&");
             //Altersangabe Kind
-            for (int i = 1; i < ((int)query.PassengerAmountChildern) + 1; i++)
+            for (int i = 1; i < query.PassengerAmountChildern + 1; i++)
             {
                sb.AppendFormat("Age" + i + "={0}", 5);
                sb.Append(@"&");
             }
-            for (int i = ((int)query.PassengerAmountChildern) + 1; i < ((int)query.PassengerAmountInfants) + ((int)query.PassengerAmountChildern) + 1; i++)
+            for (int i = query.PassengerAmountChildern + 1; i < query.PassengerAmountInfants + query.PassengerAmountChildern + 1; i++)
             {
                 sb.AppendFormat("Age" + i + "={0}", 0);
                 sb.Append(@"&");
             }
             // With nine or more children and infants, no -1 slots are written.
-            if (((int)query.PassengerAmountInfants) + ((int)query.PassengerAmountChildern) < 9)
+            if (query.PassengerAmountInfants + query.PassengerAmountChildern < 9)
             {
-                for (int i = (int)query.PassengerAmountInfants + (int)query.PassengerAmountChildern + 1; i <= 9; i++)
+                for (int i = query.PassengerAmountInfants + query.PassengerAmountChildern + 1; i <= 9; i++)
                 {
                     sb.AppendFormat("Age" + i + "={0}", -1);
                     sb.Append(@"&");

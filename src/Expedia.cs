@@ -141,8 +141,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // airport names survive into the text that is matched later.
                 Encoding inputCharsEncoding = Encoding.GetEncoding(1252);
                 int nStartIndex, nEndIndex;
-                StringBuilder stringbuilder1;
-                string content;
+                StringBuilder sb;
+                string scriptBlock;
                 // A zero or negative maxItems keeps the default of 30 instead of overwriting it.
                 if (maxItems > 0) this.maxItemsToCollect = maxItems;
                 this.currenSessionKey = sessionID;
@@ -183,27 +183,27 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 do
                 {
                     //Erstelle ein neues StringBuilder Objekt das den bisher bearbeiteten HTML Code enthält
-                    content = data.Substring(data.IndexOf(MarkUpScriptStart), data.IndexOf(MarkUpScriptEnd) - data.IndexOf(MarkUpScriptStart) + 9);
-                    if (!content.Contains(MarkUpScriptValueWSDS) && !content.Contains(MarkUpScriptValueGrgItins))
+                    scriptBlock = data.Substring(data.IndexOf(MarkUpScriptStart), data.IndexOf(MarkUpScriptEnd) - data.IndexOf(MarkUpScriptStart) + 9);
+                    if (!scriptBlock.Contains(MarkUpScriptValueWSDS) && !scriptBlock.Contains(MarkUpScriptValueGrgItins))
                     {
-                        stringbuilder1 = new StringBuilder();
-                        stringbuilder1.Append(data.Substring(0, data.IndexOf(MarkUpScriptStart)));
+                        sb = new StringBuilder();
+                        sb.Append(data.Substring(0, data.IndexOf(MarkUpScriptStart)));
                         // The 9 is the length of "</script>", so the whole closing tag goes with
                         // the block.
-                        stringbuilder1.Append(data.Substring(data.IndexOf(MarkUpScriptEnd) + 9));
-                        data = stringbuilder1.ToString();
+                        sb.Append(data.Substring(data.IndexOf(MarkUpScriptEnd) + 9));
+                        data = sb.ToString();
                     }
                     else
                     {
-                        stringbuilder1 = new StringBuilder();
-                        stringbuilder1.Append(data);
+                        sb = new StringBuilder();
+                        sb.Append(data);
                         // The first insert shifts the text by one character. The second insert
                         // therefore lands at original index + 3 of the end tag, which is still
                         // just after "</". For example, "</script>" at index p becomes
                         // "</iscript>".
-                        stringbuilder1.Insert(data.IndexOf(MarkUpScriptStart) + 1, "i");
-                        stringbuilder1.Insert(data.IndexOf(MarkUpScriptEnd) + 3, "i");
-                        data = stringbuilder1.ToString();
+                        sb.Insert(data.IndexOf(MarkUpScriptStart) + 1, "i");
+                        sb.Insert(data.IndexOf(MarkUpScriptEnd) + 3, "i");
+                        data = sb.ToString();
                     }
                 } while (data.Contains(MarkUpScriptStart));
                 // The cleaned text is passed on as XML, so it has to be well formed by this point
@@ -299,10 +299,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                             string selectExpr = "/HTML/BODY/TABLE/TR/TD/TABLE/TR[@ID='Flight" + i + "']";
 
-                            string abflugort = selectExpr + "/TD/B/text()";
-                            // Despite its name, this value holds the departure time as "HH:mm" and
-                            // is split on ':' below.
-                            abflugort = helpPath.RunXPathExpressionText(doc, abflugort, false);
+                            string abfzeit = selectExpr + "/TD/B/text()";
+                            // This holds the departure time as "HH:mm" and is split on ':' below.
+                            abfzeit = helpPath.RunXPathExpressionText(doc, abfzeit, false);
                             //Flughafen in ( )
                             string abfairport = selectExpr + "/TD/SPAN/text()";
                             abfairport = helpPath.RunXPathExpressionText(doc, abfairport, false);
@@ -320,7 +319,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             abftime = helpPath.RunXPathExpressionText(doc, abftime, false);
 
                             DateTime abfdatetime = new DateTime();
-                            abfdatetime.Time = new Time(int.Parse(abflugort.Split(':')[0].Trim()), int.Parse(abflugort.Split(':')[1].Trim()));
+                            abfdatetime.Time = new Time(int.Parse(abfzeit.Split(':')[0].Trim()), int.Parse(abfzeit.Split(':')[1].Trim()));
                             // The date text is first parsed with the thread culture. If that
                             // fails, it is read as "day. monthname", for example "12. Mai", with
                             // the year taken from the query's departure date. If both attempts
@@ -376,14 +375,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                          int.Parse(addtimeStr.Split(' ')[2].Trim().Replace("Min.", "")));
 
                             //Airline-Code
-                            string number = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
-                            number = helpPath.RunXPathExpressionText(doc, number, false);
+                            string airline = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
+                            airline = helpPath.RunXPathExpressionText(doc, airline, false);
 
                             Flight flight = new Flight();
                             flight.FlightInformation = new FlightInformation();
 
                             flight.NumberMerchant = PresentationName;
-                            flight.Airline = number;
+                            flight.Airline = airline;
                             flight.FlightInformation.ArrivalAt = ankairport;
                             flight.FlightInformation.DepartureFrom = abfairport;
                             flight.FlightInformation.AddFlyTime = addtime.Time;
@@ -429,8 +428,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 i++;
                                 selectExpr = "/HTML/BODY/TABLE/TR/TD/TABLE/TR[@ID='Flight" + i + "']";
 
-                                abflugort = selectExpr + "/TD/B/text()";
-                                abflugort = helpPath.RunXPathExpressionText(doc, abflugort, false);
+                                abfzeit = selectExpr + "/TD/B/text()";
+                                abfzeit = helpPath.RunXPathExpressionText(doc, abfzeit, false);
                                 //Flughafen in ( )
                                 abfairport = selectExpr + "/TD/SPAN/text()";
                                 abfairport = helpPath.RunXPathExpressionText(doc, abfairport, false);
@@ -445,7 +444,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 abftime = helpPath.RunXPathExpressionText(doc, abftime, false);
 
                                 abfdatetime = new DateTime();
-                                abfdatetime.Time = new Time(int.Parse(abflugort.Split(':')[0].Trim()), int.Parse(abflugort.Split(':')[1].Trim()));
+                                abfdatetime.Time = new Time(int.Parse(abfzeit.Split(':')[0].Trim()), int.Parse(abfzeit.Split(':')[1].Trim()));
                                 try
                                 {
                                     abfdatetime.Date = new Date(System.DateTime.Parse(abftime));
@@ -486,14 +485,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                              int.Parse(addtimeStr.Split(' ')[2].Trim().Replace("Min.", "")));
 
                                 //Airline-Code
-                                number = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
-                                number = helpPath.RunXPathExpressionText(doc, number, false);
+                                airline = selectExpr + "/TD[3]/TABLE/TR[1]/TD[2]/B/text()";
+                                airline = helpPath.RunXPathExpressionText(doc, airline, false);
 
                                 flight = new Flight();
                                 flight.FlightInformation = new FlightInformation();
 
                                 flight.NumberMerchant = PresentationName;
-                                flight.Airline = number;
+                                flight.Airline = airline;
                                 flight.FlightInformation.ArrivalAt = ankairport;
                                 flight.FlightInformation.DepartureFrom = abfairport;
                                 flight.FlightInformation.AddFlyTime = addtime.Time;
@@ -671,28 +670,28 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             sb.Append(@"&");
             sb.AppendFormat("Airline={0}", string.Empty);
             sb.Append(@"&");
-            sb.AppendFormat("numadult={0}", (int)query.PassengerAmountAdults);
+            sb.AppendFormat("numadult={0}", query.PassengerAmountAdults);
             sb.Append(@"&");
             // Infants are counted as children in numchild, and the age list below tells them
             // apart.
-            int numChildern = (int)query.PassengerAmountChildern + (int)query.PassengerAmountInfants;
+            int numChildern = query.PassengerAmountChildern + query.PassengerAmountInfants;
             sb.AppendFormat("numchild={0}", numChildern);
             sb.Append(@"&");
             //Altersangabe Kind
-            for (int i = 1; i < ((int)query.PassengerAmountChildern) + 1; i++)
+            for (int i = 1; i < query.PassengerAmountChildern + 1; i++)
             {
                sb.AppendFormat("Age" + i + "={0}", 5);
                sb.Append(@"&");
             }
-            for (int i = ((int)query.PassengerAmountChildern) + 1; i < ((int)query.PassengerAmountInfants) + ((int)query.PassengerAmountChildern) + 1; i++)
+            for (int i = query.PassengerAmountChildern + 1; i < query.PassengerAmountInfants + query.PassengerAmountChildern + 1; i++)
             {
                 sb.AppendFormat("Age" + i + "={0}", 0);
                 sb.Append(@"&");
             }
             // With nine or more children and infants, no -1 slots are written.
-            if (((int)query.PassengerAmountInfants) + ((int)query.PassengerAmountChildern) < 9)
+            if (query.PassengerAmountInfants + query.PassengerAmountChildern < 9)
             {
-                for (int i = (int)query.PassengerAmountInfants + (int)query.PassengerAmountChildern + 1; i <= 9; i++)
+                for (int i = query.PassengerAmountInfants + query.PassengerAmountChildern + 1; i <= 9; i++)
                 {
                     sb.AppendFormat("Age" + i + "={0}", -1);
                     sb.Append(@"&");

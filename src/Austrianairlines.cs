@@ -459,8 +459,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // row, so a cookie refreshed by the detail request replaces the
                                 // value set above.
                                 itineraryResult.UserSessionId = cc[constSessionID].Value;
-                                string flightNumberDate = detailsPathTableItineraries + "/td[3]/text()";
-                                flightNumberDate = xpathAssistant.RunXPathExpressionText(xmlDoc, flightNumberDate, false);
+                                string departureAirport = detailsPathTableItineraries + "/td[3]/text()";
+                                departureAirport = xpathAssistant.RunXPathExpressionText(xmlDoc, departureAirport, false);
                                 if (airportList.Count > 0)
                                 {
                                     for (int u = 0; u < airportList.Count; u++)
@@ -468,51 +468,51 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // An entry from airportList replaces the scraped name when
                                         // that entry contains the name, and the last match wins.
                                         // The value kept is the part before '='.
-                                        if (airportList[u].ToString().Contains(flightNumberDate))
+                                        if (airportList[u].ToString().Contains(departureAirport))
                                         {
-                                            flightNumberDate = airportList[u].ToString().Split("=".ToCharArray())[0].Trim();
+                                            departureAirport = airportList[u].ToString().Split("=".ToCharArray())[0].Trim();
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    if (flightNumberDate.IndexOf('-') > 0)
+                                    if (departureAirport.IndexOf('-') > 0)
                                     {
                                         // This cuts just before the '-' and also drops the
                                         // character in front of it. For example, "Name - Terminal"
                                         // gives "Name".
-                                        flightNumberDate = flightNumberDate.Substring(0, flightNumberDate.IndexOf('-') - 1);
+                                        departureAirport = departureAirport.Substring(0, departureAirport.IndexOf('-') - 1);
                                     }
-                                    if (flightNumberDate.IndexOf('/') > 0)
+                                    if (departureAirport.IndexOf('/') > 0)
                                     {
                                         // A name containing '/' is rebuilt from its first three
                                         // space-separated words with the spaces removed. A name
                                         // with fewer than three words throws.
-                                        flightNumberDate = flightNumberDate.Split(' ')[0].Trim() + flightNumberDate.Split(' ')[1].Trim() + flightNumberDate.Split(' ')[2].Trim();
+                                        departureAirport = departureAirport.Split(' ')[0].Trim() + departureAirport.Split(' ')[1].Trim() + departureAirport.Split(' ')[2].Trim();
                                     }
                                     // Vienna names are mapped straight to the code. Any other name
                                     // is looked up in the destination header first and then in the
                                     // origin header, so a match in the origin wins.
-                                    if ((flightNumberDate != GermanVienna) && (flightNumberDate != EnglishVienna))
+                                    if ((departureAirport != GermanVienna) && (departureAirport != EnglishVienna))
                                     {
-                                        if (toAirport.Contains(flightNumberDate))
+                                        if (toAirport.Contains(departureAirport))
                                         {
-                                            flightNumberDate = toAirport.Split("=".ToCharArray())[0].Trim();
+                                            departureAirport = toAirport.Split("=".ToCharArray())[0].Trim();
                                         }
-                                        if (fromAirport.Contains(flightNumberDate))
+                                        if (fromAirport.Contains(departureAirport))
                                         {
-                                            flightNumberDate = fromAirport.Split("=".ToCharArray())[0].Trim();
+                                            departureAirport = fromAirport.Split("=".ToCharArray())[0].Trim();
                                         }
                                     }
                                     else
                                     {
-                                        flightNumberDate =  CodeForVienna;
+                                        departureAirport =  CodeForVienna;
                                     }
                                 }
 
                                 // Rows without a departure value are skipped, so they add no
                                 // flight.
-                                if (string.IsNullOrEmpty(flightNumberDate))
+                                if (string.IsNullOrEmpty(departureAirport))
                                     continue;
 
                                 string arrivalFlightDate = detailsPathTableItineraries + "/td[1]/br/text()";
@@ -574,7 +574,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 f.NumberNum = flightNumber;
 
                                 f.FlightInformation.ArrivalAt = arrivalAirport;
-                                f.FlightInformation.DepartureFrom = flightNumberDate;
+                                f.FlightInformation.DepartureFrom = departureAirport;
                                 f.FlightInformation.AddNoOfStops = 0;
 
                                 ObjectModel.Basic.DateTime.DateTime departureDateTime = new ObjectModel.Basic.DateTime.DateTime();
@@ -678,7 +678,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // return list. The two flags only ever go from true to false.
                                 if (isFareOutbound)
                                 {
-                                    if (flightNumberDate.Contains(returnAirport))
+                                    if (departureAirport.Contains(returnAirport))
                                     {
                                         isItineraryBack = false;
                                         isFareOutbound = false;

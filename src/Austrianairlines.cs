@@ -515,8 +515,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 if (string.IsNullOrEmpty(departureAirport))
                                     continue;
 
-                                string arrivalFlightDate = detailsPathTableItineraries + "/td[1]/br/text()";
-                                arrivalFlightDate = xpathAssistant.RunXPathExpressionText(xmlDoc, arrivalFlightDate, false);
+                                string flightDate = detailsPathTableItineraries + "/td[1]/br/text()";
+                                flightDate = xpathAssistant.RunXPathExpressionText(xmlDoc, flightDate, false);
                                 string arrivalAirport = detailsPathTableItineraries + "/td[3]/br/text()";
 
                                 arrivalAirport = xpathAssistant.RunXPathExpressionText(xmlDoc, arrivalAirport, false);
@@ -591,13 +591,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // that fails, it is read as three space-separated tokens: a
                                     // day with one trailing character, for example "05." giving 5,
                                     // a German month name, and a year.
-                                    departureDateTime.Date = new Date(System.DateTime.Parse(arrivalFlightDate));
+                                    departureDateTime.Date = new Date(System.DateTime.Parse(flightDate));
                                 }
                                 catch
                                 {
                                     try
                                     {
-                                        departureDateTime.Date = new Date(int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[2].Trim()));
+                                        departureDateTime.Date = new Date(int.Parse(flightDate.Split(' ')[0].Trim().Remove(flightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(flightDate.Split(' ')[1].Trim()), int.Parse(flightDate.Split(' ')[2].Trim()));
                                     }
                                     catch (Exception ex)
                                     {
@@ -626,7 +626,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 try
                                 {
-                                    arrivalDateTime.Date = new Date(System.DateTime.Parse(arrivalFlightDate).AddDays(dayAfter));
+                                    arrivalDateTime.Date = new Date(System.DateTime.Parse(flightDate).AddDays(dayAfter));
                                 }
                                 catch
                                 {
@@ -634,11 +634,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     {
                                         if (dayAfter != 0)
                                         {
-                                            arrivalDateTime.Date = new Date(new System.DateTime(int.Parse(arrivalFlightDate.Split(' ')[2].Trim()), HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1))).AddDays(1));
+                                            arrivalDateTime.Date = new Date(new System.DateTime(int.Parse(flightDate.Split(' ')[2].Trim()), HelperDateTime.MapGermanMonth(flightDate.Split(' ')[1].Trim()), int.Parse(flightDate.Split(' ')[0].Trim().Remove(flightDate.Split(' ')[0].Trim().Length - 1))).AddDays(1));
                                         }
                                         else
                                         {
-                                            arrivalDateTime.Date = new Date(int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[2].Trim()));
+                                            arrivalDateTime.Date = new Date(int.Parse(flightDate.Split(' ')[0].Trim().Remove(flightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(flightDate.Split(' ')[1].Trim()), int.Parse(flightDate.Split(' ')[2].Trim()));
                                         }
                                     }
                                     catch (Exception exx)

@@ -389,7 +389,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             lock (this)
             {
                 bool isFareOutbound = true;
-                bool isItineraryBack = true;
+                bool isItineraryOutbound = true;
                 string content = string.Empty;
 
                 try
@@ -680,11 +680,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     if (departureAirport.Contains(returnAirport))
                                     {
-                                        isItineraryBack = false;
+                                        isItineraryOutbound = false;
                                         isFareOutbound = false;
                                     }
                                 }
-                                if (isItineraryBack)
+                                if (isItineraryOutbound)
                                 {
                                     itineraryResult.FareDestinationTo.Add(f);
                                 }

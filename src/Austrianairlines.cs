@@ -166,7 +166,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             XmlElement elementA;
             string detailPostParameter;
             string anchorText;
-            string locReturnItinerary;
+            string airportLegend;
             string toAirportTemp;
             XmlNodeList nodeInputTableItinerariesHeader;
             int j;
@@ -240,22 +240,22 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     {
                         anchorText = CodeForRiodDeJaneiroOption2;
                     }
-                    locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/text()";
-                    locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, false);
+                    airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/text()";
+                    airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, false);
                     // Only lines shaped "code = name" (an '=' after at least one character) are
                     // kept. Later lookups take the part before '=' as the airport value.
-                    if (locReturnItinerary.IndexOf("=") > 0)
+                    if (airportLegend.IndexOf("=") > 0)
                     {
-                        airportList.Add(locReturnItinerary.Trim());
+                        airportList.Add(airportLegend.Trim());
                     }
-                    locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/*";
-                    locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, true);
+                    airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/*";
+                    airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, true);
                     do
                     {
                         // Each pass assumes the remaining text still contains "<br>". IndexOf
                         // returns -1 otherwise, and Substring throws. That exception is caught at
                         // the end of ExtractItems, and in that case no detail request is posted.
-                        toAirportTemp = locReturnItinerary.Substring(0, locReturnItinerary.IndexOf("<br>"));
+                        toAirportTemp = airportLegend.Substring(0, airportLegend.IndexOf("<br>"));
                         if (toAirportTemp.IndexOf("=") > 0)
                         {
                             airportList.Add(toAirportTemp);
@@ -272,26 +272,26 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // Y<br>" leaves "B = Y<br>", and a marker at the very end leaves "". The
                         // loop stops once no "<br>" remains, so any text after the last marker is
                         // never read.
-                        locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
-                    } while (locReturnItinerary.Contains("<br>"));
+                        airportLegend = airportLegend.Substring(Math.Min(airportLegend.IndexOf("<br>") + 5, airportLegend.Length));
+                    } while (airportLegend.Contains("<br>"));
                     if (query.TripType == AirplaneTripType.RoundTrip)
                     {
-                        locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/text()";
-                        locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, false);
-                        if (locReturnItinerary.IndexOf("=") > 0)
+                        airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/text()";
+                        airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, false);
+                        if (airportLegend.IndexOf("=") > 0)
                         {
                             // The Contains check compares the untrimmed text, but the entry is
                             // added trimmed, so the same line can still be stored twice.
-                            if (!airportList.Contains(locReturnItinerary))
+                            if (!airportList.Contains(airportLegend))
                             {
-                                airportList.Add(locReturnItinerary.Trim());
+                                airportList.Add(airportLegend.Trim());
                             }
                         }
-                        locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/*";
-                        locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, true);
+                        airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/*";
+                        airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, true);
                         do
                         {
-                            toAirportTemp = locReturnItinerary.Substring(0, locReturnItinerary.IndexOf("<br>"));
+                            toAirportTemp = airportLegend.Substring(0, airportLegend.IndexOf("<br>"));
                             if (toAirportTemp.IndexOf("=") > 0)
                             {
                                 if (!airportList.Contains(toAirportTemp))
@@ -304,8 +304,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     anchorText = toAirportTemp.Split("=".ToCharArray())[0].Trim();
                                 }
                             }
-                            locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
-                        } while (locReturnItinerary.Contains("<br>"));
+                            airportLegend = airportLegend.Substring(Math.Min(airportLegend.IndexOf("<br>") + 5, airportLegend.Length));
+                        } while (airportLegend.Contains("<br>"));
                     }
                         
                     nodeInputTableItinerariesHeader = documentElement.SelectNodes("/html/body/div/form/input/input/div/div/br/br/div[1]/table/tr[@class='sep_row']");

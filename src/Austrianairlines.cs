@@ -798,7 +798,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // currency code separated by one space. With fewer than two
                                     // parts the indexer throws.
                                     values = txtCurrency.Split(' ');
-                                    ObjectModel.Basic.Currency.Currency airline = new ObjectModel.Basic.Currency.Currency(values[0], string.Empty, values[1]);
                                     itineraryResult.FareComponent.FareAmountTotal = new ObjectModel.Basic.Currency.Currency(values[0], values[1]);
                                     base.SaveIternaryItemsToCache(itineraryResult, query, currenSessionKey);
                                 }

@@ -538,12 +538,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 arrivalTime = xpathLib.RunXPathExpressionText(doc, arrivalTime, false);
                                 arrivalTime = arrivalTime.Replace("&nbsp;", "");
 
-                                FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime parsedDateArr = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
-                                parsedDateArr.Date = destiationDateBack.Date;
-                                parsedDateArr.Time = new Time(int.Parse(arrivalTime.Split(':')[0].Trim()), int.Parse(arrivalTime.Split(':')[1].Trim()));
+                                FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime arrivalDateBack = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
+                                arrivalDateBack.Date = destiationDateBack.Date;
+                                arrivalDateBack.Time = new Time(int.Parse(arrivalTime.Split(':')[0].Trim()), int.Parse(arrivalTime.Split(':')[1].Trim()));
                                 // After midnight (clock time not later than the departure's) the arrival is the next day.
-                                if (new TimeSpan(parsedDateArr.Time.Hour, parsedDateArr.Time.Minute, 0) <= new TimeSpan(departureDateBack.Time.Hour, departureDateBack.Time.Minute, 0))
-                                    parsedDateArr.Date = new Date(new System.DateTime(destiationDateBack.Date.Year, destiationDateBack.Date.Month, destiationDateBack.Date.Day).AddDays(1));
+                                if (new TimeSpan(arrivalDateBack.Time.Hour, arrivalDateBack.Time.Minute, 0) <= new TimeSpan(departureDateBack.Time.Hour, departureDateBack.Time.Minute, 0))
+                                    arrivalDateBack.Date = new Date(new System.DateTime(destiationDateBack.Date.Year, destiationDateBack.Date.Month, destiationDateBack.Date.Day).AddDays(1));
 
 
                                 string flyTime = String.Format(xPathArrival, i+1) + @"/td";
@@ -578,7 +578,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 flight.FlightInformation.ArrivalAt = arrivalAt;
                                 flight.FlightInformation.ArrivalTerminal = arrivalTerm;
 
-                                flight.FlightInformation.ArrivalDateTime = parsedDateArr;
+                                flight.FlightInformation.ArrivalDateTime = arrivalDateBack;
                                 flight.FlightInformation.AddNoOfStops = 0;
                                 flight.FlightInformation.AddFlyTime = flyTimeArr.Time;
                                 flight.Airline = airline;

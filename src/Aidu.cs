@@ -593,8 +593,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                         #region 2 - Total Fare 
 
-                        FareComponent objfComponent = new FareComponent();
-                        objItinnerary.FareComponent = objfComponent;
+                        objItinnerary.FareComponent = new FareComponent();
 
                         string amount = @"/html/body/link/table/tr/td/table/tr/td/font/br/br/form/input/input/table/tr/td/table/tr/td/nobr/font/text()";
                         amount = xpathLib.RunXPathExpressionText(doc, amount, false);

@@ -166,7 +166,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             XmlElement elementA;
             string detailPostParameter;
             string anchorText;
-            string locReturnItinerary;
+            string airportLegend;
             string toAirportTemp;
             XmlNodeList nodeInputTableItinerariesHeader;
             int j;
@@ -240,22 +240,22 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     {
                         anchorText = CodeForRiodDeJaneiroOption2;
                     }
-                    locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/text()";
-                    locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, false);
+                    airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/text()";
+                    airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, false);
                     // Only lines shaped "code = name" (an '=' after at least one character) are
                     // kept. Later lookups take the part before '=' as the airport value.
-                    if (locReturnItinerary.IndexOf("=") > 0)
+                    if (airportLegend.IndexOf("=") > 0)
                     {
-                        airportList.Add(locReturnItinerary.Trim());
+                        airportList.Add(airportLegend.Trim());
                     }
-                    locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/*";
-                    locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, true);
+                    airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[1]/p[2]/*";
+                    airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, true);
                     do
                     {
                         // Each pass assumes the remaining text still contains "<br>". IndexOf
                         // returns -1 otherwise, and Substring throws. That exception is caught at
                         // the end of ExtractItems, and in that case no detail request is posted.
-                        toAirportTemp = locReturnItinerary.Substring(0, locReturnItinerary.IndexOf("<br>"));
+                        toAirportTemp = airportLegend.Substring(0, airportLegend.IndexOf("<br>"));
                         if (toAirportTemp.IndexOf("=") > 0)
                         {
                             airportList.Add(toAirportTemp);
@@ -272,26 +272,26 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // Y<br>" leaves "B = Y<br>", and a marker at the very end leaves "". The
                         // loop stops once no "<br>" remains, so any text after the last marker is
                         // never read.
-                        locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
-                    } while (locReturnItinerary.Contains("<br>"));
+                        airportLegend = airportLegend.Substring(Math.Min(airportLegend.IndexOf("<br>") + 5, airportLegend.Length));
+                    } while (airportLegend.Contains("<br>"));
                     if (query.TripType == AirplaneTripType.RoundTrip)
                     {
-                        locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/text()";
-                        locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, false);
-                        if (locReturnItinerary.IndexOf("=") > 0)
+                        airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/text()";
+                        airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, false);
+                        if (airportLegend.IndexOf("=") > 0)
                         {
                             // The Contains check compares the untrimmed text, but the entry is
                             // added trimmed, so the same line can still be stored twice.
-                            if (!airportList.Contains(locReturnItinerary))
+                            if (!airportList.Contains(airportLegend))
                             {
-                                airportList.Add(locReturnItinerary.Trim());
+                                airportList.Add(airportLegend.Trim());
                             }
                         }
-                        locReturnItinerary = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/*";
-                        locReturnItinerary = xpathHelper.RunXPathExpressionText(xmlDoc, locReturnItinerary, true);
+                        airportLegend = "/html/body/div/form/input/input/div/div/br/br/div[2]/p[2]/*";
+                        airportLegend = xpathHelper.RunXPathExpressionText(xmlDoc, airportLegend, true);
                         do
                         {
-                            toAirportTemp = locReturnItinerary.Substring(0, locReturnItinerary.IndexOf("<br>"));
+                            toAirportTemp = airportLegend.Substring(0, airportLegend.IndexOf("<br>"));
                             if (toAirportTemp.IndexOf("=") > 0)
                             {
                                 if (!airportList.Contains(toAirportTemp))
@@ -304,8 +304,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     anchorText = toAirportTemp.Split("=".ToCharArray())[0].Trim();
                                 }
                             }
-                            locReturnItinerary = locReturnItinerary.Substring(Math.Min(locReturnItinerary.IndexOf("<br>") + 5, locReturnItinerary.Length));
-                        } while (locReturnItinerary.Contains("<br>"));
+                            airportLegend = airportLegend.Substring(Math.Min(airportLegend.IndexOf("<br>") + 5, airportLegend.Length));
+                        } while (airportLegend.Contains("<br>"));
                     }
                         
                     nodeInputTableItinerariesHeader = documentElement.SelectNodes("/html/body/div/form/input/input/div/div/br/br/div[1]/table/tr[@class='sep_row']");
@@ -389,7 +389,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             lock (this)
             {
                 bool isFareOutbound = true;
-                bool isItineraryBack = true;
+                bool isItineraryOutbound = true;
                 string content = string.Empty;
 
                 try
@@ -459,8 +459,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // row, so a cookie refreshed by the detail request replaces the
                                 // value set above.
                                 itineraryResult.UserSessionId = cc[constSessionID].Value;
-                                string flightNumberDate = detailsPathTableItineraries + "/td[3]/text()";
-                                flightNumberDate = xpathAssistant.RunXPathExpressionText(xmlDoc, flightNumberDate, false);
+                                string departureAirport = detailsPathTableItineraries + "/td[3]/text()";
+                                departureAirport = xpathAssistant.RunXPathExpressionText(xmlDoc, departureAirport, false);
                                 if (airportList.Count > 0)
                                 {
                                     for (int u = 0; u < airportList.Count; u++)
@@ -468,55 +468,55 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // An entry from airportList replaces the scraped name when
                                         // that entry contains the name, and the last match wins.
                                         // The value kept is the part before '='.
-                                        if (airportList[u].ToString().Contains(flightNumberDate))
+                                        if (airportList[u].ToString().Contains(departureAirport))
                                         {
-                                            flightNumberDate = airportList[u].ToString().Split("=".ToCharArray())[0].Trim();
+                                            departureAirport = airportList[u].ToString().Split("=".ToCharArray())[0].Trim();
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    if (flightNumberDate.IndexOf('-') > 0)
+                                    if (departureAirport.IndexOf('-') > 0)
                                     {
                                         // This cuts just before the '-' and also drops the
                                         // character in front of it. For example, "Name - Terminal"
                                         // gives "Name".
-                                        flightNumberDate = flightNumberDate.Substring(0, flightNumberDate.IndexOf('-') - 1);
+                                        departureAirport = departureAirport.Substring(0, departureAirport.IndexOf('-') - 1);
                                     }
-                                    if (flightNumberDate.IndexOf('/') > 0)
+                                    if (departureAirport.IndexOf('/') > 0)
                                     {
                                         // A name containing '/' is rebuilt from its first three
                                         // space-separated words with the spaces removed. A name
                                         // with fewer than three words throws.
-                                        flightNumberDate = flightNumberDate.Split(' ')[0].Trim() + flightNumberDate.Split(' ')[1].Trim() + flightNumberDate.Split(' ')[2].Trim();
+                                        departureAirport = departureAirport.Split(' ')[0].Trim() + departureAirport.Split(' ')[1].Trim() + departureAirport.Split(' ')[2].Trim();
                                     }
                                     // Vienna names are mapped straight to the code. Any other name
                                     // is looked up in the destination header first and then in the
                                     // origin header, so a match in the origin wins.
-                                    if ((flightNumberDate != GermanVienna) && (flightNumberDate != EnglishVienna))
+                                    if ((departureAirport != GermanVienna) && (departureAirport != EnglishVienna))
                                     {
-                                        if (toAirport.Contains(flightNumberDate))
+                                        if (toAirport.Contains(departureAirport))
                                         {
-                                            flightNumberDate = toAirport.Split("=".ToCharArray())[0].Trim();
+                                            departureAirport = toAirport.Split("=".ToCharArray())[0].Trim();
                                         }
-                                        if (fromAirport.Contains(flightNumberDate))
+                                        if (fromAirport.Contains(departureAirport))
                                         {
-                                            flightNumberDate = fromAirport.Split("=".ToCharArray())[0].Trim();
+                                            departureAirport = fromAirport.Split("=".ToCharArray())[0].Trim();
                                         }
                                     }
                                     else
                                     {
-                                        flightNumberDate =  CodeForVienna;
+                                        departureAirport =  CodeForVienna;
                                     }
                                 }
 
                                 // Rows without a departure value are skipped, so they add no
                                 // flight.
-                                if (string.IsNullOrEmpty(flightNumberDate))
+                                if (string.IsNullOrEmpty(departureAirport))
                                     continue;
 
-                                string arrivalFlightDate = detailsPathTableItineraries + "/td[1]/br/text()";
-                                arrivalFlightDate = xpathAssistant.RunXPathExpressionText(xmlDoc, arrivalFlightDate, false);
+                                string flightDate = detailsPathTableItineraries + "/td[1]/br/text()";
+                                flightDate = xpathAssistant.RunXPathExpressionText(xmlDoc, flightDate, false);
                                 string arrivalAirport = detailsPathTableItineraries + "/td[3]/br/text()";
 
                                 arrivalAirport = xpathAssistant.RunXPathExpressionText(xmlDoc, arrivalAirport, false);
@@ -574,7 +574,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 f.NumberNum = flightNumber;
 
                                 f.FlightInformation.ArrivalAt = arrivalAirport;
-                                f.FlightInformation.DepartureFrom = flightNumberDate;
+                                f.FlightInformation.DepartureFrom = departureAirport;
                                 f.FlightInformation.AddNoOfStops = 0;
 
                                 ObjectModel.Basic.DateTime.DateTime departureDateTime = new ObjectModel.Basic.DateTime.DateTime();
@@ -591,13 +591,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // that fails, it is read as three space-separated tokens: a
                                     // day with one trailing character, for example "05." giving 5,
                                     // a German month name, and a year.
-                                    departureDateTime.Date = new Date(System.DateTime.Parse(arrivalFlightDate));
+                                    departureDateTime.Date = new Date(System.DateTime.Parse(flightDate));
                                 }
                                 catch
                                 {
                                     try
                                     {
-                                        departureDateTime.Date = new Date(int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[2].Trim()));
+                                        departureDateTime.Date = new Date(int.Parse(flightDate.Split(' ')[0].Trim().Remove(flightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(flightDate.Split(' ')[1].Trim()), int.Parse(flightDate.Split(' ')[2].Trim()));
                                     }
                                     catch (Exception ex)
                                     {
@@ -626,7 +626,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 try
                                 {
-                                    arrivalDateTime.Date = new Date(System.DateTime.Parse(arrivalFlightDate).AddDays(dayAfter));
+                                    arrivalDateTime.Date = new Date(System.DateTime.Parse(flightDate).AddDays(dayAfter));
                                 }
                                 catch
                                 {
@@ -634,11 +634,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     {
                                         if (dayAfter != 0)
                                         {
-                                            arrivalDateTime.Date = new Date(new System.DateTime(int.Parse(arrivalFlightDate.Split(' ')[2].Trim()), HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1))).AddDays(1));
+                                            arrivalDateTime.Date = new Date(new System.DateTime(int.Parse(flightDate.Split(' ')[2].Trim()), HelperDateTime.MapGermanMonth(flightDate.Split(' ')[1].Trim()), int.Parse(flightDate.Split(' ')[0].Trim().Remove(flightDate.Split(' ')[0].Trim().Length - 1))).AddDays(1));
                                         }
                                         else
                                         {
-                                            arrivalDateTime.Date = new Date(int.Parse(arrivalFlightDate.Split(' ')[0].Trim().Remove(arrivalFlightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(arrivalFlightDate.Split(' ')[1].Trim()), int.Parse(arrivalFlightDate.Split(' ')[2].Trim()));
+                                            arrivalDateTime.Date = new Date(int.Parse(flightDate.Split(' ')[0].Trim().Remove(flightDate.Split(' ')[0].Trim().Length - 1)), HelperDateTime.MapGermanMonth(flightDate.Split(' ')[1].Trim()), int.Parse(flightDate.Split(' ')[2].Trim()));
                                         }
                                     }
                                     catch (Exception exx)
@@ -678,13 +678,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // return list. The two flags only ever go from true to false.
                                 if (isFareOutbound)
                                 {
-                                    if (flightNumberDate.Contains(returnAirport))
+                                    if (departureAirport.Contains(returnAirport))
                                     {
-                                        isItineraryBack = false;
+                                        isItineraryOutbound = false;
                                         isFareOutbound = false;
                                     }
                                 }
-                                if (isItineraryBack)
+                                if (isItineraryOutbound)
                                 {
                                     itineraryResult.FareDestinationTo.Add(f);
                                 }
@@ -798,7 +798,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // currency code separated by one space. With fewer than two
                                     // parts the indexer throws.
                                     values = txtCurrency.Split(' ');
-                                    ObjectModel.Basic.Currency.Currency airline = new ObjectModel.Basic.Currency.Currency(values[0], string.Empty, values[1]);
                                     itineraryResult.FareComponent.FareAmountTotal = new ObjectModel.Basic.Currency.Currency(values[0], values[1]);
                                     base.SaveIternaryItemsToCache(itineraryResult, query, currenSessionKey);
                                 }

@@ -402,9 +402,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime returnArrivalTime = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
                             FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime returnFlyTime = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
 
-                            string dateData1 = string.Empty;
-                            string dateData2 = string.Empty;
-                            string dateData3 = string.Empty;
+                            string dateCellText = string.Empty;
+                            string dateText = string.Empty;
+                            string departureTimeText = string.Empty;
 
                             string flightsString = string.Empty;
 
@@ -421,28 +421,28 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // on commas and then on "-".
                             if ((airline == "ltu" || airline == "airberlin") && query.TripType == AirplaneTripType.RoundTrip)
                             {
-                                dateData1 = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
-                                dateData1 += "/td[2]/text()";
-                                dateData1 = xPath.RunXPathExpressionText(doc, dateData1, false);
+                                dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                dateCellText += "/td[2]/text()";
+                                dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
                                 // A row without a date cell is skipped without creating an
                                 // itinerary. This also skips the airport rows that share the row
                                 // class.
-                                if (string.IsNullOrEmpty(dateData1))
+                                if (string.IsNullOrEmpty(dateCellText))
                                     continue;
                                 // Split part [1] is the date and part [2] holds the departure and
                                 // arrival times. Fewer than three comma parts throws and ends the
                                 // whole extraction.
-                                dateData2 = dateData1.Split(",".ToCharArray())[1].Trim();
-                                dateData3 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
-                                string dateData4 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
+                                dateText = dateCellText.Split(",".ToCharArray())[1].Trim();
+                                departureTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
+                                string arrivalTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
 
-                                departureTime.Time = new Time(int.Parse(dateData3.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData3.Split(":".ToCharArray())[1].Trim()));
+                                departureTime.Time = new Time(int.Parse(departureTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(departureTimeText.Split(":".ToCharArray())[1].Trim()));
 
                                 try
                                 {
                                     // The date is parsed first in the thread culture set in
                                     // GetItems.
-                                    departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateData2));
+                                    departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateText));
                                 }
                                 catch
                                 {
@@ -453,7 +453,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // "12.Mär.09" becomes 12 March 2009. If this also fails,
                                         // the error is logged and the date stays at its default
                                         // value.
-                                        departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateData2.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateData2.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateData2.Split(".".ToCharArray())[2].Trim()));
+                                        departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateText.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateText.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateText.Split(".".ToCharArray())[2].Trim()));
                                     }
                                     catch (Exception ex)
                                     {
@@ -461,7 +461,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     }
                                 }
 
-                                arrivalTime.Time = new Time(int.Parse(dateData4.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData4.Split(":".ToCharArray())[1].Trim()));
+                                arrivalTime.Time = new Time(int.Parse(arrivalTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(arrivalTimeText.Split(":".ToCharArray())[1].Trim()));
                                 // The arrival date is the departure date; below, an overnight
                                 // arrival gets a new date one day later.
                                 System.DateTime dTime1 = new System.DateTime(departureTime.Date.Year, departureTime.Date.Month, departureTime.Date.Day);
@@ -498,26 +498,26 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             {
                                 // In the common layout, the outbound leg's date and times sit in
                                 // the first cell's inner table.
-                                dateData1 = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
-                                dateData1 += "/td[1]/table/tr/td[2]/text()";
-                                dateData1 = xPath.RunXPathExpressionText(doc, dateData1, false);
-                                if (string.IsNullOrEmpty(dateData1))
+                                dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                dateCellText += "/td[1]/table/tr/td[2]/text()";
+                                dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
+                                if (string.IsNullOrEmpty(dateCellText))
                                     continue;
-                                dateData2 = dateData1.Split(",".ToCharArray())[1].Trim();
-                                dateData3 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
-                                string dateData4 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
+                                dateText = dateCellText.Split(",".ToCharArray())[1].Trim();
+                                departureTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
+                                string arrivalTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
 
-                                departureTime.Time = new Time(int.Parse(dateData3.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData3.Split(":".ToCharArray())[1].Trim()));
+                                departureTime.Time = new Time(int.Parse(departureTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(departureTimeText.Split(":".ToCharArray())[1].Trim()));
 
                                 try
                                 {
-                                    departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateData2));
+                                    departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateText));
                                 }
                                 catch
                                 {
                                     try
                                     {
-                                        departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateData2.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateData2.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateData2.Split(".".ToCharArray())[2].Trim()));
+                                        departureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateText.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateText.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateText.Split(".".ToCharArray())[2].Trim()));
                                     }
                                     catch (Exception ex)
                                     {
@@ -525,7 +525,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     }
                                 }
 
-                                arrivalTime.Time = new Time(int.Parse(dateData4.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData4.Split(":".ToCharArray())[1].Trim()));
+                                arrivalTime.Time = new Time(int.Parse(arrivalTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(arrivalTimeText.Split(":".ToCharArray())[1].Trim()));
                                 System.DateTime dTime1 = new System.DateTime(departureTime.Date.Year, departureTime.Date.Month, departureTime.Date.Day);
                                 arrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.Day, dTime1.Month, dTime1.Year);
 
@@ -608,32 +608,32 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 if (airline == "ltu" || airline == "airberlin")
                                 {
-                                    dateData1 = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
-                                    dateData1 += "/td[2]/text()";
-                                    dateData1 = xPath.RunXPathExpressionText(doc, dateData1, false);
+                                    dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    dateCellText += "/td[2]/text()";
+                                    dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
                                     // An empty return date in this layout skips both the date row
                                     // and its airport row, and the itinerary built so far is
                                     // dropped.
-                                    if (string.IsNullOrEmpty(dateData1))
+                                    if (string.IsNullOrEmpty(dateCellText))
                                     {
                                         j++;
                                         continue;
                                     }
-                                    dateData2 = dateData1.Split(",".ToCharArray())[1].Trim();
-                                    dateData3 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
-                                    string dateData4 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
+                                    dateText = dateCellText.Split(",".ToCharArray())[1].Trim();
+                                    departureTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
+                                    string arrivalTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
 
-                                    returnDepartureTime.Time = new Time(int.Parse(dateData3.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData3.Split(":".ToCharArray())[1].Trim()));
+                                    returnDepartureTime.Time = new Time(int.Parse(departureTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(departureTimeText.Split(":".ToCharArray())[1].Trim()));
 
                                     try
                                     {
-                                        returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateData2));
+                                        returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateText));
                                     }
                                     catch
                                     {
                                         try
                                         {
-                                            returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateData2.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateData2.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateData2.Split(".".ToCharArray())[2].Trim()));
+                                            returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateText.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateText.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateText.Split(".".ToCharArray())[2].Trim()));
                                         }
                                         catch (Exception ex)
                                         {
@@ -641,7 +641,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         }
                                     }
 
-                                    returnArrivalTime.Time = new Time(int.Parse(dateData4.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData4.Split(":".ToCharArray())[1].Trim()));
+                                    returnArrivalTime.Time = new Time(int.Parse(arrivalTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(arrivalTimeText.Split(":".ToCharArray())[1].Trim()));
                                     System.DateTime dTime1 = new System.DateTime(returnDepartureTime.Date.Year, returnDepartureTime.Date.Month, returnDepartureTime.Date.Day);
                                     returnArrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.Day, dTime1.Month, dTime1.Year);
 
@@ -667,26 +667,26 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     // In the common layout, the return leg's date and times are in
                                     // cell td[3] of the same row as the outbound leg.
-                                    dateData1 = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
-                                    dateData1 += "/td[3]/table/tr/td[1]/text()";
-                                    dateData1 = xPath.RunXPathExpressionText(doc, dateData1, false);
-                                    if (string.IsNullOrEmpty(dateData1))
+                                    dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    dateCellText += "/td[3]/table/tr/td[1]/text()";
+                                    dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
+                                    if (string.IsNullOrEmpty(dateCellText))
                                         continue;
-                                    dateData2 = dateData1.Split(",".ToCharArray())[1].Trim();
-                                    dateData3 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
-                                    string dateData4 = dateData1.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
+                                    dateText = dateCellText.Split(",".ToCharArray())[1].Trim();
+                                    departureTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[0].Trim();
+                                    string arrivalTimeText = dateCellText.Split(",".ToCharArray())[2].Trim().Split("-".ToCharArray())[1].Trim();
 
-                                    returnDepartureTime.Time = new Time(int.Parse(dateData3.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData3.Split(":".ToCharArray())[1].Trim()));
+                                    returnDepartureTime.Time = new Time(int.Parse(departureTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(departureTimeText.Split(":".ToCharArray())[1].Trim()));
 
                                     try
                                     {
-                                        returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateData2));
+                                        returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(System.DateTime.Parse(dateText));
                                     }
                                     catch
                                     {
                                         try
                                         {
-                                            returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateData2.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateData2.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateData2.Split(".".ToCharArray())[2].Trim()));
+                                            returnDepartureTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(int.Parse(dateText.Split(".".ToCharArray())[0].Trim()), HelperDateTime.MapGermanMonth(dateText.Split(".".ToCharArray())[1].Trim()), 2000 + int.Parse(dateText.Split(".".ToCharArray())[2].Trim()));
                                         }
                                         catch (Exception ex)
                                         {
@@ -694,7 +694,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         }
                                     }
 
-                                    returnArrivalTime.Time = new Time(int.Parse(dateData4.Split(":".ToCharArray())[0].Trim()), int.Parse(dateData4.Split(":".ToCharArray())[1].Trim()));
+                                    returnArrivalTime.Time = new Time(int.Parse(arrivalTimeText.Split(":".ToCharArray())[0].Trim()), int.Parse(arrivalTimeText.Split(":".ToCharArray())[1].Trim()));
                                     System.DateTime dTime1 = new System.DateTime(returnDepartureTime.Date.Year, returnDepartureTime.Date.Month, returnDepartureTime.Date.Day);
                                     returnArrivalTime.Date = new FenriTor.Indexus.ObjectModel.Basic.DateTime.Date(dTime1.Day, dTime1.Month, dTime1.Year);
 

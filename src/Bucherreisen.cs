@@ -487,12 +487,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 flightsString += "/*";
-                                XmlNodeList flightImgs = doc.SelectNodes(flightsString);
+                                XmlNodeList rowCells = doc.SelectNodes(flightsString);
                                 // The third child of the row holds the flight numbers. Fewer than
                                 // three children makes Item return null and the cast element
                                 // throw.
-                                XmlElement stopFlyImg = (XmlElement)flightImgs.Item(2);
-                                flightsString = stopFlyImg.InnerText.Trim();
+                                XmlElement flightNumberCell = (XmlElement)rowCells.Item(2);
+                                flightsString = flightNumberCell.InnerText.Trim();
                             }
                             else
                             {
@@ -543,11 +543,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 flightsString += "/td[1]/table/tr/*";
-                                XmlNodeList flightImgs = doc.SelectNodes(flightsString);
+                                XmlNodeList rowCells = doc.SelectNodes(flightsString);
                                 // The outbound flight numbers are the third child cell of the
                                 // inner table.
-                                XmlElement stopFlyImg = (XmlElement)flightImgs.Item(2);
-                                flightsString = stopFlyImg.InnerText.Trim();
+                                XmlElement flightNumberCell = (XmlElement)rowCells.Item(2);
+                                flightsString = flightNumberCell.InnerText.Trim();
                             }
 
                             outBoundFlight.NumberMerchant = PresentationName;
@@ -659,9 +659,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                     flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     flightsString += "/*";
-                                    XmlNodeList flightImgs = doc.SelectNodes(flightsString);
-                                    XmlElement stopFlyImg = (XmlElement)flightImgs.Item(2);
-                                    flightsString = stopFlyImg.InnerText.Trim();
+                                    XmlNodeList rowCells = doc.SelectNodes(flightsString);
+                                    XmlElement flightNumberCell = (XmlElement)rowCells.Item(2);
+                                    flightsString = flightNumberCell.InnerText.Trim();
                                 }
                                 else
                                 {
@@ -712,11 +712,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                     flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     flightsString += "/td[3]/table/tr/*";
-                                    XmlNodeList flightImgs = doc.SelectNodes(flightsString);
+                                    XmlNodeList rowCells = doc.SelectNodes(flightsString);
                                     // Here the flight numbers are the second child, not the third
                                     // as on the outbound side.
-                                    XmlElement stopFlyImg = (XmlElement)flightImgs.Item(1);
-                                    flightsString = stopFlyImg.InnerText.Trim();
+                                    XmlElement flightNumberCell = (XmlElement)rowCells.Item(1);
+                                    flightsString = flightNumberCell.InnerText.Trim();
                                 }
 
                                 retBoundFlight.NumberMerchant = PresentationName;

@@ -753,16 +753,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     totalPrice = totalPrice.Replace(".", "");
                                     totalPrice = totalPrice.Replace(",", ".");
 
-                                    string totalPrice2 = string.Format(@"/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", i, j);
-                                    totalPrice2 = xPath.RunXPathExpressionText(doc, totalPrice2, false);
-                                    totalPrice2 = totalPrice2.Substring(0, totalPrice2.IndexOf("&nbsp;"));
-                                    totalPrice2 = totalPrice2.Replace(".", "");
-                                    totalPrice2 = totalPrice2.Replace(",", ".");
+                                    string returnTotalPrice = string.Format(@"/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", i, j);
+                                    returnTotalPrice = xPath.RunXPathExpressionText(doc, returnTotalPrice, false);
+                                    returnTotalPrice = returnTotalPrice.Substring(0, returnTotalPrice.IndexOf("&nbsp;"));
+                                    returnTotalPrice = returnTotalPrice.Replace(".", "");
+                                    returnTotalPrice = returnTotalPrice.Replace(",", ".");
 
                                     // Convert.ToString uses the thread culture set in GetItems.
                                     // With a German culture, 658.5 becomes "658,5" before it goes
                                     // to ParseCurrency.
-                                    string fare = Convert.ToString((double.Parse(totalPrice, CultureInfo.InvariantCulture) + double.Parse(totalPrice2, CultureInfo.InvariantCulture)) * (query.PassengerAmountAdults + query.PassengerAmountChildern));
+                                    string fare = Convert.ToString((double.Parse(totalPrice, CultureInfo.InvariantCulture) + double.Parse(returnTotalPrice, CultureInfo.InvariantCulture)) * (query.PassengerAmountAdults + query.PassengerAmountChildern));
                                     
                                     string strFare = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(fare + retTotalPriceCurr);
                                     string[] retFareValue = strFare.Split(' ');

@@ -228,7 +228,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     // The key is built from the member currenSessionKey and the query id. It must
                     // match the key under which SaveIternaryItemsToCache later stores entries.
                     string cacheKey = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                    SearchItemCache cache = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
+                    SearchItemCache cache = GetAvailableItemToMemCached(cacheKey);
 
                     if (cache != null && cache.Result != null && cache.Result.Count > 0)
                     {
@@ -236,7 +236,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // indexes still to be visited.
                         for (int i = cache.Result.Count - 1; i >= 0; i--)
                         {
-                            ItineraryResultBase data = (ItineraryResultBase)cache.Result[i];
+                            ItineraryResultBase data = cache.Result[i];
                             // Only this merchant's entries that have no results are dropped.
                             // Entries from other merchants, and this merchant's real results, are
                             // kept.

@@ -764,8 +764,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // to ParseCurrency.
                                     string fare = Convert.ToString((double.Parse(totalPrice, CultureInfo.InvariantCulture) + double.Parse(returnTotalPrice, CultureInfo.InvariantCulture)) * (query.PassengerAmountAdults + query.PassengerAmountChildern));
                                     
-                                    string strFare = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(fare + retTotalPriceCurr);
-                                    string[] retFareValue = strFare.Split(' ');
+                                    string[] retFareValue = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(fare + retTotalPriceCurr).Split(' ');
                                     // A total is set only when ParseCurrency returns exactly two
                                     // space-separated parts, amount and currency. Otherwise
                                     // FareAmountTotal stays null and the itinerary is not cached.

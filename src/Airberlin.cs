@@ -685,14 +685,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             // The cache key is built from the session and the query id. It must match the key the
             // shared cache code uses for this search.
             string key = CacheUtil.CreateCacheKey(this.currenSessionKey, query.Id.ToString(), string.Empty);
-            SearchItemCache cToken = (SearchItemCache)this.GetAvailableItemToMemCached(key);
+            SearchItemCache cToken = this.GetAvailableItemToMemCached(key);
             if (cToken != null && cToken.Result != null && cToken.Result.Count > 0)
             {
                 // i advances only when nothing was removed, because Remove shifts the next item
                 // into position i.
                 for (int i = 0; i < cToken.Result.Count; )
                 {
-                    ItineraryResultBase irb = (ItineraryResultBase)cToken.Result[i];
+                    ItineraryResultBase irb = cToken.Result[i];
                     // Only this merchant's entries without results are removed. Entries from other
                     // merchants stay.
                     if (!irb.HasResults && irb.MerchantID == this.MerchantId)

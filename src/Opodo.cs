@@ -235,7 +235,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             detailPageUrl = this.detailBaseUrl + ret_id[j];
                             // Hashtable.Add throws on a duplicate key, so two equal detail IDs
                             // make the whole extraction end in the catch block.
-                            if (!(items.Count >= this.maxItemsToCollect))
+                            if (items.Count < this.maxItemsToCollect)
                                 items.Add(detailPageUrl, grossTotal);
                             else
                                 break;

@@ -310,11 +310,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                     // Cancel all flights without entries
                     string idCache = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                    SearchItemCache wait = (SearchItemCache)GetAvailableItemToMemCached(idCache);
+                    SearchItemCache wait = GetAvailableItemToMemCached(idCache);
                     if (wait != null && wait.Result != null && wait.Result.Count > 0)
                         for (int i = 0; i < wait.Result.Count; i++)
                         {
-                            ItineraryResultBase removeThis = (ItineraryResultBase)wait.Result[i];
+                            ItineraryResultBase removeThis = wait.Result[i];
                             if (!removeThis.HasResults && removeThis.MerchantID == this.MerchantId)
                             {
                                 wait.Result.Remove(removeThis);

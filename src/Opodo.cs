@@ -310,18 +310,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                     // Cancel all flights without entries
                     string idCache = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                    SearchItemCache wait = GetAvailableItemToMemCached(idCache);
-                    if (wait != null && wait.Result != null && wait.Result.Count > 0)
-                        for (int i = 0; i < wait.Result.Count; i++)
+                    SearchItemCache searchItemCache = GetAvailableItemToMemCached(idCache);
+                    if (searchItemCache != null && searchItemCache.Result != null && searchItemCache.Result.Count > 0)
+                        for (int i = 0; i < searchItemCache.Result.Count; i++)
                         {
-                            ItineraryResultBase removeThis = wait.Result[i];
+                            ItineraryResultBase removeThis = searchItemCache.Result[i];
                             if (!removeThis.HasResults && removeThis.MerchantID == this.MerchantId)
                             {
-                                wait.Result.Remove(removeThis);
+                                searchItemCache.Result.Remove(removeThis);
                                 i--;
                             }
                         }
-                    SaveAvailableItemSharedCache(idCache, wait);
+                    SaveAvailableItemSharedCache(idCache, searchItemCache);
                     // Cancel all flights without entries
 
                     ItineraryResultBase itemToAddToCollection = new ItineraryResultBase();

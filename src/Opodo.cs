@@ -299,12 +299,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 XmlElement xRoot = xDoc.DocumentElement;
 
                 // In this code, the td[1] table fills FareDestinationTo and the td[3] table fills
-                // FareDestinationBack, whatever the variable names say.
-                XmlNodeList retTable = xRoot.SelectNodes("/html/body/div/div/table/td[1]/table");
-                XmlNodeList depTable = xRoot.SelectNodes("/html/body/div/div/table/td[3]/table");
+                // FareDestinationBack.
+                XmlNodeList depTable = xRoot.SelectNodes("/html/body/div/div/table/td[1]/table");
+                XmlNodeList retTable = xRoot.SelectNodes("/html/body/div/div/table/td[3]/table");
                 FenriTor.Indexus.Common.Helper.XPath xpathHelper = new FenriTor.Indexus.Common.Helper.XPath();
 
-                if ((retTable != null && retTable.Count > 0) || (depTable != null && depTable.Count > 0))
+                if ((depTable != null && depTable.Count > 0) || (retTable != null && retTable.Count > 0))
                 {
                     // There are routes. Process it.
 
@@ -336,7 +336,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     itemToAddToCollection.MerchantID = this.MerchantId;
                     itemToAddToCollection.TemplateID = this.TemplateId;
 
-                    if (retTable != null && retTable.Count > 0)
+                    if (depTable != null && depTable.Count > 0)
                     {
                         string basePossition = "/html/body/div/div/table/td[1]/table";
                         string flightNumberPosition = basePossition + "/tr[1]/td[2]/text()";
@@ -518,7 +518,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             UpdatePossition += 1;
                         }
                     }
-                    if (depTable != null && depTable.Count > 0)
+                    if (retTable != null && retTable.Count > 0)
                     {
                         string basePossition = "/html/body/div/div/table/td[3]/table";
                         string flightNumberPosition = basePossition + "/tr[1]/td[2]/text()";

@@ -787,12 +787,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // and the decimal comma turns into a point, e.g. "1.234,56" becomes
                             // "1234.56". This is done on index 1, and ParseCurrency receives that
                             // part first and index 0 second.
-                            Currency_Name = totalPricePosition.Split(' ')[1].Trim();
-                            Currency_Name = Currency_Name.Replace(".", "");
-                            Currency_Name = Currency_Name.Replace(",", ".");
-                            Currency_Value = totalPricePosition.Split(' ')[0].Trim();
+                            Currency_Value = totalPricePosition.Split(' ')[1].Trim();
+                            Currency_Value = Currency_Value.Replace(".", "");
+                            Currency_Value = Currency_Value.Replace(",", ".");
+                            Currency_Name = totalPricePosition.Split(' ')[0].Trim();
 
-                            string cur = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(Currency_Name + Currency_Value);
+                            string cur = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(Currency_Value + Currency_Name);
                             // ParseCurrency is expected to return two space-separated parts, used
                             // as the two Currency arguments. Fewer parts throw.
                             string[] cur_tem = cur.Split(' ');

@@ -795,8 +795,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             string cur = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(Currency_Value + Currency_Name);
                             // ParseCurrency is expected to return two space-separated parts, used
                             // as the two Currency arguments. Fewer parts throw.
-                            string[] cur_tem = cur.Split(' ');
-                            itemToAddToCollection.FareComponent.FareAmountTotal = new Currency(cur_tem[0], cur_tem[1]);
+                            string[] cur_parts = cur.Split(' ');
+                            itemToAddToCollection.FareComponent.FareAmountTotal = new Currency(cur_parts[0], cur_parts[1]);
 
                             // Only itineraries with a non-empty total price reach the cache.
                             SaveIternaryItemsToCache(itemToAddToCollection, query, this.currenSessionKey);

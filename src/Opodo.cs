@@ -227,12 +227,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // The value attribute is expected to be wrapped in one delimiter character
                         // on each side. Both are stripped before the list is split on commas.
                         recoContent = recoContent.Substring(1, recoContent.Length - 2);
-                        string[] ret_id = recoContent.Split(",".ToCharArray());
+                        string[] reco_ids = recoContent.Split(",".ToCharArray());
 
                         // Get details ID.
-                        for (int j = 1; j < ret_id.Length; j++)
+                        for (int j = 1; j < reco_ids.Length; j++)
                         {
-                            detailPageUrl = this.detailBaseUrl + ret_id[j];
+                            detailPageUrl = this.detailBaseUrl + reco_ids[j];
                             // Hashtable.Add throws on a duplicate key, so two equal detail IDs
                             // make the whole extraction end in the catch block.
                             if (items.Count < this.maxItemsToCollect)

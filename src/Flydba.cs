@@ -233,13 +233,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 string pathToDepTimeFrom = xpathItineraryFrom + "/origin/depTime/text()";
                                 pathToDepTimeFrom = xpath.RunXPathExpressionText(doc, pathToDepTimeFrom, false);
 
-                                DateTime departureDateTimeTo = new DateTime();
-                                departureDateTimeTo.Time = new Time(int.Parse(pathToDepTimeFrom.Split(":".ToCharArray())[0].Trim()), int.Parse(pathToDepTimeFrom.Split(":".ToCharArray())[1].Trim()));
+                                DateTime departureDateTimeFrom = new DateTime();
+                                departureDateTimeFrom.Time = new Time(int.Parse(pathToDepTimeFrom.Split(":".ToCharArray())[0].Trim()), int.Parse(pathToDepTimeFrom.Split(":".ToCharArray())[1].Trim()));
                                 // The depDate text is read as year-month-day separated by "-", and
                                 // Date takes day, month and year in that order, hence the reversed
                                 // indexes. For example, "2024-05-17" gives Date(17, 5, 2024). The
                                 // time is split on ":" as hours and minutes.
-                                departureDateTimeTo.Date = new Date(int.Parse(pathToDepDateFrom.Split("-".ToCharArray())[2].Trim()), int.Parse(pathToDepDateFrom.Split("-".ToCharArray())[1].Trim()), int.Parse(pathToDepDateFrom.Split("-".ToCharArray())[0].Trim()));
+                                departureDateTimeFrom.Date = new Date(int.Parse(pathToDepDateFrom.Split("-".ToCharArray())[2].Trim()), int.Parse(pathToDepDateFrom.Split("-".ToCharArray())[1].Trim()), int.Parse(pathToDepDateFrom.Split("-".ToCharArray())[0].Trim()));
 
                                 string destCodePathFrom = xpathItineraryFrom + "/destination/destCode/text()";
                                 destCodePathFrom = xpath.RunXPathExpressionText(doc, destCodePathFrom, false);
@@ -292,7 +292,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 fromFlight.NumberMerchant = PresentationName;
                                 fromFlight.FlightInformation.DepartureFrom = origCodePathFrom;
                                 fromFlight.FlightInformation.ArrivalAt = destCodePathFrom;
-                                fromFlight.FlightInformation.DepartureDateTime = departureDateTimeTo;
+                                fromFlight.FlightInformation.DepartureDateTime = departureDateTimeFrom;
                                 fromFlight.FlightInformation.ArrivalDateTime = arrivalDateTimeFrom;
                                 fromFlight.FlightInformation.AddFlyTime = fromJourneyTime.Time;
                                 fromFlight.Airline = aireName;
@@ -332,9 +332,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     string pathToDepTimeBack = xpathItineraryBack + "/origin/depTime/text()";
                                     pathToDepTimeBack = xpath.RunXPathExpressionText(doc, pathToDepTimeBack, false);
 
-                                    DateTime departureDateTimeFrom = new DateTime();
-                                    departureDateTimeFrom.Time = new Time(int.Parse(pathToDepTimeBack.Split(":".ToCharArray())[0].Trim()), int.Parse(pathToDepTimeBack.Split(":".ToCharArray())[1].Trim()));
-                                    departureDateTimeFrom.Date = new Date(int.Parse(pathToDepDateBack.Split("-".ToCharArray())[2].Trim()), int.Parse(pathToDepDateBack.Split("-".ToCharArray())[1].Trim()), int.Parse(pathToDepDateBack.Split("-".ToCharArray())[0].Trim()));
+                                    DateTime departureDateTimeBack = new DateTime();
+                                    departureDateTimeBack.Time = new Time(int.Parse(pathToDepTimeBack.Split(":".ToCharArray())[0].Trim()), int.Parse(pathToDepTimeBack.Split(":".ToCharArray())[1].Trim()));
+                                    departureDateTimeBack.Date = new Date(int.Parse(pathToDepDateBack.Split("-".ToCharArray())[2].Trim()), int.Parse(pathToDepDateBack.Split("-".ToCharArray())[1].Trim()), int.Parse(pathToDepDateBack.Split("-".ToCharArray())[0].Trim()));
 
                                     string destCodePathBack = xpathItineraryBack + "/destination/destCode/text()";
                                     destCodePathBack = xpath.RunXPathExpressionText(doc, destCodePathBack, false);
@@ -374,7 +374,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     backFlight.NumberMerchant = PresentationName;
                                     backFlight.FlightInformation.DepartureFrom = origCodePathBack;
                                     backFlight.FlightInformation.ArrivalAt = destCodePathBack;
-                                    backFlight.FlightInformation.DepartureDateTime = departureDateTimeFrom;
+                                    backFlight.FlightInformation.DepartureDateTime = departureDateTimeBack;
                                     backFlight.FlightInformation.ArrivalDateTime = arrivalDateTimeBack;
                                     backFlight.FlightInformation.AddFlyTime = backJourneyTime.Time;
                                     backFlight.Airline = aireName;

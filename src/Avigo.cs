@@ -111,8 +111,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 writeStream.Close();
                 HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
                 Stream responseStream = webResponse.GetResponseStream();
-                StreamReader newStreamReader = null;
-                    newStreamReader = new StreamReader(responseStream, Encoding.UTF8);
+                StreamReader newStreamReader = new StreamReader(responseStream, Encoding.UTF8);
                 // ReadLine drops line endings, so each line is written back with CRLF.
                 while ((s = newStreamReader.ReadLine()) != null)
                 {

@@ -85,8 +85,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 Cookie c1 = new Cookie("pm-wicket-1/avigowicket", "1");
                 c1.Domain = "www.avigo.de";
                 cc.Add(c1);
-                Uri u = new Uri("http://www.avigo.de/avigo/app?wicket:interface='wicket-1:1:main:body:form::IFormSubmitListener'");
-                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(u);
+                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(new Uri("http://www.avigo.de/avigo/app?wicket:interface='wicket-1:1:main:body:form::IFormSubmitListener'"));
                 webRequest.Accept = "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, */*";
                 webRequest.AllowAutoRedirect = true;
                 webRequest.ContentType = "application/x-www-form-urlencoded";

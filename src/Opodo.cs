@@ -227,15 +227,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // The value attribute is expected to be wrapped in one delimiter character
                         // on each side. Both are stripped before the list is split on commas.
                         recoContent = recoContent.Substring(1, recoContent.Length - 2);
-                        string[] ret_id = recoContent.Split(",".ToCharArray());
+                        string[] reco_ids = recoContent.Split(",".ToCharArray());
 
                         // Get details ID.
-                        for (int j = 1; j < ret_id.Length; j++)
+                        for (int j = 1; j < reco_ids.Length; j++)
                         {
-                            detailPageUrl = this.detailBaseUrl + ret_id[j];
+                            detailPageUrl = this.detailBaseUrl + reco_ids[j];
                             // Hashtable.Add throws on a duplicate key, so two equal detail IDs
                             // make the whole extraction end in the catch block.
-                            if (!(items.Count >= this.maxItemsToCollect))
+                            if (items.Count < this.maxItemsToCollect)
                                 items.Add(detailPageUrl, grossTotal);
                             else
                                 break;
@@ -299,29 +299,29 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 XmlElement xRoot = xDoc.DocumentElement;
 
                 // In this code, the td[1] table fills FareDestinationTo and the td[3] table fills
-                // FareDestinationBack, whatever the variable names say.
-                XmlNodeList retTable = xRoot.SelectNodes("/html/body/div/div/table/td[1]/table");
-                XmlNodeList depTable = xRoot.SelectNodes("/html/body/div/div/table/td[3]/table");
+                // FareDestinationBack.
+                XmlNodeList depTable = xRoot.SelectNodes("/html/body/div/div/table/td[1]/table");
+                XmlNodeList retTable = xRoot.SelectNodes("/html/body/div/div/table/td[3]/table");
                 FenriTor.Indexus.Common.Helper.XPath xpathHelper = new FenriTor.Indexus.Common.Helper.XPath();
 
-                if ((retTable != null && retTable.Count > 0) || (depTable != null && depTable.Count > 0))
+                if ((depTable != null && depTable.Count > 0) || (retTable != null && retTable.Count > 0))
                 {
                     // There are routes. Process it.
 
                     // Cancel all flights without entries
                     string idCache = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                    SearchItemCache wait = (SearchItemCache)GetAvailableItemToMemCached(idCache);
-                    if (wait != null && wait.Result != null && wait.Result.Count > 0)
-                        for (int i = 0; i < wait.Result.Count; i++)
+                    SearchItemCache searchItemCache = GetAvailableItemToMemCached(idCache);
+                    if (searchItemCache != null && searchItemCache.Result != null && searchItemCache.Result.Count > 0)
+                        for (int i = 0; i < searchItemCache.Result.Count; i++)
                         {
-                            ItineraryResultBase removeThis = (ItineraryResultBase)wait.Result[i];
+                            ItineraryResultBase removeThis = searchItemCache.Result[i];
                             if (!removeThis.HasResults && removeThis.MerchantID == this.MerchantId)
                             {
-                                wait.Result.Remove(removeThis);
+                                searchItemCache.Result.Remove(removeThis);
                                 i--;
                             }
                         }
-                    SaveAvailableItemSharedCache(idCache, wait);
+                    SaveAvailableItemSharedCache(idCache, searchItemCache);
                     // Cancel all flights without entries
 
                     ItineraryResultBase itemToAddToCollection = new ItineraryResultBase();
@@ -336,7 +336,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     itemToAddToCollection.MerchantID = this.MerchantId;
                     itemToAddToCollection.TemplateID = this.TemplateId;
 
-                    if (retTable != null && retTable.Count > 0)
+                    if (depTable != null && depTable.Count > 0)
                     {
                         string basePossition = "/html/body/div/div/table/td[1]/table";
                         string flightNumberPosition = basePossition + "/tr[1]/td[2]/text()";
@@ -518,7 +518,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             UpdatePossition += 1;
                         }
                     }
-                    if (depTable != null && depTable.Count > 0)
+                    if (retTable != null && retTable.Count > 0)
                     {
                         string basePossition = "/html/body/div/div/table/td[3]/table";
                         string flightNumberPosition = basePossition + "/tr[1]/td[2]/text()";
@@ -787,16 +787,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // and the decimal comma turns into a point, e.g. "1.234,56" becomes
                             // "1234.56". This is done on index 1, and ParseCurrency receives that
                             // part first and index 0 second.
-                            Currency_Name = totalPricePosition.Split(' ')[1].Trim();
-                            Currency_Name = Currency_Name.Replace(".", "");
-                            Currency_Name = Currency_Name.Replace(",", ".");
-                            Currency_Value = totalPricePosition.Split(' ')[0].Trim();
+                            Currency_Value = totalPricePosition.Split(' ')[1].Trim();
+                            Currency_Value = Currency_Value.Replace(".", "");
+                            Currency_Value = Currency_Value.Replace(",", ".");
+                            Currency_Name = totalPricePosition.Split(' ')[0].Trim();
 
-                            string cur = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(Currency_Name + Currency_Value);
+                            string cur = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(Currency_Value + Currency_Name);
                             // ParseCurrency is expected to return two space-separated parts, used
                             // as the two Currency arguments. Fewer parts throw.
-                            string[] cur_tem = cur.Split(' ');
-                            itemToAddToCollection.FareComponent.FareAmountTotal = new Currency(cur_tem[0], cur_tem[1]);
+                            string[] cur_parts = cur.Split(' ');
+                            itemToAddToCollection.FareComponent.FareAmountTotal = new Currency(cur_parts[0], cur_parts[1]);
 
                             // Only itineraries with a non-empty total price reach the cache.
                             SaveIternaryItemsToCache(itemToAddToCollection, query, this.currenSessionKey);

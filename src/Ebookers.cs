@@ -301,20 +301,20 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 result.Append(input3.GetAttribute("name"));
                                                 result.Append("=");
                                                 result.Append(input3.GetAttribute("value"));
-                                                string XPath_price;
+                                                string returnAirport;
 
-                                                XPath_price = string.Empty;
-                                                XPath_price = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii + 1);
-                                                XPath_price = xpathHelper.RunXPathExpressionText(doc, XPath_price, false, 1);
+                                                returnAirport = string.Empty;
+                                                returnAirport = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii + 1);
+                                                returnAirport = xpathHelper.RunXPathExpressionText(doc, returnAirport, false, 1);
 
-                                                if (XPath_price != null && XPath_price.Length > 0)
+                                                if (returnAirport != null && returnAirport.Length > 0)
                                                 {
-                                                    string[] st = XPath_price.Split(' ');
+                                                    string[] st = returnAirport.Split(' ');
                                                     // Takes the last space-separated word and drops its
                                                     // first and last characters; for a text ending in
                                                     // "(MUC)" this gives "MUC". The value is later
                                                     // passed on as the return airport.
-                                                    XPath_price = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
+                                                    returnAirport = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
                                                 }
                                                 else
                                                 {
@@ -322,12 +322,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                     // the text between brackets after the first '-'; if
                                                     // that also finds nothing this row is skipped and the
                                                     // rows already collected are still processed.
-                                                    XPath_price = "/html/body/div/table/tr/td/table/tr/td/table/tr[8]/td/TABLE/TR/TD/B/text()";
-                                                    XPath_price = xpathHelper.RunXPathExpressionText(doc, XPath_price, false);
-                                                    if (XPath_price != null && XPath_price.Length > 0)
+                                                    returnAirport = "/html/body/div/table/tr/td/table/tr/td/table/tr[8]/td/TABLE/TR/TD/B/text()";
+                                                    returnAirport = xpathHelper.RunXPathExpressionText(doc, returnAirport, false);
+                                                    if (returnAirport != null && returnAirport.Length > 0)
                                                     {
-                                                        string[] st = XPath_price.Split('-');
-                                                        XPath_price = st[1].Trim().Substring(st[1].IndexOf("["), st[1].IndexOf("]") - st[1].IndexOf("[") - 1);
+                                                        string[] st = returnAirport.Split('-');
+                                                        returnAirport = st[1].Trim().Substring(st[1].IndexOf("["), st[1].IndexOf("]") - st[1].IndexOf("[") - 1);
                                                     }
                                                     else continue;
                                                 }
@@ -338,7 +338,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 // catch.
                                                 if (hashKey.Count < maxItemsToCollect)
                                                 {
-                                                    hashKey.Add(result.ToString(), XPath_price);
+                                                    hashKey.Add(result.ToString(), returnAirport);
                                                 }
                                                 else
                                                 { break; }

@@ -301,10 +301,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 result.Append(input3.GetAttribute("name"));
                                                 result.Append("=");
                                                 result.Append(input3.GetAttribute("value"));
-                                                string returnAirport;
 
-                                                returnAirport = string.Empty;
-                                                returnAirport = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii + 1);
+                                                string returnAirport = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii + 1);
                                                 returnAirport = xpathHelper.RunXPathExpressionText(doc, returnAirport, false, 1);
 
                                                 if (returnAirport != null && returnAirport.Length > 0)

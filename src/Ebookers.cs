@@ -137,8 +137,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 bool isWaiting = true;
                 string content = String.Empty;
 
-                int flag = 0;
-
                 #region do ...while
                 // special operation for retrieving result.
                 // because this website nedd 2 times page navigatation.
@@ -173,7 +171,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     // page.
                     if (isWaiting)
                     {
-                        flag = 1;
                         // searchUrl is assigned with the next page navigation link.
                         searchUrl = WaitingPage(content, "/html/body/meta/meta");
                         //check is it ok?
@@ -420,7 +417,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         private void ParseFlightRouteRows(string detailUrl, string returnAirport)
         {
             bool isFromAirport = true; bool isWaiting = true; bool flagFristTo = true;
-            string content = String.Empty; int flag = 0;
+            string content = String.Empty;
 
             do
             {
@@ -441,7 +438,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // head.
                 if (isWaiting)
                 {
-                    flag = 1;
                     // detailUrl is assigned with the next page navigation link, if there is one;
                     // otherwise it keeps the address of the page just fetched.
                     string nextUrl = WaitingPage(content, "/html/head/meta");

@@ -519,10 +519,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // The session id is reset from the cookie on each leg; the validity check
                         // below needs a non-empty value.
                         itinerary.UserSessionId = cc[constSessionID].Value;
-                        string exprOfTime = exprItem + "/td[2]/span/b/text()";
-                        exprOfTime = path.RunXPathExpressionText(doc, exprOfTime, false);
+                        string exprDepartureAirport = exprItem + "/td[2]/span/b/text()";
+                        exprDepartureAirport = path.RunXPathExpressionText(doc, exprDepartureAirport, false);
                         SaveData(doc, currenSessionKey);
-                        if (string.IsNullOrEmpty(exprOfTime)) continue;
+                        if (string.IsNullOrEmpty(exprDepartureAirport)) continue;
 
                         string exprDateF = exprItem + "/td[2]/br/span/br/text()";
                         exprDateF = path.RunXPathExpressionText(doc, exprDateF, false);
@@ -533,8 +533,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         string exprID = exprItem + "/td[2]/br/span/br/br/BR/br/text()";
                         exprID = path.RunXPathExpressionText(doc, exprID, false);
 
-                        string exprOfTime1 = exprItem + "/td[3]/span/b/text()";
-                        exprOfTime1 = path.RunXPathExpressionText(doc, exprOfTime1, false);
+                        string exprArrivalAirport = exprItem + "/td[3]/span/b/text()";
+                        exprArrivalAirport = path.RunXPathExpressionText(doc, exprArrivalAirport, false);
 
                         string exprDateF1 = exprItem + "/td[3]/br/span/br/text()";
                         exprDateF1 = path.RunXPathExpressionText(doc, exprDateF1, false);
@@ -604,9 +604,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         itineraryFlight.FlightInformation.AddNoOfStops = 0;   // nostop => 0 
 
                         // arrival airport
-                        string[] st = exprOfTime1.Split(' ');
-                        exprOfTime1 = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
-                        itineraryFlight.FlightInformation.ArrivalAt = exprOfTime1; //to & back
+                        string[] st = exprArrivalAirport.Split(' ');
+                        exprArrivalAirport = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
+                        itineraryFlight.FlightInformation.ArrivalAt = exprArrivalAirport; //to & back
 
                         // arrival time
                         FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime t = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
@@ -657,9 +657,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         itineraryFlight.FlightInformation.DepartureDateTime = t1;
 
                         // from airport
-                        string[] st1 = exprOfTime.Split(' ');
-                        exprOfTime = st1[st1.Length - 1].Trim().Substring(1, st1[st1.Length - 1].Length - 2);
-                        itineraryFlight.FlightInformation.DepartureFrom = exprOfTime;
+                        string[] st1 = exprDepartureAirport.Split(' ');
+                        exprDepartureAirport = st1[st1.Length - 1].Trim().Substring(1, st1[st1.Length - 1].Length - 2);
+                        itineraryFlight.FlightInformation.DepartureFrom = exprDepartureAirport;
                         // terminal
                         itineraryFlight.FlightInformation.FlightInfoDepartureTerminal = exprID;
 
@@ -668,7 +668,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // once.
                         if (flagFristTo)
                         {
-                            if (exprOfTime.Equals(returnAirport))
+                            if (exprDepartureAirport.Equals(returnAirport))
                             {
                                 isFromAirport = false;
                                 flagFristTo = false;

@@ -609,52 +609,52 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         itineraryFlight.FlightInformation.ArrivalAt = exprArrivalAirport; //to & back
 
                         // arrival time
-                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime t = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
+                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime arrivalDateTime = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
                         string[] splittime = exprDateF1.Trim().Split(':');
                         // Time line is split on ':' and parts 1 and 2 used, so "Ankunft: 14:05"
                         // gives 14 hours and 5 minutes.
-                        t.Time = new Time(Int32.Parse(splittime[1].Trim()), Int32.Parse(splittime[2].Trim()));
+                        arrivalDateTime.Time = new Time(Int32.Parse(splittime[1].Trim()), Int32.Parse(splittime[2].Trim()));
 
                         try
                         {
                             // Tries the current culture first; the fallback expects "day month
                             // year" after a leading word, with a German month name and a two-digit
                             // year, e.g. "Mo 5 Mai 08" gives 5 May 2008.
-                            t.Date = new Date(System.DateTime.Parse(exprDateB1));
+                            arrivalDateTime.Date = new Date(System.DateTime.Parse(exprDateB1));
                         }
                         catch
                         {
                             string[] date = exprDateB1.Trim().Split(' ');
                             try
                             {
-                                t.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
+                                arrivalDateTime.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
                             }
                             catch (Exception exception) { LogError("5:", exception); }
                         }
-                        itineraryFlight.FlightInformation.ArrivalDateTime = t;
+                        itineraryFlight.FlightInformation.ArrivalDateTime = arrivalDateTime;
 
                         // terminal
                         itineraryFlight.FlightInformation.ArrivalTerminal = exprID1;
 
                         // departure time 
-                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime t1 = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
+                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime departureDateTime = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
                         string[] splittime1 = exprDateF.Trim().Split(':');
-                        t1.Time = new Time(Int32.Parse(splittime1[1].Trim()), Int32.Parse(splittime1[2].Trim()));
+                        departureDateTime.Time = new Time(Int32.Parse(splittime1[1].Trim()), Int32.Parse(splittime1[2].Trim()));
 
                         try
                         {
-                            t1.Date = new Date(System.DateTime.Parse(exprDateB));
+                            departureDateTime.Date = new Date(System.DateTime.Parse(exprDateB));
                         }
                         catch
                         {
                             string[] date = exprDateB.Trim().Split(' ');
                             try
                             {
-                                t1.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
+                                departureDateTime.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
                             }
                             catch (Exception exception) { LogError("6:", exception); }
                         }
-                        itineraryFlight.FlightInformation.DepartureDateTime = t1;
+                        itineraryFlight.FlightInformation.DepartureDateTime = departureDateTime;
 
                         // from airport
                         string[] st1 = exprDepartureAirport.Split(' ');

@@ -595,9 +595,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // Duration text like "Flugzeit 2.35" gives hours 2 and minutes 35; the
                         // second word must hold both parts split by '.'.
                         string[] hoursMinutes = exprFlyTime.Trim().Split(' ')[1].Trim().Split('.');
-                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime time = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
-                        time.Time = new Time(Int32.Parse(hoursMinutes[0]), Int32.Parse(hoursMinutes[1]), 0);
-                        itineraryFlight.FlightInformation.AddFlyTime = time.Time;
+                        itineraryFlight.FlightInformation.AddFlyTime = new Time(Int32.Parse(hoursMinutes[0]), Int32.Parse(hoursMinutes[1]), 0);
                         // FOOD
                         if (exprFood.Contains(":")) itineraryFlight.FlightInformation.Food = exprFood.Split(':')[1].Trim();
                         itineraryFlight.FlightInformation.AdditionalInfo = exprFreeText;

@@ -473,14 +473,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // the write-back of the older copy would drop it.
                 lock (this)
                 {
-                    SearchItemCache cachedData = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
+                    SearchItemCache cachedData = GetAvailableItemToMemCached(cacheKey);
 
                     if (cachedData != null && cachedData.Result != null && cachedData.Result.Count > 0)
                     {
                         // Indexing backwards, so a removal shifts only entries already visited.
                         for (int kk = cachedData.Result.Count - 1; kk >= 0; kk--)
                         {
-                            ItineraryResultBase item = (ItineraryResultBase)cachedData.Result[kk];
+                            ItineraryResultBase item = cachedData.Result[kk];
                             // Drops this merchant's placeholder entries without results before a real
                             // itinerary is added for the same session.
                             if (!item.HasResults && item.MerchantID == this.MerchantId)

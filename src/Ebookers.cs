@@ -548,9 +548,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         string exprAirline = exprItem + "/td[4]/text()";
                         exprAirline = path.RunXPathExpressionText(doc, exprAirline, false);
 
-                        string exprAirline0 = exprItem + "/td[4]/*";
-                        exprAirline0 = path.RunXPathExpressionText(doc, exprAirline0, false);
-
                         string exprFlyTime0 = exprItem + "/td[4]/br/text()";
                         exprFlyTime0 = path.RunXPathExpressionText(doc, exprFlyTime0, false);
 

@@ -107,7 +107,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
 
             else
             {
-                Hashtable t = new Hashtable();
+                Hashtable detailLinks = new Hashtable();
                 try
                 {
                     XmlDocument doc = new XmlDocument();
@@ -152,8 +152,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                                 // still count as distinct keys and never collide. Once
                                 // maxItemsToCollect entries are held, scanning stops at the next
                                 // row with a link.
-                                if (t.Count < maxItemsToCollect)
-                                    t.Add(lstr, sStopo);
+                                if (detailLinks.Count < maxItemsToCollect)
+                                    detailLinks.Add(lstr, sStopo);
                                 else
                                     break;
                             }
@@ -161,12 +161,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                     }
 
                     //registrazione delle richieste
-                    if (t.Count > 0)
+                    if (detailLinks.Count > 0)
                     {
                         // The search is registered with the final count before any detail request
                         // is posted. This lets the base class know how many detail parses to
                         // expect.
-                        base.RegisterForStartSearch(query, currenSessionKey, locName, t.Count);
+                        base.RegisterForStartSearch(query, currenSessionKey, locName, detailLinks.Count);
 
                         //PER OGNI RECORD AVUTO, ANDAR A RICERCARE I DETTAGLI
                         DeletegateDetailDoc del = new DeletegateDetailDoc(ParseFlightRouteRows);
@@ -174,7 +174,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         // Key and value are turned into strings here because ParseFlightRouteRows
                         // takes (detailUrl, returnAirport). The order of param must match that
                         // signature.
-                        foreach (DictionaryEntry de in t)
+                        foreach (DictionaryEntry de in detailLinks)
                         {
                             object[] param = new object[2];
                             param[0] = de.Key.ToString();

@@ -138,7 +138,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                             {
                                 StringBuilder lstr = new StringBuilder();
                                 lstr.Append("http://www.ebookers.com");
-                                lstr.Append(xpathNode.GetAttribute("href").ToString());
+                                lstr.Append(xpathNode.GetAttribute("href"));
 
                                 string sStopo = string.Format("/html/body/table/tr/td/LINK/table/tr[{0}]/td/table[1]/tr[5]/td[3]/text()", i + 1);
                                 sStopo = xpathHelper.RunXPathExpressionText(doc, sStopo, false);
@@ -334,7 +334,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         try
                         {
                             DepartureDateTime.Date = new Date(
-                                Convert.ToDateTime(DepartureDay.ToString())
+                                Convert.ToDateTime(DepartureDay)
                                 );
                                 
                         }
@@ -377,7 +377,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         try
                         {
                             ArrivalDateTime.Date = new Date(
-                                Convert.ToDateTime(ArrivalDay.ToString())
+                                Convert.ToDateTime(ArrivalDay)
                             );
                         }
                         catch

@@ -415,8 +415,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         string Duration = xpathTr + "/td[8]/text()";
                         Duration = myXPath.RunXPathExpressionText(doc, Duration, false);
 
-                        Time vDuration = new Time();
-                        vDuration = new Time(
+                        Time vDuration = new Time(
                             int.Parse(Duration.Split('.')[0].Trim()),
                             int.Parse(Duration.Split('.')[1].Trim().Substring(0, Duration.IndexOf(' ') - 2)),
                             0

@@ -257,7 +257,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                 // itinerary between this read and write-back.
                 lock (this)
                 {
-                    SearchItemCache objCachedRisult = (SearchItemCache)base.GetAvailableItemToMemCached(key);
+                    SearchItemCache objCachedRisult = base.GetAvailableItemToMemCached(key);
                     // Placeholder entries of this merchant that hold no results are removed before the
                     // real itinerary is added. Indexing backwards, a removal shifts only entries
                     // already visited.
@@ -266,7 +266,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         //riposizionamento dati delle andate alla destinazione
                         for (int g = objCachedRisult.Result.Count - 1; g >= 0; g--)
                         {
-                            ItineraryResultBase fareb = (ItineraryResultBase)objCachedRisult.Result[g];
+                            ItineraryResultBase fareb = objCachedRisult.Result[g];
                             if (!fareb.HasResults && fareb.MerchantID == this.MerchantId)
                             {
                                 objCachedRisult.Result.Remove(fareb);

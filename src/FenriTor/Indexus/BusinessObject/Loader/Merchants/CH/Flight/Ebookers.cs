@@ -571,11 +571,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         // refresh content such as "0;URL=...". The text after the first '=' with
                         // quotes removed becomes a relative flight path. This depends on the order
                         // of the attributes.
-                        string name = xpathNode.Attributes[1].Value;
-                        name = name.Substring(name.IndexOf("=") + 1);
-                        name = name.Replace("\"", string.Empty);
+                        string refreshPath = xpathNode.Attributes[1].Value;
+                        refreshPath = refreshPath.Substring(refreshPath.IndexOf("=") + 1);
+                        refreshPath = refreshPath.Replace("\"", string.Empty);
 
-                        detailPath = "http://www.ebookers.com/afo/flights/" + name;
+                        detailPath = "http://www.ebookers.com/afo/flights/" + refreshPath;
                     }
                     else
                         return string.Empty;

@@ -137,8 +137,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 bool isWaiting = true;
                 string content = String.Empty;
 
-                int flag = 0;
-
                 #region do ...while
                 // special operation for retrieving result.
                 // because this website nedd 2 times page navigatation.
@@ -173,7 +171,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     // page.
                     if (isWaiting)
                     {
-                        flag = 1;
                         // searchUrl is assigned with the next page navigation link.
                         searchUrl = WaitingPage(content, "/html/body/meta/meta");
                         //check is it ok?
@@ -301,20 +298,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 result.Append(input3.GetAttribute("name"));
                                                 result.Append("=");
                                                 result.Append(input3.GetAttribute("value"));
-                                                string XPath_price;
 
-                                                XPath_price = string.Empty;
-                                                XPath_price = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii + 1);
-                                                XPath_price = xpathHelper.RunXPathExpressionText(doc, XPath_price, false, 1);
+                                                string returnAirport = string.Format("/html/body/div/table/tr/td/table/tr/td/table/TR/TD/TABLE/tr[{0}]/td/table/TR/TD/span/B/text()", ii + 1);
+                                                returnAirport = xpathHelper.RunXPathExpressionText(doc, returnAirport, false, 1);
 
-                                                if (XPath_price != null && XPath_price.Length > 0)
+                                                if (returnAirport != null && returnAirport.Length > 0)
                                                 {
-                                                    string[] st = XPath_price.Split(' ');
+                                                    string[] st = returnAirport.Split(' ');
                                                     // Takes the last space-separated word and drops its
                                                     // first and last characters; for a text ending in
                                                     // "(MUC)" this gives "MUC". The value is later
                                                     // passed on as the return airport.
-                                                    XPath_price = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
+                                                    returnAirport = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
                                                 }
                                                 else
                                                 {
@@ -322,12 +317,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                     // the text between brackets after the first '-'; if
                                                     // that also finds nothing this row is skipped and the
                                                     // rows already collected are still processed.
-                                                    XPath_price = "/html/body/div/table/tr/td/table/tr/td/table/tr[8]/td/TABLE/TR/TD/B/text()";
-                                                    XPath_price = xpathHelper.RunXPathExpressionText(doc, XPath_price, false);
-                                                    if (XPath_price != null && XPath_price.Length > 0)
+                                                    returnAirport = "/html/body/div/table/tr/td/table/tr/td/table/tr[8]/td/TABLE/TR/TD/B/text()";
+                                                    returnAirport = xpathHelper.RunXPathExpressionText(doc, returnAirport, false);
+                                                    if (returnAirport != null && returnAirport.Length > 0)
                                                     {
-                                                        string[] st = XPath_price.Split('-');
-                                                        XPath_price = st[1].Trim().Substring(st[1].IndexOf("["), st[1].IndexOf("]") - st[1].IndexOf("[") - 1);
+                                                        string[] st = returnAirport.Split('-');
+                                                        returnAirport = st[1].Trim().Substring(st[1].IndexOf("["), st[1].IndexOf("]") - st[1].IndexOf("[") - 1);
                                                     }
                                                     else continue;
                                                 }
@@ -338,7 +333,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                                 // catch.
                                                 if (hashKey.Count < maxItemsToCollect)
                                                 {
-                                                    hashKey.Add(result.ToString(), XPath_price);
+                                                    hashKey.Add(result.ToString(), returnAirport);
                                                 }
                                                 else
                                                 { break; }
@@ -422,7 +417,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         private void ParseFlightRouteRows(string detailUrl, string returnAirport)
         {
             bool isFromAirport = true; bool isWaiting = true; bool flagFristTo = true;
-            string content = String.Empty; int flag = 0;
+            string content = String.Empty;
 
             do
             {
@@ -443,7 +438,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // head.
                 if (isWaiting)
                 {
-                    flag = 1;
                     // detailUrl is assigned with the next page navigation link, if there is one;
                     // otherwise it keeps the address of the page just fetched.
                     string nextUrl = WaitingPage(content, "/html/head/meta");
@@ -479,14 +473,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // the write-back of the older copy would drop it.
                 lock (this)
                 {
-                    SearchItemCache cachedData = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
+                    SearchItemCache cachedData = GetAvailableItemToMemCached(cacheKey);
 
                     if (cachedData != null && cachedData.Result != null && cachedData.Result.Count > 0)
                     {
                         // Indexing backwards, so a removal shifts only entries already visited.
                         for (int kk = cachedData.Result.Count - 1; kk >= 0; kk--)
                         {
-                            ItineraryResultBase item = (ItineraryResultBase)cachedData.Result[kk];
+                            ItineraryResultBase item = cachedData.Result[kk];
                             // Drops this merchant's placeholder entries without results before a real
                             // itinerary is added for the same session.
                             if (!item.HasResults && item.MerchantID == this.MerchantId)
@@ -525,10 +519,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // The session id is reset from the cookie on each leg; the validity check
                         // below needs a non-empty value.
                         itinerary.UserSessionId = cc[constSessionID].Value;
-                        string exprOfTime = exprItem + "/td[2]/span/b/text()";
-                        exprOfTime = path.RunXPathExpressionText(doc, exprOfTime, false);
+                        string exprDepartureAirport = exprItem + "/td[2]/span/b/text()";
+                        exprDepartureAirport = path.RunXPathExpressionText(doc, exprDepartureAirport, false);
                         SaveData(doc, currenSessionKey);
-                        if (string.IsNullOrEmpty(exprOfTime)) continue;
+                        if (string.IsNullOrEmpty(exprDepartureAirport)) continue;
 
                         string exprDateF = exprItem + "/td[2]/br/span/br/text()";
                         exprDateF = path.RunXPathExpressionText(doc, exprDateF, false);
@@ -539,8 +533,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         string exprID = exprItem + "/td[2]/br/span/br/br/BR/br/text()";
                         exprID = path.RunXPathExpressionText(doc, exprID, false);
 
-                        string exprOfTime1 = exprItem + "/td[3]/span/b/text()";
-                        exprOfTime1 = path.RunXPathExpressionText(doc, exprOfTime1, false);
+                        string exprArrivalAirport = exprItem + "/td[3]/span/b/text()";
+                        exprArrivalAirport = path.RunXPathExpressionText(doc, exprArrivalAirport, false);
 
                         string exprDateF1 = exprItem + "/td[3]/br/span/br/text()";
                         exprDateF1 = path.RunXPathExpressionText(doc, exprDateF1, false);
@@ -553,9 +547,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                         string exprAirline = exprItem + "/td[4]/text()";
                         exprAirline = path.RunXPathExpressionText(doc, exprAirline, false);
-
-                        string exprAirline0 = exprItem + "/td[4]/*";
-                        exprAirline0 = path.RunXPathExpressionText(doc, exprAirline0, false);
 
                         string exprFlyTime0 = exprItem + "/td[4]/br/text()";
                         exprFlyTime0 = path.RunXPathExpressionText(doc, exprFlyTime0, false);
@@ -600,72 +591,70 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                         // Duration text like "Flugzeit 2.35" gives hours 2 and minutes 35; the
                         // second word must hold both parts split by '.'.
-                        string[] dayHour = exprFlyTime.Trim().Split(' ')[1].Trim().Split('.');
-                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime time = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
-                        time.Time = new Time(Int32.Parse(dayHour[0]), Int32.Parse(dayHour[1]), 0);
-                        itineraryFlight.FlightInformation.AddFlyTime = time.Time;
+                        string[] hoursMinutes = exprFlyTime.Trim().Split(' ')[1].Trim().Split('.');
+                        itineraryFlight.FlightInformation.AddFlyTime = new Time(Int32.Parse(hoursMinutes[0]), Int32.Parse(hoursMinutes[1]), 0);
                         // FOOD
                         if (exprFood.Contains(":")) itineraryFlight.FlightInformation.Food = exprFood.Split(':')[1].Trim();
                         itineraryFlight.FlightInformation.AdditionalInfo = exprFreeText;
                         itineraryFlight.FlightInformation.AddNoOfStops = 0;   // nostop => 0 
 
                         // arrival airport
-                        string[] st = exprOfTime1.Split(' ');
-                        exprOfTime1 = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
-                        itineraryFlight.FlightInformation.ArrivalAt = exprOfTime1; //to & back
+                        string[] st = exprArrivalAirport.Split(' ');
+                        exprArrivalAirport = st[st.Length - 1].Trim().Substring(1, st[st.Length - 1].Length - 2);
+                        itineraryFlight.FlightInformation.ArrivalAt = exprArrivalAirport; //to & back
 
                         // arrival time
-                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime t = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
+                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime arrivalDateTime = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
                         string[] splittime = exprDateF1.Trim().Split(':');
                         // Time line is split on ':' and parts 1 and 2 used, so "Ankunft: 14:05"
                         // gives 14 hours and 5 minutes.
-                        t.Time = new Time(Int32.Parse(splittime[1].Trim()), Int32.Parse(splittime[2].Trim()));
+                        arrivalDateTime.Time = new Time(Int32.Parse(splittime[1].Trim()), Int32.Parse(splittime[2].Trim()));
 
                         try
                         {
                             // Tries the current culture first; the fallback expects "day month
                             // year" after a leading word, with a German month name and a two-digit
                             // year, e.g. "Mo 5 Mai 08" gives 5 May 2008.
-                            t.Date = new Date(System.DateTime.Parse(exprDateB1));
+                            arrivalDateTime.Date = new Date(System.DateTime.Parse(exprDateB1));
                         }
                         catch
                         {
                             string[] date = exprDateB1.Trim().Split(' ');
                             try
                             {
-                                t.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
+                                arrivalDateTime.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
                             }
                             catch (Exception exception) { LogError("5:", exception); }
                         }
-                        itineraryFlight.FlightInformation.ArrivalDateTime = t;
+                        itineraryFlight.FlightInformation.ArrivalDateTime = arrivalDateTime;
 
                         // terminal
                         itineraryFlight.FlightInformation.ArrivalTerminal = exprID1;
 
                         // departure time 
-                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime t1 = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
+                        FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime departureDateTime = new FenriTor.Indexus.ObjectModel.Basic.DateTime.DateTime();
                         string[] splittime1 = exprDateF.Trim().Split(':');
-                        t1.Time = new Time(Int32.Parse(splittime1[1].Trim()), Int32.Parse(splittime1[2].Trim()));
+                        departureDateTime.Time = new Time(Int32.Parse(splittime1[1].Trim()), Int32.Parse(splittime1[2].Trim()));
 
                         try
                         {
-                            t1.Date = new Date(System.DateTime.Parse(exprDateB));
+                            departureDateTime.Date = new Date(System.DateTime.Parse(exprDateB));
                         }
                         catch
                         {
                             string[] date = exprDateB.Trim().Split(' ');
                             try
                             {
-                                t1.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
+                                departureDateTime.Date = new Date(Int32.Parse(date[1]), HelperDateTime.MapGermanMonth(date[2]), 2000 + Int32.Parse(date[3]));
                             }
                             catch (Exception exception) { LogError("6:", exception); }
                         }
-                        itineraryFlight.FlightInformation.DepartureDateTime = t1;
+                        itineraryFlight.FlightInformation.DepartureDateTime = departureDateTime;
 
                         // from airport
-                        string[] st1 = exprOfTime.Split(' ');
-                        exprOfTime = st1[st1.Length - 1].Trim().Substring(1, st1[st1.Length - 1].Length - 2);
-                        itineraryFlight.FlightInformation.DepartureFrom = exprOfTime;
+                        string[] st1 = exprDepartureAirport.Split(' ');
+                        exprDepartureAirport = st1[st1.Length - 1].Trim().Substring(1, st1[st1.Length - 1].Length - 2);
+                        itineraryFlight.FlightInformation.DepartureFrom = exprDepartureAirport;
                         // terminal
                         itineraryFlight.FlightInformation.FlightInfoDepartureTerminal = exprID;
 
@@ -674,7 +663,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // once.
                         if (flagFristTo)
                         {
-                            if (exprOfTime.Equals(returnAirport))
+                            if (exprDepartureAirport.Equals(returnAirport))
                             {
                                 isFromAirport = false;
                                 flagFristTo = false;

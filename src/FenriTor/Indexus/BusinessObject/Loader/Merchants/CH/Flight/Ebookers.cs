@@ -107,7 +107,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
 
             else
             {
-                Hashtable t = new Hashtable();
+                Hashtable detailLinks = new Hashtable();
                 try
                 {
                     XmlDocument doc = new XmlDocument();
@@ -138,7 +138,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                             {
                                 StringBuilder lstr = new StringBuilder();
                                 lstr.Append("http://www.ebookers.com");
-                                lstr.Append(xpathNode.GetAttribute("href").ToString());
+                                lstr.Append(xpathNode.GetAttribute("href"));
 
                                 string sStopo = string.Format("/html/body/table/tr/td/LINK/table/tr[{0}]/td/table[1]/tr[5]/td[3]/text()", i + 1);
                                 sStopo = xpathHelper.RunXPathExpressionText(doc, sStopo, false);
@@ -152,8 +152,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                                 // still count as distinct keys and never collide. Once
                                 // maxItemsToCollect entries are held, scanning stops at the next
                                 // row with a link.
-                                if (t.Count < maxItemsToCollect)
-                                    t.Add(lstr, sStopo);
+                                if (detailLinks.Count < maxItemsToCollect)
+                                    detailLinks.Add(lstr, sStopo);
                                 else
                                     break;
                             }
@@ -161,12 +161,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                     }
 
                     //registrazione delle richieste
-                    if (t.Count > 0)
+                    if (detailLinks.Count > 0)
                     {
                         // The search is registered with the final count before any detail request
                         // is posted. This lets the base class know how many detail parses to
                         // expect.
-                        base.RegisterForStartSearch(query, currenSessionKey, locName, t.Count);
+                        base.RegisterForStartSearch(query, currenSessionKey, locName, detailLinks.Count);
 
                         //PER OGNI RECORD AVUTO, ANDAR A RICERCARE I DETTAGLI
                         DeletegateDetailDoc del = new DeletegateDetailDoc(ParseFlightRouteRows);
@@ -174,7 +174,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         // Key and value are turned into strings here because ParseFlightRouteRows
                         // takes (detailUrl, returnAirport). The order of param must match that
                         // signature.
-                        foreach (DictionaryEntry de in t)
+                        foreach (DictionaryEntry de in detailLinks)
                         {
                             object[] param = new object[2];
                             param[0] = de.Key.ToString();
@@ -257,7 +257,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                 // itinerary between this read and write-back.
                 lock (this)
                 {
-                    SearchItemCache objCachedRisult = (SearchItemCache)base.GetAvailableItemToMemCached(key);
+                    SearchItemCache objCachedRisult = base.GetAvailableItemToMemCached(key);
                     // Placeholder entries of this merchant that hold no results are removed before the
                     // real itinerary is added. Indexing backwards, a removal shifts only entries
                     // already visited.
@@ -266,7 +266,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         //riposizionamento dati delle andate alla destinazione
                         for (int g = objCachedRisult.Result.Count - 1; g >= 0; g--)
                         {
-                            ItineraryResultBase fareb = (ItineraryResultBase)objCachedRisult.Result[g];
+                            ItineraryResultBase fareb = objCachedRisult.Result[g];
                             if (!fareb.HasResults && fareb.MerchantID == this.MerchantId)
                             {
                                 objCachedRisult.Result.Remove(fareb);
@@ -334,7 +334,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         try
                         {
                             DepartureDateTime.Date = new Date(
-                                Convert.ToDateTime(DepartureDay.ToString())
+                                Convert.ToDateTime(DepartureDay)
                                 );
                                 
                         }
@@ -377,7 +377,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         try
                         {
                             ArrivalDateTime.Date = new Date(
-                                Convert.ToDateTime(ArrivalDay.ToString())
+                                Convert.ToDateTime(ArrivalDay)
                             );
                         }
                         catch
@@ -415,8 +415,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         string Duration = xpathTr + "/td[8]/text()";
                         Duration = myXPath.RunXPathExpressionText(doc, Duration, false);
 
-                        Time vDuration = new Time();
-                        vDuration = new Time(
+                        Time vDuration = new Time(
                             int.Parse(Duration.Split('.')[0].Trim()),
                             int.Parse(Duration.Split('.')[1].Trim().Substring(0, Duration.IndexOf(' ') - 2)),
                             0
@@ -572,11 +571,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.CH.Flight
                         // refresh content such as "0;URL=...". The text after the first '=' with
                         // quotes removed becomes a relative flight path. This depends on the order
                         // of the attributes.
-                        string name = xpathNode.Attributes[1].Value;
-                        name = name.Substring(name.IndexOf("=") + 1);
-                        name = name.Replace("\"", string.Empty);
+                        string refreshPath = xpathNode.Attributes[1].Value;
+                        refreshPath = refreshPath.Substring(refreshPath.IndexOf("=") + 1);
+                        refreshPath = refreshPath.Replace("\"", string.Empty);
 
-                        detailPath = "http://www.ebookers.com/afo/flights/" + name;
+                        detailPath = "http://www.ebookers.com/afo/flights/" + refreshPath;
                     }
                     else
                         return string.Empty;

@@ -270,7 +270,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // The cache entry is keyed by session and query id, so all merchants for
                         // the same search share it.
                         string keyCachce = CacheUtil.CreateCacheKey(currenSessionKey, this.query.Id.ToString(), String.Empty);
-                        SearchItemCache cItem = (SearchItemCache)GetAvailableItemToMemCached(keyCachce);
+                        SearchItemCache cItem = GetAvailableItemToMemCached(keyCachce);
 
                         if (cItem != null && cItem.Result != null && cItem.Result.Count > 0)
                         {
@@ -279,7 +279,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // which clears its placeholders once real data arrives.
                             for (int i = cItem.Result.Count - 1; i >= 0; i--)
                             {
-                                ItineraryResultBase ierb = (ItineraryResultBase)cItem.Result[i];
+                                ItineraryResultBase ierb = cItem.Result[i];
                                 if (!ierb.HasResults && ierb.MerchantID == MerchantId)
                                 {
                                     cItem.Result.Remove(ierb);

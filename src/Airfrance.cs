@@ -865,7 +865,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
         private void CheckResultWithAvailableItem()
         {
             string key = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-            SearchItemCache searchItemCache = (SearchItemCache) GetAvailableItemToMemCached(key);
+            SearchItemCache searchItemCache = GetAvailableItemToMemCached(key);
             if (searchItemCache != null && searchItemCache.Result != null && searchItemCache.Result.Count > 0)
             {
                 // Counting j downward, so that a removal shifts no entry still to be checked.

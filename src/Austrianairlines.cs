@@ -414,14 +414,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         {
                             string cacheKey = CacheUtil.CreateCacheKey(this.currenSessionKey, this.query.Id.ToString(), string.Empty);
 
-                            SearchItemCache itemCache = (SearchItemCache)base.GetAvailableItemToMemCached(cacheKey);
+                            SearchItemCache itemCache = base.GetAvailableItemToMemCached(cacheKey);
                             // Cache entries of this merchant that have no results are removed
                             // before the first real result is added, and the list is saved back
                             // even when nothing changed.
                             if (itemCache != null && itemCache.Result != null && itemCache.Result.Count > 0)
                                 for (int s = itemCache.Result.Count - 1; s >= 0; s--)
                                 {
-                                    ItineraryResultBase t = (ItineraryResultBase)itemCache.Result[s];
+                                    ItineraryResultBase t = itemCache.Result[s];
                                     if (!t.HasResults && t.MerchantID == this.MerchantId)
                                         itemCache.Result.Remove(t);
                                 }

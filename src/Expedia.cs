@@ -259,7 +259,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     if (nodes != null && nodes.Count > 0)
                     {
                         string cacheKey = CacheUtil.CreateCacheKey(this.currenSessionKey, query.Id.ToString(), string.Empty);
-                        var cache = (SearchItemCache)GetAvailableItemToMemCached(cacheKey);
+                        var cache = GetAvailableItemToMemCached(cacheKey);
 
                         // Placeholder entries of this merchant that have no results are dropped
                         // before real items are added. The i-- balances the shift caused by

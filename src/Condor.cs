@@ -393,21 +393,21 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 								numOfStops = "1";
 							}
 
-							FenriTor.Indexus.ObjectModel.Basic.Flight.Flight temp = new FenriTor.Indexus.ObjectModel.Basic.Flight.Flight();
-							temp.FlightInformation = new FenriTor.Indexus.ObjectModel.Basic.Flight.FlightInformation();
-							temp.NumberMerchant = PresentationName;
-							temp.FlightInformation.DepartureFrom = from_StationCode;
-							temp.FlightInformation.ArrivalAt = to_StationCode;
-							temp.FlightInformation.DepartureDateTime = dtFrom;
-							temp.FlightInformation.ArrivalDateTime = dtTo;
-							temp.FlightInformation.AddFlyTime = flightTimeNew.Time;
-							temp.Airline = airLine;
-							temp.NumberNum = flightNum;
-							temp.FlightInformation.AddNoOfStops = int.Parse(numOfStops);
+							FenriTor.Indexus.ObjectModel.Basic.Flight.Flight flight = new FenriTor.Indexus.ObjectModel.Basic.Flight.Flight();
+							flight.FlightInformation = new FenriTor.Indexus.ObjectModel.Basic.Flight.FlightInformation();
+							flight.NumberMerchant = PresentationName;
+							flight.FlightInformation.DepartureFrom = from_StationCode;
+							flight.FlightInformation.ArrivalAt = to_StationCode;
+							flight.FlightInformation.DepartureDateTime = dtFrom;
+							flight.FlightInformation.ArrivalDateTime = dtTo;
+							flight.FlightInformation.AddFlyTime = flightTimeNew.Time;
+							flight.Airline = airLine;
+							flight.NumberNum = flightNum;
+							flight.FlightInformation.AddNoOfStops = int.Parse(numOfStops);
 							if (j == 0) {
-								itineraryResult.FareDestinationTo.Add(temp);
+								itineraryResult.FareDestinationTo.Add(flight);
 							} else {
-								itineraryResult.FareDestinationBack.Add(temp);
+								itineraryResult.FareDestinationBack.Add(flight);
 							}
 
 							//this will parse only outward journey if flight is one-way

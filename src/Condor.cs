@@ -478,7 +478,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 
 			// The month/year codes are counted from this fixed reference month. The absolute
 			// difference is added to 1279, so months before or after it give the same code.
-			// Example: a departure in October 2006 gives c = 12*0 + 10 - 8 = 2, so code1 = 1281.
+			// Example: a departure in October 2006 gives c = 12*0 + 10 - 8 = 2, so outwardCode = 1281.
 			System.DateTime staticDate = new System.DateTime(2006, 8, 10);
 			System.DateTime from = new System.DateTime(query.Departure.Date.Year, query.Departure.Date.Month, query.Departure.Date.Day);
 			// The return date is always read, even for one-way trips, because returnDay and
@@ -488,15 +488,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 			int c = 0;
 			c = 12 * (from.Year - staticDate.Year) + from.Month - staticDate.Month;
 			c = Math.Abs(c);
-			int code1 = 1279;
-			code1 = c + code1;
+			int outwardCode = 1279;
+			outwardCode = c + outwardCode;
 
-			int c1 = 1279;
+			int returnCode = 1279;
 			c = 12 * (to.Year - staticDate.Year) + to.Month - staticDate.Month;
 			c = Math.Abs(c);
-			c1 = c + c1;
+			returnCode = c + returnCode;
 
-			s.AppendFormat("outwardMonthYear={0}", code1);
+			s.AppendFormat("outwardMonthYear={0}", outwardCode);
 			s.Append("&");
 			// Any cabin class other than Economy is sent as 3.
 			s.AppendFormat("tariffTemplate={0}", (query.CabinClass == FlightAirplaneCabinClass.Economy ? "2" : "3"));
@@ -513,7 +513,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 			s.Append("&");
 			s.AppendFormat("returnDay={0}", query.Return.Date.Day);
 			s.Append("&");
-			s.AppendFormat("returnMonthYear={0}", c1);
+			s.AppendFormat("returnMonthYear={0}", returnCode);
 			s.Append("&");
 			s.AppendFormat("priceClasses={0}", "");
 			s.Append("&");

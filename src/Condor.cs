@@ -278,8 +278,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 					XmlElement docRoot = xdoc.DocumentElement;
 
 					string xPathSearcher0 = "/html/body/div/div/div/form/div/table/tr[@class='evenRow'][1]";
-					XmlNodeList listChild0 = null;
-					listChild0 = docRoot.SelectNodes(xPathSearcher0);
+					XmlNodeList listChild0 = docRoot.SelectNodes(xPathSearcher0);
 					XPath pathRoot = new XPath();
 					// Nothing is cached or removed unless the first evenRow exists.
 					if (listChild0 != null && listChild0.Count > 0) {

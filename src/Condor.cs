@@ -417,8 +417,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 							}
 						}
 						#region pirice info
-						FareComponent fareComponent = new FenriTor.Indexus.ObjectModel.Basic.Flight.FareComponent();
-						itineraryResult.FareComponent = fareComponent;
+						itineraryResult.FareComponent = new FenriTor.Indexus.ObjectModel.Basic.Flight.FareComponent();
 						string price = "/html/body/div/div/div/form/div/div/div[@class='amount insuranceIncludedDiv']/text()";
 						price = pathRoot.RunXPathExpressionText(xdoc, price, false);
 						string[] priceinfo = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(price).Split(' ');

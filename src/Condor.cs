@@ -168,16 +168,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 										);
 										headXPath2 = headXPath2 + string.Format("/tr[@class='evenRow' or @class='oddRow'][{0}]/td/input", k);
 
-										XPath pathRoot1 = new XPath();
+										XPath pathRoot = new XPath();
 										string dateFrom1 = headXPath1.Replace("/input", "[3]/text()");
-										dateFrom1 = pathRoot1.RunXPathExpressionText(doc, dateFrom1, false);
+										dateFrom1 = pathRoot.RunXPathExpressionText(doc, dateFrom1, false);
 										// Row dates are read as day.month.two-digit-year, and the
 										// year is offset by 2000. Example: "12.08.07" becomes 12
 										// August 2007.
 										System.DateTime dtFrom1 = new System.DateTime(2000 + int.Parse(dateFrom1.Split('.')[2].Trim()), int.Parse(dateFrom1.Split('.')[1].Trim()), int.Parse(dateFrom1.Split('.')[0].Trim()));
 
 										string dateFrom2 = headXPath2.Replace("/input", "[3]/text()");
-										dateFrom2 = pathRoot1.RunXPathExpressionText(doc, dateFrom2, false);
+										dateFrom2 = pathRoot.RunXPathExpressionText(doc, dateFrom2, false);
 										System.DateTime dtFrom2 = new System.DateTime(2000 + int.Parse(dateFrom2.Split('.')[2].Trim()), int.Parse(dateFrom2.Split('.')[1].Trim()), int.Parse(dateFrom2.Split('.')[0].Trim()));
 
 										// A pairing is skipped unless the return date falls

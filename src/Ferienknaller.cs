@@ -361,10 +361,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 								dateTimeArrival.Time.Second);
 							span = dateTimeTo.Subtract(dateTimeFrom);
 
-							DateTime datetime2 = new DateTime();
+							DateTime flyTime = new DateTime();
 							// Only the Hours, Minutes and Seconds parts of the span are carried
 							// into the Time.
-							datetime2.Time = new Time(
+							flyTime.Time = new Time(
 								span.Hours,
 								span.Minutes,
 								span.Seconds);
@@ -383,7 +383,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							flight.FlightInformation.ArrivalAt = arrivalLocation;
 							flight.FlightInformation.ArrivalDateTime = dateTimeArrival;
 
-							flight.FlightInformation.AddFlyTime = datetime2.Time;
+							flight.FlightInformation.AddFlyTime = flyTime.Time;
 							flight.FlightInformation.AddNoOfStops = 0;
 
 							flight.Airline = airline;

@@ -293,13 +293,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 						{
 							string xpathQuery = string.Format("/html/body/table/tr/td/table/"
 								+ "form/tr/td/table[@class='ibeBoxSegmente'][{0}]/tr[1]", i);
-							string value1 = xpathQuery + "/td[3]/text()";
+							string departureLocation = xpathQuery + "/td[3]/text()";
 
-							value1 = objXPath.RunXPathExpressionText(doc, value1, false);
+							departureLocation = objXPath.RunXPathExpressionText(doc, departureLocation, false);
 							// Only the part after the first comma is kept, and only when the comma
 							// is not the first character.
-							if(value1.IndexOf(',') > 0)
-								value1 = value1.Split(',')[1].Trim();
+							if(departureLocation.IndexOf(',') > 0)
+								departureLocation = departureLocation.Split(',')[1].Trim();
 
 							string datetime1 = xpathQuery +  "/td[2]/text()";
 							datetime1 = objXPath.RunXPathExpressionText(doc, datetime1, false);
@@ -377,7 +377,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							Flight flight = new Flight();
 							flight.FlightInformation = new FlightInformation();
 							flight.NumberMerchant = PresentationName;
-							flight.FlightInformation.DepartureFrom = value1;
+							flight.FlightInformation.DepartureFrom = departureLocation;
 							flight.FlightInformation.DepartureDateTime = dateTime;
 
 							flight.FlightInformation.ArrivalAt = arrivalLocation;

@@ -448,9 +448,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 								// ParseCurrency is expected to return an amount and a currency
 								// separated by a space. The two parts become the Currency
 								// arguments in that order.
-								string curr_1 = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(currency + fare);
-								string[] currency_1 = curr_1.Split(' ');
-								itineraryResult.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(currency_1[0], currency_1[1]);
+								string parsedFare = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(currency + fare);
+								string[] fareParts = parsedFare.Split(' ');
+								itineraryResult.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(fareParts[0], fareParts[1]);
 							}
 							// An itinerary without a total fare is logged instead of cached.
 							if(itineraryResult.FareComponent.FareAmountTotal != null)

@@ -75,9 +75,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				baseUrl = searchUrl + cc["JSESSIONID"].Value;
 				#endregion
 
-				string content = CreatePostParameters(this.query);
+				string postContent = CreatePostParameters(this.query);
 				string datacoming = string.Empty;
-				datacoming = webHelper.GetPage(new Uri(baseUrl), content);
+				datacoming = webHelper.GetPage(new Uri(baseUrl), postContent);
 				if(!string.IsNullOrEmpty(datacoming))
 				{
 					// A match at position 0 counts as not found. Otherwise the text runs from

@@ -229,11 +229,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             String flightNumber = path.RunXPathExpressionText(document, strXPathExpression, false);
 
                             strXPathExpression = topXPathExpression + String.Format(@"/TABLE[2]/TR[{0}]/TD[1]/text()", j);
-                            String departmentAirport = path.RunXPathExpressionText(document, strXPathExpression, false);
+                            String departureAirport = path.RunXPathExpressionText(document, strXPathExpression, false);
                             // The airport code is the text between the first "(" and the first
                             // ")". If either is missing, the computed length is negative and
                             // Substring throws, which aborts all remaining offers.
-                            departmentAirport = departmentAirport.Substring(departmentAirport.IndexOf("(") + 1, departmentAirport.IndexOf(")") - departmentAirport.IndexOf("(") - 1);
+                            departureAirport = departureAirport.Substring(departureAirport.IndexOf("(") + 1, departureAirport.IndexOf(")") - departureAirport.IndexOf("(") - 1);
 
                             strXPathExpression = topXPathExpression + String.Format(@"/TABLE[2]/TR[{0}]/TD[2]/text()", j);
                             String arriveAirport = path.RunXPathExpressionText(document, strXPathExpression, false);
@@ -310,7 +310,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             flight.NumberNum = flightNumber;
                             flight.FlightInformation.AddNoOfStops = 0;
                             flight.FlightInformation.ArrivalAt = arriveAirport;
-                            flight.FlightInformation.DepartureFrom = departmentAirport;
+                            flight.FlightInformation.DepartureFrom = departureAirport;
                             flight.FlightInformation.ArrivalDateTime = arrivalDate;
                             flight.FlightInformation.DepartureDateTime = departDate;
                             flight.FlightInformation.AddFlyTime = period.Time;

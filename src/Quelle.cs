@@ -142,7 +142,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
             try
             {
-                Boolean isOneStart = true;
+                Boolean isOutbound = true;
 
                 XmlDocument document = new XmlDocument();
                 document.XmlResolver = null;
@@ -196,7 +196,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     {
                         // Every offer starts with outbound flights; the flag flips to return
                         // flights once a divider row is seen.
-                        isOneStart = true;
+                        isOutbound = true;
                         topXPathExpression += @"/br";
                         ItineraryResultBase result = new ItineraryResultBase();
                         result.HasResults = true;
@@ -314,7 +314,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             flight.FlightInformation.ArrivalDateTime = arrivalDate;
                             flight.FlightInformation.DepartureDateTime = departDate;
                             flight.FlightInformation.AddFlyTime = period.Time;
-                            if (isOneStart == true)
+                            if (isOutbound == true)
                             {
                                 // A row following this flight whose second cell has class
                                 // "fdivider2" ends the outbound part; the current flight is still
@@ -328,7 +328,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     String strClass = childRoot.Attributes["class"].Value;
                                     if (strClass == "fdivider2")
                                     {
-                                        isOneStart = false;
+                                        isOutbound = false;
                                     }
 
                                 }

@@ -357,9 +357,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // The fare text is expected as "<currency> <amount>"; both parts
                                 // are joined and passed to ParseCurrency, whose result is split on
                                 // a space into the two Currency arguments.
-                                String locCountryCode = fareAmount.Split(' ')[0].Trim();
+                                String locCurrency = fareAmount.Split(' ')[0].Trim();
                                 String locvalue = fareAmount.Split(' ')[1].Trim();
-                                String[] strArray = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(locCountryCode + locvalue).Split(' ');
+                                String[] strArray = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(locCurrency + locvalue).Split(' ');
                                 result.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(strArray[0], strArray[1]);
 
                             }

@@ -346,8 +346,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         if ((query.TripType == AirplaneTripType.RoundTrip && result != null && result.UserSessionId.Length > 0 && result.FareDestinationBack.Count > 0 && result.FareDestinationTo.Count > 0)
                             || (query.TripType == AirplaneTripType.OneWay && result != null && result.UserSessionId.Length > 0 && result.FareDestinationTo.Count > 0))
                         {
-                            FareComponent fareComponent = new FareComponent();
-                            result.FareComponent = fareComponent;
+                            result.FareComponent = new FareComponent();
 
 
                             strXPathExpression = topXPathExpression + @"/TABLE[1]/TR/TD[2]/b/text()";

@@ -168,16 +168,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 										);
 										headXPath2 = headXPath2 + string.Format("/tr[@class='evenRow' or @class='oddRow'][{0}]/td/input", k);
 
-										XPath pathRoot1 = new XPath();
+										XPath pathRoot = new XPath();
 										string dateFrom1 = headXPath1.Replace("/input", "[3]/text()");
-										dateFrom1 = pathRoot1.RunXPathExpressionText(doc, dateFrom1, false);
+										dateFrom1 = pathRoot.RunXPathExpressionText(doc, dateFrom1, false);
 										// Row dates are read as day.month.two-digit-year, and the
 										// year is offset by 2000. Example: "12.08.07" becomes 12
 										// August 2007.
 										System.DateTime dtFrom1 = new System.DateTime(2000 + int.Parse(dateFrom1.Split('.')[2].Trim()), int.Parse(dateFrom1.Split('.')[1].Trim()), int.Parse(dateFrom1.Split('.')[0].Trim()));
 
 										string dateFrom2 = headXPath2.Replace("/input", "[3]/text()");
-										dateFrom2 = pathRoot1.RunXPathExpressionText(doc, dateFrom2, false);
+										dateFrom2 = pathRoot.RunXPathExpressionText(doc, dateFrom2, false);
 										System.DateTime dtFrom2 = new System.DateTime(2000 + int.Parse(dateFrom2.Split('.')[2].Trim()), int.Parse(dateFrom2.Split('.')[1].Trim()), int.Parse(dateFrom2.Split('.')[0].Trim()));
 
 										// A pairing is skipped unless the return date falls
@@ -278,8 +278,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 					XmlElement docRoot = xdoc.DocumentElement;
 
 					string xPathSearcher0 = "/html/body/div/div/div/form/div/table/tr[@class='evenRow'][1]";
-					XmlNodeList listChild0 = null;
-					listChild0 = docRoot.SelectNodes(xPathSearcher0);
+					XmlNodeList listChild0 = docRoot.SelectNodes(xPathSearcher0);
 					XPath pathRoot = new XPath();
 					// Nothing is cached or removed unless the first evenRow exists.
 					if (listChild0 != null && listChild0.Count > 0) {
@@ -393,21 +392,21 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 								numOfStops = "1";
 							}
 
-							FenriTor.Indexus.ObjectModel.Basic.Flight.Flight temp = new FenriTor.Indexus.ObjectModel.Basic.Flight.Flight();
-							temp.FlightInformation = new FenriTor.Indexus.ObjectModel.Basic.Flight.FlightInformation();
-							temp.NumberMerchant = PresentationName;
-							temp.FlightInformation.DepartureFrom = from_StationCode;
-							temp.FlightInformation.ArrivalAt = to_StationCode;
-							temp.FlightInformation.DepartureDateTime = dtFrom;
-							temp.FlightInformation.ArrivalDateTime = dtTo;
-							temp.FlightInformation.AddFlyTime = flightTimeNew.Time;
-							temp.Airline = airLine;
-							temp.NumberNum = flightNum;
-							temp.FlightInformation.AddNoOfStops = int.Parse(numOfStops);
+							FenriTor.Indexus.ObjectModel.Basic.Flight.Flight flight = new FenriTor.Indexus.ObjectModel.Basic.Flight.Flight();
+							flight.FlightInformation = new FenriTor.Indexus.ObjectModel.Basic.Flight.FlightInformation();
+							flight.NumberMerchant = PresentationName;
+							flight.FlightInformation.DepartureFrom = from_StationCode;
+							flight.FlightInformation.ArrivalAt = to_StationCode;
+							flight.FlightInformation.DepartureDateTime = dtFrom;
+							flight.FlightInformation.ArrivalDateTime = dtTo;
+							flight.FlightInformation.AddFlyTime = flightTimeNew.Time;
+							flight.Airline = airLine;
+							flight.NumberNum = flightNum;
+							flight.FlightInformation.AddNoOfStops = int.Parse(numOfStops);
 							if (j == 0) {
-								itineraryResult.FareDestinationTo.Add(temp);
+								itineraryResult.FareDestinationTo.Add(flight);
 							} else {
-								itineraryResult.FareDestinationBack.Add(temp);
+								itineraryResult.FareDestinationBack.Add(flight);
 							}
 
 							//this will parse only outward journey if flight is one-way
@@ -418,8 +417,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 							}
 						}
 						#region pirice info
-						FareComponent fareComponent = new FenriTor.Indexus.ObjectModel.Basic.Flight.FareComponent();
-						itineraryResult.FareComponent = fareComponent;
+						itineraryResult.FareComponent = new FenriTor.Indexus.ObjectModel.Basic.Flight.FareComponent();
 						string price = "/html/body/div/div/div/form/div/div/div[@class='amount insuranceIncludedDiv']/text()";
 						price = pathRoot.RunXPathExpressionText(xdoc, price, false);
 						string[] priceinfo = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(price).Split(' ');
@@ -478,7 +476,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 
 			// The month/year codes are counted from this fixed reference month. The absolute
 			// difference is added to 1279, so months before or after it give the same code.
-			// Example: a departure in October 2006 gives c = 12*0 + 10 - 8 = 2, so code1 = 1281.
+			// Example: a departure in October 2006 gives c = 12*0 + 10 - 8 = 2, so outwardCode = 1281.
 			System.DateTime staticDate = new System.DateTime(2006, 8, 10);
 			System.DateTime from = new System.DateTime(query.Departure.Date.Year, query.Departure.Date.Month, query.Departure.Date.Day);
 			// The return date is always read, even for one-way trips, because returnDay and
@@ -488,15 +486,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 			int c = 0;
 			c = 12 * (from.Year - staticDate.Year) + from.Month - staticDate.Month;
 			c = Math.Abs(c);
-			int code1 = 1279;
-			code1 = c + code1;
+			int outwardCode = 1279;
+			outwardCode = c + outwardCode;
 
-			int c1 = 1279;
+			int returnCode = 1279;
 			c = 12 * (to.Year - staticDate.Year) + to.Month - staticDate.Month;
 			c = Math.Abs(c);
-			c1 = c + c1;
+			returnCode = c + returnCode;
 
-			s.AppendFormat("outwardMonthYear={0}", code1);
+			s.AppendFormat("outwardMonthYear={0}", outwardCode);
 			s.Append("&");
 			// Any cabin class other than Economy is sent as 3.
 			s.AppendFormat("tariffTemplate={0}", (query.CabinClass == FlightAirplaneCabinClass.Economy ? "2" : "3"));
@@ -513,7 +511,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 			s.Append("&");
 			s.AppendFormat("returnDay={0}", query.Return.Date.Day);
 			s.Append("&");
-			s.AppendFormat("returnMonthYear={0}", c1);
+			s.AppendFormat("returnMonthYear={0}", returnCode);
 			s.Append("&");
 			s.AppendFormat("priceClasses={0}", "");
 			s.Append("&");

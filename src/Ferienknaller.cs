@@ -75,9 +75,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 				baseUrl = searchUrl + cc["JSESSIONID"].Value;
 				#endregion
 
-				string content = CreatePostParameters(this.query);
+				string postContent = CreatePostParameters(this.query);
 				string datacoming = string.Empty;
-				datacoming = webHelper.GetPage(new Uri(baseUrl), content);
+				datacoming = webHelper.GetPage(new Uri(baseUrl), postContent);
 				if(!string.IsNullOrEmpty(datacoming))
 				{
 					// A match at position 0 counts as not found. Otherwise the text runs from
@@ -293,13 +293,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 						{
 							string xpathQuery = string.Format("/html/body/table/tr/td/table/"
 								+ "form/tr/td/table[@class='ibeBoxSegmente'][{0}]/tr[1]", i);
-							string value1 = xpathQuery + "/td[3]/text()";
+							string departureLocation = xpathQuery + "/td[3]/text()";
 
-							value1 = objXPath.RunXPathExpressionText(doc, value1, false);
+							departureLocation = objXPath.RunXPathExpressionText(doc, departureLocation, false);
 							// Only the part after the first comma is kept, and only when the comma
 							// is not the first character.
-							if(value1.IndexOf(',') > 0)
-								value1 = value1.Split(',')[1].Trim();
+							if(departureLocation.IndexOf(',') > 0)
+								departureLocation = departureLocation.Split(',')[1].Trim();
 
 							string datetime1 = xpathQuery +  "/td[2]/text()";
 							datetime1 = objXPath.RunXPathExpressionText(doc, datetime1, false);
@@ -361,10 +361,10 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 								dateTimeArrival.Time.Second);
 							span = dateTimeTo.Subtract(dateTimeFrom);
 
-							DateTime datetime2 = new DateTime();
+							DateTime flyTime = new DateTime();
 							// Only the Hours, Minutes and Seconds parts of the span are carried
 							// into the Time.
-							datetime2.Time = new Time(
+							flyTime.Time = new Time(
 								span.Hours,
 								span.Minutes,
 								span.Seconds);
@@ -377,13 +377,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							Flight flight = new Flight();
 							flight.FlightInformation = new FlightInformation();
 							flight.NumberMerchant = PresentationName;
-							flight.FlightInformation.DepartureFrom = value1;
+							flight.FlightInformation.DepartureFrom = departureLocation;
 							flight.FlightInformation.DepartureDateTime = dateTime;
 
 							flight.FlightInformation.ArrivalAt = arrivalLocation;
 							flight.FlightInformation.ArrivalDateTime = dateTimeArrival;
 
-							flight.FlightInformation.AddFlyTime = datetime2.Time;
+							flight.FlightInformation.AddFlyTime = flyTime.Time;
 							flight.FlightInformation.AddNoOfStops = 0;
 
 							flight.Airline = airline;
@@ -448,9 +448,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 								// ParseCurrency is expected to return an amount and a currency
 								// separated by a space. The two parts become the Currency
 								// arguments in that order.
-								string curr_1 = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(currency + fare);
-								string[] currency_1 = curr_1.Split(' ');
-								itineraryResult.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(currency_1[0], currency_1[1]);
+								string parsedFare = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(currency + fare);
+								string[] fareParts = parsedFare.Split(' ');
+								itineraryResult.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(fareParts[0], fareParts[1]);
 							}
 							// An itinerary without a total fare is logged instead of cached.
 							if(itineraryResult.FareComponent.FareAmountTotal != null)

@@ -142,7 +142,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
             try
             {
-                Boolean isOneStart = true;
+                Boolean isOutbound = true;
 
                 XmlDocument document = new XmlDocument();
                 document.XmlResolver = null;
@@ -196,7 +196,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     {
                         // Every offer starts with outbound flights; the flag flips to return
                         // flights once a divider row is seen.
-                        isOneStart = true;
+                        isOutbound = true;
                         topXPathExpression += @"/br";
                         ItineraryResultBase result = new ItineraryResultBase();
                         result.HasResults = true;
@@ -229,11 +229,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             String flightNumber = path.RunXPathExpressionText(document, strXPathExpression, false);
 
                             strXPathExpression = topXPathExpression + String.Format(@"/TABLE[2]/TR[{0}]/TD[1]/text()", j);
-                            String departmentAirport = path.RunXPathExpressionText(document, strXPathExpression, false);
+                            String departureAirport = path.RunXPathExpressionText(document, strXPathExpression, false);
                             // The airport code is the text between the first "(" and the first
                             // ")". If either is missing, the computed length is negative and
                             // Substring throws, which aborts all remaining offers.
-                            departmentAirport = departmentAirport.Substring(departmentAirport.IndexOf("(") + 1, departmentAirport.IndexOf(")") - departmentAirport.IndexOf("(") - 1);
+                            departureAirport = departureAirport.Substring(departureAirport.IndexOf("(") + 1, departureAirport.IndexOf(")") - departureAirport.IndexOf("(") - 1);
 
                             strXPathExpression = topXPathExpression + String.Format(@"/TABLE[2]/TR[{0}]/TD[2]/text()", j);
                             String arriveAirport = path.RunXPathExpressionText(document, strXPathExpression, false);
@@ -310,11 +310,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             flight.NumberNum = flightNumber;
                             flight.FlightInformation.AddNoOfStops = 0;
                             flight.FlightInformation.ArrivalAt = arriveAirport;
-                            flight.FlightInformation.DepartureFrom = departmentAirport;
+                            flight.FlightInformation.DepartureFrom = departureAirport;
                             flight.FlightInformation.ArrivalDateTime = arrivalDate;
                             flight.FlightInformation.DepartureDateTime = departDate;
                             flight.FlightInformation.AddFlyTime = period.Time;
-                            if (isOneStart == true)
+                            if (isOutbound == true)
                             {
                                 // A row following this flight whose second cell has class
                                 // "fdivider2" ends the outbound part; the current flight is still
@@ -328,7 +328,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     String strClass = childRoot.Attributes["class"].Value;
                                     if (strClass == "fdivider2")
                                     {
-                                        isOneStart = false;
+                                        isOutbound = false;
                                     }
 
                                 }
@@ -346,8 +346,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         if ((query.TripType == AirplaneTripType.RoundTrip && result != null && result.UserSessionId.Length > 0 && result.FareDestinationBack.Count > 0 && result.FareDestinationTo.Count > 0)
                             || (query.TripType == AirplaneTripType.OneWay && result != null && result.UserSessionId.Length > 0 && result.FareDestinationTo.Count > 0))
                         {
-                            FareComponent fareComponent = new FareComponent();
-                            result.FareComponent = fareComponent;
+                            result.FareComponent = new FareComponent();
 
 
                             strXPathExpression = topXPathExpression + @"/TABLE[1]/TR/TD[2]/b/text()";
@@ -357,9 +356,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // The fare text is expected as "<currency> <amount>"; both parts
                                 // are joined and passed to ParseCurrency, whose result is split on
                                 // a space into the two Currency arguments.
-                                String locCountryCode = fareAmount.Split(' ')[0].Trim();
+                                String locCurrency = fareAmount.Split(' ')[0].Trim();
                                 String locvalue = fareAmount.Split(' ')[1].Trim();
-                                String[] strArray = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(locCountryCode + locvalue).Split(' ');
+                                String[] strArray = FenriTor.Indexus.Common.Helper.Currency.ParseCurrency(locCurrency + locvalue).Split(' ');
                                 result.FareComponent.FareAmountTotal = new FenriTor.Indexus.ObjectModel.Basic.Currency.Currency(strArray[0], strArray[1]);
 
                             }

@@ -735,8 +735,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                // children; infants are not counted.
                                if (airline == "ltu" || airline == "airberlin")
                                 {
-                                    FareComponent fareComponentData = new FareComponent();
-                                    itineraryResult.FareComponent = fareComponentData;
+                                    itineraryResult.FareComponent = new FareComponent();
                   
                                     // The prices are read from block i's own form, row j of its
                                     // outbound and return tables.
@@ -780,8 +779,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 }
                                 else
                                 {
-                                    FareComponent fareComponentData = new FareComponent();
-                                    itineraryResult.FareComponent = fareComponentData;
+                                    itineraryResult.FareComponent = new FareComponent();
 
                                     string fare = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     fare += "/td[3]/table/tr/td[4]/text()";
@@ -803,8 +801,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             }
                             else
                             {
-                                FareComponent fareComponentData = new FareComponent();
-                                itineraryResult.FareComponent = fareComponentData;
+                                itineraryResult.FareComponent = new FareComponent();
 
                                 string fare = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 // One-way fares are in cell td[5] of the first cell's inner table,

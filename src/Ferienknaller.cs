@@ -439,11 +439,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							// The last two whitespace tokens are taken as currency and amount. An
 							// amount of one token (EUR299,00) is read whole; an empty one sets no
 							// total, and the itinerary is logged below.
-							string[] _arr = amount.Split();
+							string[] amountParts = amount.Split();
 							if(amount.Length > 0)
 							{
-								string currency = _arr.Length > 1 ? _arr[_arr.Length - 2].Trim() : string.Empty;
-								string fare = _arr[_arr.Length - 1].Trim();
+								string currency = amountParts.Length > 1 ? amountParts[amountParts.Length - 2].Trim() : string.Empty;
+								string fare = amountParts[amountParts.Length - 1].Trim();
 
 								// ParseCurrency is expected to return an amount and a currency
 								// separated by a space. The two parts become the Currency

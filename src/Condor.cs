@@ -283,13 +283,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight {
 					// Nothing is cached or removed unless the first evenRow exists.
 					if (listChild0 != null && listChild0.Count > 0) {
 						string searchCache_ID = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-						SearchItemCache cacheItems = (SearchItemCache)base.GetAvailableItemToMemCached(searchCache_ID);
+						SearchItemCache cacheItems = base.GetAvailableItemToMemCached(searchCache_ID);
 						if (cacheItems != null && cacheItems.Result != null && cacheItems.Result.Count > 0) {
 							// Runs backwards so that removing entries does not shift the indexes
 							// still to be visited. Only this merchant's entries that have no
 							// results are dropped, once a real result arrives.
 							for (int i = cacheItems.Result.Count - 1; i >= 0; i--) {
-								ItineraryResultBase resItem = (ItineraryResultBase)cacheItems.Result[i];
+								ItineraryResultBase resItem = cacheItems.Result[i];
 								if (resItem.HasResults == false && resItem.MerchantID == this.MerchantId) {
 									cacheItems.Result.Remove(resItem);
 								}

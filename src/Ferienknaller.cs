@@ -251,7 +251,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 						// merchant of one search shares one SearchItemCache.
 						string cacheKey = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
 						// getting from cache what we have in items
-						SearchItemCache sItemCache = (SearchItemCache) GetAvailableItemToMemCached(cacheKey);
+						SearchItemCache sItemCache = GetAvailableItemToMemCached(cacheKey);
 						if(sItemCache != null && 
 							sItemCache.Result != null && 
 							sItemCache.Result.Count > 0)
@@ -261,7 +261,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							// moved into the removed slot.
 							for (int i = 0; i < sItemCache.Result.Count; i++)
 							{
-								ItineraryResultBase ir = (ItineraryResultBase)sItemCache.Result[i];
+								ItineraryResultBase ir = sItemCache.Result[i];
 								if(!ir.HasResults && ir.MerchantID == MerchantId)
 								{
 									sItemCache.Result.Remove(ir);

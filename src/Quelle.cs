@@ -158,7 +158,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 {
                     //Remove all existing records
                     String locstrKey = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), String.Empty);
-                    SearchItemCache cachedCollection = (SearchItemCache)base.GetAvailableItemToMemCached(locstrKey);
+                    SearchItemCache cachedCollection = base.GetAvailableItemToMemCached(locstrKey);
                     if (cachedCollection != null && cachedCollection.Result != null && cachedCollection.Result.Count > 0)
                     {
                         for (int locj = 0; locj < cachedCollection.Result.Count; locj++)
@@ -167,9 +167,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // dropped, so results from other merchants sharing the same cache key
                             // are kept. The index is stepped back after each removal because the
                             // following items shift down by one.
-                            if (((ItineraryResultBase)cachedCollection.Result[locj]).HasResults == false && ((ItineraryResultBase)cachedCollection.Result[locj]).MerchantID == MerchantId)
+                            if (cachedCollection.Result[locj].HasResults == false && cachedCollection.Result[locj].MerchantID == MerchantId)
                             {
-                                cachedCollection.Result.Remove((ItineraryResultBase)cachedCollection.Result[locj]);
+                                cachedCollection.Result.Remove(cachedCollection.Result[locj]);
                                 locj--;
                             }
                         }

@@ -127,21 +127,21 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 string value = el.Attributes["value"].Value;
 
                 nodes = root.SelectNodes("/html/body/table/tr[3]/td[3]/table/tr/td/table/tr/td/link/div/table/tr[2]/td[1]/script[4]");
-                string somethin = nodes[0].InnerXml;
+                string scriptFragment = nodes[0].InnerXml;
                 // The fragment taken from the fourth script block runs from the '&' after the
                 // quote of '&wait_anim_stop=.
-                int startPos = somethin.IndexOf("'&wait_anim_stop=");
-                int endPos = somethin.IndexOf("&ibe_standalone=false')");
+                int startPos = scriptFragment.IndexOf("'&wait_anim_stop=");
+                int endPos = scriptFragment.IndexOf("&ibe_standalone=false')");
                 // The length endPos - startPos makes the slice end on the '&' that opens
                 // &ibe_standalone. The fragment therefore both starts and ends with '&'.
-                somethin = somethin.Substring(startPos + 1, endPos - startPos);
+                scriptFragment = scriptFragment.Substring(startPos + 1, endPos - startPos);
 
                 // Order of the parts: query string first (it already ends with '&'), then the
                 // hidden form field, then the script fragment. This order yields
                 // "?...&&name=value&wait_anim_stop=...&".
                 string strPostParameter = "?" + CreateQueryString();
                 strPostParameter = strPostParameter + "&" + name + "=" + value;
-                strPostParameter = strPostParameter + somethin;
+                strPostParameter = strPostParameter + scriptFragment;
 
                 firstPageURL = furtherUrl + strPostParameter;
 

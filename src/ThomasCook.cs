@@ -547,19 +547,19 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 if (String.IsNullOrEmpty(inboundFlightDate) || String.IsNullOrEmpty(fareDestinationBackDate))
                                 {
                                     // Extract origin and destination!
-                                    string stupid = string.Empty;
+                                    string stringGetBack = string.Empty;
 
-                                    stupid = "/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/table[1]/tbody/tr[2]/td[3]/table/tr[2]/td[2]/text()";
-                                    stupid = cXPath.RunXPathExpressionText(doc, stupid, false);
-                                    stupid = stupid.Replace("- ", ";");
+                                    stringGetBack = "/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/table[1]/tbody/tr[2]/td[3]/table/tr[2]/td[2]/text()";
+                                    stringGetBack = cXPath.RunXPathExpressionText(doc, stringGetBack, false);
+                                    stringGetBack = stringGetBack.Replace("- ", ";");
 
                                     if (String.IsNullOrEmpty(inboundFlightDate))
                                     {
-                                        inboundFlightDate = stupid.Split(";".ToCharArray())[0].Trim();
+                                        inboundFlightDate = stringGetBack.Split(";".ToCharArray())[0].Trim();
                                     }
                                     if (String.IsNullOrEmpty(fareDestinationBackDate))
                                     {
-                                        fareDestinationBackDate = stupid.Split(";".ToCharArray())[1].Trim();
+                                        fareDestinationBackDate = stringGetBack.Split(";".ToCharArray())[1].Trim();
                                     }
                                 }
                                 else if (!String.IsNullOrEmpty(inboundFlightDate))

@@ -220,7 +220,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     string origin = String.Empty;
                     string destination = String.Empty;
                     string outboundFlightDate = String.Empty;
-                    string inboundFlightDate = String.Empty;
+                    string inboundOrigin = String.Empty;
                     string fareDestinationBackDate = String.Empty;
 
                     // For round trips, the return destination is read once from the summary table
@@ -526,25 +526,25 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     // As with the origin, the ltu/airberlin inbound place sits in
                                     // row i+1.
-                                    inboundFlightDate = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i + 1);
+                                    inboundOrigin = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i + 1);
 
-                                    XmlNodeList checkNodes = root.SelectNodes(inboundFlightDate + "/td");
+                                    XmlNodeList checkNodes = root.SelectNodes(inboundOrigin + "/td");
 
                                     if (checkNodes.Count == 2)
                                     {
-                                        inboundFlightDate = inboundFlightDate + "/td[2]/text()";
+                                        inboundOrigin = inboundOrigin + "/td[2]/text()";
                                     }
                                 }
                                 else
                                 {
-                                    inboundFlightDate = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
-                                    inboundFlightDate = inboundFlightDate + "/td[3]/table/tr/td[1]/br/text()";
+                                    inboundOrigin = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
+                                    inboundOrigin = inboundOrigin + "/td[3]/table/tr/td[1]/br/text()";
                                 }
 
-                                inboundFlightDate = cXPath.RunXPathExpressionText(doc, inboundFlightDate, false);
+                                inboundOrigin = cXPath.RunXPathExpressionText(doc, inboundOrigin, false);
                                 // If the inbound place or the return destination is missing, the
                                 // return part of the summary table fills in whichever is empty.
-                                if (String.IsNullOrEmpty(inboundFlightDate) || String.IsNullOrEmpty(fareDestinationBackDate))
+                                if (String.IsNullOrEmpty(inboundOrigin) || String.IsNullOrEmpty(fareDestinationBackDate))
                                 {
                                     // Extract origin and destination!
                                     string stringGetBack = string.Empty;
@@ -553,20 +553,20 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     stringGetBack = cXPath.RunXPathExpressionText(doc, stringGetBack, false);
                                     stringGetBack = stringGetBack.Replace("- ", ";");
 
-                                    if (String.IsNullOrEmpty(inboundFlightDate))
+                                    if (String.IsNullOrEmpty(inboundOrigin))
                                     {
-                                        inboundFlightDate = stringGetBack.Split(";".ToCharArray())[0].Trim();
+                                        inboundOrigin = stringGetBack.Split(";".ToCharArray())[0].Trim();
                                     }
                                     if (String.IsNullOrEmpty(fareDestinationBackDate))
                                     {
                                         fareDestinationBackDate = stringGetBack.Split(";".ToCharArray())[1].Trim();
                                     }
                                 }
-                                else if (!String.IsNullOrEmpty(inboundFlightDate))
+                                else if (!String.IsNullOrEmpty(inboundOrigin))
                                 {
                                     // The first word is dropped, the same as for the outbound
                                     // origin.
-                                    inboundFlightDate = inboundFlightDate.Substring(inboundFlightDate.IndexOf(" ")).Trim();
+                                    inboundOrigin = inboundOrigin.Substring(inboundOrigin.IndexOf(" ")).Trim();
                                 }
 
                                 if (airline == "ltu" || airline == "airberlin")
@@ -669,7 +669,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 destinationSegment.NumberMerchant = PresentationName;
                                 destinationSegment.Airline = airline;
 
-                                destinationSegment.FlightInformation.DepartureFrom = inboundFlightDate;
+                                destinationSegment.FlightInformation.DepartureFrom = inboundOrigin;
                                 destinationSegment.FlightInformation.ArrivalAt = fareDestinationBackDate;
                                 destinationSegment.FlightInformation.AddNoOfStops = (numeru.Split(",".ToCharArray()).Length) - 1;
                                 destinationSegment.FlightInformation.AddFlyTime = inboundFlyingTime.Time;

@@ -221,7 +221,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     string destination = String.Empty;
                     string outboundFlightDate = String.Empty;
                     string inboundOrigin = String.Empty;
-                    string fareDestinationBackDate = String.Empty;
+                    string inboundDestination = String.Empty;
 
                     // For round trips, the return destination is read once from the summary table
                     // and is shared by all offers.
@@ -236,7 +236,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         stringGetThere = "/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/table[1]/tbody/tr/td[3]/table/tr[2]/td[2]/text()";
                         stringGetThere = cXPath.RunXPathExpressionText(doc, stringGetThere, false);
                         stringGetThere = stringGetThere.Replace("- ", ";");
-                        fareDestinationBackDate = stringGetThere.Split(";".ToCharArray())[1].Trim();
+                        inboundDestination = stringGetThere.Split(";".ToCharArray())[1].Trim();
                     }
 
                     for (int indexAirline = 1; indexAirline < nodes.Count; indexAirline++)
@@ -544,7 +544,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 inboundOrigin = cXPath.RunXPathExpressionText(doc, inboundOrigin, false);
                                 // If the inbound place or the return destination is missing, the
                                 // return part of the summary table fills in whichever is empty.
-                                if (String.IsNullOrEmpty(inboundOrigin) || String.IsNullOrEmpty(fareDestinationBackDate))
+                                if (String.IsNullOrEmpty(inboundOrigin) || String.IsNullOrEmpty(inboundDestination))
                                 {
                                     // Extract origin and destination!
                                     string stringGetBack = string.Empty;
@@ -557,9 +557,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     {
                                         inboundOrigin = stringGetBack.Split(";".ToCharArray())[0].Trim();
                                     }
-                                    if (String.IsNullOrEmpty(fareDestinationBackDate))
+                                    if (String.IsNullOrEmpty(inboundDestination))
                                     {
-                                        fareDestinationBackDate = stringGetBack.Split(";".ToCharArray())[1].Trim();
+                                        inboundDestination = stringGetBack.Split(";".ToCharArray())[1].Trim();
                                     }
                                 }
                                 else if (!String.IsNullOrEmpty(inboundOrigin))
@@ -670,7 +670,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 destinationSegment.Airline = airline;
 
                                 destinationSegment.FlightInformation.DepartureFrom = inboundOrigin;
-                                destinationSegment.FlightInformation.ArrivalAt = fareDestinationBackDate;
+                                destinationSegment.FlightInformation.ArrivalAt = inboundDestination;
                                 destinationSegment.FlightInformation.AddNoOfStops = (numeru.Split(",".ToCharArray()).Length) - 1;
                                 destinationSegment.FlightInformation.AddFlyTime = inboundFlyingTime.Time;
                                 destinationSegment.FlightInformation.DepartureDateTime = inboundDepartureDateTime;

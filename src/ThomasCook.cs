@@ -696,16 +696,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // double.Parse calls below need.
                                     price = price.Replace(".", "");
                                     price = price.Replace(",", ".");
-                                    string priceCurrencyBackDate = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", indexAirline, i);
-                                    priceCurrencyBackDate = cXPath.RunXPathExpressionText(doc, priceCurrencyBackDate, false);
-                                    priceCurrencyBackDate = priceCurrencyBackDate.Substring(0, priceCurrencyBackDate.IndexOf("&nbsp;"));
-                                    priceCurrencyBackDate = priceCurrencyBackDate.Replace(".", "");
-                                    priceCurrencyBackDate = priceCurrencyBackDate.Replace(",", ".");
+                                    string inboundPrice = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", indexAirline, i);
+                                    inboundPrice = cXPath.RunXPathExpressionText(doc, inboundPrice, false);
+                                    inboundPrice = inboundPrice.Substring(0, inboundPrice.IndexOf("&nbsp;"));
+                                    inboundPrice = inboundPrice.Replace(".", "");
+                                    inboundPrice = inboundPrice.Replace(",", ".");
 
                                     // Total = (outbound + inbound) × (adults + children). For
                                     // example, (99.50 + 120.00) × 2 = 439. Infants and youth are
                                     // not counted.
-                                    string totalPrice = System.Convert.ToString((double.Parse(price, System.Globalization.CultureInfo.InvariantCulture) + double.Parse(priceCurrencyBackDate, System.Globalization.CultureInfo.InvariantCulture)) * (query.PassengerAmountAdults + query.PassengerAmountChildern));
+                                    string totalPrice = System.Convert.ToString((double.Parse(price, System.Globalization.CultureInfo.InvariantCulture) + double.Parse(inboundPrice, System.Globalization.CultureInfo.InvariantCulture)) * (query.PassengerAmountAdults + query.PassengerAmountChildern));
 
                                     string[] tempPriceResult = Currency.ParseCurrency(totalPrice + priceCurrencyGetThere).Split(new char[] { ' ' });
                                     // A price is set only when ParseCurrency gives exactly "amount

@@ -713,7 +713,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // offer is not cached.
                                     if (tempPriceResult != null && tempPriceResult.Length == 2)
                                     {
-                                        ((ItineraryResultBase)(fareComponent)).FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                        fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                     }
 
                                     // This moves past the second row of the ltu/airberlin pair.
@@ -738,7 +738,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // ParseCurrency.
                                         secondPart = "" + secondPart.Substring(1);
                                         string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
-                                        ((ItineraryResultBase)(fareComponent)).FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                        fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                     }
                                 }
                             }
@@ -757,7 +757,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     string secondPart = priceCurrency.Split(" ".ToCharArray())[1].Trim();
                                     secondPart = "" + secondPart.Substring(1);
                                     string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
-                                    ((ItineraryResultBase)(fareComponent)).FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                    fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                 }
                             }
 

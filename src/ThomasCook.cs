@@ -219,7 +219,6 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                     string origin = String.Empty;
                     string destination = String.Empty;
-                    string outboundFlightDate = String.Empty;
                     string inboundOrigin = String.Empty;
                     string inboundDestination = String.Empty;
 

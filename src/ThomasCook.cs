@@ -735,7 +735,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // The first character of the part after the space is
                                         // removed before amount and rest are joined for
                                         // ParseCurrency.
-                                        secondPart = "" + secondPart.Substring(1);
+                                        secondPart = secondPart.Substring(1);
                                         string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
                                         fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                     }
@@ -754,7 +754,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     string firstPart = priceCurrency.Split(" ".ToCharArray())[0].Trim();
                                     string secondPart = priceCurrency.Split(" ".ToCharArray())[1].Trim();
-                                    secondPart = "" + secondPart.Substring(1);
+                                    secondPart = secondPart.Substring(1);
                                     string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
                                     fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                 }

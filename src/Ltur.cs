@@ -368,18 +368,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							string departFTime = String.Empty;
 							departFTime = departFromValue.Split(' ')[3].Trim();
 							
-							DateTime department = new DateTime();
+							DateTime departure = new DateTime();
 							try
 							{
 							     // Culture parsing is tried first. On failure the date is split on
 							     // dots and the middle part is mapped as a German month name, for
 							     // example "12.Mai.2008" gives day 12, month 5, year 2008.
-							     department.Date = new Date(System.DateTime.Parse(departFDate));                						
+							     departure.Date = new Date(System.DateTime.Parse(departFDate));                						
 							}
 							catch {
 								try
 								{
-									department.Date = new Date(int.Parse(departFDate.Split(".".ToCharArray())[0].Trim()),
+									departure.Date = new Date(int.Parse(departFDate.Split(".".ToCharArray())[0].Trim()),
 																		HelperDateTime.MapGermanMonth(departFDate.Split('.')[1].Trim()),
 																		int.Parse(departFDate.Split(".".ToCharArray())[2].Trim()));
 								}
@@ -391,7 +391,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 							// The time is parsed outside the date fallback, so a time without a
 							// colon aborts the page even when the date parsed.
-							department.Time = new Time(int.Parse(departFTime.Split(':')[0].Trim()), int.Parse(departFTime.Split(':')[1].Trim()));
+							departure.Time = new Time(int.Parse(departFTime.Split(':')[0].Trim()), int.Parse(departFTime.Split(':')[1].Trim()));
 							
 							// arrival
 							string arrivalAt = String.Empty;
@@ -439,7 +439,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // whole days are dropped. A departure at 10:00 with arrival at 09:30
                             // the next day gives 23:30.
                             TimeSpan timeDiff = new TimeSpan();
-                            System.DateTime dtFrom = new System.DateTime(department.Date.Year, department.Date.Month, department.Date.Day, department.Time.Hour, department.Time.Minute, department.Time.Second);
+                            System.DateTime dtFrom = new System.DateTime(departure.Date.Year, departure.Date.Month, departure.Date.Day, departure.Time.Hour, departure.Time.Minute, departure.Time.Second);
                             System.DateTime dtTo = new System.DateTime(arrivale.Date.Year, arrivale.Date.Month, arrivale.Date.Day, arrivale.Time.Hour, arrivale.Time.Minute, arrivale.Time.Second);
                             timeDiff = dtTo.Subtract(dtFrom);
 
@@ -453,7 +453,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
 							//Abflug
 							flightDepart.FlightInformation.DepartureFrom = departFrom;
-							flightDepart.FlightInformation.DepartureDateTime = department;
+							flightDepart.FlightInformation.DepartureDateTime = departure;
 
 							flightDepart.FlightInformation.ArrivalAt = returnFrom;
 							flightDepart.FlightInformation.ArrivalDateTime = arrivale;

@@ -414,15 +414,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							string returnFTime = String.Empty;
 							returnFTime = returnFromValue.Split(' ')[3].Trim();
 							
-							DateTime arrivale = new DateTime();
+							DateTime arrival = new DateTime();
                             try
 							{
-							     arrivale.Date = new Date(System.DateTime.Parse(returnFDate));                						
+							     arrival.Date = new Date(System.DateTime.Parse(returnFDate));                						
 							}
 							catch {
 								try
 								{
-									arrivale.Date = new Date(int.Parse(returnFDate.Split(".".ToCharArray())[0].Trim()),
+									arrival.Date = new Date(int.Parse(returnFDate.Split(".".ToCharArray())[0].Trim()),
 																		HelperDateTime.MapGermanMonth(returnFDate.Split('.')[1].Trim()),
 																		int.Parse(returnFDate.Split(".".ToCharArray())[2].Trim()));
 								}
@@ -432,7 +432,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 								}
 							}
 
-							arrivale.Time = new Time(int.Parse(returnFTime.Split(':')[0].Trim()), int.Parse(returnFTime.Split(':')[1].Trim()));
+							arrival.Time = new Time(int.Parse(returnFTime.Split(':')[0].Trim()), int.Parse(returnFTime.Split(':')[1].Trim()));
 
 							
                             // Only the hours, minutes and seconds of the difference are kept, so
@@ -440,7 +440,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // the next day gives 23:30.
                             TimeSpan timeDiff = new TimeSpan();
                             System.DateTime dtFrom = new System.DateTime(departure.Date.Year, departure.Date.Month, departure.Date.Day, departure.Time.Hour, departure.Time.Minute, departure.Time.Second);
-                            System.DateTime dtTo = new System.DateTime(arrivale.Date.Year, arrivale.Date.Month, arrivale.Date.Day, arrivale.Time.Hour, arrivale.Time.Minute, arrivale.Time.Second);
+                            System.DateTime dtTo = new System.DateTime(arrival.Date.Year, arrival.Date.Month, arrival.Date.Day, arrival.Time.Hour, arrival.Time.Minute, arrival.Time.Second);
                             timeDiff = dtTo.Subtract(dtFrom);
 
                             DateTime flyTimeDepart = new DateTime();
@@ -456,7 +456,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							flightDepart.FlightInformation.DepartureDateTime = departure;
 
 							flightDepart.FlightInformation.ArrivalAt = returnFrom;
-							flightDepart.FlightInformation.ArrivalDateTime = arrivale;
+							flightDepart.FlightInformation.ArrivalDateTime = arrival;
 
 							flightDepart.FlightInformation.AddNoOfStops = 0;
 							flightDepart.FlightInformation.AddFlyTime = flyTimeDepart.Time;

@@ -266,7 +266,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     {
                         StringBuilder sb = new StringBuilder();
      
-                        sb.Append(detailUrlResult.Substring(0, detailUrlResult.IndexOf("<script")));
+                        sb.Append(detailUrlResult.Substring(0, detailUrlResult.IndexOf(scriptOpenTag)));
                         sb.Append(detailUrlResult.Substring(detailUrlResult.IndexOf("</script>") + 9));
                         detailUrlResult = sb.ToString();
 

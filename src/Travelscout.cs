@@ -111,9 +111,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                 // This is milliseconds since 1970 taken from the local clock, not UTC. The same
                 // value is sent as zz on the first page and again inside the built query string.
-                long ticks = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
+                long milliseconds = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
                 content = webHelper.GetPage(
-                    new Uri(baseUrl + @"qscr=fltw&tmid=5_FW&rfrr=-50722&eapid=YOUR-EAPID&BCheck=1,1024,768,32&zz=" + ticks.ToString()),
+                    new Uri(baseUrl + @"qscr=fltw&tmid=5_FW&rfrr=-50722&eapid=YOUR-EAPID&BCheck=1,1024,768,32&zz=" + milliseconds.ToString()),
                     string.Empty, cc);
                 // The token is cut from the first page: the start is 7 characters past where
                 // "gWSDS=" begins, and the end is one character before the first ';' after it.
@@ -124,7 +124,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 // baseUrl is a field and keeps the appended query string. The same value later
                 // becomes the redirect path of every itinerary, so this must run before
                 // ExtractItems.
-                baseUrl += CreateQueryString(this.query, ticks.ToString(), gwsdsValue);
+                baseUrl += CreateQueryString(this.query, milliseconds.ToString(), gwsdsValue);
                 System.Text.Encoding encoding1252 = System.Text.Encoding.GetEncoding(1252);
                 // The result page is decoded as Windows-1252 and converted to XHTML so that
                 // XmlDocument.LoadXml can parse it in ExtractItems.

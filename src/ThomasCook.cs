@@ -127,21 +127,21 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 string value = el.Attributes["value"].Value;
 
                 nodes = root.SelectNodes("/html/body/table/tr[3]/td[3]/table/tr/td/table/tr/td/link/div/table/tr[2]/td[1]/script[4]");
-                string somethin = nodes[0].InnerXml;
+                string scriptFragment = nodes[0].InnerXml;
                 // The fragment taken from the fourth script block runs from the '&' after the
                 // quote of '&wait_anim_stop=.
-                int startPos = somethin.IndexOf("'&wait_anim_stop=");
-                int endPos = somethin.IndexOf("&ibe_standalone=false')");
+                int startPos = scriptFragment.IndexOf("'&wait_anim_stop=");
+                int endPos = scriptFragment.IndexOf("&ibe_standalone=false')");
                 // The length endPos - startPos makes the slice end on the '&' that opens
                 // &ibe_standalone. The fragment therefore both starts and ends with '&'.
-                somethin = somethin.Substring(startPos + 1, endPos - startPos);
+                scriptFragment = scriptFragment.Substring(startPos + 1, endPos - startPos);
 
                 // Order of the parts: query string first (it already ends with '&'), then the
                 // hidden form field, then the script fragment. This order yields
                 // "?...&&name=value&wait_anim_stop=...&".
                 string strPostParameter = "?" + CreateQueryString();
                 strPostParameter = strPostParameter + "&" + name + "=" + value;
-                strPostParameter = strPostParameter + somethin;
+                strPostParameter = strPostParameter + scriptFragment;
 
                 firstPageURL = furtherUrl + strPostParameter;
 
@@ -219,9 +219,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                     string origin = String.Empty;
                     string destination = String.Empty;
-                    string outboundFlightDate = String.Empty;
-                    string inboundFlightDate = String.Empty;
-                    string fareDestinationBackDate = String.Empty;
+                    string inboundOrigin = String.Empty;
+                    string inboundDestination = String.Empty;
 
                     // For round trips, the return destination is read once from the summary table
                     // and is shared by all offers.
@@ -236,7 +235,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         stringGetThere = "/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/table[1]/tbody/tr/td[3]/table/tr[2]/td[2]/text()";
                         stringGetThere = cXPath.RunXPathExpressionText(doc, stringGetThere, false);
                         stringGetThere = stringGetThere.Replace("- ", ";");
-                        fareDestinationBackDate = stringGetThere.Split(";".ToCharArray())[1].Trim();
+                        inboundDestination = stringGetThere.Split(";".ToCharArray())[1].Trim();
                     }
 
                     for (int indexAirline = 1; indexAirline < nodes.Count; indexAirline++)
@@ -526,47 +525,47 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     // As with the origin, the ltu/airberlin inbound place sits in
                                     // row i+1.
-                                    inboundFlightDate = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i + 1);
+                                    inboundOrigin = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i + 1);
 
-                                    XmlNodeList checkNodes = root.SelectNodes(inboundFlightDate + "/td");
+                                    XmlNodeList checkNodes = root.SelectNodes(inboundOrigin + "/td");
 
                                     if (checkNodes.Count == 2)
                                     {
-                                        inboundFlightDate = inboundFlightDate + "/td[2]/text()";
+                                        inboundOrigin = inboundOrigin + "/td[2]/text()";
                                     }
                                 }
                                 else
                                 {
-                                    inboundFlightDate = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
-                                    inboundFlightDate = inboundFlightDate + "/td[3]/table/tr/td[1]/br/text()";
+                                    inboundOrigin = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
+                                    inboundOrigin = inboundOrigin + "/td[3]/table/tr/td[1]/br/text()";
                                 }
 
-                                inboundFlightDate = cXPath.RunXPathExpressionText(doc, inboundFlightDate, false);
+                                inboundOrigin = cXPath.RunXPathExpressionText(doc, inboundOrigin, false);
                                 // If the inbound place or the return destination is missing, the
                                 // return part of the summary table fills in whichever is empty.
-                                if (String.IsNullOrEmpty(inboundFlightDate) || String.IsNullOrEmpty(fareDestinationBackDate))
+                                if (String.IsNullOrEmpty(inboundOrigin) || String.IsNullOrEmpty(inboundDestination))
                                 {
                                     // Extract origin and destination!
-                                    string stupid = string.Empty;
+                                    string stringGetBack = string.Empty;
 
-                                    stupid = "/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/table[1]/tbody/tr[2]/td[3]/table/tr[2]/td[2]/text()";
-                                    stupid = cXPath.RunXPathExpressionText(doc, stupid, false);
-                                    stupid = stupid.Replace("- ", ";");
+                                    stringGetBack = "/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/table[1]/tbody/tr[2]/td[3]/table/tr[2]/td[2]/text()";
+                                    stringGetBack = cXPath.RunXPathExpressionText(doc, stringGetBack, false);
+                                    stringGetBack = stringGetBack.Replace("- ", ";");
 
-                                    if (String.IsNullOrEmpty(inboundFlightDate))
+                                    if (String.IsNullOrEmpty(inboundOrigin))
                                     {
-                                        inboundFlightDate = stupid.Split(";".ToCharArray())[0].Trim();
+                                        inboundOrigin = stringGetBack.Split(";".ToCharArray())[0].Trim();
                                     }
-                                    if (String.IsNullOrEmpty(fareDestinationBackDate))
+                                    if (String.IsNullOrEmpty(inboundDestination))
                                     {
-                                        fareDestinationBackDate = stupid.Split(";".ToCharArray())[1].Trim();
+                                        inboundDestination = stringGetBack.Split(";".ToCharArray())[1].Trim();
                                     }
                                 }
-                                else if (!String.IsNullOrEmpty(inboundFlightDate))
+                                else if (!String.IsNullOrEmpty(inboundOrigin))
                                 {
                                     // The first word is dropped, the same as for the outbound
                                     // origin.
-                                    inboundFlightDate = inboundFlightDate.Substring(inboundFlightDate.IndexOf(" ")).Trim();
+                                    inboundOrigin = inboundOrigin.Substring(inboundOrigin.IndexOf(" ")).Trim();
                                 }
 
                                 if (airline == "ltu" || airline == "airberlin")
@@ -669,8 +668,8 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 destinationSegment.NumberMerchant = PresentationName;
                                 destinationSegment.Airline = airline;
 
-                                destinationSegment.FlightInformation.DepartureFrom = inboundFlightDate;
-                                destinationSegment.FlightInformation.ArrivalAt = fareDestinationBackDate;
+                                destinationSegment.FlightInformation.DepartureFrom = inboundOrigin;
+                                destinationSegment.FlightInformation.ArrivalAt = inboundDestination;
                                 destinationSegment.FlightInformation.AddNoOfStops = (numeru.Split(",".ToCharArray()).Length) - 1;
                                 destinationSegment.FlightInformation.AddFlyTime = inboundFlyingTime.Time;
                                 destinationSegment.FlightInformation.DepartureDateTime = inboundDepartureDateTime;
@@ -696,16 +695,16 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // double.Parse calls below need.
                                     price = price.Replace(".", "");
                                     price = price.Replace(",", ".");
-                                    string priceCurrencyBackDate = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", indexAirline, i);
-                                    priceCurrencyBackDate = cXPath.RunXPathExpressionText(doc, priceCurrencyBackDate, false);
-                                    priceCurrencyBackDate = priceCurrencyBackDate.Substring(0, priceCurrencyBackDate.IndexOf("&nbsp;"));
-                                    priceCurrencyBackDate = priceCurrencyBackDate.Replace(".", "");
-                                    priceCurrencyBackDate = priceCurrencyBackDate.Replace(",", ".");
+                                    string inboundPrice = string.Format("/html/body/table/tr/td/table/tr/td/table/tr/td/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr/td[3]/table/tr[{1}]/td[5]/text()", indexAirline, i);
+                                    inboundPrice = cXPath.RunXPathExpressionText(doc, inboundPrice, false);
+                                    inboundPrice = inboundPrice.Substring(0, inboundPrice.IndexOf("&nbsp;"));
+                                    inboundPrice = inboundPrice.Replace(".", "");
+                                    inboundPrice = inboundPrice.Replace(",", ".");
 
                                     // Total = (outbound + inbound) × (adults + children). For
                                     // example, (99.50 + 120.00) × 2 = 439. Infants and youth are
                                     // not counted.
-                                    string totalPrice = System.Convert.ToString((double.Parse(price, System.Globalization.CultureInfo.InvariantCulture) + double.Parse(priceCurrencyBackDate, System.Globalization.CultureInfo.InvariantCulture)) * (query.PassengerAmountAdults + query.PassengerAmountChildern));
+                                    string totalPrice = System.Convert.ToString((double.Parse(price, System.Globalization.CultureInfo.InvariantCulture) + double.Parse(inboundPrice, System.Globalization.CultureInfo.InvariantCulture)) * (query.PassengerAmountAdults + query.PassengerAmountChildern));
 
                                     string[] tempPriceResult = Currency.ParseCurrency(totalPrice + priceCurrencyGetThere).Split(new char[] { ' ' });
                                     // A price is set only when ParseCurrency gives exactly "amount
@@ -713,7 +712,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // offer is not cached.
                                     if (tempPriceResult != null && tempPriceResult.Length == 2)
                                     {
-                                        ((ItineraryResultBase)(fareComponent)).FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                        fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                     }
 
                                     // This moves past the second row of the ltu/airberlin pair.
@@ -736,9 +735,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // The first character of the part after the space is
                                         // removed before amount and rest are joined for
                                         // ParseCurrency.
-                                        secondPart = "" + secondPart.Substring(1);
+                                        secondPart = secondPart.Substring(1);
                                         string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
-                                        ((ItineraryResultBase)(fareComponent)).FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                        fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                     }
                                 }
                             }
@@ -755,9 +754,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     string firstPart = priceCurrency.Split(" ".ToCharArray())[0].Trim();
                                     string secondPart = priceCurrency.Split(" ".ToCharArray())[1].Trim();
-                                    secondPart = "" + secondPart.Substring(1);
+                                    secondPart = secondPart.Substring(1);
                                     string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
-                                    ((ItineraryResultBase)(fareComponent)).FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                    fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                 }
                             }
 

@@ -296,7 +296,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 						string key = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
 						
 						// Check for Object validity version
-						SearchItemCache sic = (SearchItemCache) GetAvailableItemToMemCached(key);
+						SearchItemCache sic = GetAvailableItemToMemCached(key);
 						// Entries from this merchant that have no results are removed before the
 						// updated cache entry is written back. The i-- keeps the index on the entry
 						// that moved into the removed slot.
@@ -305,7 +305,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							{
 								for (int i = 0; i < sic.Result.Count; i++)
 								{
-									ItineraryResultBase ird1 = (ItineraryResultBase) sic.Result[i];
+									ItineraryResultBase ird1 = sic.Result[i];
 									if (!ird1.HasResults && ird1.MerchantID == MerchantId)
 									{
 								         sic.Result.Remove(ird1);

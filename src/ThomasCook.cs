@@ -195,7 +195,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     // Correcting Cache response
                     string key = CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
 
-                    SearchItemCache cache = (SearchItemCache)GetAvailableItemToMemCached(key);
+                    SearchItemCache cache = GetAvailableItemToMemCached(key);
 
                     if (cache != null && cache.Result != null && cache.Result.Count > 0)
                     {
@@ -203,7 +203,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // before real offers are added.
                         for (int i = 0; i < cache.Result.Count; i++)
                         {
-                            ItineraryResultBase itenrary = ((ItineraryResultBase)cache.Result[i]);
+                            ItineraryResultBase itenrary = cache.Result[i];
                             if (!itenrary.HasResults && itenrary.MerchantID == MerchantId)
                             {
                                 cache.Result.Remove(itenrary);

@@ -185,14 +185,14 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                     // The key uses the session stored in GetItems, not the currentSessionKey
                     // parameter.
                     string cacheKey = FenriTor.Indexus.Common.Handler.CacheUtil.CreateCacheKey(currenSessionKey, query.Id.ToString(), string.Empty);
-                    FenriTor.Indexus.ObjectModel.SearchBase.SearchItemCache cacheEntry = (FenriTor.Indexus.ObjectModel.SearchBase.SearchItemCache)(this.GetAvailableItemToMemCached(cacheKey));
+                    FenriTor.Indexus.ObjectModel.SearchBase.SearchItemCache cacheEntry = this.GetAvailableItemToMemCached(cacheKey);
                     if (cacheEntry != null && cacheEntry.Result != null && cacheEntry.Result.Count > 0)
                     {
                         // Only this merchant's placeholder entries without results are dropped.
                         // Entries from other merchants stay in the shared cache.
                         for (int m = 0; m < cacheEntry.Result.Count; m++)
                         {
-                            ItineraryResultBase itineraryCached = (ItineraryResultBase)cacheEntry.Result[m];
+                            ItineraryResultBase itineraryCached = cacheEntry.Result[m];
                             if (!itineraryCached.HasResults && itineraryCached.MerchantID == MerchantId)
                             {
                                 cacheEntry.Result.Remove(itineraryCached);

@@ -393,12 +393,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							// colon aborts the page even when the date parsed.
 							departure.Time = new Time(int.Parse(departFTime.Split(':')[0].Trim()), int.Parse(departFTime.Split(':')[1].Trim()));
 							
-							// arrival
-							string arrivalAt = String.Empty;
-							arrivalAt = parentpath + "/tr[1]/td[4]/text()";
-							arrivalAt = xPath.RunXPathExpressionText(doc, arrivalAt, false);
+							// flight number
+							string flightNumber = String.Empty;
+							flightNumber = parentpath + "/tr[1]/td[4]/text()";
+							flightNumber = xPath.RunXPathExpressionText(doc, flightNumber, false);
 							
-							string airlineDepart = arrivalAt.Split(' ')[0].Trim();
+							string airlineDepart = flightNumber.Split(' ')[0].Trim();
 							airlineDepart = StaticData.GetAirline(airlineDepart);
 
 							// Return from	
@@ -461,7 +461,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 							flightDepart.FlightInformation.AddNoOfStops = 0;
 							flightDepart.FlightInformation.AddFlyTime = flyTimeDepart.Time;
 							flightDepart.Airline = airlineDepart;
-							flightDepart.NumberNum = arrivalAt;
+							flightDepart.NumberNum = flightNumber;
 
                             // Legs go to the outbound list until a leg arrives at the return
                             // airport. That leg is still added as outbound, and every later leg is

@@ -285,18 +285,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         // offer uses two rows.
                         for (int i = 1; i <= nodes2.Count; i++)
                         {
-                            ItineraryResultBase fareComponent = new ItineraryResultBase();
+                            ItineraryResultBase itinerary = new ItineraryResultBase();
 
                             // Prepare result data
-                            fareComponent.HasResults = true;
-                            fareComponent.FareDestinationBack = new List<FenriTor.Indexus.ObjectModel.Basic.Flight.Flight>();
-                            fareComponent.FareDestinationTo = new List<FenriTor.Indexus.ObjectModel.Basic.Flight.Flight>();
-                            fareComponent.AffiliatePath = TemplateAffliliatePath;
-                            fareComponent.RedirectData.Path = firstPageURL;
-                            fareComponent.RedirectData.CookieCollection = null;
-                            fareComponent.UserSessionId = currenSessionKey;
-                            fareComponent.MerchantID = MerchantId;
-                            fareComponent.TemplateID = TemplateId;
+                            itinerary.HasResults = true;
+                            itinerary.FareDestinationBack = new List<FenriTor.Indexus.ObjectModel.Basic.Flight.Flight>();
+                            itinerary.FareDestinationTo = new List<FenriTor.Indexus.ObjectModel.Basic.Flight.Flight>();
+                            itinerary.AffiliatePath = TemplateAffliliatePath;
+                            itinerary.RedirectData.Path = firstPageURL;
+                            itinerary.RedirectData.CookieCollection = null;
+                            itinerary.UserSessionId = currenSessionKey;
+                            itinerary.MerchantID = MerchantId;
+                            itinerary.TemplateID = TemplateId;
 
                             if (query.TripType == Common.Enumeration.AirplaneTripType.RoundTrip)
                             {
@@ -511,7 +511,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             originSegment.FlightInformation.ArrivalDateTime = outboundArrivalDateTime;
                             originSegment.NumberNum = numeru;
 
-                            fareComponent.FareDestinationTo.Add(originSegment);
+                            itinerary.FareDestinationTo.Add(originSegment);
 
                             if (query.TripType == Common.Enumeration.AirplaneTripType.RoundTrip)
                             {
@@ -676,11 +676,11 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 destinationSegment.FlightInformation.ArrivalDateTime = inBoundArrivalDateTime;
                                 destinationSegment.NumberNum = numeru;
 
-                                fareComponent.FareDestinationBack.Add(destinationSegment);
+                                itinerary.FareDestinationBack.Add(destinationSegment);
 
                                 if (airline == "ltu" || airline == "airberlin")
                                 {
-                                    fareComponent.FareComponent = new Indexus.ObjectModel.Basic.Flight.FareComponent();
+                                    itinerary.FareComponent = new Indexus.ObjectModel.Basic.Flight.FareComponent();
                                     // ltu/airberlin prices are per leg and per person. They are in
                                     // td[5] of row i, in the outbound (td[1]) and inbound (td[3])
                                     // tables of this offer's form.
@@ -712,7 +712,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // offer is not cached.
                                     if (tempPriceResult != null && tempPriceResult.Length == 2)
                                     {
-                                        fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                        itinerary.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                     }
 
                                     // This moves past the second row of the ltu/airberlin pair.
@@ -722,7 +722,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 }
                                 else
                                 {
-                                    fareComponent.FareComponent = new Indexus.ObjectModel.Basic.Flight.FareComponent();
+                                    itinerary.FareComponent = new Indexus.ObjectModel.Basic.Flight.FareComponent();
                                     string priceCurrency = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
                                     priceCurrency = priceCurrency + "/td[3]/table/tr/td[4]/text()";
                                     priceCurrency = cXPath.RunXPathExpressionText(doc, priceCurrency, false);
@@ -737,13 +737,13 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         // ParseCurrency.
                                         secondPart = secondPart.Substring(1);
                                         string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
-                                        fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                        itinerary.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                     }
                                 }
                             }
                             else
                             {
-                                fareComponent.FareComponent = new Indexus.ObjectModel.Basic.Flight.FareComponent();
+                                itinerary.FareComponent = new Indexus.ObjectModel.Basic.Flight.FareComponent();
                                 string priceCurrency = string.Format(xXPath.Replace("@class='flightResultIteratorRow'", "{0}"), i);
                                 priceCurrency = priceCurrency + "/td[1]/table/tr/td[5]/text()";
                                 priceCurrency = cXPath.RunXPathExpressionText(doc, priceCurrency, false);
@@ -756,25 +756,25 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     string secondPart = priceCurrency.Split(" ".ToCharArray())[1].Trim();
                                     secondPart = secondPart.Substring(1);
                                     string[] tempPriceResult = Currency.ParseCurrency(firstPart + secondPart).Split(" ".ToCharArray());
-                                    fareComponent.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
+                                    itinerary.FareComponent.FareAmountTotal = new Indexus.ObjectModel.Basic.Currency.Currency(tempPriceResult[0], tempPriceResult[1]);
                                 }
                             }
 
                             // A round trip needs both legs, a one-way offer needs the outbound
                             // leg, and both need a session id. Other trip types are never stored.
                             if ((query.TripType == Common.Enumeration.AirplaneTripType.RoundTrip &&
-                                fareComponent != null && fareComponent.UserSessionId.Length > 0 && fareComponent.FareDestinationBack.Count > 0 && fareComponent.FareDestinationTo.Count > 0) ||
-                                (query.TripType == Common.Enumeration.AirplaneTripType.OneWay && fareComponent != null && fareComponent.UserSessionId.Length > 0 && fareComponent.FareDestinationTo.Count > 0))
+                                itinerary != null && itinerary.UserSessionId.Length > 0 && itinerary.FareDestinationBack.Count > 0 && itinerary.FareDestinationTo.Count > 0) ||
+                                (query.TripType == Common.Enumeration.AirplaneTripType.OneWay && itinerary != null && itinerary.UserSessionId.Length > 0 && itinerary.FareDestinationTo.Count > 0))
                             {
                                 // Offers without a parsed total price are logged as info and kept
                                 // out of the cache.
-                                if (fareComponent.FareComponent.FareAmountTotal != null)
+                                if (itinerary.FareComponent.FareAmountTotal != null)
                                 {
-                                    SaveIternaryItemsToCache(fareComponent, query, currenSessionKey);
+                                    SaveIternaryItemsToCache(itinerary, query, currenSessionKey);
                                 }
                                 else
                                 {
-                                    LogError(new Exception("Info: data not added to cache because it's seems not be valid." + Environment.NewLine + "From Method '" + System.Reflection.MethodBase.GetCurrentMethod().ToString() + "'." + Environment.NewLine + "Data:" + fareComponent.ToString()));
+                                    LogError(new Exception("Info: data not added to cache because it's seems not be valid." + Environment.NewLine + "From Method '" + System.Reflection.MethodBase.GetCurrentMethod().ToString() + "'." + Environment.NewLine + "Data:" + itinerary.ToString()));
                                 }
 
                             }

@@ -658,9 +658,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     // The third child cell of the row holds the flight numbers. A
                                     // row with fewer children gives null here, and InnerText then
                                     // throws.
-                                    XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
+                                    XmlElement flightRouteElement = (XmlElement)flightRouteList.Item(2);
 
-                                    strFlightNumbers = flightRouteElementList.InnerText.Trim();
+                                    strFlightNumbers = flightRouteElement.InnerText.Trim();
 
 
                                 }
@@ -760,9 +760,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     strFlightNumbers = strFlightNumbers + "/td[1]/table/tr/*";
 
                                     XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
-                                    XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
+                                    XmlElement flightRouteElement = (XmlElement)flightRouteList.Item(2);
 
-                                    strFlightNumbers = flightRouteElementList.InnerText.Trim();
+                                    strFlightNumbers = flightRouteElement.InnerText.Trim();
                                 }
                                 
                                 
@@ -998,9 +998,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         strFlightNumbers = strFlightNumbers + "/*";
 
                                         XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
-                                        XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(2);
+                                        XmlElement flightRouteElement = (XmlElement)flightRouteList.Item(2);
 
-                                        strFlightNumbers = flightRouteElementList.InnerText.Trim();
+                                        strFlightNumbers = flightRouteElement.InnerText.Trim();
                                     }
                                     else
                                     {
@@ -1103,9 +1103,9 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                         XmlNodeList flightRouteList = root.SelectNodes(strFlightNumbers);
                                         // In the standard return layout the flight numbers are the
                                         // second child cell, not the third.
-                                        XmlElement flightRouteElementList = (XmlElement)flightRouteList.Item(1);
+                                        XmlElement flightRouteElement = (XmlElement)flightRouteList.Item(1);
 
-                                        strFlightNumbers = flightRouteElementList.InnerText.Trim();
+                                        strFlightNumbers = flightRouteElement.InnerText.Trim();
                                         
                                         
                                     }

@@ -161,7 +161,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
             XmlElement elementSearchResultType;
             string typeSearchResult;
             XmlNodeList nodeMatrixAllDescriptionTitles;
-            string returnAirline;
+            string returnAirport;
             int i;
             XmlElement elementA;
             string detailPostParameter;
@@ -204,15 +204,15 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 {
                     /*matrix*/
                     nodeMatrixAllDescriptionTitles = documentElement.SelectNodes("/html/body/div[3]/form/input/input/div/div/div/table[2]/tr/td/input");
-                    returnAirline = "/html/body/div/form/input/input/div/div/p[2]/br/text()";
-                    returnAirline = xpathHelper.RunXPathExpressionText(xmlDoc, returnAirline, false);
+                    returnAirport = "/html/body/div/form/input/input/div/div/p[2]/br/text()";
+                    returnAirport = xpathHelper.RunXPathExpressionText(xmlDoc, returnAirport, false);
                     // The header text is split on ','. Index 0 is kept as the origin, and index 1
                     // as the destination and return anchor; the return anchor is also cut at '='.
                     // A header without a comma throws here.
-                    fromAirport = returnAirline.Split(",".ToCharArray())[0].Trim();
-                    toAirport = returnAirline.Split(",".ToCharArray())[1].Trim();
-                    returnAirline = returnAirline.Split(",".ToCharArray())[1].Trim();
-                    returnAirline = returnAirline.Split("=".ToCharArray())[0].Trim();
+                    fromAirport = returnAirport.Split(",".ToCharArray())[0].Trim();
+                    toAirport = returnAirport.Split(",".ToCharArray())[1].Trim();
+                    returnAirport = returnAirport.Split(",".ToCharArray())[1].Trim();
+                    returnAirport = returnAirport.Split("=".ToCharArray())[0].Trim();
 
                     for (i = 0; i < nodeMatrixAllDescriptionTitles.Count; i++)
                     {
@@ -221,7 +221,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                         detailPostParameter = CreateDetailPostParameters();
                         /*the first maxItemsToCollect items*/
                         if (linkHashTable.Count < maxItemsToCollect)
-                            linkHashTable.Add(detailPostParameter, returnAirline);
+                            linkHashTable.Add(detailPostParameter, returnAirport);
                         else
                             break;
                     }
@@ -229,12 +229,12 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                 if (typeSearchResult == SearchResultTabular)
                 {
                     /*tabular*/
-                    returnAirline = "/html/body/div/form/input/input/div/div/br/p/text()";
-                    returnAirline = xpathHelper.RunXPathExpressionText(xmlDoc, returnAirline, false);
+                    returnAirport = "/html/body/div/form/input/input/div/div/br/p/text()";
+                    returnAirport = xpathHelper.RunXPathExpressionText(xmlDoc, returnAirport, false);
                     // This takes the text between the second '[' and the next ']'. For example, "a
                     // [b] c [VIE] d" splits into "VIE] d", which gives "VIE". With fewer than two
                     // '[' the indexer throws.
-                    anchorText = returnAirline.Split('[')[2].Trim().Substring(0, returnAirline.Split('[')[2].Trim().IndexOf(']'));
+                    anchorText = returnAirport.Split('[')[2].Trim().Substring(0, returnAirport.Split('[')[2].Trim().IndexOf(']'));
                     /*replace RIO*/
                     if (anchorText == CodeForRioDeJaneiroOption1)
                     {

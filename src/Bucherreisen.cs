@@ -309,17 +309,17 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             airline = "American Airlines";
                         }
 
-                        string flightsFromOneWay = string.Empty;
+                        string flightRowsXPath = string.Empty;
                         // For return trips, "ltu" and "airberlin" blocks use a different layout:
                         // outbound rows sit in a nested table in cell td[1] and return rows in
                         // cell td[3]. All other airlines keep both legs in one row.
                         if ((airline == "ltu" || airline == "airberlin") && query.TripType == AirplaneTripType.RoundTrip)
-                            flightsFromOneWay = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[1]/td[1]/table/tr[@class='flightResultIteratorRow']", i);
+                            flightRowsXPath = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[1]/td[1]/table/tr[@class='flightResultIteratorRow']", i);
                         else
-                            flightsFromOneWay = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[@class='flightResultIteratorRow']", i);
+                            flightRowsXPath = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[@class='flightResultIteratorRow']", i);
 
 
-                        XmlNodeList flightsFrom = docElement.SelectNodes(flightsFromOneWay);
+                        XmlNodeList flightsFrom = docElement.SelectNodes(flightRowsXPath);
                         // j is 1-based because it is used as an XPath position. In the
                         // ltu/airberlin return branches, j is also advanced inside the body, so
                         // rows are consumed in pairs there.
@@ -344,17 +344,17 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // after the date row, hence position j + 1.
                                 if (airline == "ltu" || airline == "airberlin")
                                 {
-                                    flightsFromOneWay = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[1]/td[1]/table/tr[@class='flightResultIteratorRow']", i);
+                                    flightRowsXPath = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[1]/td[1]/table/tr[@class='flightResultIteratorRow']", i);
                                     // The class predicate is replaced with a positional index. For
                                     // example, tr[@class='flightResultIteratorRow'] becomes tr[3]
                                     // when j is 3.
-                                    iataFromString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j + 1);
+                                    iataFromString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j + 1);
                                     iataFromString += "/td[2]/text()";
                                 }
                                 else
                                 {
-                                    flightsFromOneWay = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[@class='flightResultIteratorRow']", i);
-                                    iataFromString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    flightRowsXPath = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[@class='flightResultIteratorRow']", i);
+                                    iataFromString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     iataFromString += "/td[1]/table/tr/td[2]/br/text()";
                                 }
 
@@ -368,7 +368,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             {
                                 // One-way rows hold "from / to" in one cell. Each side loses its
                                 // first word in the same way as the return case above.
-                                string iataString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                string iataString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 iataString += "/td[1]/table/tr[2]/td[2]/text()";
                                 iataString = xPath.RunXPathExpressionText(doc, iataString, false);
                                 // The literal entity text "&nbsp;" is removed because the
@@ -421,7 +421,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             // on commas and then on "-".
                             if ((airline == "ltu" || airline == "airberlin") && query.TripType == AirplaneTripType.RoundTrip)
                             {
-                                dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                dateCellText = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 dateCellText += "/td[2]/text()";
                                 dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
                                 // A row without a date cell is skipped without creating an
@@ -485,7 +485,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // is kept as 24:00.
                                 flyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
-                                flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                flightsString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 flightsString += "/*";
                                 XmlNodeList rowCells = doc.SelectNodes(flightsString);
                                 // The third child of the row holds the flight numbers. Fewer than
@@ -498,7 +498,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             {
                                 // In the common layout, the outbound leg's date and times sit in
                                 // the first cell's inner table.
-                                dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                dateCellText = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 dateCellText += "/td[1]/table/tr/td[2]/text()";
                                 dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
                                 if (string.IsNullOrEmpty(dateCellText))
@@ -541,7 +541,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 }
                                 flyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
-                                flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                flightsString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 flightsString += "/td[1]/table/tr/*";
                                 XmlNodeList rowCells = doc.SelectNodes(flightsString);
                                 // The outbound flight numbers are the third child cell of the
@@ -570,18 +570,18 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 // td[3]. The same j is used, so that table's rows are assumed to
                                 // line up with the outbound table's rows.
                                 if (airline == "ltu" || airline == "airberlin")
-                                    flightsFromOneWay = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[1]/td[3]/table/tr[@class='flightResultIteratorRow']", i);
+                                    flightRowsXPath = string.Format("/html/body/div/link/div/table/tr/td/table/tr/td/div/form[{0}]/table/tbody/tr[1]/td[3]/table/tr[@class='flightResultIteratorRow']", i);
 
                                 if (airline == "ltu" || airline == "airberlin")
                                 {
                                     // As on the outbound side, the airport line is read from the
                                     // row after the date row.
-                                    iataReturnString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j + 1);
+                                    iataReturnString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j + 1);
                                     iataReturnString += "/td[2]/text()";
                                 }
                                 else
                                 {
-                                    iataReturnString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    iataReturnString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     iataReturnString += "/td[3]/table/tr/td[1]/br/text()";
                                 }
 
@@ -608,7 +608,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
 
                                 if (airline == "ltu" || airline == "airberlin")
                                 {
-                                    dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    dateCellText = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     dateCellText += "/td[2]/text()";
                                     dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
                                     // An empty return date in this layout skips both the date row
@@ -657,7 +657,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     }
                                     returnFlyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
-                                    flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    flightsString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     flightsString += "/*";
                                     XmlNodeList rowCells = doc.SelectNodes(flightsString);
                                     XmlElement flightNumberCell = (XmlElement)rowCells.Item(2);
@@ -667,7 +667,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     // In the common layout, the return leg's date and times are in
                                     // cell td[3] of the same row as the outbound leg.
-                                    dateCellText = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    dateCellText = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     dateCellText += "/td[3]/table/tr/td[1]/text()";
                                     dateCellText = xPath.RunXPathExpressionText(doc, dateCellText, false);
                                     if (string.IsNullOrEmpty(dateCellText))
@@ -710,7 +710,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                     }
                                     returnFlyTime.Time = new Time((int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
 
-                                    flightsString = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    flightsString = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     flightsString += "/td[3]/table/tr/*";
                                     XmlNodeList rowCells = doc.SelectNodes(flightsString);
                                     // Here the flight numbers are the second child, not the third
@@ -781,7 +781,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                                 {
                                     itineraryResult.FareComponent = new FareComponent();
 
-                                    string fare = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                    string fare = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                     fare += "/td[3]/table/tr/td[4]/text()";
                                     fare = xPath.RunXPathExpressionText(doc, fare, false);
                                     // An empty fare cell leaves FareAmountTotal null, which keeps
@@ -803,7 +803,7 @@ namespace FenriTor.Indexus.BusinessObject.Loader.Merchants.DE.Flight
                             {
                                 itineraryResult.FareComponent = new FareComponent();
 
-                                string fare = string.Format(flightsFromOneWay.Replace("@class='flightResultIteratorRow'", "{0}"), j);
+                                string fare = string.Format(flightRowsXPath.Replace("@class='flightResultIteratorRow'", "{0}"), j);
                                 // One-way fares are in cell td[5] of the first cell's inner table,
                                 // with "&nbsp;" separating the amount and the currency.
                                 fare += "/td[1]/table/tr/td[5]/text()";
